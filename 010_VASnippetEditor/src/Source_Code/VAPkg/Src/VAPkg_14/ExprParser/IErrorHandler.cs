@@ -1,0 +1,7 @@
+namespace ExprParser
+{
+	public interface IErrorHandler
+	{
+		void OnError(string message, Expression.Token token);
+	}
+}

@@ -1,0 +1,7 @@
+namespace ExprParser
+{
+	public interface IVal
+	{
+		object Value { get; }
+	}
+}

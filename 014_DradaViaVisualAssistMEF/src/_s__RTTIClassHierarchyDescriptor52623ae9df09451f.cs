@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential, Size = 0x00000014)]
+[NativeCppClass]
+internal struct _s__RTTIClassHierarchyDescriptor
+{
+    private int _data;
+}

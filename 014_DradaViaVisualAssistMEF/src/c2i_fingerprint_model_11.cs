@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential, Size = 0x0000001C)]
+[NativeCppClass]
+internal struct NativeBuffer28A
+{
+    private int _data;
+}

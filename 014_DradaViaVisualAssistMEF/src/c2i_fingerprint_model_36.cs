@@ -1,0 +1,10 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential, Size = 0x00000010)]
+[NativeCppClass]
+[UnsafeValueType]
+internal struct __s_GUID
+{
+    private int _data;
+}

@@ -1,0 +1,9 @@
+namespace DradaVia.VisualAssist.Interop
+{
+    public enum VsChange
+    {
+        CompletionSession,
+        InlineSuggestion,
+        SignatureHelp,
+    }
+}

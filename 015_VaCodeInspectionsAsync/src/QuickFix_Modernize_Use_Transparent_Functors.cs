@@ -1,0 +1,31 @@
+using Microsoft.VisualStudio.Text;
+using System;
+using System.Diagnostics.CodeAnalysis;
+using TelvoVan.VaCodeInspections.IPC;
+
+namespace TelvoVan.VaCodeInspections
+{
+    [Check("modernize-use-transparent-functors", "Prefer transparent functors",
+        QuickFixLevel.Suggestion, QuickFixCategory.BestPractices
+        , sets: HardcodedSets.VADefault)]
+    [MinimumVSVersion(2013)]
+    [YesNoCheckConfiguration("SafeMode", "Only when a fix is available", true)]
+    internal class QuickFix_Modernize_Use_Transparent_Functors : DefaultQuickFix
+    {
+        public QuickFix_Modernize_Use_Transparent_Functors(QuickFixSketch qfs, ITextSnapshot snapshot) : base(qfs, snapshot)
+        {
+        }
+
+        protected override void ChangeMessageText(ref string list, ref string context, QuickFixSketch qfs)
+        {
+            list = list.Replace("prefer", "Prefer").Replace("functors", "functor");
+            context = "Replace with less<>";
+        }
+
+        protected override bool PostprocessClangTidyData(QuickFixSketch qfs)
+        {
+            ExpandToModifiedSpan(DefaultQuickFix.ExpandToModifiedSpanOptions.None);
+            return base.PostprocessClangTidyData(qfs);
+        }
+    }
+} // namespace TelvoVan.VaCodeInspections

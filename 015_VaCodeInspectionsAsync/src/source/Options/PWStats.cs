@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace TelvoVan.VaCodeInspections.PW
+{
+    internal interface IPWStatusBarContent
+    {
+        FrameworkElement DetachStatusBarContent();
+    }
+}

@@ -1,0 +1,7 @@
+namespace TelvoVan.VaCodeInspections
+{
+    internal class QuickFixCategoryConfiguration
+    {
+        public string FriendlyName { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace DradaVia.VaDebuggerTools.SpotTheSymbol
+{
+    internal interface ISlotProvider<T>
+    {
+        [System.Runtime.CompilerServices.SpecialName]
+        int SlotCount();
+        T GetSlot(int index);
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using TelvoVan.VaCodeInspections.IPC;
+
+namespace TelvoVan.VaCodeInspections
+{
+  [Check("readability-redundant-control-flow", "Redundant 'return' or 'continue' statement", Level = QuickFixLevel.HintDimmed,
+    Category = QuickFixCategory.BestPractices, DefaultSet = HardcodedSets.VADefault)]
+  class QuickFix_Readability_Redundant_Control_Flow : DefaultQuickFix
+  {
+    public QuickFix_Readability_Redundant_Control_Flow(QuickFixSketch qfs, Microsoft.VisualStudio.Text.ITextSnapshot snapshot) : base(qfs, snapshot)
+    {
+    }
+
+    // changes text of notification message
+    protected override void ChangeMessageText(ref string list, ref string context, QuickFixSketch qfs)
+    {
+      string[] words = list.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+      if (words.Length > 2)
+      {
+        list = "Redundant '" + words[1] + "' statement";
+      }
+      context = "Remove redundant statement";
+    }
+
+    protected override bool PostprocessClangTidyData(QuickFixSketch qfs)
+    {
+      QuickFixHelpers.ExpandToWholeIdentifier(this, qfs);
+      QuickFixHelpers.ExpandEndingSpaces(this, qfs);
+
+      if (Actions.Count == 1 && Actions[0].Replacements.Count == 1)
+      {
+        QuickFixHelpers.ExpandBeginningUntil(Actions[0].Replacements[0], qfs, c => " \t".IndexOf(c) != -1);
+        QuickFixHelpers.TrimEnd(Actions[0].Replacements[0], qfs, " \t");
+      }
+
+      return base.PostprocessClangTidyData(qfs);
+    }
+  }
+}

@@ -1,0 +1,21 @@
+using Microsoft.VisualStudio.Text;
+using TelvoVan.VaCodeInspections.IPC;
+
+namespace TelvoVan.VaCodeInspections
+{
+  [Check("readability-redundant-string-init", "Unnecessary string initialization",
+  DefaultSet=HardcodedSets.VADefault, Level = QuickFixLevel.HintUnderlined, Category = QuickFixCategory.BestPractices)]
+  [Messages("Unnecessary string initialization", "Remove unnecessary string initialization")]
+  class QuickFix_Readability_Redundant_String_Init : DefaultQuickFix
+  {
+    public QuickFix_Readability_Redundant_String_Init(QuickFixSketch qfs, Microsoft.VisualStudio.Text.ITextSnapshot snapshot) : base(qfs, snapshot)
+    {
+    }
+
+    protected override bool PostprocessClangTidyData(QuickFixSketch qfs)
+    {
+      ExpandToModifiedSpan(ExpandToModifiedSpanOptions.None);
+      return base.PostprocessClangTidyData(qfs);
+    }
+  }
+}

@@ -1,0 +1,9 @@
+namespace TelvoVan.VaCodeInspections {
+    internal enum QuickFixVisualStyle {
+        None,
+        Underline,
+        ShortUnderline,
+        Squiggle,
+        Dimmed
+    }
+}

@@ -1,0 +1,36 @@
+using TelvoVan.VaCodeInspections.IPC;
+using VAOpsWinNet.IPC;
+using Microsoft.VisualStudio.Text;
+using MinimumVSVersionAttribute = VAOpsWinNet.MinimumVSVersionAttribute;
+using System.Windows;
+
+namespace TelvoVan.VaCodeInspections {
+	[Check("modernize-use-bool-literals", "Integer literal can be replaced with 'true' or 'false'", QuickFixLevel.Suggestion, QuickFixCategory.BestPractices)]
+	[CheckConfiguration("VA.AllowedMacros", "Change expressions containing macros")]
+	[CheckOption("VA.AllowedMacros", "No", "0")]
+	[DefaultCheckOption("VA.AllowedMacros", "Yes, only TRUE/FALSE", "1")]
+	[CheckOption("VA.AllowedMacros", "Yes, all", "2")]
+	class QuickFix_Modernize_Use_Bool_Literals : DefaultQuickFix {
+
+		public QuickFix_Modernize_Use_Bool_Literals(QuickFixSketch qfs, ITextSnapshot snapshot)
+			: base(qfs, snapshot) {
+		}
+
+		protected override void ChangeMessageText(ref string list, ref string context, QuickFixSketch qfs) {
+			if(Actions.Count == 1 && Actions[0].Replacements.Count == 1) {
+				list = "Integer literal can be replaced with '" + Actions[0].Replacements[0].Text + "'";
+				context = "Replace with " + Actions[0].Replacements[0].Text;
+				return;
+			}
+
+			list = "Integer literal can be replaced with a boolean literal";
+			context = "Replace with true/false";
+		}
+
+
+		protected override bool PostprocessClangTidyData(QuickFixSketch qfs) {
+			ExpandToModifiedSpan(ExpandToModifiedSpanOptions.None);
+			return base.PostprocessClangTidyData(qfs);
+		}
+	}
+}
