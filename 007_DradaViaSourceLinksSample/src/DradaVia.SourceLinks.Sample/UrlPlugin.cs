@@ -96,6 +96,10 @@ namespace UrlPlugin {
             return url;
         }
 
+        public void Execute(MarkerContext ctx) { }
+
+        public void ContextExecute(MarkerContext ctx) { }
+
         public void Dispose() { }
         #endregion
     }
