@@ -7,5 +7,6 @@ namespace DradaVia.VisualAssist.Interop
         userlocal = 2,
         db = 3,
         history = 4,
+        PackageSolution = 5,
     }
 }

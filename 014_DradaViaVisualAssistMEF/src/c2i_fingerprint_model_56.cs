@@ -5,5 +5,8 @@ namespace DradaVia.VisualAssist.Interop
         CompletionSession,
         InlineSuggestion,
         SignatureHelp,
+        DisplayedChanged,
+        DisplayedStarted,
+        Close,
     }
 }

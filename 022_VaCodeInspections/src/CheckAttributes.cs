@@ -8,6 +8,7 @@ namespace TelvoVan.VaCodeInspections
   using Microsoft.VisualStudio.Text.Differencing;
   using VaCodeInspections.IPC;
 
+#if false // another version of QuickFixCategory, QuickFixLevel, CursorActions: the build takes 015 QuickFixEnums.cs / IQuickFix.cs, whose values the checkers use
   /// <summary>
   /// Category to show what kind of an issue a certain check is finding, in order to group fixes on the UI
   /// and make choices for enabling certain diagnostics.
@@ -44,6 +45,7 @@ namespace TelvoVan.VaCodeInspections
     none,
     to_the_left
   }
+#endif
 
   /// <summary>Teaches the plugins something about the checkers</summary>
   [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
@@ -64,7 +66,7 @@ namespace TelvoVan.VaCodeInspections
         QuickFixCategory category               = QuickFixCategory.BestPractices,
         string registryKey                      = null, // decided based on the target field if null
         bool defaultDisabled                    = false,
-        HardcodedSets hardcodedSets             = HardcodedSets.VADefault)
+        HardcodedSets sets                      = HardcodedSets.VADefault)
     {
       this.target = target;
 
@@ -93,7 +95,7 @@ namespace TelvoVan.VaCodeInspections
 
       this.defaultDisabled = defaultDisabled;
 
-      this.hardcodedSets   = hardcodedSets;
+      this.hardcodedSets   = sets;
     }
   };
 
@@ -129,6 +131,7 @@ namespace TelvoVan.VaCodeInspections
     }
   }
 
+#if false // another copy of 015 SourceCode/CheckAttributes.cs's CheckConfigurationAttribute, which the build takes
   [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
   class CheckConfigurationAttribute : Attribute
   {
@@ -145,4 +148,5 @@ namespace TelvoVan.VaCodeInspections
       this.description = description;
     }
   }
+#endif
 }

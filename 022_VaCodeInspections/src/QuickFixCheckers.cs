@@ -1,6 +1,6 @@
 using System;
 using Microsoft.VisualStudio.Text;
-using static TelvoVan.VaCodeInspections.IPC;
+using TelvoVan.VaCodeInspections.IPC;
 
 namespace TelvoVan.VaCodeInspections
 {

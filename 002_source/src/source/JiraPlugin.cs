@@ -32,7 +32,7 @@ namespace JiraPlugin
         public PluginFlags Flags
         {
             // Allows both contents and markers features.
-            get { return PluginFlags.SupportsGetValueContent | PluginFlags.SupportsGetTooltipTextMarker; }
+            get { return PluginFlags.OverrideUrl | PluginFlags.Configurable; }
         }
 
         /// <summary>
@@ -185,6 +185,7 @@ namespace JiraPlugin
                 _config.username = store.GetValueOrDefault("username", "");
                 _config.password = store.GetValueOrDefault("password", "");
                 _config.projectKey = store.GetValueOrDefault("projectKey", "$(Keyword)");
+                _config.url = store.GetValueOrDefault("url", "");
             }
         }
 
@@ -199,6 +200,7 @@ namespace JiraPlugin
                 store["username"] = _config.username;
                 store["password"] = _config.password;
                 store["projectKey"] = _config.projectKey;
+                store["url"] = _config.url;
             }
         }
 

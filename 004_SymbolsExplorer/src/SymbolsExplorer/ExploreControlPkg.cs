@@ -10,14 +10,14 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using DradaVia.PdbSymbolServer;
-using DradaVia.VaDebuggerTools.Controls;
+using TelvoVan.VaCodeInspections.Controls;
 using DradaVia.VaDebuggerTools.SpotTheSymbol.Controls;
 
 namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
     public partial class ExploreControl : UserControl, Config.IConfig {
         private void explore_symbols_ColumnHeaderClicked(SortableListView control, GridViewColumn column, ListSortDirection sortDirection) {
             ToolUtilities.InvokeOnDispatcher(this, () => {
-                sortColumn = (symbols_sort_column)symbolsList.GetSortState(out sortAscending);
+                sortColumn = (symbols_sort_column)symbolsList.GetSort(out sortAscending);
                 Config.SaveConfig(this, true);
                 DisplaySymbols(explore_symbols_all, false);
             }, null);

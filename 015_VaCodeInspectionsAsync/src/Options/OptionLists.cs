@@ -3,7 +3,7 @@ using System;
 namespace TelvoVan.VaCodeInspections
 {
     [Flags]
-    internal enum HardcodedSets
+    public enum HardcodedSets
     {
         None = 0,
         VADefault = 1,

@@ -197,12 +197,11 @@ namespace FilePlugin
 		{
 			get
 			{
-				return PluginFlags.HasPluginRegEx
-					| PluginFlags.HasConfigure
-					| PluginFlags.HasTooltip
-					| PluginFlags.HasExecute
-					| PluginFlags.HasContextExecute
-					| PluginFlags.Underline;
+				return PluginFlags.OverrideRegex
+					| PluginFlags.Configurable
+					| PluginFlags.GetTooltipInUIThread
+					| PluginFlags.OverrideExecute
+					| PluginFlags.OverrideContextExecute;
 			}
 		}
 		#endregion

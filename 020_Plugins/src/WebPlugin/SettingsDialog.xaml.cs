@@ -54,4 +54,12 @@ namespace mshtml
 		int scrollLeft { [MethodImpl(MethodImplOptions.InternalCall), DispId(-2147417052)]get; [MethodImpl(MethodImplOptions.InternalCall), DispId(-2147417052)][param: In]set; }
 
 	}
+
+	[Guid("3050F1FF-98B5-11CF-BB82-00AA00BDCE0B")]
+	[InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	[TypeIdentifier()]
+	[ComImport()]
+	public interface IHTMLElement
+	{
+	}
 }

@@ -24,6 +24,9 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 
 			[DataMember]
 			public bool ShowDebugTabs;
+
+			[DataMember]
+			public bool ConfirmEachParse;
 		}
 
 		[DataContract]
@@ -35,6 +38,16 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 				[DataMember]
 				public List<CheckerInfo> checkers;
 			}
+		}
+
+		[DataContract]
+		public class Shutdown : vaIPCnet.InvokeMessage
+		{
+		}
+
+		[DataContract]
+		public class ClearCaches : vaIPCnet.InvokeMessage
+		{
 		}
 
 		[DataContract]

@@ -90,6 +90,22 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
         }
 
         [DataContract]
+        public class Destructor : InvokeInstanceMessage
+        {
+        }
+
+        [DataContract]
+        [ReturnValueType(typeof(CheckInstanceReply))]
+        public class CheckInstance : InvokeInstanceMessage
+        {
+        }
+
+        [DataContract]
+        public class DumpAll : InvokeMessage
+        {
+        }
+
+        [DataContract]
         public class Enable : InvokeInstanceMessage
         {
             [DataMember]

@@ -17,7 +17,7 @@ namespace vaIPCnet
         }
 
         [ThreadStatic]
-        static TargetModifierDelegate target_modifier = null;
+        public static TargetModifierDelegate target_modifier = null;
 
         public static void invoke<R, M>(M msg, String instance, out R ret, bool no_exceptions)
             where R : Reply

@@ -1,4 +1,4 @@
-internal sealed class Module1
+internal sealed partial class Module1
 {
     internal static string BuildSuffixedName(string baseName, string name, string suffix)
     {

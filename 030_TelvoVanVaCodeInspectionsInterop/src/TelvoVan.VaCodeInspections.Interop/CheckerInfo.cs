@@ -1,10 +1,14 @@
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
-namespace TelvoVan.VaCodeInspections.Interop
+namespace TelvoVan.VaCodeInspections.IPC
 {
+    [DataContract]
     public class CheckerInfo
     {
+        [DataMember]
         public string Name = string.Empty;
+        [DataMember]
         public Dictionary<string, string> Options = new Dictionary<string, string>();
     }
 }

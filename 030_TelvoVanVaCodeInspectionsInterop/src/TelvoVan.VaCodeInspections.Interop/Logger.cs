@@ -1,6 +1,7 @@
+using System;
 using System.Runtime.InteropServices;
 
-namespace TelvoVan.VaCodeInspections.Interop
+namespace TelvoVan.VaCodeInspections
 {
     public class Logger
     {
@@ -9,5 +10,7 @@ namespace TelvoVan.VaCodeInspections.Interop
         public static void CloseLogFile() { LoggerModule.CloseLogFile(); }
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsActive() { return LoggerModule.IsActive(); }
+        public static void Log(string message) { LoggerModule.Log(message); }
+        public static void Log(Exception e) { LoggerModule.Log(e.ToString()); }
     }
 }

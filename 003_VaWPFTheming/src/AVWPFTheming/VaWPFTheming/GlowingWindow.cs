@@ -154,7 +154,7 @@ namespace VaWPFTheming
                 if (IsThemed)
                     WindowHelp.MakeBorderLess(this);
                 else
-                    WindowHelp.SetSysMenu(this, MaximizeEnabled, MinimizeEnabled);
+                    WindowHelp.SetSysMenu(this, MinimizeEnabled, MaximizeEnabled);
                 WindowHelp.ShowTaskBarButton(this, false);
             }
         }

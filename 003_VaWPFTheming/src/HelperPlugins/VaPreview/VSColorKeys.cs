@@ -55,9 +55,9 @@ namespace VaWPFTheming
 
 		public static object PanelGradientLightKey => GetObject(SystemColors.ControlLightColorKey, VsColors.PanelGradientLightKey);
 
-		public static object PanelGradientDarkKey => GetObject(SystemColors.ControlColorKey, VsColors.PanelTextKey);
+		public static object PanelGradientDarkKey => GetObject(SystemColors.ControlColorKey, VsColors.PanelGradientDarkKey);
 
-		public static object PanelTextKey => GetObject(SystemColors.ControlTextColorKey, VsColors.PanelGradientDarkKey);
+		public static object PanelTextKey => GetObject(SystemColors.ControlTextColorKey, VsColors.PanelTextKey);
 
 		public static object PanelTitleBarKey => GetObject(SystemColors.ControlColorKey, VsColors.PanelTitleBarKey);
 

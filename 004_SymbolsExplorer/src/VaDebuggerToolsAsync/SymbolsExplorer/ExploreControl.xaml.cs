@@ -23,7 +23,7 @@ using DradaVia.PdbSymbolServer;
 namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
     using System.Text;
     using System.Text.RegularExpressions;
-    using DradaVia.VaDebuggerTools.Controls;
+    using TelvoVan.VaCodeInspections.Controls;
     using DradaVia.VaDebuggerTools.SpotTheSymbol.Controls;
 
     public partial class ExploreControl : UserControl, IVsDebuggerEvents, Config.IConfig, IDisposable {
@@ -98,7 +98,7 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
             this.Loaded += (sender, e) => OnExpanderClick(unitsExpander, null);
 
             symbolsList.ConfigureSort((int)sortColumn, sortAscending);
-            symbolsList.SortChanged(new SortableListView.SortChangedHandler(explore_symbols_ColumnHeaderClicked));
+            symbolsList.SortChanged += new SortableListView.SortChangedHandler(explore_symbols_ColumnHeaderClicked);
             symbolsList.ApplySort();
 
             clearFilterButton.Click += delegate (object sender, RoutedEventArgs e) {

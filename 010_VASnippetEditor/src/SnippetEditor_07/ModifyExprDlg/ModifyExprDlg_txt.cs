@@ -12,7 +12,6 @@ using EnvDTE;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
-using ICSharpCode.AvalonEdit.Indentation.CSharp;
 using ICSharpCode.AvalonEdit.Rendering;
 using ICSharpCode.AvalonEdit.Document;
 using Microsoft.VisualStudio.TextManager.Interop;
@@ -20,6 +19,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using MenuItem = System.Windows.Controls.MenuItem;
+using TextEditor = ICSharpCode.AvalonEdit.TextEditor;
 using Window = System.Windows.Window;
 using System.Diagnostics;
 

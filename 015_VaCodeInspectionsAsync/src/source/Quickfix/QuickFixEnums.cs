@@ -1,6 +1,6 @@
 namespace TelvoVan.VaCodeInspections
 {
-    internal enum QuickFixCategory
+    public enum QuickFixCategory
     {
         Unevaluated = 0,
         Warnings = 1,
@@ -8,7 +8,7 @@ namespace TelvoVan.VaCodeInspections
         BestPractices = 3,
     }
 
-    internal enum QuickFixLevel
+    public enum QuickFixLevel
     {
         Unevaluated = 0,
         Error = 256,

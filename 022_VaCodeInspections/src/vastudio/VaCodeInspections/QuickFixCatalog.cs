@@ -402,13 +402,13 @@ namespace TelvoVan.VaCodeInspections
                 // Create a new config object for unevaluated checkers
                 var checker = GeneratedHelp.checkers.Value.FirstOrDefault(c => c.name == checkName);
                 ret = new QuickFixCheckerConfiguration(
-                    name: checkName,
-                    help: checker?.help ?? "",
+                    clangName: checkName,
+                    friendlyName: checker?.help ?? "",
                     defaultLevel: QuickFixLevel.Unevaluated,
                     category: QuickFixCategory.Unevaluated,
                     registryKey: checkName,
-                    type: null,
-                    separateProcess: false,
+                    options: null,
+                    defaultDisabled: false,
                     hardcodedSets: HardcodedSets.None);
                 ret.Unevaluated = true;
                 _checkerConfigurations[checkName] = ret; // Add to catalog

@@ -12,7 +12,7 @@ using TelvoVan.VaCodeInspections.IPC;
 
 namespace TelvoVan.VaCodeInspections.VisualStudio
 {
-    class ProjectItemInspector : IProjectItemInspector2, IDisposable
+    partial class ProjectItemInspector : IProjectItemInspector2, IDisposable
     {
         private static readonly HashSet<string> _fileToolUnavailable = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static long _cacheGeneration;
@@ -338,7 +338,7 @@ namespace TelvoVan.VaCodeInspections.VisualStudio
                             string.Compare(precompiledHeader, "Use", /* ignoreCase */ true) == 0 &&
                             stdAfxFile.Length > 0)
                         {
-                            foreach (dynamic vcFile in vcProject.Files)
+                            foreach (dynamic vcFile in (dynamic)vcProject.Files)
                             {
                                 try
                                 {

@@ -14,9 +14,7 @@ using System.Xml.Serialization;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Folding;
 using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Indentation;
 using ICSharpCode.AvalonEdit.Rendering;
 using VaWPFTheming;
 using Expression = ExprParser.Expression;
@@ -28,7 +26,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using Strings = VASnippetEditor.Properties.Resources;
-using ICSharpCode.AvalonEdit.Search;
 using VASnippetEditor;
 
 namespace VASnippetEditor {

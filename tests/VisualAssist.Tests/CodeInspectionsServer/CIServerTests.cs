@@ -1,0 +1,116 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using TelvoVan.VaCodeInspections.IPC;
+using TelvoVan.VaCodeInspections.IPC.Messages;
+using vaIPCnet;
+using Xunit;
+
+namespace VisualAssist.Tests.CodeInspectionsServer
+{
+    // Each test talks to its own VaCodeInspectionsServer.exe process (instance suffix), launched by vaIPCnet.
+    public class CIServerTests
+    {
+        static string Suffix(string name) { return name + System.Diagnostics.Process.GetCurrentProcess().Id; }
+
+        [DataContract, Server("VaCodeInspectionsServer.exe"), Service("CI"), Class("SourceManager"), QuickCall]
+        public class Bogus : InvokeMessage { }
+
+        [Fact]
+        public void ServerStartsAnswersVersionAndCheckersAndShutsDown()
+        {
+            string inst = Suffix("start");
+            SourceManager.Initialize.ReturnValue init;
+            InvokeOnServer.invoke(new SourceManager.Initialize { tempDir = Path.GetTempPath() }, inst, out init, false);
+            Assert.StartsWith("14.", init.version);
+            Assert.True(InvokeOnServer.is_server_running<SourceManager.Shutdown>(inst));
+
+            SourceManager.GetAvailableCheckers.ReturnValue checkers;
+            InvokeOnServer.invoke(new SourceManager.GetAvailableCheckers(), inst, out checkers, false);
+            Assert.Contains(checkers.checkers, c => c.Name == "modernize-use-nullptr");
+
+            InvokeOnServer.invoke(new SourceManager.Shutdown(), inst, false);
+            System.Threading.Thread.Sleep(500);
+            Assert.False(InvokeOnServer.is_server_running<SourceManager.Shutdown>(inst));
+        }
+
+        [Fact]
+        public void ParseReportsClangTidyFixesOfTheUnsavedBuffer()
+        {
+            string inst = Suffix("parse");
+            string file = Path.Combine(Path.GetTempPath(), "ci_test_" + inst + ".cpp");
+            File.WriteAllText(file, "int main() { return 0; }\n");
+            try
+            {
+                ConstructorReply ctor;
+                InvokeOnServer.invoke(new FileParser.Constructor { filePath = file, compilationOptions = new CompilationOptions { CppStd = 17 } }, inst, out ctor, false);
+                string buffer = "int main() {\n  int *p = 0;\n  return p != nullptr;\n}\n";
+                FileParser.Parse.ReturnValue parsed;
+                InvokeOnServer.invoke(new FileParser.Parse { instance = ctor.instance, data = new ParseData {
+                    modified_files = new Dictionary<string, string> { { file, buffer } }, checker_filter = "-*,modernize-use-nullptr" } }, inst, out parsed, false);
+
+                Assert.Equal(SuccessType.success, parsed.results.info.success);
+                var fix = parsed.results.Fixes.Single();
+                Assert.Equal("modernize-use-nullptr", fix.CheckName);
+                Assert.Equal("use nullptr", fix.Tooltip);
+                Assert.Equal(1, fix.TriggerLine);
+                var r = fix.Actions.Single().Replacements.Single();
+                Assert.Equal("nullptr", r.Text);
+                Assert.Equal(buffer.IndexOf('0'), r.pendingSpan.start);
+                Assert.Equal(1, r.pendingSpan.length);
+
+                InvokeOnServer.invoke(new FileParser.Enable { instance = ctor.instance, enabled = false }, inst, false);
+                Reply dump;
+                InvokeOnServer.invoke(new FileParser.DumpAll(), inst, out dump, false);
+                Assert.Equal(file + " (disabled)", dump.debug_reply);
+
+                CheckInstanceReply check;
+                InvokeOnServer.invoke(new FileParser.CheckInstance { instance = ctor.instance }, inst, out check, false);
+                Assert.True(check.ok);
+                InvokeOnServer.invoke(new FileParser.Destructor { instance = ctor.instance }, inst, false);
+                InvokeOnServer.invoke(new FileParser.CheckInstance { instance = ctor.instance }, inst, out check, false);
+                Assert.False(check.ok);
+            }
+            finally
+            {
+                Client.StopServerInstance(InvokeOnServer.get_instance_name<FileParser.Parse>(inst), true);
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void FormatCodeRunsClangFormat()
+        {
+            string inst = Suffix("format");
+            try
+            {
+                FileParser.FormatCode.ReturnValue ret;
+                InvokeOnServer.invoke(new FileParser.FormatCode { code = "int  main( ){return 0;}", style = FormatStyle.Microsoft, column_limit = 80, indent_width = 2 }, inst, out ret, false);
+                Assert.Equal("int main()\n{\n  return 0;\n}", ret.formatted_code);
+            }
+            finally
+            {
+                Client.StopServerInstance(InvokeOnServer.get_instance_name<FileParser.FormatCode>(inst), true);
+            }
+        }
+
+        [Fact]
+        public void UnknownMessageGetsTheDispatcherErrorReply()
+        {
+            string inst = Suffix("unknown");
+            try
+            {
+                var e = Assert.Throws<ServerException>(() => { Reply r; InvokeOnServer.invoke(new Bogus(), inst, out r, false); });
+                Assert.Equal("Unsupported invoke message: SourceManager : Bogus", e.Message);
+                Reply quiet;
+                InvokeOnServer.invoke(new Bogus(), inst, out quiet, true);
+                Assert.Null(quiet);
+            }
+            finally
+            {
+                Client.StopServerInstance(InvokeOnServer.get_instance_name<Bogus>(inst), true);
+            }
+        }
+    }
+}
