@@ -1587,7 +1587,7 @@ namespace VASnippetEditor
 					{
 						if (!Snippet.AppliesTo(value, SnippetFilter))
 						{
-							int filter_id = Snippet.FindFilter(m_filters, value, ignore_precedence: false);
+							int filter_id = Snippet.FindFilter(m_filters, value, best_match: false);
 							if (filter_id >= 0)
 								FilterIndex = filter_id;
 						}
@@ -1601,7 +1601,7 @@ namespace VASnippetEditor
 								SnippetScope = scope;
 							else
 							{
-								int filter_id = Snippet.FindFilter(m_filters, value, ignore_precedence: false);
+								int filter_id = Snippet.FindFilter(m_filters, value, best_match: false);
 								if (filter_id >= 0)
 									SetScopeLanguageFilter(scope, value.LanguageId, filter_id);
 							}
@@ -1986,7 +1986,7 @@ namespace VASnippetEditor
 							}
 						}
 					}
-					else if (result == SF_Searching.SetFilterResult.New)
+					else if (result == SF_Searching.SetFilterResult.OK)
 						ApplyCurrentSettings(true);
 					else if (result == SF_Searching.SetFilterResult.Equal)
 						SaveSearchPattern(sf_searching);
@@ -3038,7 +3038,7 @@ namespace VASnippetEditor
 
 		void SetBestSnippetFilter()
 		{
-			int filter_id = Snippet.FindFilter(m_filters, Current, ignore_precedence: false);
+			int filter_id = Snippet.FindFilter(m_filters, Current, best_match: false);
 			if (filter_id >= 0)
 				FilterIndex = filter_id;
 		}

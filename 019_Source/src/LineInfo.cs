@@ -16,27 +16,27 @@ using Match = System.Text.RegularExpressions.Match;
 
 namespace DradaVia.SourceLinks
 {
-	internal class LineContext
+	internal class DocumentContext
 	{
 		private const string PROJECT_DATA_KEY = "VASourceLinks_Project";
 		private WeakReference  _weakTextLines;
 		private WeakReference  _weakLine;
 		private WeakReference  _weakView;
 		
-		private IEnumerable<MarkerLink> _markers;
+		private IEnumerable<LinkMarker> _markers;
 		private bool _isStale;
 		
 		//******************************************************************************
-		public LineContext(ITextViewLine line, ITextView view)
+		public DocumentContext(ITextViewLine line, ITextView view)
 		//******************************************************************************     
 		{
 			_weakView = new WeakReference(view);
-			Line = line;
+			CurrentLine = line;
 			IsStale = false;
 		}
 
 		//******************************************************************************
-		internal IEnumerable<MarkerLink> Markers
+		internal IEnumerable<LinkMarker> Links
 		//******************************************************************************     
 		{
 			get { return _markers; }
@@ -46,7 +46,7 @@ namespace DradaVia.SourceLinks
 		//******************************************************************************
 		internal object Tag
 		//******************************************************************************     
-		{ get { return Line?.IdentityTag; } }
+		{ get { return CurrentLine?.IdentityTag; } }
 		
 		//******************************************************************************
 		internal IWpfTextView View
@@ -54,7 +54,7 @@ namespace DradaVia.SourceLinks
 		{ get { return _weakView != null && _weakView.IsAlive ? _weakView.Target as IWpfTextView : null; } }
 		
 		//******************************************************************************
-		internal ITextViewLine Line
+		internal ITextViewLine CurrentLine
 		//******************************************************************************     
 		{
 			get { return _weakLine == null || !_weakLine.IsAlive ? null : _weakLine.Target as ITextViewLine; }
@@ -71,7 +71,7 @@ namespace DradaVia.SourceLinks
 		{
 			get 
 			{ 
-				if (Line == null)  return null;
+				if (CurrentLine == null)  return null;
 				if (_weakTextLines == null || !_weakTextLines.IsAlive)
 				{
 					IVsTextBuffer textLines;
@@ -97,17 +97,17 @@ namespace DradaVia.SourceLinks
 				var sol = Package.GetGlobalService(typeof(SVsSolution)) as IVsSolution2;
 				if (sol != null && (sol.GetSolutionInfo(out filename, out fullname, out directory) == VSConstants.S_OK))
 				{
-					if (OptionsManager.IsDebug)
+					if (SourceLinkManager.IsAstEnabled())
 					{
-						fullname = LinkUtilities.ShortenPath(fullname, 1);
+						fullname = SourceLinkUtil.ToRelativeDisplayPath(fullname, 1);
 					}
 					return fullname;
 				}
 			} 
-			catch (Exception e) { LinkUtilities.LogException(e, true); }
+			catch (Exception e) { SourceLinkUtil.LogException(e, true); }
 			
-			if (OptionsManager.IsDebug) OptionsManager.Log("SolutionFileName from DTE.ActiveDocument!", true);
-			return LinkUtilities.GetActiveSolutionPath(null);
+			if (SourceLinkManager.IsAstEnabled()) SourceLinkManager.WriteTestLog("SolutionFileName from DTE.ActiveDocument!", true);
+			return SourceLinkUtil.SolutionPath(null);
 		}//GetSolutionFileName
 
 		private static IEnumerable<IVsWindowFrame> EnumerateDocumentWindowFrames()
@@ -141,7 +141,7 @@ namespace DradaVia.SourceLinks
 					return Marshal.GetTypedObjectForIUnknown(ptr,type) as T;
 				}// if
 			}
-			catch (Exception e) { LinkUtilities.LogException(e, true); }
+			catch (Exception e) { SourceLinkUtil.LogException(e, true); }
 			return null;
 		}
 		
@@ -157,13 +157,13 @@ namespace DradaVia.SourceLinks
 					return obj as T;
 				}// if
 			}
-			catch (Exception e) { LinkUtilities.LogException(e, true); }
+			catch (Exception e) { SourceLinkUtil.LogException(e, true); }
 			return null;
 		}
 		
 		private bool TryGetTextProperty<T>(object id, out T data)
 		{
-			var line = Line;
+			var line = CurrentLine;
 		
 			if (line != null && 
 				line.Snapshot != null &&
@@ -179,7 +179,7 @@ namespace DradaVia.SourceLinks
 		
 		private bool TrySetTextProperty<T>(object id, T data)
 		{
-			var line = Line;
+			var line = CurrentLine;
 			if (line == null || 
 				line.Snapshot == null ||
 				line.Snapshot.TextBuffer == null ||
@@ -192,7 +192,7 @@ namespace DradaVia.SourceLinks
 		public string GetProjectFileName()
 		//******************************************************************************     
 		{
-			var line = Line;
+			var line = CurrentLine;
 			if (line == null) return null;
 			try 
 			{
@@ -205,9 +205,9 @@ namespace DradaVia.SourceLinks
 					if (dteProj != null)
 					{
 						string fileName = dteProj.FullName;
-						if (OptionsManager.IsDebug)
+						if (SourceLinkManager.IsAstEnabled())
 						{
-							fileName = LinkUtilities.ShortenPath(fileName, 2);
+							fileName = SourceLinkUtil.ToRelativeDisplayPath(fileName, 2);
 						}
 						return fileName;
 					}
@@ -235,9 +235,9 @@ namespace DradaVia.SourceLinks
 								if (dteProj == null) break;
 								TrySetTextProperty(PROJECT_DATA_KEY, new WeakReference(dteProj));
 								string fileName = dteProj.FullName;
-								if (OptionsManager.IsDebug)
+								if (SourceLinkManager.IsAstEnabled())
 								{
-									fileName = LinkUtilities.ShortenPath(fileName, 2);
+									fileName = SourceLinkUtil.ToRelativeDisplayPath(fileName, 2);
 								}
 								return fileName;
 							}// if
@@ -245,10 +245,10 @@ namespace DradaVia.SourceLinks
 					}// if
 				}// foreach
 			}
-			catch (Exception e) { LinkUtilities.LogException(e, true); }
+			catch (Exception e) { SourceLinkUtil.LogException(e, true); }
 			
-			if (OptionsManager.IsDebug) OptionsManager.Log("ProjectFileName from DTE.ActiveDocument!", true);
-			return LinkUtilities.GetActiveProjectPath(null);
+			if (SourceLinkManager.IsAstEnabled()) SourceLinkManager.WriteTestLog("ProjectFileName from DTE.ActiveDocument!", true);
+			return SourceLinkUtil.ActiveProjectPath(null);
 		}//GetProjectFileName
 		
 		//******************************************************************************
@@ -256,7 +256,7 @@ namespace DradaVia.SourceLinks
 		//******************************************************************************     
 		{
 			ThreadHelper.ThrowIfNotOnUIThread("BufferFileName");
-			var line = Line;
+			var line = CurrentLine;
 			if (line == null) return null;
 			try 
 			{
@@ -272,19 +272,19 @@ namespace DradaVia.SourceLinks
 						{
 							ppzsFilename = System.IO.Path.GetFullPath(ppzsFilename);
 
-							if (OptionsManager.IsDebug)
+							if (SourceLinkManager.IsAstEnabled())
 							{
-								ppzsFilename = LinkUtilities.ShortenPath(ppzsFilename, 3);
+								ppzsFilename = SourceLinkUtil.ToRelativeDisplayPath(ppzsFilename, 3);
 							}
 							return ppzsFilename;
 						}// if (pff.GetCurFile(out ppzsFilename, out iggected) 
 					}// if (pff != null)
 				}//if (textBuffer != null)
 			}
-			catch (Exception e) { LinkUtilities.LogException(e, true); }
+			catch (Exception e) { SourceLinkUtil.LogException(e, true); }
 
-			if (OptionsManager.IsDebug) OptionsManager.Log("BufferFileName from DTE.ActiveDocument!", true);
-			return LinkUtilities.GetActiveFilePath(null);
+			if (SourceLinkManager.IsAstEnabled()) SourceLinkManager.WriteTestLog("BufferFileName from DTE.ActiveDocument!", true);
+			return SourceLinkUtil.ActiveDocumentPath(null);
 		}//GetBufferFileName
 		
 		//******************************************************************************
@@ -294,5 +294,5 @@ namespace DradaVia.SourceLinks
 			get { return _isStale; }
 			set { _isStale = value; }
 		}
-	}// LineContext
+	}// DocumentContext
 }

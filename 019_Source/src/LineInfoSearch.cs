@@ -15,18 +15,18 @@ using Match = System.Text.RegularExpressions.Match;
 
 namespace DradaVia.SourceLinks
 {
-	internal class MarkerLink
+	internal class LinkMarker
 	{
 		private Tuple<int,int> _markerSpan;
 		private Tuple<int,int> _keywordSpan;
 		private Tuple<int,int> _valueSpan;
 		private MarkerContext _markerContext;
-		private LineContext _lineInfo;
+		private DocumentContext _lineInfo;
 		private EventArgs _eventArgs;
 		private int _patternIdx = -1;
 		
 		//******************************************************************************
-		public MarkerLink(LineContext lineInfo, Match match, int offset, int idx)
+		public LinkMarker(DocumentContext lineInfo, Match match, int offset, int idx)
 		//******************************************************************************     
 		{
 			_lineInfo = lineInfo;
@@ -54,13 +54,12 @@ namespace DradaVia.SourceLinks
 		}
 		
 		//******************************************************************************
-		internal MarkerContext Context
+		internal MarkerContext RefreshContext()
 		//******************************************************************************     
 		{
-			get 
 			{
 				ThreadHelper.ThrowIfNotOnUIThread("Context");
-				if (!IsValid) return null;
+				if (!IsActive) return null;
 				
 				//--- target update check
 				if (_markerContext != null)
@@ -83,9 +82,9 @@ namespace DradaVia.SourceLinks
 						as MarkerContext;
 					
 					try {
-						if (_lineInfo.Line != null)
+						if (_lineInfo.CurrentLine != null)
 						{
-							ITextSnapshotLine txtLine = _lineInfo.Line.Start.GetContainingLine();
+							ITextSnapshotLine txtLine = _lineInfo.CurrentLine.Start.GetContainingLine();
 							if (txtLine != null) 
 							{
 								_markerContext.Line = txtLine.LineNumber + 1;
@@ -101,7 +100,7 @@ namespace DradaVia.SourceLinks
 					} 
 					catch (Exception e)
 					{ 
-						LinkUtilities.LogException(e, true);
+						SourceLinkUtil.LogException(e, true);
 					}
 				}// if new target
 				
@@ -110,7 +109,7 @@ namespace DradaVia.SourceLinks
 					_markerContext.ProjectName = _lineInfo.GetProjectFileName();
 					_markerContext.SolutionName = _lineInfo.GetSolutionFileName();
 				} 
-				catch (Exception e) { LinkUtilities.LogException(e, true); }
+				catch (Exception e) { SourceLinkUtil.LogException(e, true); }
 				
 				//-- Generate the live urlExe string or live exe and args
 				try {
@@ -118,24 +117,24 @@ namespace DradaVia.SourceLinks
 					_markerContext.Exe = null;
 					_markerContext.ExeArgs = null;
 				
-					HwLinkOptions options = this.Options();
+					HwLinkOptions options = this.GetOptions();
 					if (options != null) 
 					{
 						Func<string,string> expand = MarkerSubstitutionFactory(_markerContext);
 						string urlExe = options.UrlExe;
 						if (!String.IsNullOrEmpty(urlExe))
 						{
-							urlExe = LinkUtilities.ResolveVariables(urlExe, new Func<string,string>[] { expand });
+							urlExe = SourceLinkUtil.ExpandMacros(urlExe, new Func<string,string>[] { expand });
 							if (options.Behavior == HwLinkOptions.LinkBehavior.ShellExecute)
 							{
 								Func<string,string> evalMarkerInfo = ExeSubstitutionFactory(_markerContext);
-								_markerContext.Exe = LinkUtilities.ResolveVariables(urlExe, new Func<string,string>[] { evalMarkerInfo });
+								_markerContext.Exe = SourceLinkUtil.ExpandMacros(urlExe, new Func<string,string>[] { evalMarkerInfo });
 								
 								_markerContext.ExeArgs = options.Args;
 								if (!String.IsNullOrEmpty(_markerContext.ExeArgs))
 								{
-									_markerContext.ExeArgs = LinkUtilities.ResolveVariables(_markerContext.ExeArgs, new Func<string,string>[] { expand });
-									_markerContext.ExeArgs = LinkUtilities.ResolveVariables(_markerContext.ExeArgs, new Func<string,string>[] { evalMarkerInfo });
+									_markerContext.ExeArgs = SourceLinkUtil.ExpandMacros(_markerContext.ExeArgs, new Func<string,string>[] { expand });
+									_markerContext.ExeArgs = SourceLinkUtil.ExpandMacros(_markerContext.ExeArgs, new Func<string,string>[] { evalMarkerInfo });
 								}
 							}
 							else 
@@ -145,58 +144,58 @@ namespace DradaVia.SourceLinks
 						}// if
 					}//if options
 				}// try
-				catch (Exception e) { LinkUtilities.LogException(e, true); }
+				catch (Exception e) { SourceLinkUtil.LogException(e, true); }
 				return _markerContext;
-			}//get
+			}
 		}//Context
 
 		
 		//******************************************************************************
-		internal UIElement CreateVisual(double maxWidth, double maxHeight)
+		internal UIElement CreateAdornment(double maxWidth, double maxHeight)
 		//******************************************************************************     
 		{
-			LinkMarkerStyle style = Renderer();
+			SourceLinkMarker style = GetRenderer();
 			if (style != null)
 			{
-				style.SetShape(LinkMarkerStyle.MarkerShape.Box);
+				style.SetStyle(SourceLinkMarker.MarkerStyle.Box);
 				return style.CreateVisual(new Size(maxWidth,maxHeight));
 			}
 			return null;
 		}
 		
 		//******************************************************************************
-		public int PatternIndex
+		public int LinkIndex()
 		//******************************************************************************     
-		{ get { return _patternIdx; } }
+		{ return _patternIdx; }
 		
 		//******************************************************************************
 		public Regex Pattern()
 		//******************************************************************************     
-		{ return _patternIdx >= 0 && _patternIdx < OptionsManager.Patterns.Length ? OptionsManager.Patterns[_patternIdx] : null; }
+		{ return _patternIdx >= 0 && _patternIdx < SourceLinkManager.LinkRegexes.Length ? SourceLinkManager.LinkRegexes[_patternIdx] : null; }
 		
 		//******************************************************************************
-		public LinkMarkerStyle Renderer()
+		public SourceLinkMarker GetRenderer()
 		//******************************************************************************     
-		{ return _patternIdx >= 0 && _patternIdx < OptionsManager.MarkerStyles.Length ? OptionsManager.MarkerStyles[_patternIdx] : null; }
+		{ return _patternIdx >= 0 && _patternIdx < SourceLinkManager.LinkPlugins.Length ? SourceLinkManager.LinkPlugins[_patternIdx] : null; }
 		
 		//******************************************************************************
 		public Tuple<int,int> GroupIndices()
 		//******************************************************************************     
-		{ return _patternIdx >= 0 && _patternIdx < OptionsManager.CaptureGroupIds.Length ? OptionsManager.CaptureGroupIds[_patternIdx] : null; }
+		{ return _patternIdx >= 0 && _patternIdx < SourceLinkManager.LinkGroupIndexes.Length ? SourceLinkManager.LinkGroupIndexes[_patternIdx] : null; }
 		
 		//******************************************************************************
-		public HwLinkOptions Options()
+		public HwLinkOptions GetOptions()
 		//******************************************************************************  
-		{ return OptionsManager.LinkSettings?.GetOptionsByIndex(_patternIdx, true); }
+		{ return SourceLinkManager.Options?.GetLinkAt(_patternIdx, true); }
 
 		//******************************************************************************
 		public IPlugin Plugin()
 		//******************************************************************************  
-		{ return Options()?.Plugin; }
+		{ return GetOptions()?.Plugin; }
 
 		//******************************************************************************
 		/// <summary>
-		/// <param name="lineText">LineContext line text</param>
+		/// <param name="lineText">DocumentContext line text</param>
 		/// </summary>
 		public string GetMarkerText(string lineText) 
 		//******************************************************************************     
@@ -207,7 +206,7 @@ namespace DradaVia.SourceLinks
 		
 		//******************************************************************************
 		/// <summary>
-		/// <param name="lineText">LineContext line text</param>
+		/// <param name="lineText">DocumentContext line text</param>
 		/// </summary>
 		public string GetKeywordText(string lineText) 
 		//******************************************************************************     
@@ -218,7 +217,7 @@ namespace DradaVia.SourceLinks
 
 		//******************************************************************************
 		/// <summary>
-		/// <param name="lineText">LineContext line text</param>
+		/// <param name="lineText">DocumentContext line text</param>
 		/// </summary>
 		public string GetValueText(string lineText) 
 		//******************************************************************************     
@@ -229,13 +228,13 @@ namespace DradaVia.SourceLinks
 		
 		//******************************************************************************
 		/// <summary>
-		/// <param name="snapshot">LineContext snapshot</param>
+		/// <param name="snapshot">DocumentContext snapshot</param>
 		/// </summary>
-		public SnapshotSpan? GetSnapshotSpan(ITextSnapshot snapshot) 
+		public SnapshotSpan? GetMarkerSpan(ITextSnapshot snapshot) 
 		//******************************************************************************     
 		{
-			if (_lineInfo == null || _lineInfo.Line == null || !_lineInfo.Line.IsValid) return null;
-			IMappingSpan exSpan = _lineInfo.Line.ExtentAsMappingSpan;
+			if (_lineInfo == null || _lineInfo.CurrentLine == null || !_lineInfo.CurrentLine.IsActive) return null;
+			IMappingSpan exSpan = _lineInfo.CurrentLine.ExtentAsMappingSpan;
 			if (exSpan == null) return null;
 			NormalizedSnapshotSpanCollection spans = exSpan.GetSpans(snapshot);
 			if (spans == null || spans.Count == 0) return null;
@@ -253,9 +252,9 @@ namespace DradaVia.SourceLinks
 		}//GetSnapshotSpan()
 		
 		//******************************************************************************
-		public bool IsValid
+		public bool IsActive
 		//******************************************************************************     
-		{ get { return _patternIdx >= 0 && _patternIdx < OptionsManager.Patterns.Length && _markerSpan != null; } }
+		{ get { return _patternIdx >= 0 && _patternIdx < SourceLinkManager.LinkRegexes.Length && _markerSpan != null; } }
 		
 		//******************************************************************************
 		public int Column
@@ -273,8 +272,8 @@ namespace DradaVia.SourceLinks
 		{
 			switch(name)
 			{
-				case "EVENT_ARGS":     return TriggerArgs ?? EventArgs.Empty;
-				case "IS_MOUSE_EVENT": return TriggerArgs is MouseEventArgs || TriggerArgs is MouseHoverEventArgs;
+				case "EVENT_ARGS":     return HoverEventArgs ?? EventArgs.Empty;
+				case "IS_MOUSE_EVENT": return HoverEventArgs is MouseEventArgs || HoverEventArgs is MouseHoverEventArgs;
 				case "MARKER_BOUNDS":
 				case "MARKER_BOUNDS_SCREEN":
 					return EvalMarkerBounds(name == "MARKER_BOUNDS_SCREEN");
@@ -307,13 +306,13 @@ namespace DradaVia.SourceLinks
 		private static Func<string,string> ExeSubstitutionFactory(MarkerContext thisContext)
 		//******************************************************************************
 		{
-			LinkUtilities.LazyPathInfo fileInfo = null;
-			LinkUtilities.LazyPathInfo solutionInfo = null;
-			LinkUtilities.LazyPathInfo projectInfo = null;
+			SourceLinkUtil.LazyPathParts fileInfo = null;
+			SourceLinkUtil.LazyPathParts solutionInfo = null;
+			SourceLinkUtil.LazyPathParts projectInfo = null;
 			return key => {
 				if (key.StartsWith("FILE"))
 				{
-					if (fileInfo == null) fileInfo = new LinkUtilities.LazyPathInfo(() => { return thisContext.FileName; });
+					if (fileInfo == null) fileInfo = new SourceLinkUtil.LazyPathParts(() => { return thisContext.FileName; });
 					switch(key)
 					{
 						case "FILEPATH": return fileInfo.GetPath(null);
@@ -325,7 +324,7 @@ namespace DradaVia.SourceLinks
 				}
 				else if (key.StartsWith("SOLUTION"))
 				{
-					if (solutionInfo == null) solutionInfo = new LinkUtilities.LazyPathInfo(() => { return thisContext.SolutionName; });
+					if (solutionInfo == null) solutionInfo = new SourceLinkUtil.LazyPathParts(() => { return thisContext.SolutionName; });
 					switch(key)
 					{
 						case "SOLUTIONPATH": return solutionInfo.GetPath(null);
@@ -337,7 +336,7 @@ namespace DradaVia.SourceLinks
 				}
 				else if (key.StartsWith("PROJECT"))
 				{
-					if (projectInfo == null) projectInfo = new LinkUtilities.LazyPathInfo(() => { return thisContext.ProjectName; });
+					if (projectInfo == null) projectInfo = new SourceLinkUtil.LazyPathParts(() => { return thisContext.ProjectName; });
 					switch(key)
 					{
 						case "PROJECTPATH": return projectInfo.GetPath(null);
@@ -356,13 +355,13 @@ namespace DradaVia.SourceLinks
 		private double[] EvalMarkerBounds(bool convertWindowCoords)
 		//******************************************************************************     
 		{
-			if (!IsValid) return null;
+			if (!IsActive) return null;
 			
 			try {
-				var line = _lineInfo?.Line;
+				var line = _lineInfo?.CurrentLine;
 				if (line == null) return null;
 				
-				SnapshotSpan? markerSpan = GetSnapshotSpan(line.Snapshot);
+				SnapshotSpan? markerSpan = GetMarkerSpan(line.Snapshot);
 				if (!markerSpan.HasValue) return null;
 				
 				Collection<TextBounds> tb = line.GetNormalizedTextBounds(markerSpan.Value);
@@ -379,7 +378,7 @@ namespace DradaVia.SourceLinks
 				}// if textbounds
 			}
 			catch (Exception e) {
-				LinkUtilities.LogException(e, true);
+				SourceLinkUtil.LogException(e, true);
 			}
 			return null;
 		}//EvalMarkerBounds()
@@ -388,7 +387,7 @@ namespace DradaVia.SourceLinks
 		private double[] EvalViewportBounds(bool convertScreenCoords)
 		//******************************************************************************     
 		{
-			if (!IsValid) return null;
+			if (!IsActive) return null;
 			
 			try {
 				var view = _lineInfo?.View;
@@ -403,7 +402,7 @@ namespace DradaVia.SourceLinks
 				}// if view
 			}
 			catch (Exception e) {
-				LinkUtilities.LogException(e, true);
+				SourceLinkUtil.LogException(e, true);
 			}
 			return null;
 		}//EvalViewportBounds()
@@ -412,13 +411,13 @@ namespace DradaVia.SourceLinks
 		private double[] EvalCaretBounds(bool convertWindowCoords)
 		//******************************************************************************     
 		{
-			if (!IsValid) return null;
+			if (!IsActive) return null;
 			
 			try {
-				var line = _lineInfo?.Line;
+				var line = _lineInfo?.CurrentLine;
 				if (line == null) return null;
 				
-				SnapshotSpan? markerSpan = GetSnapshotSpan(line.Snapshot);
+				SnapshotSpan? markerSpan = GetMarkerSpan(line.Snapshot);
 				if (!markerSpan.HasValue) return null;
 				
 				var view = _lineInfo?.View;
@@ -434,7 +433,7 @@ namespace DradaVia.SourceLinks
 				return new double[] {left,top,right,bottom};
 			}
 			catch (Exception e) {
-				LinkUtilities.LogException(e, true);
+				SourceLinkUtil.LogException(e, true);
 			}
 			return null;
 		}//EvalCaretBounds()
@@ -455,16 +454,16 @@ namespace DradaVia.SourceLinks
 				}
 			}
 			catch (Exception e) {
-				LinkUtilities.LogException(e, true);
+				SourceLinkUtil.LogException(e, true);
 			}
 		}//ConvertToScreenCoordinates
 		
 		//******************************************************************************
-		internal EventArgs TriggerArgs
+		internal EventArgs HoverEventArgs
 		//******************************************************************************     
 		{
 			get { return _eventArgs; }
 			set { _eventArgs = value; }
 		}
-	}// MarkerLink
+	}// LinkMarker
 }

@@ -263,3 +263,25 @@ namespace VaWPFTheming
         }
     }
 }
+
+namespace VaWPFTheming
+{
+    /// <summary>Shows a cursor over the application until disposed (the previous one comes back).</summary>
+    public sealed class DispCursor : System.IDisposable
+    {
+        readonly System.Windows.Input.Cursor previous;
+
+        DispCursor(System.Windows.Input.Cursor cursor)
+        {
+            previous = System.Windows.Input.Mouse.OverrideCursor;
+            System.Windows.Input.Mouse.OverrideCursor = cursor;
+        }
+
+        public static DispCursor Create(System.Windows.Input.Cursor cursor) => new DispCursor(cursor);
+
+        public void Dispose()
+        {
+            System.Windows.Input.Mouse.OverrideCursor = previous;
+        }
+    }
+}

@@ -40,14 +40,14 @@ namespace DradaVia.VisualAssist
         #region Private Declarations
         [Export(typeof(AdornmentLayerDefinition))]
         [Name("vax_layer_current_line_edge")]
-        [Order(After = PredefinedAdornmentLayers.TextMarker,  Before= PredefinedAdornmentLayers.SelectionAndProvisionHighlight)]
+        [Order(After = PredefinedAdornmentLayers.TextMarker,  Before= "SelectionAndProvisionHighlight")]
         [TextViewRole(PredefinedTextViewRoles.PrimaryDocument)]
         [TextViewRole(PredefinedTextViewRoles.EmbeddedPeekTextView)]
         internal AdornmentLayerDefinition EdgeLayer = null;
 
         [Export(typeof(AdornmentLayerDefinition))]
         [Name("vax_layer_current_line_fill")]
-        [Order(Before = PredefinedAdornmentLayers.VsTextMarker)]
+        [Order(Before = "VsTextMarker")]
         [TextViewRole(PredefinedTextViewRoles.PrimaryDocument)]
         [TextViewRole(PredefinedTextViewRoles.EmbeddedPeekTextView)]
         internal AdornmentLayerDefinition FillLayer = null;

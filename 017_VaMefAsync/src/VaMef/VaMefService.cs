@@ -5,7 +5,6 @@ namespace DradaVia.VisualAssist
     using System.Runtime.InteropServices;
     using System.ComponentModel.Composition;
     using System.Reflection;
-    using VaCodeInspectionsAsync;
     using VaWPFTheming;
     using Microsoft.VisualStudio.Text.Classification;
     using Microsoft.VisualStudio.Text.Editor;

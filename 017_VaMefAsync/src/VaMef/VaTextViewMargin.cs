@@ -81,7 +81,7 @@ namespace DradaVia.VisualAssist
         }
     }
 
-    [TextViewRole(PredefinedTextViewRoles.PeekTextView)]
+    [TextViewRole(PredefinedTextViewRoles.EmbeddedPeekTextView)]
     [Export(typeof(IWpfTextViewMarginProvider))]
     [Name("vax_margin_textview")]
     [Order]

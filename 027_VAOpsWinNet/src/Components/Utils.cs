@@ -690,7 +690,7 @@ namespace VAOpsWinNet
             return fdv;
         }
 
-        internal static T ChangeType<T>(object value)
+        internal static T ChangeType<T>(this object value)
         {
             if (ChangeType(typeof(T), ref value))
                 return (T)value;

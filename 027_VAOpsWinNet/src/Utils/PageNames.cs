@@ -10,7 +10,8 @@ namespace VAOpsWinNet
         Window,
         Page,
         Command,
-        Constants
+        Constants,
+        GUI
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]

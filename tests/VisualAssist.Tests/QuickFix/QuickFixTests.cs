@@ -15,7 +15,7 @@ namespace VisualAssist.Tests.QuickFix
       var action = new QuickFixActionSketch { Message = message };
       foreach (var r in replacements)
         action.Replacements.Add(new ReplacementSketch { pendingSpan = new TrackingSpanData(r.start, r.length, 0), Text = r.text });
-      var qfs = new QuickFixSketch { CheckName = check, Tooltip = tooltip, TextBuffer = text, Filename = "a.cpp", pendingTriggerSpan = new TrackingSpanData(start, length, 0), parent = new ParseResultsSketch() };
+      var qfs = new QuickFixSketch { CheckName = check, Tooltip = tooltip, TextBuffer = text, Filename = "a.cpp", pendingTriggerSpan = new TrackingSpanData(start, length, 0), parent = new ParseResultsSketch { data = new ParseData { checker_options = new System.Collections.Generic.Dictionary<string, string>() } } };
       qfs.Actions.Add(action);
       return qfs;
     }

@@ -30,11 +30,11 @@ namespace VASnippetEditor
 		}
 
 
-		internal void UpdateHLRanges(SF_Searching filter, Brush brush, bool invalidate_visual = true)
+		internal void UpdateHLRanges(SF_Searching filter, Brush highlight, bool force = true)
 		{
 			hl_render = new HLRender(filter);
-			hl_render.BGBrush = brush;
-			ResetBgBrush(invalidate_visual);
+			hl_render.BGBrush = highlight;
+			ResetBgBrush(force);
 		}
 
 		private void ResetBgBrush(bool invalidate_visual=true)

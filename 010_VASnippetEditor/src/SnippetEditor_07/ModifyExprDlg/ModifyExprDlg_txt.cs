@@ -109,8 +109,8 @@ namespace VaWPFTheming
 
 				ah1 = new VASnippetEditor.AvalonEditHandler(dlg.txtBefore, false);
 				ah2 = new VASnippetEditor.AvalonEditHandler(dlg.txtAfter, false);
-				ah1.SetLanguage((flags.HasFlag(ModifyExprFlags.ModExpr_IsCSharp)) ? VASnippetEditor.Snippet.Language.CSharp : VASnippetEditor.Snippet.Language.CPP);
-				ah2.SetLanguage((flags.HasFlag(ModifyExprFlags.ModExpr_IsCSharp)) ? VASnippetEditor.Snippet.Language.CSharp : VASnippetEditor.Snippet.Language.CPP);
+				ah1.SetLanguage((flags.HasFlag(ModifyExprFlags.ModExpr_IsCSharp)) ? VASnippetEditor.Snippet.Language.CSharp : VASnippetEditor.Snippet.Language.Cpp);
+				ah2.SetLanguage((flags.HasFlag(ModifyExprFlags.ModExpr_IsCSharp)) ? VASnippetEditor.Snippet.Language.CSharp : VASnippetEditor.Snippet.Language.Cpp);
 			};
 			onUnloaded = (e, a) =>
 			{

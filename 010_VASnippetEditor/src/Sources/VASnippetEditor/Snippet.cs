@@ -174,7 +174,7 @@ namespace VASnippetEditor
 			SaveOriginalState();
 		}
 		internal Snippet(SnippetsManager parent, Language language = Language.Cpp, TypeMask typeMask = TypeMask.Empty)
-			: this(null)
+			: this((Snippet)null)
 		{
 			m_parent = parent;
 			m_language_id = language;
@@ -199,7 +199,7 @@ namespace VASnippetEditor
 		internal Snippet(SnippetsManager parent, string language, string full_title, string full_shortcut) : this(parent, language, full_title, full_shortcut, "", "") {}
 		internal Snippet(SnippetsManager parent, string language, string full_title, string full_shortcut, string description) : this(parent, language, full_title, full_shortcut, description, "") {}
 		internal Snippet(SnippetsManager parent, string language, string full_title, string full_shortcut, string description, string code)
-			: this(null)
+			: this((Snippet)null)
 		{
 			m_language_id = LanguageByName(language);
 

@@ -76,7 +76,7 @@ namespace VASnippetEditor
                 m_action=null;
             }
         }
-        public void BeginAction(int ms_period,Action action)
+        public void BeginAction(int delay,Action a)
         {
             lock ( m_mutex )
             {
@@ -84,8 +84,8 @@ namespace VASnippetEditor
                 if(m_timer!=null)
                 {
                     m_timer.Stop();
-                    m_timer.Interval=TimeSpan.FromMilliseconds(ms_period);
-                    m_action=action;
+                    m_timer.Interval=TimeSpan.FromMilliseconds(delay);
+                    m_action=a;
                     if(m_action!=null)
                         m_timer.Start();
                 }

@@ -49,7 +49,7 @@ namespace DradaVia.VisualAssist.Classification
 
         private void OnViewLostFocus(object sender, EventArgs e)
         {
-            ColorCache.g();
+            ColorCache.ClearCache();
         }
 
         protected override void OnLineClassified(int start, int end, int padding, ClassificationFlags flags)
@@ -67,7 +67,7 @@ namespace DradaVia.VisualAssist.Classification
         protected override void OnSettingsChanged(object sender, EventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread("OnSettingsChanged");
-            ColorCache.g();
+            ColorCache.ClearCache();
             this.extractTags.Reset(false, "OnSettingsChanged");
             base.OnSettingsChanged(sender, e);
         }
@@ -78,9 +78,9 @@ namespace DradaVia.VisualAssist.Classification
             base.OnReclassify(sender, e);
         }
 
-        protected override bool IsReady()
+        protected override bool IsReady
         {
-            return (null != textView) && base.IsReady();
+            get { return (null != textView) && base.IsReady; }
         }
 
         protected override PropertyCollection GetProperties()

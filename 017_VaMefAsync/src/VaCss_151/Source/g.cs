@@ -11,7 +11,7 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ViewTaggerBackground = Microsoft.VisualStudio.Text.Tagging.ITagAggregator<DradaVia.VisualAssist.Classification.ClassificationTag>;
+using ViewTaggerBackground = Microsoft.VisualStudio.Text.Tagging.ITagAggregator<Microsoft.VisualStudio.Text.Tagging.ClassificationTag>;
 
 
 namespace DradaVia.VisualAssist.Classification

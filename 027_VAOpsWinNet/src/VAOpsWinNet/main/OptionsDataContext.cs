@@ -148,7 +148,7 @@ namespace VAOpsWinNet
 
         internal OptionsControl OptionsCtrl => _opt;
 
-        private void ApplyChanges()
+        internal void ApplyChanges()
         {
             foreach (var kv in _values)
             {

@@ -408,7 +408,7 @@ namespace VAOpsWinNet
 
             public override object GetValue(object component)
             {
-                return _getter?.Invoke();
+                return _getter != null ? _getter() : null;
             }
 
             public override void SetValue(object component, object value)

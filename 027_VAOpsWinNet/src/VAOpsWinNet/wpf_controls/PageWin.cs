@@ -235,7 +235,7 @@ namespace VAOpsWinNet
 
         internal T GetPropertyOrDefault<T>(string name, T defaultValue = default)
         {
-            return TryGetProperty(name, out var value) ? value : defaultValue;
+            return TryGetProperty<T>(name, out var value) ? value : defaultValue;
         }
 
         internal virtual bool TryGetProperty<T>(string name, out T value)

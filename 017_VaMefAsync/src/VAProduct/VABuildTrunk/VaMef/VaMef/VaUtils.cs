@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using VAX;
 using DradaVia.VisualAssist.Classification;
 using DradaVia.VisualAssist.Interop;
 

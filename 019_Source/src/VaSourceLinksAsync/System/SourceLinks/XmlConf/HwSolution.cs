@@ -15,7 +15,7 @@ namespace DradaVia.SourceLinks
     /// <summary>
     ///     Container for all of the solution settings.
     /// </summary>
-    internal sealed class LinkCollection
+    internal sealed class SolutionSettings
     {
         /// <summary>
         ///     Solution metadata for this instance.
@@ -99,7 +99,7 @@ namespace DradaVia.SourceLinks
             {
                 try
                 {
-                    if (LinkCollection.IsEmptyDirectory(directories[index]))
+                    if (SolutionSettings.IsEmptyDirectory(directories[index]))
                     {
                         directories[index].Attributes = FileAttributes.Normal;
                         directories[index].Delete();
@@ -107,7 +107,7 @@ namespace DradaVia.SourceLinks
                 }
                 catch { }
             }
-            if (!LinkCollection.IsEmptyDirectory(dirInfo))
+            if (!SolutionSettings.IsEmptyDirectory(dirInfo))
                 return;
             dirInfo.Attributes = FileAttributes.Normal;
             dirInfo.Delete();
@@ -190,7 +190,7 @@ namespace DradaVia.SourceLinks
         /// </summary>
         private readonly List<Guid> removedIds = new List<Guid>();
 
-        public LinkCollection()
+        public SolutionSettings()
         {
             this.LoadLinks();
         }

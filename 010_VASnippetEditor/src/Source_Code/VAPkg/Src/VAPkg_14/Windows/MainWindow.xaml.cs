@@ -66,7 +66,7 @@ namespace VASnippetEditor {
 			get {
 				if (_vsVer <= 0) {
 					EnvDTE.DTE dte = Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE)) as EnvDTE.DTE;
-					string text = (dte as EnvDTE._DTE).Version;
+					string text = (dte as EnvDTE._DTE)?.Version ?? ThemeContext.IDEVersion.ToString();
 					string[] parts = text.Split('.');
 					_vsVer = Int32.Parse(parts[0]);
 				}

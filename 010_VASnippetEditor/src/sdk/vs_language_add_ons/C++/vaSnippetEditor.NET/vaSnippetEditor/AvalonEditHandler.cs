@@ -399,10 +399,10 @@ namespace VASnippetEditor
 			}
 		}
 
-		internal void UpdateHLRanges(SF_Searching filter, Brush bg_brush)
+		internal void UpdateHLRanges(SF_Searching filter = null, Brush highlight = null)
 		{
-			m_hl_render.BGBrush = bg_brush;
-			EditorColors.FACItem pt = EditorColors.GetItem("Plain Text");
+			m_hl_render.BGBrush = highlight;
+			FACItem pt = EditorColors.GetItem("Plain Text");
 			m_hl_render.SepBrush = (pt == null || (!pt.Bg.HasValue)) ? SystemColors.WindowBrush : pt.BgBrush;
 			m_hl_render.UpdateAsync_(filter, m_editor);
 		}
