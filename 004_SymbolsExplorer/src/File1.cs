@@ -23,6 +23,7 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
 	using DradaVia.PdbSymbolServer;
 	using DradaVia.VaDebuggerTools.SpotTheSymbol;
 	using DradaVia.VaDebuggerTools;
+	using File = System.IO.File;
 
 	/// <summary>
 	/// Interaction logic for DebugTextAnalysisControl.xaml

@@ -279,7 +279,7 @@ namespace DradaVia.SourceLinks
             PluginFlags flags = tag.GetPluginFlags();
             object linkKey = tag.GetLink().LinkIndex();
 
-            if (flags.HasFlag(PluginFlags.SynchronousTooltip))
+            if (flags.HasFlag(PluginFlags.GetTooltipInUIThread))
             {
                 try
                 {
@@ -454,8 +454,8 @@ namespace DradaVia.SourceLinks
                     return;
             }
 
-            bool usingTextBlock = !flags.HasFlag(PluginFlags.UseFlowDocumentTooltip);
-            bool useVisualStudioSkin = !flags.HasFlag(PluginFlags.DontUseVisualStudioSkin);
+            bool usingTextBlock = !flags.HasFlag(PluginFlags.DisableQuickInfoMerging);
+            bool useVisualStudioSkin = !flags.HasFlag(PluginFlags.DisableTooltipTheming);
 
             if (xml is FlowDocument)
             {

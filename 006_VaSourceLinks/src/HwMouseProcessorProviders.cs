@@ -19,26 +19,26 @@ namespace DradaVia.SourceLinks
         internal IViewTagAggregatorFactoryService tagAggregatorFactory = null;
 
         [Import]
-        internal IToolTipProviderFactory toolTipProviderFactory = null;
+        internal IToolTipService toolTipService = null;
 
         public IMouseProcessor GetAssociatedProcessor(IWpfTextView textView)
         {
             HwPackage.EnsurePackageLoaded();     // Required to avoid errors due to lazy loading.
             ITagAggregator<LinkTag> hwTagAggregator = tagAggregatorFactory.CreateTagAggregator<LinkTag>(textView);
-            return new SourceLinkMouseProcessor(textView, hwTagAggregator, new ToolTipPresenter(toolTipProviderFactory?.GetToolTipProvider(textView)));
+            return new SourceLinkMouseProcessor(textView, hwTagAggregator, new ToolTipPresenter(toolTipService?.CreatePresenter(textView, new ToolTipParameters(true))));
         }
 
         private class ToolTipPresenter : SourceLinkMouseProcessor.ILinkPresenter
         {            
-            private IToolTipProvider m_tooltipProvider;
-            public ToolTipPresenter(IToolTipProvider provider)
+            private IToolTipPresenter m_tooltipProvider;
+            public ToolTipPresenter(IToolTipPresenter provider)
             {
                 m_tooltipProvider = provider;
             }
 
             public void Show(ITrackingSpan tSpan, object content)
             {
-                m_tooltipProvider?.ShowToolTip(tSpan, content, PopupStyles.DismissOnMouseLeaveTextOrContent);
+                m_tooltipProvider?.StartOrUpdate(tSpan, new[] { content });
             }            
         }
                 

@@ -233,7 +233,7 @@ namespace DradaVia.SourceLinks
 		public SnapshotSpan? GetMarkerSpan(ITextSnapshot snapshot) 
 		//******************************************************************************     
 		{
-			if (_lineInfo == null || _lineInfo.CurrentLine == null || !_lineInfo.CurrentLine.IsActive) return null;
+			if (_lineInfo == null || _lineInfo.CurrentLine == null || !_lineInfo.CurrentLine.IsValid) return null;
 			IMappingSpan exSpan = _lineInfo.CurrentLine.ExtentAsMappingSpan;
 			if (exSpan == null) return null;
 			NormalizedSnapshotSpanCollection spans = exSpan.GetSpans(snapshot);

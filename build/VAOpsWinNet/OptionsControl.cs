@@ -110,8 +110,8 @@ namespace VAOpsWinNet
         private void Apply()
         {
             _odc.ApplyChanges();
-            foreach (var page in VaOpsPageBase.Pages)
-                page.OnPageApply(this, EventArgs.Empty);
+            foreach (var ctx in PageContext.Instances)
+                (ctx.PageContent as CodeInspectionPage)?.Apply();
         }
 
         private void Cleanup()

@@ -68,6 +68,7 @@ namespace VAOpsWinNet
 
         public event EventHandler PageInitialized;
         public event EventHandler PageActivated;
+        public event EventHandler PageDeactivated;
         public event EventHandler PageApply;
         public event EventHandler PageCleanup;
 
@@ -116,7 +117,7 @@ namespace VAOpsWinNet
             var window = new WinForms.NativeWindow();
             window.CreateHandle(new WinForms.CreateParams
             {
-                Parent = parent, X = x, Y = y, Width = width, Height = height,
+                Caption = string.Empty, Parent = parent, X = x, Y = y, Width = width, Height = height,
                 Style = WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | WS_CLIPSIBLINGS, ExStyle = WS_EX_CONTROLPARENT,
             });
             return window;
@@ -145,6 +146,11 @@ namespace VAOpsWinNet
         public virtual void OnPageActivated(object sender, EventArgs args)
         {
             PageActivated?.Invoke(this, args);
+        }
+
+        public virtual void OnPageDeactivated(object sender, EventArgs args)
+        {
+            PageDeactivated?.Invoke(this, args);
         }
 
         public virtual void OnPageApply(object sender, EventArgs args)

@@ -4,6 +4,8 @@ using System.Text;
 using System.Windows;
 using System.Windows.Media;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("VisualAssist.Tests")]
+
 namespace DradaVia.VaDebuggerTools.SpotTheSymbol
 {
     // Address text of call stacks, debugger values and memory views, written from its callers.

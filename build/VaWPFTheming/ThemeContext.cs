@@ -18,7 +18,7 @@ namespace VaWPFTheming
     public static class ThemeContext
     {
         /// <summary>Changes whenever the theme changes or the last context ends: caches keyed on it drop their content.</summary>
-        public static int _version;
+        public static uint _version;
 
         static int _ideVersion;
         static int _contexts;
@@ -79,7 +79,7 @@ namespace VaWPFTheming
                 _cleanup.Clear();
                 _theme = null;
             }
-            Interlocked.Increment(ref _version);
+            unchecked { _version++; }
             foreach (var action in actions)
             {
                 try { action(); } catch { }

@@ -116,7 +116,17 @@ namespace VaWPFTheming
                 button.Command.Execute(button.CommandParameter);
         }
 
-        public static void MakeTextBoxAutoselectOnFocus(TextBox textBox, bool enable)
+        /// <summary>Animates the window's Width and Height to the given values.</summary>
+        public static void AnimateWindowSize(this Window window, double width, double height)
+        {
+            var duration = new Duration(TimeSpan.FromMilliseconds(200));
+            window.BeginAnimation(FrameworkElement.WidthProperty, new System.Windows.Media.Animation.DoubleAnimation(width, duration) { FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop });
+            window.BeginAnimation(FrameworkElement.HeightProperty, new System.Windows.Media.Animation.DoubleAnimation(height, duration) { FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop });
+            window.Width = width;
+            window.Height = height;
+        }
+
+        public static void MakeTextBoxAutoselectOnFocus(this TextBox textBox, bool enable)
         {
             textBox.GotKeyboardFocus -= TextBox_GotKeyboardFocus;
             textBox.PreviewMouseLeftButtonDown -= TextBox_PreviewMouseLeftButtonDown;

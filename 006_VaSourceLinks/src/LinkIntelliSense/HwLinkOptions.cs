@@ -179,7 +179,7 @@ namespace DradaVia.SourceLinks
             {
                 // for dynamic plugins, check regex
 
-                if (obj != null && obj.Flags.HasFlag(PluginFlags.RegexDynamic))
+                if (obj != null && obj.Flags.HasFlag(PluginFlags.OverrideRegex))
                 {
                     PluginRegex = GetPluginRegex();
                     var now = AssemblyStamp.FromObject(obj).ToString();
@@ -233,7 +233,7 @@ namespace DradaVia.SourceLinks
                     return Behavior;
 
                 case LinkSettings.PluginName:
-                    return PluginName?.Name();
+                    return PluginName?.Name;
                 case LinkSettings.PluginDateTime:
                     if (IsPluginLoaded && this.PluginRegex != null)
                     {
@@ -244,7 +244,7 @@ namespace DradaVia.SourceLinks
                     var pn = PluginName;
                     if (pn == null)
                         return null;
-                    var pn2 = pn.Guid();
+                    var pn2 = pn.Guid;
                     if (!pn2.HasValue)
                         return null;
                     return pn2.Value.ToString("D");
@@ -754,7 +754,7 @@ namespace DradaVia.SourceLinks
         {
             var name = PluginName;
             if (name != null)
-                PluginInstance.ReportException(string.Format(message_format, name.Name() ?? "unknown"), e, name.Factory(), Plugin, Id);
+                PluginInstance.ReportException(string.Format(message_format, name.Name ?? "unknown"), e, name.Factory, Plugin, Id);
         }
 
         internal PluginFlags GetPluginFlags()
@@ -1025,7 +1025,7 @@ namespace DradaVia.SourceLinks
         {
             if (this.PluginRegex != null)
                 return this.PluginRegex;
-            if (Plugin != null && Plugin.Flags.HasFlag(PluginFlags.RegexDynamic))
+            if (Plugin != null && Plugin.Flags.HasFlag(PluginFlags.OverrideRegex))
             {
                 string ret = GetPluginRegex();
                 if (!ReadOnly)

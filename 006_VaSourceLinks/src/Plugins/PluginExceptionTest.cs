@@ -49,7 +49,7 @@ namespace DradaVia.SourceLinks
 					LogLine("\r\n\r\n**** Plugin ****", true);
 					s.SetFactoryKind(LinkPlugin.FactoryKind.ThrowInPlugin);
 					LogLine("\r\n* ctor:", true);
-					IHwLinkPlugin v = u.Plugin;
+					IPlugin v = u.Plugin;
 					s.SetFactoryKind(
 						(LinkPlugin.FactoryKind) 0xFF400000u); // inbetween stages
 					LogLine("\r\n* GetPluginFlags:", true);

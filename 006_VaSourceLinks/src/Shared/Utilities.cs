@@ -37,6 +37,8 @@ namespace DradaVia.SourceLinks
 		//-------------------- Internal (assembly visible) state ---------------------------
 
 		public static event EventHandler SettingsChanged;
+		internal static void AddSettingsChanged(EventHandler handler) { SettingsChanged += handler; }
+		internal static void RemoveSettingsChanged(EventHandler handler) { SettingsChanged -= handler; }
 
 		public static Regex[] LinkRegexes;
 		public static Tuple<int, int>[] LinkGroupIndexes;
@@ -99,8 +101,8 @@ namespace DradaVia.SourceLinks
 
 		internal static void RegisterPluginHooks()
 		{
-			PluginInstance.DisposeWhere(instance => LinkPlugin.IsLinkPlugin(instance?.Instance()));
-			PluginName2.RemoveWhere(entry => entry.Factory() is LinkPlugin, true);
+			PluginInstance.DisposeWhere(instance => LinkPlugin.IsLinkPlugin(instance?.Instance));
+			PluginName2.RemoveWhere(entry => entry.Factory is LinkPlugin, true);
 		}
 
 		private static void ClearPlugins()
@@ -522,7 +524,7 @@ namespace DradaVia.SourceLinks
 			{
 				case "OpenLinkMouseAction":		return GetOpenLinkMouseActionName();
 				case "ShowAction":						return Options != null ? Options.ShowAction : true;
-				case "ConfiguringPlugin":			return GetConfiguringPlugin()?.Name();
+				case "ConfiguringPlugin":			return GetConfiguringPlugin()?.Name;
 				case "SolutionPluginSettingsDir":
 					var b = args as bool[];
 					if (b != null && b.Length == 2)
@@ -620,7 +622,7 @@ namespace DradaVia.SourceLinks
 			//-----------------------------------
 			private class MarkerContextPlugin : IPlugin, IDisposable
 			{
-				public PluginFlags Flags { get => PluginFlags.MouseEvents | PluginFlags.ContextExecute; }
+				public PluginFlags Flags { get => PluginFlags.OverrideExecute | PluginFlags.OverrideContextExecute; }
 
 				public void Execute(MarkerContext ctx)
 				{

@@ -435,9 +435,8 @@ namespace DradaVia.SourceLinks
 
 		#region Registry Interactions
 		#region Core Registry Keys and GetSetting<T>
-		public static string RegistryBasePath
+		public static string RegistryBasePath()
 		{
-			get
 			{
 				if (string.IsNullOrEmpty(s_root))
 					s_root = $@"Software\TelvoVan\Visual Assist X\VaNet{HwPackage.IDEVersion}";
@@ -446,9 +445,9 @@ namespace DradaVia.SourceLinks
 		}
 
 
-		public static string SourceLinksRegistryPath
+		public static string SourceLinksRegistryPath()
 		{
-			get { return $@"{RegistryBasePath}\SourceLinks"; }
+			return $@"{RegistryBasePath()}\SourceLinks";
 		}
 
 		public static string DefaultPluginPath
@@ -470,14 +469,14 @@ namespace DradaVia.SourceLinks
 			}
 		}
 
-		public static string PluginPaths
+		public static string PluginPaths()
 		{
-			get { return ReadRegistryValue<string>( SourceLinksRegistryPath, "PluginPaths", null ) ?? DefaultPluginPath; }
+			{ return ReadRegistryValue<string>( SourceLinksRegistryPath(), "PluginPaths", null ) ?? DefaultPluginPath; }
 		}
 
 		public static bool IncludeDebugPlugins
 		{
-			get { return ReadRegistryValue( SourceLinksRegistryPath, "IncludeDebugPlugins", false ); }
+			get { return ReadRegistryValue( SourceLinksRegistryPath(), "IncludeDebugPlugins", false ); }
 		}
 
 		internal static Guid? ParseGuid( string guidString )
@@ -494,12 +493,12 @@ namespace DradaVia.SourceLinks
 
 		internal static T GetSetting<T>( string Name, T defaultValue = default(T) )
 		{
-			return ReadRegistryValue( SourceLinksRegistryPath, Name, defaultValue );
+			return ReadRegistryValue( SourceLinksRegistryPath(), Name, defaultValue );
 		}
 
 		internal static void SetSetting<T>( string Name, T value )
 		{
-			WriteRegistryValue( SourceLinksRegistryPath, Name, value );
+			WriteRegistryValue( SourceLinksRegistryPath(), Name, value );
 		}
 		#endregion
 
@@ -552,7 +551,7 @@ namespace DradaVia.SourceLinks
 		{
 			try
 			{
-				if( SourceLinkManager.IsAstEnabled() && SolutionIdentity.HasOverride() )
+				if( SourceLinkManager.IsAstEnabled() && SolutionIdentity.HasOverride )
 					return false;
 
 				using (RegistryKey key = SettingsRoot.CreateSubKey( Subkey ))
@@ -646,7 +645,7 @@ namespace DradaVia.SourceLinks
 
 		public static void DeleteSettingsKey( string Path, bool throw_on_error = false )
 		{
-			if( SourceLinkManager.IsAstEnabled() && SolutionIdentity.HasOverride() )
+			if( SourceLinkManager.IsAstEnabled() && SolutionIdentity.HasOverride )
 				return;
 
 			SettingsRoot.DeleteSubKeyTree( Path, throw_on_error );

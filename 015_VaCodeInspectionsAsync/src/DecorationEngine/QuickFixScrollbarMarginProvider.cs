@@ -21,7 +21,7 @@ namespace TelvoVan.VaCodeInspections {
 
     [Name("QuickFixScrollbarMargin2013")]
     [Export(typeof(IWpfTextViewMarginProvider))]
-    [TextViewRole(PredefinedTextViewRoles.Primary)]
+    [TextViewRole(PredefinedTextViewRoles.PrimaryDocument)]
     [Order(Before = "OverviewErrorMargin")]
     [MarginContainer(PredefinedMarginNames.VerticalScrollBar)]
     [ContentType("C/C++")]
@@ -52,7 +52,7 @@ namespace TelvoVan.VaCodeInspections {
     [Order(After = PredefinedMarginNames.VerticalScrollBar)] //Put "to the left" of the scrollbar.
     [MarginContainer("VerticalScrollBarContainer")]
     [Export(typeof(IWpfTextViewMarginProvider))]
-    [TextViewRole(PredefinedTextViewRoles.Primary)]
+    [TextViewRole(PredefinedTextViewRoles.PrimaryDocument)]
     [ContentType("C/C++")]
     sealed class QuickFixScrollbarMarginProvider2010 : QuickFixScrollbarMarginProvider {
         // Microsoft.VisualStudio.ErrorHandler.Assembily.GetName().Version returns the correct major version as well.

@@ -11,7 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 using ReturnValue = TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetStats.ReturnValue;
 
 namespace TelvoVan.VaCodeInspections.PW

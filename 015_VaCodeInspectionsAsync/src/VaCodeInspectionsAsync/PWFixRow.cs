@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.VisualStudio.Text;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetResults;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetResults;
 
 namespace TelvoVan.VaCodeInspections.PW
 {

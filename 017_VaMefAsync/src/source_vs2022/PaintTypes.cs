@@ -33,6 +33,15 @@ namespace DradaVia.VisualAssist.Classification
 		Value8Alias = 8,
 		Value9 = 9,
 		Value10 = 10,
+		Variable = 0,
+		Type2 = 1,
+		Method2 = 2,
+		Preprocessor = 3,
+		EnumMember = 4,
+		Namespace = 5,
+		None2 = 8,
+		Keyword = 9,
+		Comment = 10,
 	}
 
 	enum CountKind : int

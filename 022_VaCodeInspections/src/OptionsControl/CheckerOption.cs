@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using TelvoVan.VaCodeInspections.VcaInteraction;
+
 using Newtonsoft.Json.Linq;
 
 namespace TelvoVan.VaCodeInspections.Options.Controls

@@ -25,6 +25,7 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
     using System.Text.RegularExpressions;
     using TelvoVan.VaCodeInspections.Controls;
     using DradaVia.VaDebuggerTools.SpotTheSymbol.Controls;
+    using File = System.IO.File;
 
     public partial class ExploreControl : UserControl, IVsDebuggerEvents, Config.IConfig, IDisposable {
         IDisposable theme_context = null;
@@ -97,9 +98,9 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
             unitsExpander.Collapsed += new RoutedEventHandler(OnExpanderClick);
             this.Loaded += (sender, e) => OnExpanderClick(unitsExpander, null);
 
-            symbolsList.ConfigureSort((int)sortColumn, sortAscending);
+            symbolsList.AllowUserDefinedSort();
             symbolsList.SortChanged += new SortableListView.SortChangedHandler(explore_symbols_ColumnHeaderClicked);
-            symbolsList.ApplySort();
+            symbolsList.SetSort((int)sortColumn, sortAscending);
 
             clearFilterButton.Click += delegate (object sender, RoutedEventArgs e) {
                 filterBox.Text = "";

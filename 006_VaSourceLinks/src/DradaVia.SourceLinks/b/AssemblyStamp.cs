@@ -90,7 +90,7 @@ namespace DradaVia.SourceLinks
 
         public override string ToString()
         {
-            if (SourceLinkManager.IsAstEnabled() && SolutionIdentity.HasOverride())
+            if (SourceLinkManager.IsAstEnabled() && SolutionIdentity.HasOverride)
                 return GetAssemblyName() + ";" + DateTime.MinValue.ToString("s");
             return GetAssemblyName() + ";" + GetTimestamp().ToString("s");
         }

@@ -174,7 +174,7 @@ namespace DradaVia.SourceLinks
             if (!String.IsNullOrEmpty(AppDomain.CurrentDomain.RelativeSearchPath)) {
                 paths.AddRange(AppDomain.CurrentDomain.RelativeSearchPath.Split(new Char[] { ';' }));
             }
-            String customPaths = SourceLinkUtil.PluginPaths;
+            String customPaths = SourceLinkUtil.PluginPaths();
             if (!String.IsNullOrEmpty(customPaths)) {
                 paths.AddRange(customPaths.Split(new Char [] { ';' }));
             }
@@ -574,7 +574,7 @@ namespace DradaVia.SourceLinks
                         PluginValidator.ReportError("Unknown type: \"" + typeString + "\"", null, null);
                     }
                 } catch (Exception exc) {
-                    typeString = SourceLinkManager.IsAstEnabled ? "(AST)" : typeString;
+                    typeString = SourceLinkManager.IsAstEnabled() ? "(AST)" : typeString;
                     PluginValidator.ReportError("An exception occurred during validation of type: \"" + typeString + "\"", type != null ? type.Assembly.Location : null, exc);
                 }
             }

@@ -93,7 +93,7 @@ namespace DradaVia.SourceLinks
             cms_ListOptions.Opening += Cms_ListOptions_Opening;
             cms_ListOptions.ItemClicked += ContextMenu_Clicked;
 
-            this._repoFoundInSolution = !string.IsNullOrWhiteSpace(SolutionIdentity.Current().SolutionFile());
+            this._repoFoundInSolution = !string.IsNullOrWhiteSpace(SolutionIdentity.Current.SolutionFile);
             cmd_Add.Click -= AddNew_Click;
             cmd_Add.Menu = cms_AddLinkMenu;
             cmd_Add.Menu.ItemClicked += ContextMenu_Clicked;
@@ -650,7 +650,7 @@ namespace DradaVia.SourceLinks
                         pluginControlEnabled = itemOptions.Enabled && flags.HasFlag(PluginFlags.Configurable) && !itemOptions.IsPluginSettingsFileReadOnly;
                         try
                         {
-                            if (flags.HasFlag(PluginFlags.SourceCodeCustomized))
+                            if (flags.HasFlag(PluginFlags.OverrideRegex))
                             {
                                 var pluginRegex = itemOptions.GetPluginRegex();
                                 if (string.IsNullOrEmpty(pluginRegex) || SourceLinkManager.IsValidRegexPattern(pluginRegex, itemOptions))
@@ -685,11 +685,11 @@ namespace DradaVia.SourceLinks
 
                             restoreKeywordsBox();
                             if (itemOptions.Plugin == null || PluginName2.NoneFactory.Equals(itemOptions.PluginName)
-                                || (!flags.HasFlag(PluginFlags.ProvidesCustomBehaviour) && !flags.HasFlag(PluginFlags.ProvidesCustomLink)))
+                                || (!flags.HasFlag(PluginFlags.OverrideUrl) && !flags.HasFlag(PluginFlags.OverrideExecute)))
                             {
                                 showBehaviorChoices();
                             }
-                            else if (flags.HasFlag(PluginFlags.ProvidesCustomLink))
+                            else if (flags.HasFlag(PluginFlags.OverrideExecute))
                             {
                                 this.cbx_Behavior.Items.Clear();
                                 this.cbx_Behavior.SelectedIndex = -1;
@@ -703,7 +703,7 @@ namespace DradaVia.SourceLinks
                                 this.txt_urlExe.Enabled = false;
                                 this.txt_urlExe.Text = PluginDefinedStr;
                             }
-                            else if (flags.HasFlag(PluginFlags.ProvidesCustomBehaviour))
+                            else if (flags.HasFlag(PluginFlags.OverrideUrl))
                             {
                                 this.cbx_Behavior.Items.Clear();
                                 this.cbx_Behavior.Items.AddRange(new object[] { Behavior2Str(HwLinkOptions.LinkBehavior.OpenInExtBrowser), Behavior2Str(HwLinkOptions.LinkBehavior.OpenInIntBrowser) });

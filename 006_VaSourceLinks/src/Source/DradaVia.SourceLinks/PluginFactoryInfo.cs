@@ -214,7 +214,7 @@ namespace DradaVia.SourceLinks
             return;
 
           // Try user defined location.
-          string assembliesPath = SourceLinkUtil.PluginPaths;
+          string assembliesPath = SourceLinkUtil.PluginPaths();
 
           if (!string.IsNullOrWhiteSpace(assembliesPath))
           {

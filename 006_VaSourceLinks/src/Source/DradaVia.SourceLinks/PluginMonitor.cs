@@ -92,7 +92,7 @@ namespace DradaVia.SourceLinks
 
       if (factory != null)
         return new PluginInstance(factory, linkId).Instance;
-      else if ((pluginName != PluginName2.Unspecified) && !SourceLinkManager.IsAstEnabled)
+      else if ((pluginName != PluginName2.Unspecified) && !SourceLinkManager.IsAstEnabled())
         SourceLinkUtil.LogError(@"GetPlugin: Factory is null");
 
       return null;

@@ -37,7 +37,7 @@ namespace DradaVia.SourceLinks
 
         internal bool IsActive
         {
-            get { return !_onDemand || SourceLinkManager.IsPlainTextEnabled; }
+            get { return !_onDemand || SourceLinkManager.IsPlainTextEnabled(); }
         }
 
         internal void SetOnDemand(bool value)
@@ -63,7 +63,7 @@ namespace DradaVia.SourceLinks
 
         private void View_LayoutChanged(object sender, TextViewLayoutChangedEventArgs e)
         {
-            if (!SourceLinkManager.IsEnabled)
+            if (!SourceLinkManager.IsEnabled())
                 // Do not waste time and immediately clear cached data
                 // since the feature is most likely off or has been just turned off
                 ClearCache();
@@ -123,7 +123,7 @@ namespace DradaVia.SourceLinks
                 return false;
             }
 
-            if (_onDemand && !SourceLinkManager.IsPlainTextEnabled)
+            if (_onDemand && !SourceLinkManager.IsPlainTextEnabled())
             {
                 ltp = null;
                 return false;
@@ -280,7 +280,7 @@ namespace DradaVia.SourceLinks
                     Match m = ExecRegex(rx, s, 0, out timedOut, SourceLinkManager.GetRegexTimeout());
                     if (timedOut)
                     {
-                        HwLinkOptions hwl = SourceLinkManager.Options?.ptrOptions(i, true);
+                        HwLinkOptions hwl = SourceLinkManager.Options?.GetLinkAt(i, true);
                         SourceLinkUtil.LogError("Regex for link '" + hwl?.Name + "' has timed out and has been disabled!", new object[0]);
 
                         SourceLinkManager.LinkRegexes[i] = null;
@@ -295,7 +295,7 @@ namespace DradaVia.SourceLinks
                         m = ExecRegexNextMatch(m, out timedOut, SourceLinkManager.GetRegexTimeout());
                         if (timedOut)
                         {
-                            HwLinkOptions hwl = SourceLinkManager.Options?.ptrOptions(i, true);
+                            HwLinkOptions hwl = SourceLinkManager.Options?.GetLinkAt(i, true);
                             SourceLinkUtil.LogError("Regex for link '" + hwl?.Name + "' has timed out and has been disabled!", new object[0]);
 
                             SourceLinkManager.LinkRegexes[i] = null;

@@ -49,7 +49,7 @@ namespace DradaVia.SourceLinks
                 if (options.Plugin != null)
                 {
                     PluginFlags pf = options.GetPluginFlags();
-                    if (pf.HasFlag(PluginFlags.HandlesFollowContextMenu))
+                    if (pf.HasFlag(PluginFlags.OverrideContextExecute))
                     {
                         MarkerContext mc = null;
                         try
@@ -100,12 +100,12 @@ namespace DradaVia.SourceLinks
                 if (options.Plugin != null)
                 {
                     PluginFlags pf = options.GetPluginFlags();
-                    if (pf.HasFlag(PluginFlags.HandlesFollowLink))
+                    if (pf.HasFlag(PluginFlags.OverrideExecute))
                     {
                         options.ExecutePlugin(mc);
                         return;
                     }
-                    else if (pf.HasFlag(PluginFlags.HandlesGetUrl))
+                    else if (pf.HasFlag(PluginFlags.OverrideUrl))
                     {
                         string url = options.GetPluginUrl(mc);
                         if (!string.IsNullOrWhiteSpace(url))

@@ -61,7 +61,7 @@ namespace DradaVia.SourceLinks
         #region Overrides
         public override void PreviewKeyDown(KeyEventArgs args)
         {
-            if (SourceLinkManager.IsEnabled && IsAppsKey(args))
+            if (SourceLinkManager.IsEnabled() && IsAppsKey(args))
             {
                 foreach (IMappingTagSpan<LinkTag> tagMapping in GetCaretTags())
 				    if (tagMapping != null)
@@ -77,7 +77,7 @@ namespace DradaVia.SourceLinks
 
         public override void PreviewKeyUp(KeyEventArgs args)
         {
-            if (SourceLinkManager.IsEnabled && IsAppsKey(args) && letGoTag)
+            if (SourceLinkManager.IsEnabled() && IsAppsKey(args) && letGoTag)
             {
                 letGoTag = false;
 
@@ -123,7 +123,7 @@ namespace DradaVia.SourceLinks
 
         internal IEnumerable<IMappingTagSpan<LinkTag>> GetCaretTags()
         {
-            if (SourceLinkManager.IsEnabled)
+            if (SourceLinkManager.IsEnabled())
             {
                 if (view != null && !view.InLayout && !view.IsClosed && view.TextViewLines != null && view.TextViewLines.IsValid && view.VisualElement.IsVisible)
                 {

@@ -147,9 +147,9 @@ namespace DradaVia.SourceLinks
             m_plugins = PluginName2.GetAll(true);
             foreach (var plugin in m_plugins)
             {
-                m_model.PluginList.Add(plugin.DisplayName());
-                if (plugin.Guid() != null)
-                    m_model.UsedGuids.Add(plugin.Guid().Value);
+                m_model.PluginList.Add(plugin.DisplayName);
+                if (plugin.Guid != null)
+                    m_model.UsedGuids.Add(plugin.Guid.Value);
             }
 
             m_model.Enabled = SourceLinkManager.IsEnabled();
@@ -216,7 +216,7 @@ namespace DradaVia.SourceLinks
                     link.Enabled = lm.Enabled;
                     flags = link.GetPluginFlags();
                     lm.PluginIsConfigurable = link.Enabled &&
-                                              flags.HasFlag(PluginFlags.ConfigurationDlg) &&
+                                              flags.HasFlag(PluginFlags.Configurable) &&
                                               !link.IsPluginSettingsFileReadOnly;
                     break;
                 case "Scope":
@@ -278,7 +278,7 @@ namespace DradaVia.SourceLinks
             switch (args.PropertyName)
             {
                 case "Behavior":
-                    lm.ExeArgsIsEnabled = lm.UrlExeIsEnabled && lm.Behavior == (int)HwLinkOptions.LinkBehavior.HwBehavBrowserExe;
+                    lm.ExeArgsIsEnabled = lm.UrlExeIsEnabled && lm.Behavior == (int)HwLinkOptions.LinkBehavior.ShellExecute;
                     break;
                 case "Pattern":
                     _userKeywords = null;
@@ -368,7 +368,7 @@ namespace DradaVia.SourceLinks
                     lm.Behavior = behavior_index;
                     lm.BehaviorIsEnabled = true;
                     lm.UrlExeIsEnabled = true;
-                    lm.ExeArgsIsEnabled = behavior_index == (int)HwLinkOptions.LinkBehavior.HwBehavBrowserExe;
+                    lm.ExeArgsIsEnabled = behavior_index == (int)HwLinkOptions.LinkBehavior.ShellExecute;
                     if (!string.IsNullOrWhiteSpace(lm.UrlExe) ||
                         !string.IsNullOrWhiteSpace(lm.ExeArgs))
                     {
@@ -401,11 +401,11 @@ namespace DradaVia.SourceLinks
                     {
                         var flags = link.GetPluginFlags();
                         visible = link.Enabled &&
-                                  flags.HasFlag(PluginFlags.ConfigurationDlg) &&
+                                  flags.HasFlag(PluginFlags.Configurable) &&
                                   !link.IsPluginSettingsFileReadOnly;
                         try
                         {
-                            if (flags.HasFlag(PluginFlags.FixedRegex))
+                            if (flags.HasFlag(PluginFlags.OverrideRegex))
                             {
                                 var fixedr = link.GetPluginRegex();
                                 if (string.IsNullOrEmpty(fixedr) || SourceLinkManager.IsValidRegexPattern(fixedr, link))
@@ -434,12 +434,12 @@ namespace DradaVia.SourceLinks
 
                             if (null == link.Plugin ||
                                 PluginName2.NoneFactory.Equals(link.PluginName) ||
-                                (!flags.HasFlag(PluginFlags.BehaviorDeclared) &&
-                                 !flags.HasFlag(PluginFlags.NoBehavior)))
+                                (!flags.HasFlag(PluginFlags.OverrideUrl) &&
+                                 !flags.HasFlag(PluginFlags.OverrideExecute)))
                             {
                                 iDefBehavior();
                             }
-                            else if (flags.HasFlag(PluginFlags.NoBehavior))
+                            else if (flags.HasFlag(PluginFlags.OverrideExecute))
                             {
                                 lm.BehaviorIsEnabled = false;
                                 lm.SetBehavior(false, false);
@@ -450,14 +450,14 @@ namespace DradaVia.SourceLinks
                                 lm.UrlExeIsEnabled = false;
                                 lm.UrlExe = PluginDefinedStr;
                             }
-                            else if (flags.HasFlag(PluginFlags.BehaviorDeclared))
+                            else if (flags.HasFlag(PluginFlags.OverrideUrl))
                             {
                                 lm.BehaviorIsEnabled = true;
                                 lm.SetBehavior(true, false);
-                                if (behavior_index >= (int)HwLinkOptions.LinkBehavior.HwBehavBrowserExe ||
-                                    behavior_index <= (int)HwLinkOptions.LinkBehavior.HwBehavUnset)
+                                if (behavior_index >= (int)HwLinkOptions.LinkBehavior.ShellExecute ||
+                                    behavior_index <= (int)HwLinkOptions.LinkBehavior.None)
                                 {
-                                    behavior_index = (int)HwLinkOptions.LinkBehavior.HwBehavNavigate;
+                                    behavior_index = (int)HwLinkOptions.LinkBehavior.OpenInExtBrowser;
                                 }
                                 lm.Behavior = behavior_index;
                                 lm.BehaviorIsEnabled = true;
@@ -577,7 +577,7 @@ namespace DradaVia.SourceLinks
             var link = new HwLinkOptions(HwLinkOptions.NewId(), int.MaxValue)
             {
                 Name = "new item",
-                Scope = shared ? HwLinkOptions.LinkScope.LnkScopeWorkspace : HwLinkOptions.LinkScope.LnkScopeLocal
+                Scope = shared ? HwLinkOptions.LinkScope.SolutionShared : HwLinkOptions.LinkScope.PrivateUser
             };
             return LinkModelFromLink(link);
         }
@@ -585,7 +585,7 @@ namespace DradaVia.SourceLinks
         public bool HasSolution()
         {
             return !string.IsNullOrWhiteSpace(
-                        SolutionIdentity.Current().SolutionFile());
+                        SolutionIdentity.Current.SolutionFile);
         }
         #endregion
 

@@ -351,7 +351,7 @@ namespace DradaVia.SourceLinks {
                 if (!m_LinkCache.TryGetLinks(line, false, out context))
                     continue;
 
-                foreach (LinkMarker marker in context.Links())
+                foreach (LinkMarker marker in context.Links)
                 {
                     SnapshotSpan? markerSpan = marker.GetMarkerSpan(snapshot);
                     if (!markerSpan.HasValue)

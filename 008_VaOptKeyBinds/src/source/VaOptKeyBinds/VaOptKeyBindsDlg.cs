@@ -105,7 +105,7 @@ namespace VaOptKeyBinds
             this.lvCommands.ItemsSource = def;
 
             this.autoColumns = new ListViewUtils.AutoSizeColumns (lvCommands, 0, "Global", "Text Editor");
-            this.htmlHelp = new HtmlHelp (this, this.webBrowser, this.lvCommands);
+            this.htmlHelp = new HtmlHelp (this, this.webBrowser, this.lvCommands, null);
 
             this.wp = new VAWindowPlacement ("RecommendedKeyboardShortcuts");
 

@@ -79,7 +79,7 @@ namespace ExprParser {
                 char c0 = s[0];
                 char c1 = s.Length > 1 ? s[1] : '\0';
                 if (Char.IsDigit(c0)) { return TType.Number; }
-                if (isIdentifierChar(c0)) { return TType.Identifier; }
+                if (isIdentifierChar(c0) || c0 == '§') { return TType.Identifier; }
                 if (c0 == '!' && isIdentifierChar(c1)) { return TType.NegatedIdentifier; }
                 if (c0 == '\'' || c0 == '"') { return TType.Text; }
                 if (c0 == '(') { return TType.NestedExpression; }
@@ -514,7 +514,7 @@ namespace ExprParser {
                         m_tokens.MoveNext();
                     }
                     else { // nested expression
-                        nt.Add(new Token("!", t0.Start));
+                        nt.Add(new Token("!", t0.Start, Token.TType.NegatedIdentifier));
                     }
                 }
                 else {
@@ -638,7 +638,7 @@ namespace ExprParser {
         };
         private static string   p0 = @"(?:""""|""[^""\\]*(?:\\.[^""\\]*)*"")";
         private static string   p1 = @"(?:''|'[^'\\]*(?:\\.[^'\\]*)*')";
-        private static string   p2 = @"(?:!?_\w+|!?[\w-[0-9_]]\w*)";
+        private static string   p2 = @"(?:!?_\w+|!?§?[\w-[0-9_]]\w*)";
         private static string   p3 = @"(?:\!\=|\=\=|\|\||\&\&)";
         private static string   p4 = @"(?:[\|\&\-\+\*\/\%\!\(\)])";
         private static string   p5 = @"(?:\d+(?:\.\d+)?)";
@@ -648,7 +648,7 @@ namespace ExprParser {
 		private static Regex m_case_regex =
 			new Regex(@"(?<=(\W|^\W*))\bCASE\b\s.*\s\bEND\b(?=(\W|\W*$))", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		private static Regex m_case_regex_replace_case =
-			new Regex(@"^\bCASE\b\s", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+			new Regex(@"^\bCASE\b\s(WHEN\b\s)?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		private static Regex m_case_regex_replace_end =
 			new Regex(@"\s\bEND\b$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		private static Regex m_case_regex_replace_else =

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 
 namespace TelvoVan.VaCodeInspections.PW
 {

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using Microsoft.VisualStudio.TextManager.Interop;
 using vaIPCnet;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 
 namespace TelvoVan.VaCodeInspections
 {

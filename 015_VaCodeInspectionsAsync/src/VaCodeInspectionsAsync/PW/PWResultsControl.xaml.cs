@@ -11,7 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Automation.Peers;
 using System.Windows.Threading;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 using VaWPFTheming;
 
 namespace TelvoVan.VaCodeInspections.PW

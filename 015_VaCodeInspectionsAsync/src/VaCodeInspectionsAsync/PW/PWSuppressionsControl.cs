@@ -12,7 +12,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 
 namespace TelvoVan.VaCodeInspections.PW
 {

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using TelvoVan.VaCodeInspections.ViewModels;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 using IPCReparse = TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetResults.ReparseDto;
 using IPCProjectRename = TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetResults.ProjectRenameDto;
 using IPCFacetChecker = TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetResultFacets.CheckerDto;

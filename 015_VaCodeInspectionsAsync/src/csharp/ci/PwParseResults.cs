@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using Microsoft.VisualStudio.Text;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetFixDetails;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetResults;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetFixDetails;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer.GetResults;
 
 namespace TelvoVan.VaCodeInspections
 {

@@ -69,7 +69,7 @@ namespace DradaVia.VisualAssist.Classification
                 tagger = properties.GetProperty(TaggerType) as VaClassificationTagger;
                 if (false == object.ReferenceEquals(tagger, null))
                 {
-                    if (true == tagger.IsRefreshing())
+                    if (true == tagger.IsRefreshing)
                     {
                         return null;
                     }
@@ -193,7 +193,7 @@ namespace DradaVia.VisualAssist.Classification
                     return tag;
                 }
 
-                tag = new ClassificationTag(ClassificationTypeRegistry.GetClassificationType(name), -1, -1);
+                tag = new ClassificationTag(ClassificationTypeRegistry.GetClassificationType(name));
                 classifications[name] = tag;
                 return tag;
             }

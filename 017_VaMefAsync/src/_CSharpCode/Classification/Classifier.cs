@@ -633,7 +633,7 @@ namespace DradaVia.VisualAssist.Classification
                     return 0;
                 }
 
-                if (IsCodeWindow && lineText == null && ShaderContentTypeAssigner.IsFileExtensionRegistrationEnabled())
+                if (IsCodeWindow && lineText == null && ShaderContentTypeAssigner.IsFileExtensionRegistrationEnabled)
                 {
                     string strSpan = span.GetText();
                     if (ShaderContentTypeAssigner.IsShaderKeyword(strSpan))
@@ -663,7 +663,7 @@ namespace DradaVia.VisualAssist.Classification
                     if (pHint.ColorID == default(VAColors) || pHint.ColorID == VAColors.C_Text ||
                         pHint.ColorID == VAColors.C_Undefined)
                     {
-                        if (ShaderContentTypeAssigner.IsShaderClassificationEnabled())
+                        if (ShaderContentTypeAssigner.IsShaderClassificationEnabled)
                         {
                             for (int i = linePos - 1; i >= 0; --i)
                             {

@@ -39,9 +39,7 @@ namespace TelvoVan.VaCodeInspections.Adornments
                 {
                     var visualStyle = tagSpan.Tag.Fix.GetLevelConfiguration().VisualStyle;
 
-                    if (visualStyle == QuickFixVisualStyle.Error
-                        || visualStyle == QuickFixVisualStyle.Warning
-                        || visualStyle == QuickFixVisualStyle.Suggestion)
+                    if (visualStyle != QuickFixVisualStyle.None)
                     {
                         var span = tagSpan.Tag.Fix.TriggerSpan.GetSpan(snapshot);
                         yield return new TagSpan<QuickFixAdornmentTag>(span, new QuickFixAdornmentTag(tagSpan.Tag.Fix));
@@ -94,7 +92,7 @@ namespace TelvoVan.VaCodeInspections.Adornments
     [Export(typeof(IViewTaggerProvider))]
     [ContentType("C/C++")]
     [TagType(typeof(QuickFixAdornmentTag))]
-    [Order(Before = Priority.Default)]
+    [Order(Before = "Default")]
     internal class QuickFixAdornmentTaggerProvider : IViewTaggerProvider
     {
         [Import]

@@ -169,7 +169,7 @@ namespace DradaVia.SourceLinks
 
     private static string GetXmlSlnPath()
     {
-      return Path.Combine(SolutionIdentity.Current().GetOwnSolutionDirectory(), "_AST");
+      return Path.Combine(SolutionIdentity.Current.GetOwnSolutionDirectory, "_AST");
     }
 
     private static HwOptionsCtrl GetOptionsCtrl()
@@ -406,7 +406,7 @@ namespace DradaVia.SourceLinks
 
     private static void CopyXmlSlnPathInvoker(object[] args)
     {
-      if (!SolutionIdentity.HasOverride())
+      if (!SolutionIdentity.HasOverride)
       {
         SourceLinkManager.WriteTestLog("Solution directory is not overridden for AST!", true);
         return;
@@ -423,9 +423,9 @@ namespace DradaVia.SourceLinks
 
       #endregion
 
-      var newSLnPath = SolutionIdentity.Current().SolutionDirectory();
+      var newSLnPath = SolutionIdentity.Current.SolutionDirectory;
 
-      var oldSlnPath = SolutionIdentity.Current().GetOwnSolutionDirectory();
+      var oldSlnPath = SolutionIdentity.Current.GetOwnSolutionDirectory;
       if (Directory.Exists(oldSlnPath))
       {
         string sharedSrc = Path.Combine(oldSlnPath, @".va\shared\SourceLinks");

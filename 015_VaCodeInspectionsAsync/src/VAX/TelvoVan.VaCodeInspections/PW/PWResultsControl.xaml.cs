@@ -12,8 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using TelvoVan.VaCodeInspections.Client;
-using TelvoVan.VaCodeInspections.Properties;
 using TelvoVan.VaCodeInspections.ViewModels;
 using EnvDTE;
 using Microsoft.VisualStudio.Shell;
@@ -24,7 +22,6 @@ namespace TelvoVan.VaCodeInspections.PW
 {
     internal partial class PWResultsControl : UserControl, IPWStatusBarContent, IPWResultsCommands
     {
-        private const int StatusNoteSeconds = 10;
 
         private void UpdateSuppressMenu()
         {

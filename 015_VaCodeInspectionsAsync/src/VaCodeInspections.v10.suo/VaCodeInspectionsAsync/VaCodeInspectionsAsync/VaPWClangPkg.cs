@@ -19,8 +19,7 @@ using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using TelvoVan.VaCodeInspections.IPC;
 using TelvoVan.VaCodeInspections.IPC.Messages;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
-using TelvoVan.VaCodeInspections.IPC.Messages.VAService;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 using TelvoVan.VaCodeInspections.PW;
 
 namespace TelvoVan.VaCodeInspections

@@ -132,6 +132,7 @@ namespace TelvoVan.VaCodeInspections
             catch { return null; }
         }
 
+#if false // other copies: InspectionsMenuState is in VaCodeInspectionsAsync/VaPWClangPkg.cs, WalkItemCounters in VA_Checks_PW.cs
         internal enum InspectionsMenuState
         {
             Unavailable = 0,
@@ -146,5 +147,6 @@ namespace TelvoVan.VaCodeInspections
             public long Enum_ms;
             public long Probe_ms;
         }
+#endif
     }
 }

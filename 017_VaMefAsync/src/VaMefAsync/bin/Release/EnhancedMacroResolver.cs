@@ -67,7 +67,7 @@ namespace DradaVia.VisualAssist
 
                         // Do we need to include any buffer changes?
                         bool isModified = false;
-                        var modifiedbuffers = ParseResultsCT.GetModifiedBuffers(mainBuffer_path, ref isModified, true);
+                        var modifiedbuffers = ParseResultsCT.GetModifiedBuffers(mainBuffer_path, out isModified, true);
                         if (modifiedbuffers != null && modifiedbuffers.TryGetValue(mainBuffer_path, out string buffer))
                         {
                             // Insert the macro to be expanded as code

@@ -12,7 +12,7 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Formatting;
 using Microsoft.VisualStudio.Text.Tagging;
-using TelvoVan.VaCodeInspections.Packages;
+
 
 namespace TelvoVan.VaCodeInspections.Controls
 {

@@ -493,9 +493,9 @@ namespace DradaVia.SourceLinks
         /// Saves all of these settings to the registry.
         ///</summary>
         public void SaveToRegistryAndXML ( bool onlyRegistry ) {
-            if ( SolutionIdentity.Current ()?.SolutionFile () == null ) onlyRegistry = true;
+            if ( SolutionIdentity.Current?.SolutionFile == null ) onlyRegistry = true;
             
-            if ( SourceLinkManager.IsAstEnabled () && !SolutionIdentity.HasOverride () ) {
+            if ( SourceLinkManager.IsAstEnabled () && !SolutionIdentity.HasOverride ) {
                 IsDirty = false;
                 return;
             }

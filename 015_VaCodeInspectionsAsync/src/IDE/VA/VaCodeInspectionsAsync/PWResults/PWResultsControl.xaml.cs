@@ -15,7 +15,7 @@ using System.Windows.Threading;
 using Newtonsoft.Json;
 using TelvoVan.VaCodeInspections.Controls;
 using TelvoVan.VaCodeInspections.IPC;
-using TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 using TelvoVan.VaCodeInspections.ViewModels;
 
 namespace TelvoVan.VaCodeInspections.PW

@@ -218,7 +218,7 @@ namespace DradaVia.VisualAssist
                         // it including VFX Graph and Hybrid shading. VFX Graph "hlsl" 
                         // does not cooperate with our scanner which leads to crashes
                         ShaderContentTypeAssigner.IsShaderSupportActive();
-                        return ShaderContentTypeAssigner.IsShaderSupportEnabled();
+                        return ShaderContentTypeAssigner.IsShaderSupportEnabled;
                     }
 
                     if (CustomContentTypes?.Contains(cType) == true)

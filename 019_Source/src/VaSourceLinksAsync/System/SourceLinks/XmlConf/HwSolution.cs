@@ -20,7 +20,7 @@ namespace DradaVia.SourceLinks
         /// <summary>
         ///     Solution metadata for this instance.
         /// </summary>
-        private SolutionKey solutionKey;
+        private SolutionIdentity solutionKey;
 
         /// <summary>
         ///     Whether the solution file matches the current solution's meta data.
@@ -29,20 +29,20 @@ namespace DradaVia.SourceLinks
         {
             if (string.IsNullOrEmpty(this.SolutionDirectory()))
                 return false;
-            string str = SolutionKey.Current().SolutionFile();
+            string str = SolutionIdentity.Current.SolutionFile;
             if (string.IsNullOrEmpty(this.SolutionFile()) || string.IsNullOrEmpty(str))
                 return false;
-            string strA1 = LinkUtilities.NormalizePath(this.SolutionFile(), false);
-            string strA2 = LinkUtilities.NormalizePath(str, false);
+            string strA1 = SourceLinkUtil.GetComparablePath(this.SolutionFile(), false);
+            string strA2 = SourceLinkUtil.GetComparablePath(str, false);
             return string.Equals(strA1, strA2);
         }
 
         /// <summary>
         ///     Gets the solution information used to produce the config paths.
         /// </summary>
-        public SolutionKey Solution()
+        public SolutionIdentity Solution()
         {
-            return solutionKey ?? (solutionKey = SolutionKey.Current());
+            return solutionKey ?? (solutionKey = SolutionIdentity.Current);
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace DradaVia.SourceLinks
         /// </summary>
         public string SolutionFile()
         {
-            return this.Solution().SolutionFile();
+            return this.Solution()?.SolutionFile;
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace DradaVia.SourceLinks
         /// </summary>
         public string SolutionDirectory()
         {
-            return this.Solution().SolutionDirectory();
+            return this.Solution()?.SolutionDirectory;
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace DradaVia.SourceLinks
             }
             catch (Exception ex)
             {
-                LinkUtilities.TraceException(ex);
+                SourceLinkUtil.LogExceptionToDebugOutput(ex);
             }
         }
 
@@ -170,11 +170,11 @@ namespace DradaVia.SourceLinks
         ///     Gets the link identified by <paramref name="id" />.
         /// </summary>
         /// <param name="id">The id of the link.</param>
-        public IFileSettings FindLink(Guid id)
+        public SolutionFileSource FindLink(Guid id)
         {
-            foreach (IFileSettings hwLink in this.GetLinks())
+            foreach (SolutionFileSource hwLink in this.GetLinks())
             {
-                if (hwLink.g() == id)
+                if (hwLink.GetId() == id)
                     return hwLink;
             }
             return null;
@@ -183,7 +183,7 @@ namespace DradaVia.SourceLinks
         /// <summary>
         ///     Caches a list of added or modified links until the package is closed or destroyed.
         /// </summary>
-        private readonly List<IFileSettings> links = new List<IFileSettings>();
+        private readonly List<SolutionFileSource> links = new List<SolutionFileSource>();
 
         /// <summary>
         ///     Stores removed link ids.
@@ -234,21 +234,21 @@ namespace DradaVia.SourceLinks
                 if (File.Exists(str1))
                 {
                     XmlConfigFile xmlConfigFile = new XmlConfigFile(str1, "SourceLinks", true);
-                    foreach (XElement linkElement in LinkXmlHelper.EnumerateLinks(xmlConfigFile.RootElement()))
+                    foreach (XElement linkElement in LinkXmlHelper.EnumerateLinks(xmlConfigFile.RootElement))
                     {
-                        Guid? nullable = LinkUtilities.ParseGuid(LinkXmlHelper.GetSetting(linkElement, LinkSettings.Id));
+                        Guid? nullable = SourceLinkUtil.ParseGuid(LinkXmlHelper.GetLinkSetting(linkElement, LinkSettings.Id));
                         if (nullable.HasValue)
                         {
                             XmlConfigFile xmlConfigFile2 = new XmlConfigFile(this.GetLinkFilePath(nullable.Value), "Link", false);
-                            if (xmlConfigFile2.HasDocument())
+                            if (xmlConfigFile2.HasDocument)
                             {
-                                XElement element = xmlConfigFile2.RootElement();
+                                XElement element = xmlConfigFile2.RootElement;
                                 if (element != null)
                                 {
-                                    if (new FileInfo(xmlConfigFile2.FilePath()).Exists)
+                                    if (new FileInfo(xmlConfigFile2.FilePath).Exists)
                                     {
-                                        IFileSettings link = this.CreateLinkFromPair(linkElement, element);
-                                        guidSet.Add(link.g());
+                                        SolutionFileSource link = this.CreateLinkFromPair(linkElement, element);
+                                        guidSet.Add(link.GetId());
                                     }
                                 }
                             }
@@ -257,16 +257,16 @@ namespace DradaVia.SourceLinks
                 }
                 foreach (string file in Directory.EnumerateFiles(path1, "*.xsld"))
                 {
-                    Guid? nullable = LinkUtilities.ParseGuid(Path.GetFileNameWithoutExtension(file));
+                    Guid? nullable = SourceLinkUtil.ParseGuid(Path.GetFileNameWithoutExtension(file));
                     if (nullable.HasValue)
                     {
                         Guid nullableValue = nullable.Value;
                         if (!guidSet.Contains(nullableValue))
                         {
                             XmlConfigFile xmlConfigFile = new XmlConfigFile(this.GetLinkFilePath(nullableValue), "Link", false);
-                            if (xmlConfigFile.HasDocument())
+                            if (xmlConfigFile.HasDocument)
                             {
-                                XElement element = xmlConfigFile.RootElement();
+                                XElement element = xmlConfigFile.RootElement;
                                 if (element != null)
                                 {
                                     this.CreateLinkFromStoredElement(nullableValue, true, element);
@@ -281,7 +281,7 @@ namespace DradaVia.SourceLinks
             }
             catch (Exception ex)
             {
-                LinkUtilities.LogException(ex, true);
+                SourceLinkUtil.LogException(ex, true);
             }
         }
 
@@ -292,9 +292,9 @@ namespace DradaVia.SourceLinks
         {
             if (this.removedIds.Count > 0)
                 return true;
-            foreach (IFileSettings hwLink in this.links)
+            foreach (SolutionFileSource hwLink in this.links)
             {
-                if (hwLink.n())
+                if (hwLink.IsDirty())
                     return true;
             }
             return false;
@@ -310,8 +310,8 @@ namespace DradaVia.SourceLinks
 
         public bool IsUserPath(string path)
         {
-            string str = LinkUtilities.NormalizePath(Path.Combine(this.SolutionDirectory(), ".va\\user\\SourceLinks"), false);
-            return LinkUtilities.NormalizePath(path, false).StartsWith(str);
+            string str = SourceLinkUtil.GetComparablePath(Path.Combine(this.SolutionDirectory(), ".va\\user\\SourceLinks"), false);
+            return SourceLinkUtil.GetComparablePath(path, false).StartsWith(str);
         }
 
         /// <summary>
@@ -323,40 +323,40 @@ namespace DradaVia.SourceLinks
             bool flag = false;
             foreach (Guid strid in this.removedIds)
             {
-                LinkXmlHelper.GetLinkById(xmlConfigFile1.RootElement(), strid, false)?.Remove();
+                LinkXmlHelper.GetOrUpdateLink(xmlConfigFile1.RootElement, strid, false)?.Remove();
                 flag = true;
                 string path = this.GetLinkFilePath(strid);
                 if (File.Exists(path))
                     File.Delete(path);
             }
             this.removedIds.Clear();
-            foreach (IFileSettings hwLink in this.links)
+            foreach (SolutionFileSource hwLink in this.links)
             {
-                XElement xelement1 = LinkXmlHelper.GetLinkById(xmlConfigFile1.RootElement(), hwLink.g(), false);
-                if (xelement1 == null || hwLink.n())
+                XElement xelement1 = LinkXmlHelper.GetOrUpdateLink(xmlConfigFile1.RootElement, hwLink.GetId(), false);
+                if (xelement1 == null || hwLink.IsDirty())
                 {
                     if (xelement1 == null)
-                        xelement1 = LinkXmlHelper.GetLinkById(xmlConfigFile1.RootElement(), hwLink.g(), true);
-                    flag |= LinkXmlHelper.SetSetting(xelement1, LinkSettings.Enabled, hwLink.u(LinkSettings.Enabled));
-                    XmlConfigFile xmlConfigFile2 = new XmlConfigFile(hwLink.m(), "Link", this.IsUserPath(hwLink.m()));
-                    XElement element = xmlConfigFile2.RootElement();
+                        xelement1 = LinkXmlHelper.GetOrUpdateLink(xmlConfigFile1.RootElement, hwLink.GetId(), true);
+                    flag |= LinkXmlHelper.SetLinkSetting(xelement1, LinkSettings.Enabled, hwLink.GetText(LinkSettings.Enabled));
+                    XmlConfigFile xmlConfigFile2 = new XmlConfigFile(hwLink.GetFilePath(), "Link", this.IsUserPath(hwLink.GetFilePath()));
+                    XElement element = xmlConfigFile2.RootElement;
                     if (element != null)
                     {
                         element.RemoveAll();
-                        foreach (KeyValuePair<LinkSettings, string> keyValuePair in hwLink.q())
+                        foreach (KeyValuePair<LinkSettings, string> keyValuePair in hwLink.GetSettings())
                         {
-                            if (keyValuePair.Key != LinkSettings.None && keyValuePair.Key != LinkSettings.Id)
-                                LinkXmlHelper.SetSetting(element, keyValuePair.Key, keyValuePair.Value);
+                            if (keyValuePair.Key != LinkSettings.Enabled && keyValuePair.Key != LinkSettings.Id)
+                                LinkXmlHelper.SetLinkSetting(element, keyValuePair.Key, keyValuePair.Value);
                         }
                         xmlConfigFile2.Save2();
-                        hwLink.o();
+                        hwLink.ClearDirty();
                     }
                 }
             }
             if (!flag)
                 return;
             xmlConfigFile1.Save2();
-            if (!File.Exists(xmlConfigFile1.FilePath()))
+            if (!File.Exists(xmlConfigFile1.FilePath))
                 return;
             string legacyPath = Path.Combine(this.SolutionDirectory(), "user", "SourceLinks.xsld");
             if (File.Exists(legacyPath))
@@ -367,10 +367,10 @@ namespace DradaVia.SourceLinks
         ///     Converts the provided <paramref name="options" /> into a link for this solution.
         /// </summary>
         /// <param name="options">The link to reference.</param>
-        public IFileSettings CreateLinkFromOptions(HwLinkOptions options)
+        public SolutionFileSource CreateLinkFromOptions(HwLinkOptions options)
         {
             this.RemoveLink(this.FindLink(options.Id));
-            return new IFileSettings(this, new Func<LinkSettings, string>(setting => options.GetSettingText(setting, null)));
+            return new SolutionFileSource(this, new Func<LinkSettings, string>(setting => options.GetSettingText(setting, null)));
         }
 
         /// <summary>
@@ -379,33 +379,33 @@ namespace DradaVia.SourceLinks
         /// <param name="id">The link's id.</param>
         /// <param name="isEnabled">Value reported for the None setting.</param>
         /// <param name="element">The element holding the link's settings.</param>
-        public IFileSettings CreateLinkFromStoredElement(Guid id, bool isEnabled, XElement element)
+        public SolutionFileSource CreateLinkFromStoredElement(Guid id, bool isEnabled, XElement element)
         {
             if (element != null)
-                return new IFileSettings(this, new Func<LinkSettings, string>(setting =>
+                return new SolutionFileSource(this, new Func<LinkSettings, string>(setting =>
                 {
-                    if (setting == LinkSettings.None)
+                    if (setting == LinkSettings.Enabled)
                         return isEnabled.ToString();
                     if (setting == LinkSettings.Id)
                         return id.ToString();
-                    return LinkXmlHelper.GetSetting(element, setting);
+                    return LinkXmlHelper.GetLinkSetting(element, setting);
                 }));
             return null;
         }
 
         /// <summary>
-        ///     Creates an <see cref="IFileSettings" /> from the link settings points.
+        ///     Creates an <see cref="SolutionFileSource" /> from the link settings points.
         /// </summary>
         /// <param name="primaryElement">The user's entry that holds the link's id.</param>
         /// <param name="secondaryElement">The element holding the link's other settings.</param>
-        public IFileSettings CreateLinkFromPair(XElement primaryElement, XElement secondaryElement)
+        public SolutionFileSource CreateLinkFromPair(XElement primaryElement, XElement secondaryElement)
         {
             if (secondaryElement != null && primaryElement != null)
-                return new IFileSettings(this, new Func<LinkSettings, string>(setting =>
+                return new SolutionFileSource(this, new Func<LinkSettings, string>(setting =>
                 {
-                    if (setting == LinkSettings.Id || setting == LinkSettings.None)
-                        return LinkXmlHelper.GetSetting(primaryElement, setting);
-                    return LinkXmlHelper.GetSetting(secondaryElement, setting);
+                    if (setting == LinkSettings.Id || setting == LinkSettings.Enabled)
+                        return LinkXmlHelper.GetLinkSetting(primaryElement, setting);
+                    return LinkXmlHelper.GetLinkSetting(secondaryElement, setting);
                 }));
             return null;
         }
@@ -419,9 +419,9 @@ namespace DradaVia.SourceLinks
         }
 
         /// <summary>
-        ///     Gets the list of all <see cref="IFileSettings" />s.
+        ///     Gets the list of all <see cref="SolutionFileSource" />s.
         /// </summary>
-        public IFileSettings[] GetLinks()
+        public SolutionFileSource[] GetLinks()
         {
             return this.links.ToArray();
         }
@@ -430,11 +430,11 @@ namespace DradaVia.SourceLinks
         ///     Adds the specified link to the settings.
         /// </summary>
         /// <param name="link">The link to add.</param>
-        public void AddLink(IFileSettings link)
+        public void AddLink(SolutionFileSource link)
         {
             if (link == null)
                 return;
-            this.removedIds.Remove(link.g());
+            this.removedIds.Remove(link.GetId());
             this.links.Add(link);
         }
 
@@ -442,11 +442,11 @@ namespace DradaVia.SourceLinks
         ///     Removes the specified link from the list of managed links.
         /// </summary>
         /// <param name="link">The link to remove.</param>
-        public bool RemoveLink(IFileSettings link)
+        public bool RemoveLink(SolutionFileSource link)
         {
             if (link == null || !this.links.Remove(link))
                 return false;
-            this.removedIds.Add(link.g());
+            this.removedIds.Add(link.GetId());
             return true;
         }
 
@@ -456,9 +456,9 @@ namespace DradaVia.SourceLinks
         /// <param name="id">The global identifier for the link.</param>
         public bool ContainsLink(Guid id)
         {
-            foreach (IFileSettings hwLink in this.links)
+            foreach (SolutionFileSource hwLink in this.links)
             {
-                if (hwLink.g() == id)
+                if (hwLink.GetId() == id)
                     return true;
             }
             return false;
@@ -474,11 +474,11 @@ namespace DradaVia.SourceLinks
             if (options == null)
                 return -1;
             int num = 0;
-            foreach (IFileSettings hwLink in this.GetLinks())
+            foreach (SolutionFileSource hwLink in this.GetLinks())
             {
-                if (options.FindLinkById(hwLink.g(), false) == null)
+                if (options.FindLinkById(hwLink.GetId(), false) == null)
                 {
-                    HwLinkOptions[] newLinks = new[] { new HwLinkOptions((ISettingsSource<LinkSettings>)hwLink, HwLinkOptions.LinkScope.SolutionShared) };
+                    HwLinkOptions[] newLinks = new[] { new HwLinkOptions(hwLink, HwLinkOptions.LinkScope.SolutionShared) };
                     options.AddLinks(newLinks);
                     ++num;
                 }
@@ -505,6 +505,30 @@ namespace DradaVia.SourceLinks
                 }
             }
             return num;
+        }
+
+        // --- the members 006 (HwOptions, HwLinkOptions, SourceLinkManager) calls this class by ---
+        private bool saved;
+        internal void SetSaved(bool value) { saved = value; }
+        internal bool Exists() { return !saved; }
+        internal void Reload(bool force) { Reset(force); }
+        internal bool IsDirty() { return HasChanges(); }
+        internal void Apply(HwOptions options) { AddMissingLinksTo(options); }
+        internal SolutionFileSource GetLink(Guid id) { return FindLink(id); }
+        internal string GetFileNameById(Guid id) { return GetLinkFilePath(id); }
+        internal ISettingsProvider<LinkSettings> GetSettingsProvider(HwLinkOptions options) { return CreateLinkFromOptions(options); }
+        internal void SetCustom(bool userFolder) { EnsurePluginSettingsFolder(userFolder); }
+        internal string GetSolutionDir_Default() { return string.IsNullOrEmpty(SolutionDirectory()) ? null : SharedPluginSettingsPath(); }
+        internal string GetCustomDir() { return string.IsNullOrEmpty(SolutionDirectory()) ? null : UserPluginSettingsPath(); }
+        internal string PrimaryBaseDirectory() { return GetCustomDir(); }
+        internal string SecondaryBaseDirectory() { return GetSolutionDir_Default(); }
+
+        /// <summary>Links marked dirty that were given no new settings were removed from the options: drop them.</summary>
+        internal void WriteToRegistryEnd()
+        {
+            foreach (SolutionFileSource link in GetLinks())
+                if (link.IsDirty() && !link.HasWrites())
+                    RemoveLink(link);
         }
 
         internal static bool IsEmptyDirectory(DirectoryInfo directory)

@@ -3,7 +3,7 @@ using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Utilities;
-using TelvoVan.VaCodeInspections.Packages;
+
 
 namespace TelvoVan.VaCodeInspections.Adornments
 {
