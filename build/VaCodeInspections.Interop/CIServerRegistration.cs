@@ -1,5 +1,6 @@
 // CIServerRegistration: the server side of the CI protocol (was in the C++/CLI VaCodeInspections.Interop.dll with clang
-// built in). Here each parse runs Debian's clang-tidy with exported fixes; FormatCode runs clang-format.
+// built in). Here each parse runs Debian's clang-tidy with exported fixes (a macro-expansion parse runs clang-14 -E -C);
+// FormatCode runs clang-format.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -262,6 +263,7 @@ namespace TelvoVan.VaCodeInspections.IPC
             {
                 var contents = new Dictionary<string, string>();
                 var args = new StringBuilder();
+                string overlay = null;
                 if (data.modified_files != null && data.modified_files.Count > 0)
                 {
                     // unsaved buffers are laid over the real files
@@ -273,9 +275,12 @@ namespace TelvoVan.VaCodeInspections.IPC
                         contents[path] = kv.Value;
                         roots.Add(string.Format("{{\"name\":{0},\"type\":\"file\",\"external-contents\":{1}}}", Quote(path), Quote(buf)));
                     }
-                    File.WriteAllText(Path.Combine(work, "overlay.yaml"), "{\"version\":0,\"use-external-names\":false,\"roots\":[" + string.Join(",", roots) + "]}");
-                    args.Append(" --vfsoverlay=" + Quote(Path.Combine(work, "overlay.yaml")));
+                    overlay = Path.Combine(work, "overlay.yaml");
+                    File.WriteAllText(overlay, "{\"version\":0,\"use-external-names\":false,\"roots\":[" + string.Join(",", roots) + "]}");
+                    args.Append(" --vfsoverlay=" + Quote(overlay));
                 }
+                if ((data.flags & ParseFlags.expand_macro) != 0)
+                    return Preprocess(res, parser, data.flags, overlay);
                 string checks = string.IsNullOrEmpty(data.checker_filter) ? "" : data.checker_filter;
                 var warnings = (data.warning_filter ?? "").Split(',').Where(w => w.StartsWith("-W")).ToList();
                 if (warnings.Count > 0)
@@ -317,6 +322,18 @@ namespace TelvoVan.VaCodeInspections.IPC
                 res.info.end_time = DateTime.Now;
                 try { Directory.Delete(work, true); } catch (Exception) { }
             }
+            return res;
+        }
+
+        // macro expansion: clang's preprocessor output with comments kept (the caller finds its marker lines in it)
+        static ParseResultsSketch Preprocess(ParseResultsSketch res, Parser parser, ParseFlags flags, string overlay)
+        {
+            string args = "-E -C" + (overlay == null ? "" : " -ivfsoverlay " + Quote(overlay)) + " " + CompileArgs(parser.options, flags) + " " + Quote(Path.GetFullPath(parser.filePath));
+            res.info.debug_params = "clang-14 " + args;
+            string stderr; int rc;
+            res.info.debug_stdout = Run("clang-14", args, null, out stderr, out rc);
+            res.info.debug_stderr = stderr;
+            res.info.success = res.info.debug_stdout.Length > 0 ? SuccessType.success : SuccessType.failed_no_output;
             return res;
         }
 

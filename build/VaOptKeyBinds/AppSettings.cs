@@ -38,7 +38,7 @@ namespace VaOptKeyBinds
     // help pages installed beside the assembly: Help\KeyBindings\<command>.html
     public static Uri GetUriForName (string name)
     {
-      string file = Path.Combine(Path.GetDirectoryName(typeof(AppSettings).Assembly.Location), "Help", "KeyBindings", name + ".html");
+      string file = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AppSettings).Assembly.CodeBase).LocalPath), "Help", "KeyBindings", name + ".html");
       return File.Exists(file) ? new Uri(file) : null;
     }
 

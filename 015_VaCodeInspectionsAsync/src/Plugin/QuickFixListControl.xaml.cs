@@ -579,7 +579,7 @@ namespace TelvoVan.VaCodeInspections.Controls
             UpdateUI();
         }
 
-        static public void UpdateParsingStatusBar(string line, bool add)
+        static public void UpdateParsingStatusBar(string line, bool add = false)
         {
             string line_copy = add && line != null ? line : "";
             if (line_copy == parsing_statusbar)

@@ -555,7 +555,7 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
 					foreach (QuickFixLevel level in Enum.GetValues(typeof(QuickFixLevel)).Cast<QuickFixLevel>()) {
 						if (!level.IsPublic()) {
 							switch (level) {
-								case QuickFixLevel.None:
+								case QuickFixLevel.Unevaluated:
 									_quickFixLevelsUnevaluated.Add(new QuickFixLevelViewModel(level));
 									break;
 							}

@@ -11,6 +11,7 @@ using System.ComponentModel.Design;
 using System.Runtime.InteropServices;
 using System.Windows.Controls;
 using ViewModels;
+using Constants = Microsoft.VisualStudio.OLE.Interop.Constants;
 
 [Guid("7596d730-9cee-4469-82fe-7b050d3477e5")]
 public class QuickFixListToolWindow : ToolWindowPane, IOleCommandTarget
@@ -173,7 +174,7 @@ public class QuickFixListToolWindow : ToolWindowPane, IOleCommandTarget
         else
             return;
 
-        EnvDTE.DTE dte = Package.GetGlobalService (typeof (SDTE)) as EnvDTE.DTE;
+        EnvDTE.DTE dte = Microsoft.VisualStudio.Shell.Package.GetGlobalService (typeof (SDTE)) as EnvDTE.DTE;
         if (dte?.Commands.Item (commandName)?.Bindings is object[] bindings && bindings.Length > 0)
         {
             string bindingInfo = bindings[0] as string;

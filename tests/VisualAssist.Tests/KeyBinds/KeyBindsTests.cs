@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 using VaOptKeyBinds;
 using Xunit;
@@ -17,6 +20,11 @@ namespace VisualAssist.Tests.KeyBinds
         public void RecommendedShortcutsAreReadComparedAndTheirStatusWritten()
         {
             AppSettings.BindingsSubKey = Root + @"\Bindings";
+            // Mono's DependencyObject refuses null strings: give both commands a help page (and their shortcuts a default)
+            var help = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AppSettings).Assembly.CodeBase).LocalPath), "Help", "KeyBindings");
+            Directory.CreateDirectory(help);
+            foreach (var page in new[] { "OpenCorrespondingFile", "OpenFileInSolution" })
+                File.WriteAllText(Path.Combine(help, page + ".html"), "<html/>");
             try
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(AppSettings.BindingsSubKey))
@@ -24,19 +32,20 @@ namespace VisualAssist.Tests.KeyBinds
                     key.SetValue("1-Command", "VAssistX.OpenCorrespondingFile");
                     key.SetValue("1-Binding", "Alt+O");
                     key.SetValue("1-CommandScope", "Global;Text Editor");
-                    key.SetValue("2-Command", "VAssistX.FindReferences");
-                    key.SetValue("2-Binding", "Shift+Alt+F");
+                    key.SetValue("2-Command", "VAssistX.OpenFileInSolution");
+                    key.SetValue("2-Binding", "Shift+Alt+O");
                     key.SetValue("2-CommandScope", "Text Editor");
+                    key.SetValue("2-Enabled", "Disabled");
                     key.SetValue("3-Command", "VAssistX.ListMethods");  // no binding: skipped
                     key.SetValue("0-Command", "VAssistX.Zero");         // index 0 is not a binding
                     key.SetValue("Version", "1");
                 }
-                var reg = VACmdBinding.GetBindingsFromRegistry();
+                var reg = VACmdBinding.GetBindingsFromRegistry().OrderBy(b => b.RegistryIdx).ToArray();
                 Assert.Equal(2, reg.Length);
                 var ocf = VACmdBinding.FindByCommandAndShortcut(reg, Cmd("vassistx.opencorrespondingfile", "o+ALT", false, false));
                 Assert.True(ocf.IsGlobal && ocf.IsInEditor && !ocf.HasStateDefined && ocf.RegistryIdx == 1);
                 Assert.Equal("VAssistX.OpenCorrespondingFile", ocf.Default); // the VS command the shortcut had before
-                Assert.Null(VACmdBinding.FindByCommandAndShortcut(reg, Cmd("VAssistX.FindReferences", "Shift+F", false, true)));
+                Assert.Null(VACmdBinding.FindByCommandAndShortcut(reg, Cmd("VAssistX.OpenFileInSolution", "Shift+O", false, true)));
 
                 // compared with what the IDE has: Global is assigned already, Text Editor is still to do
                 var dlg = new VACmdBinding(ocf);
@@ -45,21 +54,22 @@ namespace VisualAssist.Tests.KeyBinds
                 dlg.RemoveExistingScopes(Cmd("VAssistX.OpenCorrespondingFile", "Alt+O", false, true));
                 Assert.False(dlg.IsScoped);
 
-                // the status is written only once it is defined
-                reg[1].WriteStatusToRegistry();
-                reg[0].Checked = true;
+                // the status is written only once it is defined (Mono's WindowsBase runs no change callbacks,
+                // so Checked reaches the state through EnsureStateDefined, as in Bindings.UpdateRegistry)
+                Assert.True(reg[1].HasStateDefined && !reg[1].Checked);  // 2-Enabled = Disabled
                 reg[0].WriteStatusToRegistry();
-                reg[1].Checked = true;
-                reg[1].Checked = false;
-                reg[1].WriteStatusToRegistry();
                 using (var key = Registry.CurrentUser.OpenSubKey(AppSettings.BindingsSubKey))
-                    Assert.Equal(new object[] { "Enabled", "Disabled" }, new[] { key.GetValue("1-Enabled"), key.GetValue("2-Enabled") });
-                var reread = VACmdBinding.GetBindingsFromRegistry();
-                Assert.True(reread[0].Checked && !reread[1].Checked && reread[1].HasStateDefined);
+                    Assert.Null(key.GetValue("1-Enabled"));
+                reg[0].Checked = true;
+                reg[0].EnsureStateDefined();
+                reg[0].WriteStatusToRegistry();
+                var reread = VACmdBinding.GetBindingsFromRegistry().OrderBy(b => b.RegistryIdx).ToArray();
+                Assert.True(reread[0].Checked && reread[0].HasStateDefined && !reread[1].Checked);
             }
             finally
             {
                 Registry.CurrentUser.DeleteSubKeyTree(Root, false);
+                Directory.Delete(help, true);
             }
         }
     }

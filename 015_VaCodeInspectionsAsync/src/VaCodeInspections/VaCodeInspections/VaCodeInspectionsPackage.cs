@@ -601,7 +601,7 @@ namespace TelvoVan.VaCodeInspections
                 QuickFixCatalog.Shutdown();
                 SourceManager_client.Shutdown();
 
-                Settings.Save(noUI_NoErrorMsg: false);
+                Settings.Save(false);
                 Registry.Shutdown();
 
                 QuickFixDynamicMenu.Shutdown();
@@ -869,7 +869,7 @@ namespace TelvoVan.VaCodeInspections
             {
                 try
                 {
-                    Settings.Save(noUI_NoErrorMsg: false);
+                    Settings.Save(false);
                     Settings.Load();
 
                     _ = SourceManager_client.Initialize(tmpDir);

@@ -30,7 +30,7 @@ namespace TelvoVan.VaCodeInspections.Adornments
             _editorFormatMap = editorFormatMap;
 
             _textView.LayoutChanged += OnLayoutChanged;
-            _tagAggregator = tagAggregatorFactoryService.CreateTagAggregator<QuickFixAdornmentTag>(textView, TagAggregatorOptions.NoProjection);
+            _tagAggregator = tagAggregatorFactoryService.CreateTagAggregator<QuickFixAdornmentTag>(textView, (TagAggregatorOptions)TagAggregatorOptions2.NoProjection);
             _tagAggregator.TagsChanged += OnTagsChanged;
 
             _textView.Closed += (sender, args) =>
@@ -249,14 +249,14 @@ namespace TelvoVan.VaCodeInspections.Adornments
             {
                 DisplayAttributes = displayAttributes;
 
-                var normalizedSnapshotSpans = new FrugalList<SnapshotSpan>();
+                var normalizedSnapshotSpans = new List<SnapshotSpan>();
                 foreach (var tagSpan in adornmentTagSpans)
                 {
                     // track when we are dealing with zero length tagSpans so that we can
                     // do special rules for handling trailing zero length tagSpans (ie caret
                     // at the end of the line)
-                    var adornmentTagSpans = tagSpan.Span.GetSpans(wpfTextView.TextSnapshot);
-                    var visualSpans = NormalizedSnapshotSpanCollection.Intersection(adornmentTagSpans, visibleTextSpans);
+                    var tagSnapshotSpans = tagSpan.Span.GetSpans(wpfTextView.TextSnapshot);
+                    var visualSpans = NormalizedSnapshotSpanCollection.Intersection(tagSnapshotSpans, visibleTextSpans);
                     foreach (var visualSpan in visualSpans)
                     {
                         if (visualSpan.Length == 0)
@@ -270,7 +270,7 @@ namespace TelvoVan.VaCodeInspections.Adornments
                             }
                             else
                             {
-                                foreach (var tagSpanForOffset in adornmentTagSpans)
+                                foreach (var tagSpanForOffset in tagSnapshotSpans)
                                 {
                                     var span = (Span)tagSpanForOffset;
                                     if (span.Start <= visualSpanStart && visualSpanStart <= span.End)

@@ -118,7 +118,7 @@ namespace TelvoVan.VaCodeInspections.ViewModels
             get
             {
                 var fixLevel = Fix.GetLevelConfiguration();
-                return fixLevel.VisualStyle == LevelConfiguration.Style.Text ? Visibility.Collapsed : Visibility.Visible;
+                return fixLevel.VisualStyle == QuickFixVisualStyle.None ? Visibility.Collapsed : Visibility.Visible;
             }
         }
 

@@ -232,7 +232,7 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
 
             set
             {
-                if (value == QuickFixLevel.Default && !Unevaluated)
+                if (value == QuickFixLevel.Unevaluated && !Unevaluated)
                     return;
 
                 if (value != _level) {
@@ -247,7 +247,7 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
                         if (_configurationSet?.AllCheckers != null)
                             foreach (var cvm in _configurationSet.AllCheckers)
                                 if (cvm != null && !ReferenceEquals(cvm, this) && cvm.Selected && cvm.Visibility == Visibility.Visible) {
-                                    if (value != QuickFixLevel.Default || cvm.Unevaluated)
+                                    if (value != QuickFixLevel.Unevaluated || cvm.Unevaluated)
                                         cvm.Level = value;
                                 }
                     }

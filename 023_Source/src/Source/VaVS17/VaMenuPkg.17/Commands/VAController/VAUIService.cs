@@ -12,7 +12,7 @@ using System.Windows.Controls;
 
 namespace DradaVia.VisualAssist
 {
-    internal class CachedDataSource : IVsUIDataSource, IVsUISimpleDataSource, IVsUIDispatch,
+    internal class MenuItemSource : IVsUIDataSource, IVsUISimpleDataSource, IVsUIDispatch,
         IVsUIDataSourcePropertyChangeEvents, IVsUIEventSink
     {
         private readonly IVsUIDataSource m_DataSource;
@@ -22,7 +22,7 @@ namespace DradaVia.VisualAssist
         private          uint m_PropertyChangeCookie;
         private readonly string m_strPropCheck;
 
-        public CachedDataSource(IVsUIDataSource dataSource, string strPropCheck,
+        public MenuItemSource(IVsUIDataSource dataSource, string strPropCheck,
             Func<string, IVsUIObject, IVsUIObject> wrapper)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
@@ -37,7 +37,7 @@ namespace DradaVia.VisualAssist
             m_DataSource.AdvisePropertyChangeEvents(this, out m_PropertyChangeCookie);
         }
 
-        public IVsUIDataSource GetInnerSource()
+        public IVsUIDataSource GetOriginal()
         {
             return m_DataSource;
         }
@@ -183,7 +183,7 @@ namespace DradaVia.VisualAssist
                 }
                 catch (Exception e)
                 {
-                    VsUIExtensions.LogException(e);
+                    UIHelpers.LogException(e);
                     result = VSConstants.E_FAIL;
                 }
 
@@ -206,7 +206,7 @@ namespace DradaVia.VisualAssist
         }
     }
 
-    internal class ConvertedUIObject<T> : IVsUIObject where T : class
+    internal class NamedUIObject<T> : IVsUIObject where T : class
     {
         private readonly IVsUIObject              m_UIObject;
         private readonly Func<T, T>               m_Wrapper;
@@ -214,7 +214,7 @@ namespace DradaVia.VisualAssist
         private readonly string                   m_strShape;
         private          object                   m_cachedValue;
 
-        public ConvertedUIObject(IVsUIObject uiObject, string strPropName, Func<T, T> wrapper)
+        public NamedUIObject(IVsUIObject uiObject, string strPropName, Func<T, T> wrapper)
         {
             m_UIObject      = uiObject;
             m_Wrapper       = wrapper;
@@ -264,7 +264,7 @@ namespace DradaVia.VisualAssist
                     }
                     catch (Exception e)
                     {
-                        VsUIExtensions.LogException(e);
+                        UIHelpers.LogException(e);
                         return VSConstants.E_FAIL;
                     }
             }
@@ -279,7 +279,7 @@ namespace DradaVia.VisualAssist
         }
     }
 
-    internal static class VsUIExtensions
+    internal static class UIHelpers
     {
         public static T GetPropertyValue<T>(this IVsUIDataSource uiDataSource, params string[] names)
         {
@@ -301,9 +301,9 @@ namespace DradaVia.VisualAssist
             return default(T);
         }
 
-        public static IEnumerable<T> AsEnumerable<T>(this IVsUICollection uiCollection)
+        public static IEnumerable<T> GetCollectionItems<T>(this IVsUICollection uiCollection)
         {
-            ThreadHelper.ThrowIfNotOnUIThread(nameof(AsEnumerable));
+            ThreadHelper.ThrowIfNotOnUIThread(nameof(GetCollectionItems));
             if (null != uiCollection)
             {
                 int count = uiCollection.GetCount();
@@ -314,7 +314,7 @@ namespace DradaVia.VisualAssist
 
         public static IEnumerable<T> GetItems<T>(this IVsUIDataSource uiDataSource)
         {
-            return (uiDataSource?.GetPropertyValue<IVsUICollection>("Items")).AsEnumerable<T>();
+            return (uiDataSource?.GetPropertyValue<IVsUICollection>("Items")).GetCollectionItems<T>();
         }
 
         public static int GetCount(this IVsUICollection uiCollection)
@@ -342,12 +342,12 @@ namespace DradaVia.VisualAssist
                 : null;
         }
 
-        public static int GetUIType(this IVsUIDataSource uiDataSource)
+        public static int GetItemType(this IVsUIDataSource uiDataSource)
         {
             return (int)uiDataSource.GetPropertyValue<uint>("UIType");
         }
 
-        public static ulong GetModelId(this IVsUIDataSource uiDataSource)
+        public static ulong GetCommandBase(this IVsUIDataSource uiDataSource)
         {
             return uiDataSource.GetPropertyValue<ulong>("ModelId");
         }
@@ -399,10 +399,10 @@ namespace DradaVia.VisualAssist
             return false;
         }
 
-        public static bool MatchesIdOrText(this IVsUIDataSource uiDataSource, ulong tidModelId, string strTextToMatch,
+        public static bool HasCommand(this IVsUIDataSource uiDataSource, ulong tidModelId, string strTextToMatch,
             bool                                        stripAccelerators = true)
         {
-            if (uiDataSource.GetModelId() == tidModelId)
+            if (uiDataSource.GetCommandBase() == tidModelId)
                 return true;
 
             return uiDataSource.TextEquals(strTextToMatch, stripAccelerators);
@@ -418,21 +418,21 @@ namespace DradaVia.VisualAssist
         }
     }
 
-    internal static class HResult
+    internal static class HResultHelper
     {
-        public static bool IsSuccess(int hr)
+        public static bool Succeeded(int hr)
         {
             return hr >= 0;
         }
 
         public static bool IsFailure(int hr)
         {
-            return !IsSuccess(hr);
+            return !Succeeded(hr);
         }
 
         public static int ThrowIfFailed(int hr)
         {
-            if (IsSuccess(hr))
+            if (Succeeded(hr))
                 return hr;
 
             throw Marshal.GetExceptionForHR(hr);

@@ -1,0 +1,21 @@
+using DradaVia.VisualAssist.Interop;
+
+namespace DradaVia.VisualAssist
+{
+    // VA's settings as stored, readable before the native core has attached (VaManagedService.Get() is null till then).
+    internal sealed class SettingsAccess
+    {
+        private static readonly SettingsAccess instance = new SettingsAccess();
+        private readonly VaSettings settings = new VaSettings();
+
+        internal static SettingsAccess Get()
+        {
+            return instance;
+        }
+
+        internal T ReadSetting<T>(string name, T defaultValue)
+        {
+            return settings.GetVaRegistryValue(name, defaultValue);
+        }
+    }
+}

@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
+using DradaVia.SourceLinks;
+using VisualAssist.Tests.SourceLinks;
+using Xunit;
+
+namespace VisualAssist.Tests.SourceLinksHost
+{
+    public class SourceLinksHostTests
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        // Running in VS 17 (DetermineIDEVersion asks DTE, which is not here).
+        static SourceLinksHostTests() => typeof(HwPackage).GetField("ideVersion", Private).SetValue(null, 17);
+
+        // SourceLinkManager.ApplyOptions without the WPF underline styles (SourceLinkMarker does not load under Mono).
+        static void Apply(HwOptions options)
+        {
+            SourceLinkManager.Options = options;
+            SourceLinkManager.LinkRegexes = new Regex[options.ValidLinksCount];
+            SourceLinkManager.LinkGroupIndexes = new Tuple<int, int>[options.ValidLinksCount];
+            for (int i = 0; i < options.ValidLinksCount; i++)
+            {
+                typeof(SourceLinkManager).GetMethod("PluginTextTransformation", Private).Invoke(null, new object[] { i, options.GetLinkAt(i, true) });
+                SourceLinkManager.LinkGroupIndexes[i] = (Tuple<int, int>)typeof(SourceLinkManager).GetMethod("GetGroups", Private).Invoke(null, new object[] { SourceLinkManager.LinkRegexes[i] });
+            }
+        }
+
+        internal static HwLinkOptions Link(string name, string keywords, string sfx, string url, PluginName2 plugin = null) =>
+            new HwLinkOptions(Guid.NewGuid(), 0)
+            {
+                Name = name, Keywords = keywords, KeywordSfx = sfx, UrlExe = url, Args = string.Empty,
+                ValueType = HwLinkOptions.DataValueType.Number, Behavior = HwLinkOptions.LinkBehavior.OpenInExtBrowser,
+                PluginName = plugin ?? PluginName2.NoneFactory, Enabled = true
+            };
+
+        // ViewLinkCache.GetLineMatches on a comment's text, as the tagger runs it for each comment span of a line.
+        static LinkMarker[] Matches(string comment)
+        {
+            var cache = (ViewLinkCache)FormatterServices.GetUninitializedObject(typeof(ViewLinkCache));
+            typeof(ViewLinkCache).GetField("stopWatch", Private).SetValue(cache, new Stopwatch());
+            var found = (IEnumerable<LinkMarker>)typeof(ViewLinkCache).GetMethod("GetLineMatches", Private)
+                .Invoke(cache, new object[] { new DocumentContext(null, null), comment, 0 });
+            return found.ToArray();
+        }
+
+        [Fact]
+        public void CommentLinks_MatchAndExpandToUrl()
+        {
+            var options = new HwOptions { Enabled = true };
+            options.AddLinks(Link("Jira", "jira", "-", "https://jira.example/browse/$(KEYWORD)-$(VALUE)"),
+                             Link("URL navigation", "", "", "", PluginName2.FromName("URL (DradaVia)", null)),
+                             Link("Regex", "RE=(?<Keyword>bug)#(?<Value>\\d+)", "", "https://bugs.example/$(VALUE)"));
+            Apply(options);
+
+            const string comment = "// fixes jira-123, see www.example.com/x and bug#7";
+            var markers = Matches(comment);
+            Assert.Equal(3, markers.Length);
+
+            var jira = markers.Single(m => m.LinkIndex() == 0);
+            Assert.Equal("jira-123", jira.GetMarkerText(comment));
+            var ctx = UrlPluginTests.NewContext(jira.GetMarkerText(comment), jira.GetValueText(comment));
+            ctx.KeywordText = jira.GetKeywordText(comment);
+            var expand = (Func<string, string>)typeof(LinkMarker).GetMethod("MarkerSubstitutionFactory", Private).Invoke(null, new object[] { ctx });
+            Assert.Equal("https://jira.example/browse/jira-123", SourceLinkUtil.ExpandMacros(jira.GetOptions().UrlExe, expand));
+
+            var url = markers.Single(m => m.LinkIndex() == 1);
+            var urlOptions = url.GetOptions();
+            Assert.True(urlOptions.GetPluginFlags().HasFlag(PluginFlags.OverrideUrl));
+            Assert.Equal("http://www.example.com/x", urlOptions.GetPluginUrl(UrlPluginTests.NewContext(url.GetMarkerText(comment))));
+
+            Assert.Equal("7", markers.Single(m => m.LinkIndex() == 2).GetValueText(comment));
+        }
+
+        [Fact]
+        public void RegexRules_BadAndValuelessPatternsRefused()
+        {
+            Assert.True(SourceLinkManager.IsValidRegexPattern(@"(?<Keyword>case)\s*(?<Value>\d+)"));
+            Assert.False(SourceLinkManager.IsValidRegexPattern("("));
+            Assert.False(SourceLinkManager.IsValidRegexPattern(@"(?<Keyword>case)\s*(?<xxxxx>\d+)"));
+            Assert.Equal("(", SourceLinkManager.ExtractRegexPattern("re=("));
+            Assert.Null(SourceLinkManager.ExtractRegexPattern("case;bug"));
+
+            var options = new HwOptions { Enabled = true };
+            options.AddLinks(Link("Bad", "RE=(", "", ""), Link("Case", "case;#", ":=", ""));
+            Apply(options);
+            Assert.Null(SourceLinkManager.LinkRegexes[0]);
+            // The simple form: word boundary only before a word keyword, suffix characters or blanks, a number value.
+            var simple = SourceLinkManager.LinkRegexes[1];
+            Assert.Equal("12", simple.Match("// case:= 12").Groups["Value"].Value);
+            Assert.Equal("5", simple.Match("//#5").Groups["Value"].Value);
+            Assert.DoesNotMatch(simple, "// showcase 12");
+        }
+
+        [Fact]
+        public void Plugins_FoundBesideHost_OnePerLink_DuplicateGuidRefused_ExceptionsReported()
+        {
+            var url = PluginName2.FromName("URL (DradaVia)", null);
+            Assert.NotNull(url.Factory);
+            Assert.Contains(PluginName2.GetAll(), p => p.Name == "Jira (Sample Software)");
+
+            var id = Guid.NewGuid();
+            var plugin = PluginInstance.GetPlugin(id, url);
+            Assert.NotNull(plugin);
+            Assert.Same(plugin, PluginInstance.GetPlugin(id, url));
+            Assert.True(PluginInstance.DeletePlugin(id));
+            Assert.False(PluginInstance.DeletePlugin(id));
+
+            var dir = Path.Combine(Path.GetTempPath(), "slp-" + Guid.NewGuid());
+            Directory.CreateDirectory(dir);
+            var slp = Path.Combine(SourceLinkUtil.SourceLinksFolder, "UrlPlugin.slp");
+            File.Copy(slp, Path.Combine(dir, "a.slp"));
+            File.Copy(slp, Path.Combine(dir, "b.slp"));
+            var loaded = PluginName2.LoadFromAssemblies(Directory.GetFiles(dir, "*.slp"), true);
+            Assert.Single(loaded);
+            Assert.Equal("URL (DradaVia)", loaded[0].Name);
+
+            var reported = new List<Exception>();
+            EventHandler<FirstChanceExceptionEventArgs> onException = (s, e) => { if (e.Exception is PluginException) reported.Add(e.Exception); };
+            AppDomain.CurrentDomain.FirstChanceException += onException;
+            try
+            {
+                var faulty = new LinkPlugin("Faulty", PluginFlags.None, LinkPlugin.FactoryKind.ThrowInCreate);
+                Assert.Null(PluginInstance.CreatePluginSafe(faulty, id, true));
+                Assert.Null(PluginInstance.GetFactoryName(new LinkPlugin("Faulty", 0, LinkPlugin.FactoryKind.ThrowInName)));
+            }
+            finally { AppDomain.CurrentDomain.FirstChanceException -= onException; }
+            Assert.Equal(2, reported.Count);
+            Assert.Contains("IPluginFactory.CreatePlugin", reported[0].Message);
+        }
+
+        [Fact]
+        public void Settings_RoundTripThroughRegistryAndSolutionFiles()
+        {
+            var sln = Path.Combine(Path.GetTempPath(), "sln-" + Guid.NewGuid());
+            Directory.CreateDirectory(sln);
+            // A solution is open (what LoadCurrentSolution takes from IVsSolution).
+            typeof(SolutionIdentity).GetField("dirNameOfActiveOrOpeningSln", Private).SetValue(null, sln);
+            typeof(SolutionIdentity).GetField("dbgSolutionFullFilePath", Private).SetValue(null, Path.Combine(sln, "a.sln"));
+            SourceLinkUtil.DeleteSettingsKey(SourceLinkUtil.SourceLinksRegistryPath(), false);
+
+            var user = Link("Jira", "jira", "-", "https://jira.example/browse/$(KEYWORD)-$(VALUE)");
+            var shared = Link("Shared", "case", ":", "https://cases.example/$(VALUE)");
+            shared.Scope = HwLinkOptions.LinkScope.SolutionShared;
+            var options = new HwOptions { Enabled = true, RegexTimeout = 250 };
+            options.AddLinks(user, shared);
+            options.SaveToRegistryAndXML(false);
+
+            var back = HwOptions.SavedInRegistryAndXML;
+            Assert.True(back.Enabled);
+            Assert.Equal(250, back.RegexTimeout);
+            var u = back.FindLinkById(user.Id);
+            Assert.Equal(new[] { "jira", "-", user.UrlExe }, new[] { u.Keywords, u.KeywordSfx, u.UrlExe });
+            Assert.Equal(HwLinkOptions.LinkScope.PrivateUser, u.Scope);
+            var sh = back.FindLinkById(shared.Id);
+            Assert.Equal(HwLinkOptions.LinkScope.SolutionShared, sh.Scope);
+            Assert.Equal(new[] { "Shared", "case", shared.UrlExe }, new[] { sh.Name, sh.Keywords, sh.UrlExe });
+            Assert.True(File.Exists(back.SolutionLinkSettings.GetFileNameById(shared.Id)));
+
+            // Plugin settings of a solution link: PluginUtils asks the host (InstallProxy → HandlePluginRequest).
+            SourceLinkManager.InstallProxy();
+            Apply(back);
+            using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(shared.Id))
+                store["server"] = "https://jira.example";
+            using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(shared.Id))
+                Assert.Equal("https://jira.example", store["server"]);
+            Assert.StartsWith(sln, sh.PluginSettingsFile ?? back.SolutionLinkSettings.GetCustomDir());
+
+            // A removed solution link leaves the solution files.
+            SourceLinkManager.Options = null;
+            back.RemoveLink(sh);
+            back.SaveToRegistryAndXML(false);
+            Assert.Null(HwOptions.SavedInRegistryAndXML.FindLinkById(shared.Id));
+        }
+    }
+}
