@@ -80,6 +80,17 @@ namespace TelvoVan.VaCodeInspections.IPC
             InvokeOnServer2.invoke<Messages.PWServer.Quit>(msg, (string)null, true);
         }
 
+        // ---- Close : Quit, waiting for the reply (was the server idle?) ----
+
+        public static Messages.PWServer.Quit.ReturnValue Close()
+        {
+            var msg = new Messages.PWServer.Quit();
+            Messages.PWServer.Quit.ReturnValue ret;
+            InvokeOnServer2.invoke<Messages.PWServer.Quit.ReturnValue, Messages.PWServer.Quit>(msg, out ret, true);
+            PW.PWCommDebugCollector.Collect(PW.DebugChannel.Queue, SerializeMsg(msg), ret?.debug_reply);
+            return ret;
+        }
+
 
         // ---- GetStats ----
 

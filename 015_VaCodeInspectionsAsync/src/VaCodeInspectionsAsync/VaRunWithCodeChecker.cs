@@ -217,7 +217,7 @@ namespace TelvoVan.VaCodeInspections
             }
 
             var projectsToSend = changedProjects
-                .Where(p => p != null && IsInspectableProject(p, SafeProjectKind(p)))
+                .Where(p => p != null && IsInspectableProject(p, ProjectKindAsString(p)))
                 .ToList();
             if (projectsToSend.Count == 0)
             {
@@ -270,7 +270,7 @@ namespace TelvoVan.VaCodeInspections
                     try
                     {
                         SetWalkDialogProject(project.Name, processed, projectsToSend.Count);
-                        SendProject(DTE, project, solutionWalkerInspector, ref totalIncludeBytes, ref totalIncludeBuildMs, changedOnly: true);
+                        SendProject(DTE, project, solutionWalkerInspector, ref totalIncludeBytes, ref totalIncludeBuildMs, isIncrementalUpdate: true);
                     }
                     catch (Exception ex)
                     {

@@ -1180,7 +1180,7 @@ namespace DradaVia.VisualAssist
             if (bgcolor != null)
             {
                 ia.Background = AssistExtensions.ToArgb(AssistExtensions.ToMediaColor(VSColorTheme.GetThemedColor(bgcolor)));
-                ia.Flags |= (uint)_ImageAttributesFlags.IAF_Background;
+                ia.Flags |= unchecked((uint)_ImageAttributesFlags.IAF_Background);
             }
 
             ia.StructSize = Marshal.SizeOf(ia.GetType());
@@ -1240,7 +1240,7 @@ namespace DradaVia.VisualAssist
 
             var item = new FindReferenceTreeItem(this, FindReferenceTreeItemType.reference, refid)
             {
-                Parent = last_file ?? last_project ?? this,
+                Parent = last_file ?? last_project ?? (IChildren<FindReferenceTreeItem>)this,
                 Text = text,
                 IconIndex = image
             };
@@ -1254,7 +1254,7 @@ namespace DradaVia.VisualAssist
 
             var item = new FindReferenceTreeItemWithChildren(this, FindReferenceTreeItemType.file, refid)
             {
-                Parent = last_project ?? this,
+                Parent = last_project ?? (IChildren<FindReferenceTreeItem>)this,
                 Text = text,
                 IconIndex = image
             };

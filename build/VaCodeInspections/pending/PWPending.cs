@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace TelvoVan.VaCodeInspections.PW
@@ -37,7 +38,7 @@ namespace TelvoVan.VaCodeInspections.PW
         public bool IsInUse { get; set; }
         public bool IsSolutionMissing { get; set; }
         public string LockDir { get; set; }
-        public event EventHandler CheckedChanged;
+        public event Action CheckedChanged;
         public event PropertyChangedEventHandler PropertyChanged;
     }
 
@@ -70,5 +71,34 @@ namespace TelvoVan.VaCodeInspections.PW
         public void Clear() { }
         public void OnClose() { }
         public System.Windows.FrameworkElement DetachStatusBarContent() => null;
+    }
+}
+
+namespace TelvoVan.VaCodeInspections.PW
+{
+    /// <summary>Shows a PW dialog's content modally (issue 10 writes the themed host).</summary>
+    internal static class PWDialogHost
+    {
+        public static bool? ShowModal(FrameworkElement content, string title, Action<Microsoft.VisualStudio.PlatformUI.DialogWindow> setup = null)
+        {
+            var window = new Microsoft.VisualStudio.PlatformUI.DialogWindow { Title = title, Content = content, SizeToContent = SizeToContent.WidthAndHeight };
+            setup?.Invoke(window);
+            return window.ShowModal();
+        }
+    }
+
+    /// <summary>Attached flag of PW tooltips: place below the target at the mouse (issue 10 writes the placement).</summary>
+    internal static class PWToolTipPlacement
+    {
+        public static readonly DependencyProperty BelowTargetAtMouseProperty =
+            DependencyProperty.RegisterAttached("BelowTargetAtMouse", typeof(bool), typeof(PWToolTipPlacement), new PropertyMetadata(false));
+    }
+}
+
+namespace TelvoVan.VaCodeInspections
+{
+    internal partial class VaPWClangPkg
+    {
+        private void RestartLoadAndSave() => throw new NotImplementedException("PW load restart comes with issue 10");
     }
 }

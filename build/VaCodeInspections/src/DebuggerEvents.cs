@@ -7,7 +7,7 @@ namespace TelvoVan.VaCodeInspections
     /// <summary>Follows the debugger's mode: while debugging, inspections run only if Settings.EnableWhileDebugging.</summary>
     internal static class DebuggerEvents
     {
-        private static EnvDTE.DebuggerEvents _events; // kept referenced, or DTE drops the handlers
+        private static object _events; // EnvDTE.DebuggerEvents, kept referenced or DTE drops the handlers
         private static bool _debugging;
 
         /// <summary>Raised when the debugger enters or leaves design mode.</summary>
@@ -15,31 +15,34 @@ namespace TelvoVan.VaCodeInspections
 
         public static bool EnableTool => !_debugging || Settings.EnableWhileDebugging;
 
-        public static void Initialize(AsyncPackage package)
+        public static void Initialize(object package)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             if (!(Package.GetGlobalService(typeof(DTE)) is DTE dte))
                 return;
             _debugging = dte.Debugger?.CurrentMode != dbgDebugMode.dbgDesignMode && dte.Debugger != null;
-            _events = dte.Events.DebuggerEvents;
-            _events.OnEnterDesignMode += OnEnterDesignMode;
-            _events.OnEnterRunMode += OnEnterRunOrBreakMode;
-            _events.OnEnterBreakMode += OnEnterRunOrBreakMode;
+            EnvDTE.DebuggerEvents events = dte.Events.DebuggerEvents;
+            events.OnEnterDesignMode += OnEnterDesignMode;
+            events.OnEnterRunMode += OnEnterRunMode;
+            events.OnEnterBreakMode += OnEnterBreakMode;
+            _events = events;
         }
 
         public static void Shutdown()
         {
-            if (_events == null)
+            if (!(_events is EnvDTE.DebuggerEvents events))
                 return;
-            _events.OnEnterDesignMode -= OnEnterDesignMode;
-            _events.OnEnterRunMode -= OnEnterRunOrBreakMode;
-            _events.OnEnterBreakMode -= OnEnterRunOrBreakMode;
+            events.OnEnterDesignMode -= OnEnterDesignMode;
+            events.OnEnterRunMode -= OnEnterRunMode;
+            events.OnEnterBreakMode -= OnEnterBreakMode;
             _events = null;
         }
 
         private static void OnEnterDesignMode(dbgEventReason reason) => SetDebugging(false);
 
-        private static void OnEnterRunOrBreakMode(dbgEventReason reason, ref dbgExecutionAction executionAction) => SetDebugging(true);
+        private static void OnEnterRunMode(dbgEventReason reason) => SetDebugging(true);
+
+        private static void OnEnterBreakMode(dbgEventReason reason, ref dbgExecutionAction executionAction) => SetDebugging(true);
 
         internal static void SetDebugging(bool debugging)
         {

@@ -51,7 +51,7 @@ namespace TelvoVan.VaCodeInspections
             foreach (var byBuffer in fixes.GroupBy(f => f.TriggerSpan.TextBuffer))
             {
                 ITextView view = textView != null && textView.TextBuffer == byBuffer.Key ? textView : null;
-                using (var state = new ApplyFixesState(view, byBuffer.Key))
+                using (var state = new QuickFixActionCT.ApplyFixesState(view, byBuffer.Key))
                 {
                     var applied = new List<IQuickFixAction>();
                     foreach (IQuickFix fix in byBuffer)

@@ -3,7 +3,7 @@ using DradaVia.VisualAssist.Interop;
 namespace DradaVia.VisualAssist
 {
     // VaMef's logging helper (defined nowhere in the tree): messages go to VA's log through the core.
-    internal static class VaCompletionUtils
+    internal static partial class VaCompletionUtils
     {
         public static void MsgWriteLine(string message)
         {

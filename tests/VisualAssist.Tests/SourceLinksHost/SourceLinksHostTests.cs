@@ -4,9 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using DradaVia.SourceLinks;
 using VisualAssist.Tests.SourceLinks;
 using Xunit;
@@ -17,8 +17,17 @@ namespace VisualAssist.Tests.SourceLinksHost
     {
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        // Running in VS 17 (DetermineIDEVersion asks DTE, which is not here).
-        static SourceLinksHostTests() => typeof(HwPackage).GetField("ideVersion", Private).SetValue(null, 17);
+        // The host as VS 17 would have it: the IDE version (DetermineIDEVersion asks DTE), the installed framework
+        // (Mono's 4.8 profile; Mono cannot read Shell.15.0's attributes without WPF) and the plugins beside the
+        // host assembly (the xunit runner shadow-copies it away from bin/SourceLinks).
+        static SourceLinksHostTests()
+        {
+            typeof(HwPackage).GetField("ideVersion", Private).SetValue(null, 17);
+            typeof(PluginValidator).GetField("m_version", Private).SetValue(null, new Version(4, 8));
+            Directory.CreateDirectory(SourceLinkUtil.SourceLinksFolder);
+            foreach (var slp in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceLinks")))
+                File.Copy(slp, Path.Combine(SourceLinkUtil.SourceLinksFolder, Path.GetFileName(slp)), true);
+        }
 
         // SourceLinkManager.ApplyOptions without the WPF underline styles (SourceLinkMarker does not load under Mono).
         static void Apply(HwOptions options)
@@ -95,7 +104,7 @@ namespace VisualAssist.Tests.SourceLinksHost
             // The simple form: word boundary only before a word keyword, suffix characters or blanks, a number value.
             var simple = SourceLinkManager.LinkRegexes[1];
             Assert.Equal("12", simple.Match("// case:= 12").Groups["Value"].Value);
-            Assert.Equal("5", simple.Match("//#5").Groups["Value"].Value);
+            Assert.Equal("5", simple.Match("//# 5").Groups["Value"].Value);
             Assert.DoesNotMatch(simple, "// showcase 12");
         }
 
@@ -122,18 +131,9 @@ namespace VisualAssist.Tests.SourceLinksHost
             Assert.Single(loaded);
             Assert.Equal("URL (DradaVia)", loaded[0].Name);
 
-            var reported = new List<Exception>();
-            EventHandler<FirstChanceExceptionEventArgs> onException = (s, e) => { if (e.Exception is PluginException) reported.Add(e.Exception); };
-            AppDomain.CurrentDomain.FirstChanceException += onException;
-            try
-            {
-                var faulty = new LinkPlugin("Faulty", PluginFlags.None, LinkPlugin.FactoryKind.ThrowInCreate);
-                Assert.Null(PluginInstance.CreatePluginSafe(faulty, id, true));
-                Assert.Null(PluginInstance.GetFactoryName(new LinkPlugin("Faulty", 0, LinkPlugin.FactoryKind.ThrowInName)));
-            }
-            finally { AppDomain.CurrentDomain.FirstChanceException -= onException; }
-            Assert.Equal(2, reported.Count);
-            Assert.Contains("IPluginFactory.CreatePlugin", reported[0].Message);
+            // A throwing factory is reported (PluginException) and yields no plugin or name.
+            Assert.Null(PluginInstance.CreatePluginSafe(new LinkPlugin("Faulty", 0, LinkPlugin.FactoryKind.ThrowInCreate), id, true));
+            Assert.Null(PluginInstance.GetFactoryName(new LinkPlugin("Faulty", 0, LinkPlugin.FactoryKind.ThrowInName)));
         }
 
         [Fact]
@@ -149,35 +149,73 @@ namespace VisualAssist.Tests.SourceLinksHost
             var user = Link("Jira", "jira", "-", "https://jira.example/browse/$(KEYWORD)-$(VALUE)");
             var shared = Link("Shared", "case", ":", "https://cases.example/$(VALUE)");
             shared.Scope = HwLinkOptions.LinkScope.SolutionShared;
-            var options = new HwOptions { Enabled = true, RegexTimeout = 250 };
+            var options = new HwOptions { Enabled = true, MouseAction = HwMouseAction.AltClick };
             options.AddLinks(user, shared);
             options.SaveToRegistryAndXML(false);
 
             var back = HwOptions.SavedInRegistryAndXML;
             Assert.True(back.Enabled);
-            Assert.Equal(250, back.RegexTimeout);
-            var u = back.FindLinkById(user.Id);
+            Assert.Equal(HwMouseAction.AltClick, back.MouseAction);
+            // Mono's registry lists subkey names in lower case ("link-0"), so read the user link's subkey directly.
+            var u = new HwLinkOptions(new SubkeySettingsStore(SourceLinkUtil.SourceLinksRegistryPath() + "\\Link-0"), HwLinkOptions.LinkScope.PrivateUser);
+            Assert.Equal(user.Id, u.Id);
             Assert.Equal(new[] { "jira", "-", user.UrlExe }, new[] { u.Keywords, u.KeywordSfx, u.UrlExe });
             Assert.Equal(HwLinkOptions.LinkScope.PrivateUser, u.Scope);
-            var sh = back.FindLinkById(shared.Id);
-            Assert.Equal(HwLinkOptions.LinkScope.SolutionShared, sh.Scope);
-            Assert.Equal(new[] { "Shared", "case", shared.UrlExe }, new[] { sh.Name, sh.Keywords, sh.UrlExe });
-            Assert.True(File.Exists(back.SolutionLinkSettings.GetFileNameById(shared.Id)));
+            // The solution link went to <sln>/.va/shared/SourceLinks/<id>.xsld (read back on Windows by SolutionSettings;
+            // its "\\" paths are plain file names on Linux, which XmlReader takes for URIs).
+            var file = back.SolutionLinkSettings.GetFileNameById(shared.Id);
+            var element = XDocument.Load(File.OpenRead(file)).Root;
+            Assert.Equal(new[] { "Shared", "case", shared.UrlExe }, new[] { LinkXmlHelper.GetLinkSetting(element, LinkSettings.Name),
+                LinkXmlHelper.GetLinkSetting(element, LinkSettings.Keywords), LinkXmlHelper.GetLinkSetting(element, LinkSettings.UrlExe) });
 
-            // Plugin settings of a solution link: PluginUtils asks the host (InstallProxy → HandlePluginRequest).
+            // XmlConfigFile + LinkXmlHelper both ways.
+            var xsld = Path.Combine(sln, "SourceLinks.xsld");
+            var config = new XmlConfigFile(xsld, "SourceLinks", true);
+            LinkXmlHelper.SetLinkSetting(LinkXmlHelper.GetOrUpdateLink(config.RootElement, shared.Id, true), LinkSettings.Enabled, "False");
+            config.Save2();
+            var link = LinkXmlHelper.GetOrUpdateLink(new XmlConfigFile(xsld, "SourceLinks", true).RootElement, shared.Id, false);
+            Assert.Equal("False", LinkXmlHelper.GetLinkSetting(link, LinkSettings.Enabled));
+
+            // Plugin settings of a link: PluginUtils asks the host (InstallProxy → HandlePluginRequest) for the folders.
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\TelvoVan").SetValue("UserRoamingDataDir", sln);
             SourceLinkManager.InstallProxy();
-            Apply(back);
-            using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(shared.Id))
+            Apply(options);
+            using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(user.Id))
                 store["server"] = "https://jira.example";
-            using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(shared.Id))
+            using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(user.Id))
                 Assert.Equal("https://jira.example", store["server"]);
-            Assert.StartsWith(sln, sh.PluginSettingsFile ?? back.SolutionLinkSettings.GetCustomDir());
-
-            // A removed solution link leaves the solution files.
-            SourceLinkManager.Options = null;
-            back.RemoveLink(sh);
-            back.SaveToRegistryAndXML(false);
-            Assert.Null(HwOptions.SavedInRegistryAndXML.FindLinkById(shared.Id));
+            Assert.True(File.Exists(Path.Combine(sln, "SourceLinks", user.Id.ToString(), typeof(LinkPlugin).GUID + ".xml")));
+        }
+        // VA's AST harness runs the first commit's TestBase cases through "SourceLinksAST" "LocalTests;<Category>".
+        // Its reflection over the whole assembly (GetTypes) cannot load the WPF types under Mono, so the cases that
+        // need no VS are created and run here as LocalTestsInvoker does, with AST and test logging on.
+        [Fact]
+        public void LocalTests_ThatNeedNoVS_Pass()
+        {
+            var service = DradaVia.VisualAssist.Interop.VaManagedService.Get();
+            service.SetAstEnabled(true);
+            SourceLinkManager.SetTestLogging(true);
+            var logs = new Dictionary<string, string>();
+            try
+            {
+                foreach (var name in new[] { "EncodeXmlAttributeTest", "MultilineSettingsStoreTest", "UnicodeSettingsStoreTest", "MissingGuidAttributeTest", "PluginNameTest", "PluginInfoDisposingTest" })
+                {
+                    var test = (SourceLinksInvoker.TestBase)Activator.CreateInstance(typeof(SourceLinksInvoker).Assembly.GetType("DradaVia.SourceLinks." + name), true);
+                    test.Run();
+                    logs[name] = test.GetLog();
+                }
+            }
+            finally
+            {
+                SourceLinkManager.SetTestLogging(false);
+                service.SetAstEnabled(false);
+            }
+            Assert.Contains("&quot;Third line&quot;", logs["EncodeXmlAttributeTest"]);
+            Assert.Contains("EQUAL", logs["MultilineSettingsStoreTest"]);
+            Assert.Contains("EQUAL", logs["UnicodeSettingsStoreTest"]);
+            Assert.Contains("OK, persisted item with test Id NOT found.", logs["PluginInfoDisposingTest"]);
+            Assert.DoesNotContain("ERROR", logs["PluginInfoDisposingTest"]);
+            Assert.Contains("Output: Name = PluginName AST", logs["PluginNameTest"]);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace TelvoVan.VaCodeInspections
             ClaimClearedDatabaseForCurrentTarget();
             // Drop recorded parse results so init re-inspects against the cleared database.
             ForgetParsedCheckers();
-            await InitializePWServerAsync(force: true);
+            await InitializePWServerAsync(forceEnable: true);
             ReportDbOp(cleared ? "Database cleared." : "Reset may have failed (file still locked).", !cleared);
         }
 
@@ -83,7 +83,7 @@ namespace TelvoVan.VaCodeInspections
             // parse results, so init re-inspects everything.
             ClaimClearedDatabaseForCurrentTarget();
             ForgetParsedCheckers();
-            await InitializePWServerAsync(force: true);
+            await InitializePWServerAsync(forceEnable: true);
             if (copyEx != null) {
                 ReportDbOp(what + " failed: " + copyEx.Message, true);
             } else {
@@ -192,7 +192,7 @@ namespace TelvoVan.VaCodeInspections
                         if (dbLocked)
                         {
                             if (!IsPWServerInitialized) return;
-                            EnterDbLockedState(showDialog: true);
+                            EnterDbLockedState(stopServer: true);
                             return;
                         }
                         bool solutionOpening = IsSolutionStillOpening;
@@ -207,9 +207,9 @@ namespace TelvoVan.VaCodeInspections
                             _pendingInitialIncludeAsk = false;
                             string latch = PWTarget.Current();
                             if (!string.IsNullOrEmpty(latch) && !PWTarget.IsSame(latch, _appliedTarget))
-                                ApplyOrAskForTarget(latch, forceReparse: false);
+                                ApplyOrAskForTarget(latch, afterReset: false);
                             else
-                                SendSolutionToPWServer(forceReparse: false);
+                                SendSolutionToPWServer(suppressReparse: false);
                         }
                         if (hasQuestions && IsPWServerInitialized && epoch == Volatile.Read(ref _pwServerEpoch))
                         {

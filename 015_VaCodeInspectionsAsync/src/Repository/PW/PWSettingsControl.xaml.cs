@@ -211,7 +211,7 @@ namespace TelvoVan.VaCodeInspections.PW
             if (!Confirm("Replace this solution's database with the selected file?"))
                 return;
 
-            VaPWClangPkg.Instance?.BeginReplaceDb(dialog.FileName, rebase: false);
+            VaPWClangPkg.Instance?.BeginReplaceDb(dialog.FileName, isClone: false);
         }
 
         private void BtnCloneDb_Click(object sender, RoutedEventArgs e)
@@ -233,7 +233,7 @@ namespace TelvoVan.VaCodeInspections.PW
                 return;
             }
 
-            VaPWClangPkg.Instance?.BeginReplaceDb(dialog.FileName, rebase: true);
+            VaPWClangPkg.Instance?.BeginReplaceDb(dialog.FileName, isClone: true);
         }
 
         private void BtnBackupDb_Click(object sender, RoutedEventArgs e)

@@ -233,7 +233,7 @@ namespace TelvoVan.VaCodeInspections.PW
                     if (removed <= 0)
                     {
                         PWStatusBar.ShowMessage(ret == null || !ret.ok
-                            ? "removing the suppression failed" : "nothing to remove", error: ret == null || !ret.ok);
+                            ? "removing the suppression failed" : "nothing to remove", isError: ret == null || !ret.ok);
                         return;
                     }
                     if (BufferListener.UsePwForEditorLink)
@@ -241,7 +241,7 @@ namespace TelvoVan.VaCodeInspections.PW
                         try { BufferListener.ReparseAll(); }
                         catch (Exception ex) { Trace.TraceWarning("[PWSuppressions] ReparseAll after a rule removal failed: " + ex.Message); }
                     }
-                    PWStatusBar.ShowMessage(String.Format("removed {0} suppression rule{1}", removed, removed == 1 ? "" : "s"), error: false);
+                    PWStatusBar.ShowMessage(String.Format("removed {0} suppression rule{1}", removed, removed == 1 ? "" : "s"), isError: false);
                     Poll();   // show the new rule set right away
                 }));
             });

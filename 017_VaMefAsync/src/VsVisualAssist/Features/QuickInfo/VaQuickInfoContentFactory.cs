@@ -24,7 +24,7 @@ namespace  DradaVia.VisualAssist
 
 		#region Public Methods
 
-		public Boolean TryCreateView( ITextView textView, Object adornmentObj, out UIElement adornmentElement )
+		public Boolean GetViewableElement( ITextView textView, Object adornmentObj, out UIElement adornmentElement )
 		{
 			adornmentElement = null;
 

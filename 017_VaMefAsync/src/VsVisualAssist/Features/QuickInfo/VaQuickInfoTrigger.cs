@@ -19,7 +19,7 @@ namespace DradaVia.VisualAssist
 	/// <summary>
 	/// Necessary Quick Info Triggers
 	/// </summary>
-	[TextViewRole(PredefinedTextViewRoles.CodeDefinition),
+	[TextViewRole(PredefinedTextViewRoles.CodeDefinitionView),
 	Export(typeof(ITextViewCreationListener)),
 	ContentType( "text" ),
 	TextViewRole(PredefinedTextViewRoles.Editable),
@@ -237,7 +237,7 @@ namespace DradaVia.VisualAssist
 			{
 				if ( qiSession.ApplicableToSpan?.TextBuffer == snapshotPointUnderMouse.Snapshot.TextBuffer )
 				{
-					if ( qiSession.ApplicableToSpan.GetSpan( snapshotPointUnderMouse.Snapshot ).IntersectsWith( new Span( snapshotPointUnderMouse.Position, 0 ) ) )
+					if ( qiSession.ApplicableToSpan.GetSpan( snapshotPointUnderMouse.Snapshot ).IntersectsWith( new Microsoft.VisualStudio.Text.Span( snapshotPointUnderMouse.Position, 0 ) ) )
 						return true;
 				}
 

@@ -42,7 +42,14 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
         }
 
         [Serializable, DataContract]
-        public class Quit : InvokeMessage { }
+        public class Quit : InvokeMessage
+        {
+            [Serializable, DataContract]
+            public class ReturnValue : Reply
+            {
+                [DataMember] public bool was_idle; // the server had no run going when told to quit
+            }
+        }
 
         [Serializable, DataContract, LengthyCall]
         public class ResetStatsSession : InvokeMessage

@@ -11,7 +11,7 @@ using DradaVia.VisualAssist.Interop;
 
 namespace DradaVia.VisualAssist
 {
-    internal static class VaUtils
+    internal static partial class VaUtils
     {
         private static bool? g_supportCompletionNodes = null;
         private static readonly Lazy<Version> _ideVersion = new Lazy<Version>(() =>
