@@ -3,6 +3,7 @@
 using System;
 using System.Runtime.InteropServices;
 
+// The test/API namespace that five 006 files name in `using VaSourceLinksPluginApi;`.
 namespace VaSourceLinksPluginApi
 {
 }

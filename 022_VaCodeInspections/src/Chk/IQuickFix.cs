@@ -28,7 +28,7 @@ namespace TelvoVan.VaCodeInspections
     {
       Dictionary<string, Func<QuickFixSketch, ITextSnapshot, QuickFixCT>> r = new Dictionary<string, Func<QuickFixSketch, ITextSnapshot, QuickFixCT>>();
 
-      foreach (Type type in System.Reflection.Assembly.GetExecutingAssembly().GetTypes())
+      foreach (Type type in LoadableTypes.Of(System.Reflection.Assembly.GetExecutingAssembly()))
       {
         // ignore classes under development
         if (type.GetCustomAttributes(typeof(InDevelopmentAttribute), false).Length > 0)
@@ -273,7 +273,7 @@ namespace TelvoVan.VaCodeInspections
 
       try
       {
-        foreach (Type type in System.Reflection.Assembly.GetExecutingAssembly().GetTypes())
+        foreach (Type type in LoadableTypes.Of(System.Reflection.Assembly.GetExecutingAssembly()))
         {
           // ignore checkers under development
           if (type.GetCustomAttributes(typeof(InDevelopmentAttribute), false).Length > 0)

@@ -15,7 +15,7 @@ namespace TelvoVan.VaCodeInspections
 
         public static bool EnableTool => !_debugging || Settings.EnableWhileDebugging;
 
-        public static void Initialize(object package)
+        public static void Initialize(AsyncPackage package)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             if (!(Package.GetGlobalService(typeof(DTE)) is DTE dte))

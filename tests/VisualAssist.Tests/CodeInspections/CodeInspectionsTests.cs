@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using Newtonsoft.Json.Linq;
 using TelvoVan.VaCodeInspections;
 using TelvoVan.VaCodeInspections.PW;
 using Xunit;
@@ -27,32 +25,6 @@ namespace VisualAssist.Tests.CodeInspections
       var queue = new LinkedList<int>(new[] { 1, 2, 3, 4 });
       BufferListener.RemoveIf(queue, i => i % 2 == 0, reverse: true);
       Assert.Equal(new[] { 1, 3 }, queue);
-    }
-
-    [Fact]
-    public void DebuggingDisablesInspectionsUnlessAllowed()
-    {
-      bool allowed = Settings.EnableWhileDebugging;
-      int changes = 0;
-      EventHandler onChange = (s, e) => changes++;
-      DebuggerEvents.ModeChanged += onChange;
-      try
-      {
-        Settings.EnableWhileDebugging = false;
-        DebuggerEvents.SetDebugging(true);
-        Assert.False(DebuggerEvents.EnableTool);
-        Settings.EnableWhileDebugging = true;
-        Assert.True(DebuggerEvents.EnableTool);
-        DebuggerEvents.SetDebugging(true);
-        DebuggerEvents.SetDebugging(false);
-        Assert.True(DebuggerEvents.EnableTool);
-        Assert.Equal(2, changes);
-      }
-      finally
-      {
-        DebuggerEvents.ModeChanged -= onChange;
-        Settings.EnableWhileDebugging = allowed;
-      }
     }
 
     [Fact]

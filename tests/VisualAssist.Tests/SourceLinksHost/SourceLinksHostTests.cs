@@ -27,6 +27,7 @@ namespace VisualAssist.Tests.SourceLinksHost
             Directory.CreateDirectory(SourceLinkUtil.SourceLinksFolder);
             foreach (var slp in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceLinks")))
                 File.Copy(slp, Path.Combine(SourceLinkUtil.SourceLinksFolder, Path.GetFileName(slp)), true);
+            SourceLinkManager.InstallProxy();
         }
 
         // SourceLinkManager.ApplyOptions without the WPF underline styles (SourceLinkMarker does not load under Mono).
@@ -177,14 +178,13 @@ namespace VisualAssist.Tests.SourceLinksHost
             Assert.Equal("False", LinkXmlHelper.GetLinkSetting(link, LinkSettings.Enabled));
 
             // Plugin settings of a link: PluginUtils asks the host (InstallProxy → HandlePluginRequest) for the folders.
-            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\TelvoVan").SetValue("UserRoamingDataDir", sln);
-            SourceLinkManager.InstallProxy();
             Apply(options);
             using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(user.Id))
                 store["server"] = "https://jira.example";
             using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(user.Id))
                 Assert.Equal("https://jira.example", store["server"]);
-            Assert.True(File.Exists(Path.Combine(sln, "SourceLinks", user.Id.ToString(), typeof(LinkPlugin).GUID + ".xml")));
+            Assert.True(File.Exists(Path.Combine(SourceLinkManager.GetRoamingDataDir(), user.Id.ToString(), typeof(LinkPlugin).GUID + ".xml")));
+            PluginUtils.DeleteSettingsStore(user.Id);
         }
         // VA's AST harness runs the first commit's TestBase cases through "SourceLinksAST" "LocalTests;<Category>".
         // Its reflection over the whole assembly (GetTypes) cannot load the WPF types under Mono, so the cases that
@@ -198,7 +198,7 @@ namespace VisualAssist.Tests.SourceLinksHost
             var logs = new Dictionary<string, string>();
             try
             {
-                foreach (var name in new[] { "EncodeXmlAttributeTest", "MultilineSettingsStoreTest", "UnicodeSettingsStoreTest", "MissingGuidAttributeTest", "PluginNameTest", "PluginInfoDisposingTest" })
+                foreach (var name in new[] { "LocalTests.EncodeXmlAttributeTest", "LocalTests.MultilineSettingsStoreTest", "LocalTests.UnicodeSettingsStoreTest", "LocalTests.MissingGuidAttributeTest", "PluginNameTest", "PluginInfoDisposingTest" })
                 {
                     var test = (SourceLinksInvoker.TestBase)Activator.CreateInstance(typeof(SourceLinksInvoker).Assembly.GetType("DradaVia.SourceLinks." + name), true);
                     test.Run();
@@ -210,9 +210,9 @@ namespace VisualAssist.Tests.SourceLinksHost
                 SourceLinkManager.SetTestLogging(false);
                 service.SetAstEnabled(false);
             }
-            Assert.Contains("&quot;Third line&quot;", logs["EncodeXmlAttributeTest"]);
-            Assert.Contains("EQUAL", logs["MultilineSettingsStoreTest"]);
-            Assert.Contains("EQUAL", logs["UnicodeSettingsStoreTest"]);
+            Assert.Contains("&quot;Third line&quot;", logs["LocalTests.EncodeXmlAttributeTest"]);
+            Assert.Contains("EQUAL", logs["LocalTests.MultilineSettingsStoreTest"]);
+            Assert.Contains("EQUAL", logs["LocalTests.UnicodeSettingsStoreTest"]);
             Assert.Contains("OK, persisted item with test Id NOT found.", logs["PluginInfoDisposingTest"]);
             Assert.DoesNotContain("ERROR", logs["PluginInfoDisposingTest"]);
             Assert.Contains("Output: Name = PluginName AST", logs["PluginNameTest"]);

@@ -108,7 +108,7 @@ namespace DradaVia.VisualAssist
                                     using (var parser = FileParser_client.Create(mainBuffer_path, opts))
                                     {
                                         var err_msg = default(string);
-                                        var parseresult = parser?.Parse(ParseFlags.expand_macro, modifiedbuffers, ref err_msg, opts?.ProjectDir);
+                                        var parseresult = parser?.Parse(ParseFlags.expand_macro, modifiedbuffers, out err_msg, opts?.ProjectDir);
                                         var debugparseinfo = parseresult?.info;
                                         if (debugparseinfo != null)
                                         {

@@ -208,6 +208,7 @@ namespace VASnippetEditor {
 			snippMan.AddFilter(new SF_Refactoring());
 			snippMan.AddFilter(new SF_Required());
 			snippMan.AddFilter(new SF_Searching());
+			snippMan.AddFilter(new SF_Query());
 
 			kbMan.AddFunc("tools", // Ctrl+I
 				() => {
