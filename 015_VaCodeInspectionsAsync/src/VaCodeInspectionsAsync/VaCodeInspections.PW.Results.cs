@@ -64,7 +64,7 @@ namespace TelvoVan.VaCodeInspections.PW
 
             try
             {
-                var mcs = VaCodeInspectionsPackage.Instance?.GetService(typeof(System.ComponentModel.Design.IMenuCommandService))
+                var mcs = (VaCodeInspectionsPackage.Instance as IServiceProvider)?.GetService(typeof(System.ComponentModel.Design.IMenuCommandService))
                     as Microsoft.VisualStudio.Shell.OleMenuCommandService;
 
                 if (mcs == null)

@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("VisualAssist.Tests")]
+[assembly: InternalsVisibleTo("VaMef")] // EnhancedMacroResolver (017) calls ParseResultsInfo2

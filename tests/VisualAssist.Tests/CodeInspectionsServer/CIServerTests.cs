@@ -80,6 +80,31 @@ namespace VisualAssist.Tests.CodeInspectionsServer
         }
 
         [Fact]
+        public void MacroExpansionParseReturnsThePreprocessedBufferWithComments()
+        {
+            string inst = Suffix("macro");
+            string file = Path.Combine(Path.GetTempPath(), "ci_test_" + inst + ".cpp");
+            File.WriteAllText(file, "int saved;\n");
+            try
+            {
+                ConstructorReply ctor;
+                InvokeOnServer.invoke(new FileParser.Constructor { filePath = file, compilationOptions = new CompilationOptions { CppStd = 17 } }, inst, out ctor, false);
+                // as 017's EnhancedMacroResolver sends it: the lines above the macro, #endif padding, the macro between marks
+                string buffer = "#define SQ(x) ((x)*(x))\n#endif\n// macro to expand: SQ(3)\n//<<<g\nSQ(3)\n//>>>g";
+                FileParser.Parse.ReturnValue parsed;
+                InvokeOnServer.invoke(new FileParser.Parse { instance = ctor.instance, data = new ParseData { flags = ParseFlags.expand_macro,
+                    modified_files = new Dictionary<string, string> { { file, buffer } } } }, inst, out parsed, false);
+                Assert.Contains("// macro to expand: SQ(3)\n//<<<g\n((3)*(3))\n//>>>g", parsed.results.info.debug_stdout);
+                Assert.Contains("#endif without #if", parsed.results.info.debug_stderr);
+            }
+            finally
+            {
+                Client.StopServerInstance(InvokeOnServer.get_instance_name<FileParser.Parse>(inst), true);
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void FormatCodeRunsClangFormat()
         {
             string inst = Suffix("format");

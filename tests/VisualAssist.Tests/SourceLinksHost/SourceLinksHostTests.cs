@@ -186,6 +186,62 @@ namespace VisualAssist.Tests.SourceLinksHost
             Assert.True(File.Exists(Path.Combine(SourceLinkManager.GetRoamingDataDir(), user.Id.ToString(), typeof(LinkPlugin).GUID + ".xml")));
             PluginUtils.DeleteSettingsStore(user.Id);
         }
+        // VA's options dialog asks HwOptionsPage.CreateControl for its content and starts the page (OnPageInitialized:
+        // Init, SetHTMLHelp); the control is shown on a Form (Xvfb), a link added from the Add menu and renamed, and the
+        // page applied (OnPageApply: ctrl.Apply, then ApplyOptions). Mono cannot compile ApplyOptions (its WPF underline
+        // styles), which HwOptions.AddLinks calls for SourceLinkManager.Options: so the page edits other options here.
+        [Fact]
+        public void OptionsPage_ShowsLinks_AddedLinkIsApplied()
+        {
+            SourceLinkManager.Options = new HwOptions();
+            typeof(HwPackage).GetField("solutionLoaded", Private).SetValue(null, true); // the package has started
+            SolutionIdentity.ResetCurrentSolution(); // no solution open
+            var page = new HwOptionsPage();
+            var ctrl = (HwOptionsCtrl)typeof(HwOptionsPage).GetMethod("CreateControl", Private).Invoke(page, null);
+            var options = new HwOptions { Enabled = true };
+            options.AddLinks(Link("Jira", "jira", "-", "https://jira.example/browse/$(KEYWORD)-$(VALUE)"));
+            using (var form = new System.Windows.Forms.Form())
+            {
+                form.Controls.Add(ctrl);
+                form.Show();
+                ctrl.Init(options);
+                ctrl.SetHTMLHelp(page);
+                Assert.Equal("Jira", ctrl.linksList.Items[0].SubItems[2].Text);
+
+                var add = (HwSplitButton)typeof(HwOptionsCtrl).GetField("cmd_Add", Private).GetValue(ctrl);
+                add.PerformClick(); // opens its menu; Mono's PerformClick on an item does not raise ItemClicked, so raise it
+                typeof(System.Windows.Forms.ToolStrip).GetMethod("OnItemClicked", Private)
+                    .Invoke(add.Menu, new object[] { new System.Windows.Forms.ToolStripItemClickedEventArgs(add.Menu.Items[0]) });
+                Assert.Equal(2, options.ValidLinksCount);
+                ((System.Windows.Forms.TextBox)typeof(HwOptionsCtrl).GetField("txt_Name", Private).GetValue(ctrl)).Text = "Bugs";
+                ctrl.Apply();
+                Assert.Equal("Bugs", options.GetLinkAt(1, true).Name);
+                Assert.True(options.IsDirty);
+            }
+        }
+
+        // When VA turns AST on, Service_IsAstEnabledChanged (hooked by the package start's SubscribeVaSettings) registers
+        // the invoker "SourceLinksAST" (after ApplyOptions, which Mono cannot compile: registered here as it does);
+        // VA's harness then sends its commands through VaManagedService.UseInvoker.
+        [Fact]
+        public void Invoker_TakesCommandsThroughVaManagedService()
+        {
+            Assert.Equal("Source Links", ResourceStrings.GetString110()); // the package's VSPackage resources
+            var service = DradaVia.VisualAssist.Interop.VaManagedService.Get();
+            SourceLinkManager.Options = new HwOptions();
+            service.RegisterInvoker("SourceLinksAST", SourceLinksInvoker.GetInstance(true));
+            try
+            {
+                object result = null;
+                Assert.True(service.UseInvoker("SourceLinksAST", "Set", new object[] { "MouseAction", "AltClick" }, ref result));
+                Assert.Equal(HwMouseAction.AltClick, SourceLinkManager.Options.MouseAction);
+            }
+            finally
+            {
+                service.RegisterInvoker("SourceLinksAST", SourceLinksInvoker.GetInstance(false));
+            }
+        }
+
         // VA's AST harness runs the first commit's TestBase cases through "SourceLinksAST" "LocalTests;<Category>".
         // Its reflection over the whole assembly (GetTypes) cannot load the WPF types under Mono, so the cases that
         // need no VS are created and run here as LocalTestsInvoker does, with AST and test logging on.

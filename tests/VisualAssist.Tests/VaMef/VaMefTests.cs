@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.IO;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using DradaVia.VisualAssist;
 using DradaVia.VisualAssist.Classification;
-using Microsoft.VisualStudio.Text;
-using Microsoft.Win32;
-using TelvoVan.VaCodeInspections;
-using TelvoVan.VaCodeInspections.IPC;
 using Xunit;
 
 namespace VisualAssist.Tests.VaMef
@@ -25,7 +18,7 @@ namespace VisualAssist.Tests.VaMef
             var map = new VaCompletionMap<string>(4);
             map.Add("a", "★ alpha(int)");
             map.Add("b", "beta");
-            Assert.True(map.TryGetValue("alpha", out string v, out int i));
+            Assert.True(map.TryGetValue("alpha(long)", out string v, out int i));
             Assert.Equal(("a", 0), (v, i));
             Assert.True(map.TryGetValue("beta", out v, out i));
             Assert.Equal(("b", 1), (v, i));
@@ -57,7 +50,7 @@ namespace VisualAssist.Tests.VaMef
         public void ShaderExtensionsAreNormalisedAndSemanticNamesMatchCase()
         {
             var type = typeof(ShaderContentTypeAssigner).GetNestedType("ShaderExtensionList", BindingFlags.NonPublic);
-            var list = (IEnumerable<string>)Activator.CreateInstance(type, "fx; .HLSLI;;bad|ext ; usf");
+            var list = (IEnumerable<string>)Activator.CreateInstance(type, "fx; .HLSLI;;bad/ext ; usf");
             Assert.Equal(new[] { ".fx", ".hlsli", ".usf" }, list.ToArray());
             Assert.True((bool)type.GetMethod("ContainsExtension").Invoke(list, new object[] { ".FX" }));
             Assert.True((bool)type.GetProperty("IsEmpty").GetValue(Activator.CreateInstance(type, (string)null)));
@@ -86,53 +79,6 @@ namespace VisualAssist.Tests.VaMef
 
             cache.Reset();
             Assert.False(cache.TryGetValue(1, 2, 8, out flags));
-        }
-
-        // an ITextDocument that only knows its path (the resolver and the buffer listener read FilePath)
-        class Doc : RealProxy
-        {
-            readonly string path;
-            public Doc(string path) : base(typeof(ITextDocument)) { this.path = path; }
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                return new ReturnMessage(call.MethodName == "get_FilePath" ? path : null, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
-        [Fact]
-        public void MacroExpansionRoundTripsThroughTheCodeInspectionsServer()
-        {
-            string file = Path.Combine(Path.GetTempPath(), "vamef_macro_" + System.Diagnostics.Process.GetCurrentProcess().Id + ".cpp");
-            File.WriteAllText(file, "int saved;\n");
-            var buffer = new TextModel.TextBuffer("#define SQ(x) ((x)*(x)) // square\nint a = SQ(2);\n");
-            var doc = (ITextDocument)new Doc(file).GetTransparentProxy();
-            buffer.Properties.AddProperty(typeof(ITextDocument), doc);
-            var listener = (BufferListener)Activator.CreateInstance(typeof(BufferListener), true);
-            typeof(BufferListener).GetField("_textBuffer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(listener, buffer);
-            typeof(BufferListener).GetField("_textDoc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(listener, doc);
-            // outside VS there is no project: the resolver falls back to the last compilation context
-            typeof(EnhancedMacroResolver).GetField("m_lastCompilationOptions", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new CompilationOptions { CppStd = 17 });
-            string key = @"Software\TelvoVan\Visual Assist X\VANet" + DradaVia.VisualAssist.Interop.VaManagedService.Get().Settings.IdeVersion;
-            var names = new[] { "EnableEnhancedMacroExpansion", "EnableEnhancedMacroExpansionUseLastContext", "EnableFormatEnhancedMacroExpansion" };
-            using (var k = Registry.CurrentUser.CreateSubKey(key))
-                foreach (var n in names)
-                    k.SetValue(n, 1, RegistryValueKind.DWord);
-            try
-            {
-                var expand = EnhancedMacroResolver.PrepareMacroExpansion("SQ(3)", new SnapshotPoint(buffer.CurrentSnapshot, 40), buffer);
-                Assert.Equal("  ((3) * (3))", expand());
-            }
-            finally
-            {
-                EnhancedMacroResolver.Shutdown();
-                lock (BufferListener.sAllBufferListeners)
-                    BufferListener.sAllBufferListeners.Remove(listener);
-                using (var k = Registry.CurrentUser.CreateSubKey(key))
-                    foreach (var n in names)
-                        k.DeleteValue(n, false);
-                File.Delete(file);
-            }
         }
     }
 }

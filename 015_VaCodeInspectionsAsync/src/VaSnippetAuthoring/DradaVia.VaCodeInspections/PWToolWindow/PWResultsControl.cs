@@ -16,7 +16,7 @@ namespace TelvoVan.VaCodeInspections.PW
 	{
 		private static readonly Dictionary<string, ImageSource> _iconCache = new Dictionary<string, ImageSource>(StringComparer.OrdinalIgnoreCase);
 
-		private static readonly (string title, Func<PWResultsControl, PWFacetFilter> of)[] _facets =
+		private static readonly (string Name, Func<PWResultsControl, PWFacetFilter> Filter)[] _facets =
 		{
 			("Checkers", c => c._filterCheckers),
 			("Projects", c => c._filterProjects),

@@ -571,7 +571,7 @@ namespace TelvoVan.VaCodeInspections.PW
 				$"{scopeNote}";
 
 			bool stopAsking;
-			if (!PWConfirmDialog.ShowModal("Apply all quick fixes", text, showNeverAskAgain: true, out stopAsking))
+			if (!PWConfirmDialog.ShowModal("Apply all quick fixes", text, offerDontAsk: true, out stopAsking))
 				return false;
 
 			if (stopAsking)

@@ -254,7 +254,7 @@ namespace TelvoVan.VaCodeInspections.PW {
         string name = QuickFixCatalog.GetLevelConfiguration(lvl)?.FriendlyName;
         if (string.IsNullOrEmpty(name) || _levelRank.ContainsKey(name)) continue;
         _levelRank[name] = i;
-        if (lvl != QuickFixLevel.eQF_NONE)
+        if (lvl != QuickFixLevel.Unevaluated)
           cmbFilterLevel.Items.Add(new ComboBoxItem { Content = name });
       }
       cmbFilterLevel.SelectedIndex = 0;
