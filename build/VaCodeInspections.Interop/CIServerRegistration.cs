@@ -377,7 +377,6 @@ namespace TelvoVan.VaCodeInspections.IPC
                         action.Replacements_new__token = ++last_token;
                         claimable[last_token] = action.Replacements;
                     }
-                    action.Replacements = new List<ReplacementSketch>();
                 }
                 if (action.Replacements.Count > 0 || action.Replacements_new__token > 0)
                     qf.Actions.Add(action);

@@ -4,7 +4,8 @@ using System.Text;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using System.Xml.Serialization;
+using System.Runtime.Serialization;
+using System.Xml;
 
 namespace DradaVia.VaDebuggerTools
 {
@@ -23,16 +24,27 @@ namespace DradaVia.VaDebuggerTools
             timer.Start();
         }
 
+        // DataContract XML, as Config keeps its own data: callers store dictionaries (column widths) too. Text that does not
+        // hold a T (empty, or an older format) gives default(T): Config.RestoreConfig tries two formats in turn.
         internal static string SerializeToXml<T>(T value)
         {
-            var writer = new StringWriter();
-            new XmlSerializer(typeof(T)).Serialize(writer, value);
+            var writer = new StringBuilder();
+            using (var w = XmlWriter.Create(writer, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                new DataContractSerializer(typeof(T)).WriteObject(w, value);
             return writer.ToString();
         }
 
         internal static T DeserializeFromXml<T>(string xml)
         {
-            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
+            try
+            {
+                using (var r = XmlReader.Create(new StringReader(xml)))
+                    return (T)new DataContractSerializer(typeof(T)).ReadObject(r);
+            }
+            catch (Exception)
+            {
+                return default(T);
+            }
         }
 
         internal static bool WriteFileIfChanged(string path, string text, Encoding encoding)

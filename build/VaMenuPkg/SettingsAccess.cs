@@ -2,7 +2,7 @@ using DradaVia.VisualAssist.Interop;
 
 namespace DradaVia.VisualAssist
 {
-    // VA's settings as stored, readable before the native core has attached (VaManagedService.Get() is null till then).
+    // VA's settings as stored in its registry key, readable before the native core has attached (IsAttachedToVA).
     internal sealed class SettingsAccess
     {
         private static readonly SettingsAccess instance = new SettingsAccess();

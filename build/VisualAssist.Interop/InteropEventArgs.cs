@@ -99,8 +99,8 @@ namespace DradaVia.VisualAssist.Interop
             Change = change; TextView = textView;
         }
 
-        public VsChange Change { get; }
-        public ITextView TextView { get; }
+        public VsChange Change { get; set; }
+        public ITextView TextView { get; set; }
         public bool IsDisplayed { get; set; }
     }
 }

@@ -122,6 +122,7 @@ namespace vaIPCnet
     {
         static readonly Dictionary<string, ClientConnection> connections = new Dictionary<string, ClientConnection>();
         static readonly Dictionary<string, List<DateTime>> crashes = new Dictionary<string, List<DateTime>>();
+        static readonly HashSet<string> served = new HashSet<string>();
 
         internal static string PortFile(string server_instance)
         {
@@ -166,6 +167,11 @@ namespace vaIPCnet
 
         static bool LaunchServer(string server_instance)
         {
+            bool crashed;
+            lock (connections) // it served us and did not end by Shutdown/StopServerInstance (they delete the port file)
+                crashed = served.Contains(server_instance) && File.Exists(PortFile(server_instance));
+            if (crashed)
+                ServerCrashed(server_instance);
             DateTime[] times = null;
             lock (crashes)
             {
@@ -194,7 +200,11 @@ namespace vaIPCnet
             for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 30000; Thread.Sleep(50))
             {
                 if (IsServerRunning(server_instance))
+                {
+                    if (times != null) // restarted: null tells the callback to reinitialize the client state
+                        InvokeOnServer.should_restart(server_instance, null);
                     return true;
+                }
                 if (process != null && process.HasExited)
                     return false;
             }
@@ -212,7 +222,10 @@ namespace vaIPCnet
             var ret = new T();
             ret.ClientConnection = new ClientConnection(tcp);
             lock (connections)
+            {
                 connections[server_instance + "|" + connection_instance] = ret.ClientConnection;
+                served.Add(server_instance);
+            }
             return ret;
         }
 

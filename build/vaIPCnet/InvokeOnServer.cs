@@ -76,7 +76,6 @@ namespace vaIPCnet
                         Client.StopConnectionInstance(server_instance, ((PooledConnection)connection).connection_instance);
                         if (!Client.IsServerRunning(server_instance))
                         {
-                            Client.ServerCrashed(server_instance);
                             throw new ServerCrashedIPCException(server_instance + " crashed: " + e.Message);
                         }
                         throw new IPCException(e.Message);

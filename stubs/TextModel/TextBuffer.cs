@@ -26,11 +26,11 @@ namespace TextModel
     public bool EditInProgress { get; internal set; }
 
     public ITextEdit CreateEdit() => new TextEdit(this);
-    public ITextEdit CreateEdit(EditOptions options, int? reiteratedVersionNumber, object editTag) => CreateEdit();
+    public ITextEdit CreateEdit(EditOptions options, int? reiteratedVersionNumber, object editTag) => throw new NotSupportedException();
 
     public ITextSnapshot Insert(int position, string text) { using (var e = CreateEdit()) { e.Insert(position, text); return e.Apply(); } }
-    public ITextSnapshot Delete(Span deleteSpan) { using (var e = CreateEdit()) { e.Delete(deleteSpan); return e.Apply(); } }
-    public ITextSnapshot Replace(Span replaceSpan, string replaceWith) { using (var e = CreateEdit()) { e.Replace(replaceSpan, replaceWith); return e.Apply(); } }
+    public ITextSnapshot Delete(Span deleteSpan) => throw new NotSupportedException();
+    public ITextSnapshot Replace(Span replaceSpan, string replaceWith) => throw new NotSupportedException();
 
     internal ITextSnapshot Commit(TextSnapshot from, List<Tuple<Span, string>> edits)
     {
@@ -77,14 +77,14 @@ namespace TextModel
     public event EventHandler<ContentTypeChangedEventArgs> ContentTypeChanged { add { } remove { } }
 
     public IReadOnlyRegionEdit CreateReadOnlyRegionEdit() => throw new NotSupportedException();
-    public void TakeThreadOwnership() { }
-    public bool CheckEditAccess() => true;
-    public void ChangeContentType(IContentType newContentType, object editTag) => ContentType = newContentType;
-    public bool IsReadOnly(int position) => false;
-    public bool IsReadOnly(int position, bool isEdit) => false;
-    public bool IsReadOnly(Span span) => false;
-    public bool IsReadOnly(Span span, bool isEdit) => false;
-    public NormalizedSpanCollection GetReadOnlyExtents(Span span) => new NormalizedSpanCollection();
+    public void TakeThreadOwnership() => throw new NotSupportedException();
+    public bool CheckEditAccess() => throw new NotSupportedException();
+    public void ChangeContentType(IContentType newContentType, object editTag) => throw new NotSupportedException();
+    public bool IsReadOnly(int position) => throw new NotSupportedException();
+    public bool IsReadOnly(int position, bool isEdit) => throw new NotSupportedException();
+    public bool IsReadOnly(Span span) => throw new NotSupportedException();
+    public bool IsReadOnly(Span span, bool isEdit) => throw new NotSupportedException();
+    public NormalizedSpanCollection GetReadOnlyExtents(Span span) => throw new NotSupportedException();
   }
 
   public class TextSnapshot : ITextSnapshot
@@ -98,17 +98,16 @@ namespace TextModel
     public ITextBuffer TextBuffer => buffer;
     public IContentType ContentType => buffer.ContentType;
     public int Length => text.Length;
-    public char this[int position] => text[position];
+    public char this[int position] => throw new NotSupportedException();
     public string GetText() => text;
     public string GetText(int startIndex, int length) => text.Substring(startIndex, length);
     public string GetText(Span span) => GetText(span.Start, span.Length);
-    public char[] ToCharArray(int startIndex, int length) => text.ToCharArray(startIndex, length);
-    public void CopyTo(int sourceIndex, char[] destination, int destinationIndex, int count) => text.CopyTo(sourceIndex, destination, destinationIndex, count);
-    public override string ToString() => text;
+    public char[] ToCharArray(int startIndex, int length) => throw new NotSupportedException();
+    public void CopyTo(int sourceIndex, char[] destination, int destinationIndex, int count) => throw new NotSupportedException();
 
     public ITrackingSpan CreateTrackingSpan(int start, int length, SpanTrackingMode trackingMode) => CreateTrackingSpan(new Span(start, length), trackingMode);
-    public ITrackingSpan CreateTrackingSpan(int start, int length, SpanTrackingMode trackingMode, TrackingFidelityMode trackingFidelity) => CreateTrackingSpan(new Span(start, length), trackingMode);
-    public ITrackingSpan CreateTrackingSpan(Span span, SpanTrackingMode trackingMode, TrackingFidelityMode trackingFidelity) => CreateTrackingSpan(span, trackingMode);
+    public ITrackingSpan CreateTrackingSpan(int start, int length, SpanTrackingMode trackingMode, TrackingFidelityMode trackingFidelity) => throw new NotSupportedException();
+    public ITrackingSpan CreateTrackingSpan(Span span, SpanTrackingMode trackingMode, TrackingFidelityMode trackingFidelity) => throw new NotSupportedException();
     public ITrackingSpan CreateTrackingSpan(Span span, SpanTrackingMode trackingMode)
     {
       if (span.End > Length) throw new ArgumentOutOfRangeException(nameof(span));
@@ -126,7 +125,7 @@ namespace TextModel
       return starts = s;
     }
     public int LineCount => LineStarts().Count;
-    public IEnumerable<ITextSnapshotLine> Lines => Enumerable.Range(0, LineCount).Select(GetLineFromLineNumber);
+    public IEnumerable<ITextSnapshotLine> Lines => throw new NotSupportedException();
     public int GetLineNumberFromPosition(int position)
     {
       if (position < 0 || position > Length) throw new ArgumentOutOfRangeException(nameof(position));
@@ -134,19 +133,13 @@ namespace TextModel
       return i >= 0 ? i : ~i - 1;
     }
     public ITextSnapshotLine GetLineFromPosition(int position) => GetLineFromLineNumber(GetLineNumberFromPosition(position));
-    public ITextSnapshotLine GetLineFromLineNumber(int lineNumber)
-    {
-      var s = LineStarts();
-      int start = s[lineNumber], endInc = lineNumber + 1 < s.Count ? s[lineNumber + 1] : Length, end = endInc;
-      while (end > start && (text[end - 1] == '\n' || text[end - 1] == '\r')) end--;
-      return new TextSnapshotLine(this, lineNumber, start, end, endInc);
-    }
+    public ITextSnapshotLine GetLineFromLineNumber(int lineNumber) => new TextSnapshotLine(this, lineNumber, LineStarts()[lineNumber]);
 
     public ITextVersion Version => throw new NotSupportedException();
     public ITrackingPoint CreateTrackingPoint(int position, PointTrackingMode trackingMode) => throw new NotSupportedException();
     public ITrackingPoint CreateTrackingPoint(int position, PointTrackingMode trackingMode, TrackingFidelityMode trackingFidelity) => throw new NotSupportedException();
-    public void Write(System.IO.TextWriter writer, Span span) => writer.Write(GetText(span));
-    public void Write(System.IO.TextWriter writer) => writer.Write(text);
+    public void Write(System.IO.TextWriter writer, Span span) => throw new NotSupportedException();
+    public void Write(System.IO.TextWriter writer) => throw new NotSupportedException();
 
     internal int Map(int position, TextSnapshot to, bool positive)
     {
@@ -158,22 +151,22 @@ namespace TextModel
   public class TextSnapshotLine : ITextSnapshotLine
   {
     readonly TextSnapshot snapshot;
-    readonly int start, end, endInc;
-    internal TextSnapshotLine(TextSnapshot snapshot, int number, int start, int end, int endInc) { this.snapshot = snapshot; LineNumber = number; this.start = start; this.end = end; this.endInc = endInc; }
+    readonly int start;
+    internal TextSnapshotLine(TextSnapshot snapshot, int number, int start) { this.snapshot = snapshot; LineNumber = number; this.start = start; }
 
-    public ITextSnapshot Snapshot => snapshot;
+    public ITextSnapshot Snapshot => throw new NotSupportedException();
     public int LineNumber { get; }
     public SnapshotPoint Start => new SnapshotPoint(snapshot, start);
-    public SnapshotPoint End => new SnapshotPoint(snapshot, end);
-    public SnapshotPoint EndIncludingLineBreak => new SnapshotPoint(snapshot, endInc);
-    public SnapshotSpan Extent => new SnapshotSpan(snapshot, start, end - start);
-    public SnapshotSpan ExtentIncludingLineBreak => new SnapshotSpan(snapshot, start, endInc - start);
-    public int Length => end - start;
-    public int LengthIncludingLineBreak => endInc - start;
-    public int LineBreakLength => endInc - end;
-    public string GetText() => snapshot.GetText(start, end - start);
-    public string GetTextIncludingLineBreak() => snapshot.GetText(start, endInc - start);
-    public string GetLineBreakText() => snapshot.GetText(end, endInc - end);
+    public SnapshotPoint End => throw new NotSupportedException();
+    public SnapshotPoint EndIncludingLineBreak => throw new NotSupportedException();
+    public SnapshotSpan Extent => throw new NotSupportedException();
+    public SnapshotSpan ExtentIncludingLineBreak => throw new NotSupportedException();
+    public int Length => throw new NotSupportedException();
+    public int LengthIncludingLineBreak => throw new NotSupportedException();
+    public int LineBreakLength => throw new NotSupportedException();
+    public string GetText() => throw new NotSupportedException();
+    public string GetTextIncludingLineBreak() => throw new NotSupportedException();
+    public string GetLineBreakText() => throw new NotSupportedException();
   }
 
   public class TrackingSpan : ITrackingSpan
@@ -182,9 +175,9 @@ namespace TextModel
     readonly Span span;
     internal TrackingSpan(TextSnapshot origin, Span span, SpanTrackingMode mode) { this.origin = origin; this.span = span; TrackingMode = mode; }
 
-    public ITextBuffer TextBuffer => origin.TextBuffer;
+    public ITextBuffer TextBuffer => throw new NotSupportedException();
     public SpanTrackingMode TrackingMode { get; }
-    public TrackingFidelityMode TrackingFidelity => TrackingFidelityMode.Forward;
+    public TrackingFidelityMode TrackingFidelity => throw new NotSupportedException();
 
     public SnapshotSpan GetSpan(ITextSnapshot snapshot)
     {
@@ -212,9 +205,9 @@ namespace TextModel
     }
 
     public ITextSnapshot Snapshot { get; }
-    public bool Canceled { get; private set; }
-    public bool HasEffectiveChanges => edits.Any(e => e.Item1.Length > 0 || e.Item2.Length > 0);
-    public bool HasFailedChanges => false;
+    public bool Canceled => throw new NotSupportedException();
+    public bool HasEffectiveChanges => throw new NotSupportedException();
+    public bool HasFailedChanges => throw new NotSupportedException();
 
     public bool Replace(Span replaceSpan, string replaceWith)
     {
@@ -223,11 +216,11 @@ namespace TextModel
       edits.Add(Tuple.Create(replaceSpan, replaceWith ?? ""));
       return true;
     }
-    public bool Replace(int startPosition, int charsToReplace, string replaceWith) => Replace(new Span(startPosition, charsToReplace), replaceWith);
+    public bool Replace(int startPosition, int charsToReplace, string replaceWith) => throw new NotSupportedException();
     public bool Insert(int position, string text) => Replace(new Span(position, 0), text);
-    public bool Insert(int position, char[] characterBuffer, int startIndex, int length) => Insert(position, new string(characterBuffer, startIndex, length));
-    public bool Delete(Span deleteSpan) => Replace(deleteSpan, "");
-    public bool Delete(int startPosition, int charsToDelete) => Delete(new Span(startPosition, charsToDelete));
+    public bool Insert(int position, char[] characterBuffer, int startIndex, int length) => throw new NotSupportedException();
+    public bool Delete(Span deleteSpan) => throw new NotSupportedException();
+    public bool Delete(int startPosition, int charsToDelete) => throw new NotSupportedException();
 
     public ITextSnapshot Apply()
     {
@@ -235,7 +228,7 @@ namespace TextModel
       done = true; buffer.EditInProgress = false;
       return buffer.Commit((TextSnapshot)Snapshot, edits);
     }
-    public void Cancel() { if (!done) { done = true; Canceled = true; buffer.EditInProgress = false; } }
+    public void Cancel() { if (!done) { done = true; buffer.EditInProgress = false; } }
     public void Dispose() => Cancel();
   }
 
@@ -243,8 +236,8 @@ namespace TextModel
   {
     public ContentType(string typeName) { TypeName = typeName; }
     public string TypeName { get; }
-    public string DisplayName => TypeName;
+    public string DisplayName => throw new NotSupportedException();
     public bool IsOfType(string type) => string.Equals(type, TypeName, StringComparison.OrdinalIgnoreCase);
-    public IEnumerable<IContentType> BaseTypes => Enumerable.Empty<IContentType>();
+    public IEnumerable<IContentType> BaseTypes => throw new NotSupportedException();
   }
 }

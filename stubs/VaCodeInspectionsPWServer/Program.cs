@@ -168,6 +168,7 @@ namespace TelvoVan.VaCodeInspections.PWServerStandIn
         public static Reply Quit(PWServer.Quit m)
         {
             Log("Info", "Quit");
+            Close(); // frees the lock before vaIPCnet drops the port file, so the client's lock probe never sees a quitting server
             Server.RequestStop();
             return new PWServer.Quit.ReturnValue { was_idle = true }; // no task ever runs here
         }

@@ -2,28 +2,28 @@ using Microsoft.VisualStudio.Text;
 
 namespace DradaVia.VisualAssist.Classification
 {
-    // The matcher behind ClassificationProviderBase.GetMatchText (its members carry obfuscated names): finds the first
-    // symbol (the last when fromEnd) in text, from start, at most maxLength characters long.
+    // The matcher behind ClassificationProviderBase.GetMatchText (its members carry obfuscated names): the first word
+    // of text from start, at most maxLength characters long; with directive, the word after a leading '#' ("if",
+    // "elif", "else" ... of a preprocessor line), none when the line is no directive.
     internal sealed class PatternMatcher
     {
-        internal bool g(string text, out Span span, bool fromEnd, int start, int maxLength)
+        internal bool g(string text, out Span span, bool directive, int start, int maxLength)
         {
             span = new Span();
-            if (string.IsNullOrEmpty(text) || start < 0 || start >= text.Length)
-                return false;
-            int i = fromEnd ? text.Length - 1 : start, step = fromEnd ? -1 : 1;
-            while (i >= start && i < text.Length && !IsSym(text[i]))
-                i += step;
-            if (i < start || i >= text.Length)
-                return false;
+            int i = start;
+            while (i < text.Length && char.IsWhiteSpace(text[i]))
+                i++;
+            if (directive)
+            {
+                if (i >= text.Length || text[i] != '#')
+                    return false;
+                for (i++; i < text.Length && (text[i] == ' ' || text[i] == '\t'); i++) { }
+            }
             int end = i;
-            while (i + step >= start && i + step < text.Length && IsSym(text[i + step]))
-                i += step;
-            int first = fromEnd ? i : end, last = fromEnd ? end : i;
-            span = new Span(first, System.Math.Min(last - first + 1, maxLength));
-            return true;
+            while (end < text.Length && end - i < maxLength && (char.IsLetterOrDigit(text[end]) || text[end] == '_'))
+                end++;
+            span = Span.FromBounds(i, end);
+            return end > i;
         }
-
-        private static bool IsSym(char c) => char.IsLetterOrDigit(c) || c == '_';
     }
 }

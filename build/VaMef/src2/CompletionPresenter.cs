@@ -44,14 +44,24 @@ namespace DradaVia.VisualAssist.LanlaRia
     {
         internal partial class ProposalMonitor
         {
-            // The displayed inline suggestion changed: keep it and tell the core whether one is shown.
+            // The displayed inline suggestion changed: keep it and tell the core whether one is shown, and which.
             void OnProposalChanged(object sender, SuggestionChangedEventArgs e)
             {
                 try
                 {
                     m_proposalObject = e.NewValue;
                     if (e.IsChanged && VaManagedService.TryGet(out var managedService))
-                        managedService.VsCompletionChanged(new VsDisplayedChangedArgs(VsChange.InlineSuggestion, m_textView) { IsDisplayed = m_proposalObject != null });
+                    {
+                        var args = new VsInlineSuggestionChangedArgs { Change = VsChange.InlineSuggestion, TextView = m_textView, IsDisplayed = m_proposalObject != null };
+                        if (m_proposalObject != null && TryGetProposalInfo(m_proposalObject, out var info))
+                        {
+                            args.Selected = info.selectedItem;
+                            args.IsSoftSelection = info.isSoftSelection;
+                            args.Replacement = info.replacementText;
+                            args.Flags = info.flags;
+                        }
+                        managedService.VsCompletionChanged(args);
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -60,6 +60,16 @@ namespace VisualAssist.Tests.CodeInspectionsServer
                 Assert.Equal(buffer.IndexOf('0'), r.pendingSpan.start);
                 Assert.Equal(1, r.pendingSpan.length);
 
+                // a fix of more than 64 replacements is also left to claim by its token (015's equals-default action does)
+                string fields = string.Concat(Enumerable.Range(0, 70).Select(i => " int a" + i + ";"));
+                InvokeOnServer.invoke(new FileParser.Parse { instance = ctor.instance, data = new ParseData {
+                    modified_files = new Dictionary<string, string> { { file, "struct S {" + fields + " S() {} };\n" } }, checker_filter = "-*,cppcoreguidelines-pro-type-member-init" } }, inst, out parsed, false);
+                var large = parsed.results.Fixes.Single().Actions.Single();
+                Assert.Equal(70, large.Replacements.Count);
+                FileParser.ClaimReplacementsNew.ReturnValue claimed;
+                InvokeOnServer.invoke(new FileParser.ClaimReplacementsNew { token = large.Replacements_new__token }, inst, out claimed, false);
+                Assert.Equal(70, claimed.replacements.Count);
+
                 InvokeOnServer.invoke(new FileParser.Enable { instance = ctor.instance, enabled = false }, inst, false);
                 Reply dump;
                 InvokeOnServer.invoke(new FileParser.DumpAll(), inst, out dump, false);
@@ -76,6 +86,32 @@ namespace VisualAssist.Tests.CodeInspectionsServer
             {
                 Client.StopServerInstance(InvokeOnServer.get_instance_name<FileParser.Parse>(inst), true);
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void KilledServerIsRestartedAsTheCallbackSaysAndTheClientIsToldSo()
+        {
+            string inst = Suffix("crash"), name = InvokeOnServer.get_instance_name<SourceManager.Initialize>(inst);
+            var calls = new List<System.DateTime[]>();
+            InvokeOnServer.RegisterServerRestartingCallback(name, history => { calls.Add(history); return true; });
+            try
+            {
+                SourceManager.Initialize.ReturnValue init;
+                InvokeOnServer.invoke(new SourceManager.Initialize(), inst, out init, false);
+                var server = System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(Path.GetTempPath(), "vaIPCnet", name + ".port")).Split(' ')[1]));
+                server.Kill();
+                server.WaitForExit();
+                InvokeOnServer.invoke(new SourceManager.Initialize(), inst, out init, false);
+                Assert.StartsWith("14.", init.version);
+                Assert.Equal(2, calls.Count);
+                Assert.Single(calls[0]);
+                Assert.Null(calls[1]);
+            }
+            finally
+            {
+                InvokeOnServer.UnregisterServerRestartingCallback(name);
+                Client.StopServerInstance(name, true);
             }
         }
 

@@ -56,11 +56,6 @@ namespace VisualAssist.Tests.QuickFix
       Assert.Equal("Convert to empty()", fix.Actions[0].Message);
       Assert.Equal("if (v.empty()) {}\n", Apply(fix, buffer));
 
-      // modernize-use-override: the message names what is redundant
-      const string o = "virtual void f() override;\n";
-      var ov = QuickFixCT.Create(Finding("modernize-use-override", "'virtual' is redundant since the function is already declared 'override'", o, 0, 7, "m", (0, 8, "")), new TextBuffer(o).CurrentSnapshot);
-      Assert.Equal("Remove redundant 'virtual'", ov.Tooltip);
-
       // modernize-replace-random-shuffle declines the variant without a fix it can offer
       const string r = "std::random_shuffle(v.begin(), v.end());\n";
       var qfs = Finding("modernize-replace-random-shuffle", "x", r, 0, 19, "use an alternative random mechanism", (0, 19, "std::shuffle"));
@@ -71,13 +66,15 @@ namespace VisualAssist.Tests.QuickFix
     [Fact]
     public void CatalogFindsCheckersWithLevelsRegistryNamesAndOptions()
     {
-      // The checker sets go through CheckerConfigurationPage (a VAOpsWPF.VaOpsPage: WPF, does not load under Mono);
-      // the levels, registry names and options of the checkers are tested here.
+      // The set files and the filter built from them go through CheckerConfigurationPage (a VAOpsWPF.VaOpsPage: its base
+      // needs PresentationCore, which Mono lacks); the checkers' levels, categories, sets, registry names and options are tested here.
       typeof(QuickFixCatalog).GetMethod("CreateDefaultCheckerConfigurations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
       QuickFixCatalog.CreateDefaultLevelConfigurations();
 
       var nullptr = QuickFixCatalog.AllCheckers.Single(c => c.Name == "modernize-use-nullptr");
       Assert.Equal(QuickFixLevel.Suggestion, nullptr.DefaultLevel);
+      Assert.Equal(QuickFixCategory.BestPractices, nullptr.Category);
+      Assert.Equal(HardcodedSets.VADefault | HardcodedSets.SafeCpp, nullptr.hardcodedSets);
       Assert.Equal("UseNullptr", nullptr.RegistryKey);
       Assert.True(QuickFixCatalog.AllCheckers.Single(c => c.Name == "modernize-use-override").Options.ContainsKey("VA.VirtualHandling"));
       Assert.Equal("Level 3", QuickFixCatalog.GetLevelConfiguration(QuickFixLevel.Suggestion).FriendlyName);

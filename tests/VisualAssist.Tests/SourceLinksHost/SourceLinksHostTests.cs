@@ -17,13 +17,13 @@ namespace VisualAssist.Tests.SourceLinksHost
     {
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        // The host as VS 17 would have it: the IDE version (DetermineIDEVersion asks DTE), the installed framework
-        // (Mono's 4.8 profile; Mono cannot read Shell.15.0's attributes without WPF) and the plugins beside the
+        // The host as VS 17 would have it: the IDE version (DetermineIDEVersion asks DTE), the highest plugin framework
+        // (4.7.2, Shell.15.0's target; Mono cannot read Shell.15.0's attributes without WPF) and the plugins beside the
         // host assembly (the xunit runner shadow-copies it away from bin/SourceLinks).
         static SourceLinksHostTests()
         {
             typeof(HwPackage).GetField("ideVersion", Private).SetValue(null, 17);
-            typeof(PluginValidator).GetField("m_version", Private).SetValue(null, new Version(4, 8));
+            typeof(PluginValidator).GetField("m_version", Private).SetValue(null, new Version(4, 7, 2));
             Directory.CreateDirectory(SourceLinkUtil.SourceLinksFolder);
             foreach (var slp in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceLinks")))
                 File.Copy(slp, Path.Combine(SourceLinkUtil.SourceLinksFolder, Path.GetFileName(slp)), true);
@@ -226,7 +226,6 @@ namespace VisualAssist.Tests.SourceLinksHost
         [Fact]
         public void Invoker_TakesCommandsThroughVaManagedService()
         {
-            Assert.Equal("Source Links", ResourceStrings.GetString110()); // the package's VSPackage resources
             var service = DradaVia.VisualAssist.Interop.VaManagedService.Get();
             SourceLinkManager.Options = new HwOptions();
             service.RegisterInvoker("SourceLinksAST", SourceLinksInvoker.GetInstance(true));

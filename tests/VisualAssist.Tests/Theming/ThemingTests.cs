@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using System.Threading;
@@ -40,6 +41,17 @@ namespace VisualAssist.Tests.Theming
             var colorUtils = Assembly.Load("VaWPFTheming").GetType("VaWPFTheming.ColorUtils");
             var fromRgb = colorUtils.GetMethod("Win32ColorFromRGB");
             Assert.Equal(0x563412u, fromRgb.Invoke(null, new object[] { (byte)0x12, (byte)0x34, (byte)0x56 }));
+        }
+
+        [Fact]
+        public void SafeInsertKeepsTheIndexInsideTheList()
+        {
+            // the snippet editor inserts at a language index that may lie outside its list
+            var items = new List<string> { "b" };
+            items.SafeInsert(-1, "a");
+            items.SafeInsert(5, "d");
+            items.SafeInsert(2, "c");
+            Assert.Equal(new[] { "a", "b", "c", "d" }, items);
         }
     }
 }

@@ -27,6 +27,16 @@ namespace VisualAssist.Tests.VaMef
         }
 
         [Fact]
+        public void OptionsDialogIsOpenedThroughVAOpsWinNetsLoader()
+        {
+            // E_FAIL when VAOpsWinNet.Loader.ShowOptionsDialog is not found; found, it is called (and fails here on
+            // WPF under Mono, or on the missing callbacks of the core). VAOpsWinNet is taken loaded, as the runner's
+            // copies do not lie beside each other.
+            GC.KeepAlive(typeof(VAOpsWinNet.NativeFunctions));
+            Assert.Throws<TargetInvocationException>(() => new VaMefService().OpenWPFOptionsDialog(IntPtr.Zero));
+        }
+
+        [Fact]
         public void MacroQueueRunsWorkInOrderAndDropsPendingWork()
         {
             using (var queue = new EnhancedMacroResolverQueue<string>())

@@ -61,7 +61,7 @@ namespace VAOpsWinNet
                 if (name.StartsWith("VaWPFTheming"))
                 {
                     string dll = (Utils.IdeVersion >= 17 ?
-                        Path.Combine(myDirectory, "VaWPFTheming.17.dll") :
+                        Path.Combine(myDirectory, "VaWPFTheming.dll") :
                         Path.Combine(myDirectory, "VaWPFTheming.dll"));
                     if (File.Exists(dll))
                     {
