@@ -126,11 +126,7 @@ namespace VAOpsWinNet
         /// <summary>True when windows are painted dark (the VS theme, else the system window color).</summary>
         public static bool IsDarkWindowTheme
         {
-            get
-            {
-                var c = System.Windows.SystemColors.WindowColor;
-                return VaWPFTheming.ThemeContext.IsDarkTheme || (c.R * 299 + c.G * 587 + c.B * 114) / 1000 < 128;
-            }
+            get { return VaWPFTheming.ThemeContext.IsDarkTheme || VaWPFTheming.ThemeContext.IsDark(System.Windows.SystemColors.WindowColor); }
         }
     }
 

@@ -66,10 +66,6 @@ namespace VAOpsWinNet.SourceLinks
         public event EventHandler SaveRequest;
         public event EventHandler CancelRequest;
         public event EventHandler DirectoriesClicked;
-
-        public void Save() => SaveRequest?.Invoke(this, EventArgs.Empty);
-        public void Cancel() => CancelRequest?.Invoke(this, EventArgs.Empty);
-        public void ClickDirectories() => DirectoriesClicked?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>One source link as the Source Links page edits it.</summary>
@@ -123,7 +119,5 @@ namespace VAOpsWinNet.SourceLinks
         }
 
         public event EventHandler ConfigureClicked;
-
-        public void Configure() => ConfigureClicked?.Invoke(this, EventArgs.Empty);
     }
 }

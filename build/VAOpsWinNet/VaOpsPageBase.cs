@@ -23,7 +23,6 @@ namespace VAOpsWinNet
         private static readonly List<WeakRef<VaOpsPageBase>> _pages = new List<WeakRef<VaOpsPageBase>>();
 
         protected readonly bool m_forWpfDialog;
-        private readonly Dictionary<string, nint> _values = new Dictionary<string, nint>();
         private readonly List<HtmlHelpItem> _helpItems = new List<HtmlHelpItem>();
         private WinForms.NativeWindow _window, _htmlFrame;
         private INativeWindowHook _hook;
@@ -67,24 +66,17 @@ namespace VAOpsWinNet
         public nint Handle => _window != null ? _window.Handle : 0;
 
         public event EventHandler PageInitialized;
-        public event EventHandler PageActivated;
         public event EventHandler PageDeactivated;
-        public event EventHandler PageApply;
         public event EventHandler PageCleanup;
 
         protected abstract nint CreateContent(nint parent);
 
         protected abstract INativeWindowHook HookContent(nint content);
 
-        /// <summary>Values the host gives the page ("HtmlParent": the window of the help pane below the page).</summary>
+        /// <summary>"HtmlParent": the window of the help pane below the page.</summary>
         public nint GetPageValue(string name)
         {
-            return _values.TryGetValue(name, out var value) ? value : 0;
-        }
-
-        public void SetPageValue(string name, nint value)
-        {
-            _values[name] = value;
+            return name == "HtmlParent" && _htmlFrame != null ? _htmlFrame.Handle : 0;
         }
 
         public void AddHelpItem(HtmlHelpItem item)
@@ -97,11 +89,7 @@ namespace VAOpsWinNet
         public nint CreateWindow(nint parent, int width, int height)
         {
             _window = CreateChild(parent, 0, 0, width, height);
-            if (GetPageValue("HtmlParent") == 0)
-            {
-                _htmlFrame = CreateChild(Handle, 0, height, width, 0);
-                SetPageValue("HtmlParent", _htmlFrame.Handle);
-            }
+            _htmlFrame = CreateChild(Handle, 0, height, width, 0);
             _content = CreateContent(Handle);
             if (_content != 0)
             {
@@ -145,7 +133,6 @@ namespace VAOpsWinNet
 
         public virtual void OnPageActivated(object sender, EventArgs args)
         {
-            PageActivated?.Invoke(this, args);
         }
 
         public virtual void OnPageDeactivated(object sender, EventArgs args)
@@ -155,7 +142,6 @@ namespace VAOpsWinNet
 
         public virtual void OnPageApply(object sender, EventArgs args)
         {
-            PageApply?.Invoke(this, args);
         }
 
         public virtual void OnPageCleanup(object sender, EventArgs args)

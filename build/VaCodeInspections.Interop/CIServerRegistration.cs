@@ -354,10 +354,10 @@ namespace TelvoVan.VaCodeInspections.IPC
                 if (!contents.TryGetValue(file, out text))
                     contents[file] = text = File.ReadAllText(file);
                 byte[] bytes = Encoding.UTF8.GetBytes(text);
-                Func<string, int> pos = off => Encoding.UTF8.GetCharCount(bytes, 0, Math.Min(int.Parse(off), bytes.Length));
+                Func<int, int> pos = off => Encoding.UTF8.GetCharCount(bytes, 0, Math.Min(off, bytes.Length));
 
                 var qf = new QuickFixSketch { CheckName = d["DiagnosticName"].ToString(), Tooltip = msg["Message"].ToString(), Filename = file };
-                int start = pos(msg["FileOffset"].ToString());
+                int start = pos(int.Parse(msg["FileOffset"].ToString()));
                 qf.TriggerLine = text.Take(start).Count(ch => ch == '\n');
                 var action = new QuickFixActionSketch { Message = qf.Tooltip };
                 YamlNode reps;
@@ -366,7 +366,7 @@ namespace TelvoVan.VaCodeInspections.IPC
                     {
                         if (r["FilePath"].ToString() != file)
                             continue;
-                        int s = pos(r["Offset"].ToString()), e = pos((int.Parse(r["Offset"].ToString()) + int.Parse(r["Length"].ToString())).ToString());
+                        int offset = int.Parse(r["Offset"].ToString()), s = pos(offset), e = pos(offset + int.Parse(r["Length"].ToString()));
                         action.Replacements.Add(new ReplacementSketch { pendingSpan = new TrackingSpanData(s, e - s, 0), Text = r["ReplacementText"].ToString() });
                     }
                 qf.pendingTriggerSpan = new TrackingSpanData(start, action.Replacements.Count > 0 && action.Replacements[0].pendingSpan.start == start ? action.Replacements[0].pendingSpan.length : 0, 0);
@@ -378,7 +378,7 @@ namespace TelvoVan.VaCodeInspections.IPC
                         claimable[last_token] = action.Replacements;
                     }
                 }
-                if (action.Replacements.Count > 0 || action.Replacements_new__token > 0)
+                if (action.Replacements.Count > 0)
                     qf.Actions.Add(action);
                 qf.parent = res;
                 res.Fixes.Add(qf);

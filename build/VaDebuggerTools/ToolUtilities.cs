@@ -47,12 +47,10 @@ namespace DradaVia.VaDebuggerTools
             }
         }
 
-        internal static bool WriteFileIfChanged(string path, string text, Encoding encoding)
+        internal static void WriteFileIfChanged(string path, string text, Encoding encoding)
         {
-            if (File.Exists(path) && File.ReadAllText(path, encoding) == text)
-                return false;
-            File.WriteAllText(path, text, encoding);
-            return true;
+            if (!File.Exists(path) || File.ReadAllText(path, encoding) != text)
+                File.WriteAllText(path, text, encoding);
         }
 
         internal static DependencyObject GetParent(DependencyObject element, bool visual, bool logical)

@@ -53,7 +53,9 @@ namespace DradaVia.PdbSymbolServer
                     serialized_key = key;
                 }
                 long start = Math.Min((long)chunk_index * chunk_size, serialized.Length);
-                return serialized.Skip((int)start).Take((int)chunk_size).ToArray();
+                var chunk = new byte[Math.Min(chunk_size, serialized.Length - start)];
+                Array.Copy(serialized, start, chunk, 0, chunk.Length);
+                return chunk;
             }
         }
 
@@ -70,7 +72,7 @@ namespace DradaVia.PdbSymbolServer
             foreach (var module in addresses)
             {
                 Symbols symbols = PdbReader.Load(module.Key.Item1, module.Key.Item2 ?? true, symbols_directories);
-                var table = new SymbolTable { ImagePath = module.Key.Item1, SymbolPath = symbols_directories };
+                var table = new SymbolTable();
                 foreach (Symbol s in symbols.symbols)
                     table.SymbolsByName[s.name] = s;
                 var sorted = symbols.symbols.Where(s => !(s is ImportSymbol)).OrderBy(s => s.address.absolute_address).ToArray();

@@ -99,7 +99,8 @@ namespace DradaVia.SourceLinks
 
 		int DropTarget(DragEventArgs e)
 		{
-			var item = GetItemAt(PointToClient(new Point(e.X, e.Y)).X, PointToClient(new Point(e.X, e.Y)).Y);
+			var at = PointToClient(new Point(e.X, e.Y));
+			var item = GetItemAt(at.X, at.Y);
 			return item != null && e.Data.GetDataPresent(typeof(int)) && (DragDropFilterFunc == null || DragDropFilterFunc(item.Index)) ? item.Index : -1;
 		}
 

@@ -101,10 +101,8 @@ namespace VaWPFTheming
                 {
                     if (Application.Current == null)
                         return new ResourceDictionary(); // the colour keys need an application (EnsureContextInitialized)
-                    var theme = new ResourceDictionary();
-                    theme.MergedDictionaries.Add((ResourceDictionary)Application.LoadComponent(new Uri("/VaWPFTheming;component/Colors.xaml", UriKind.Relative)));
-                    theme.MergedDictionaries.Add((ResourceDictionary)Application.LoadComponent(new Uri("/VaWPFTheming;component/ThemedControls.xaml", UriKind.Relative)));
-                    _theme = theme;
+                    // ThemedControls.xaml merges Colors.xaml
+                    _theme = (ResourceDictionary)Application.LoadComponent(new Uri("/VaWPFTheming;component/ThemedControls.xaml", UriKind.Relative));
                 }
                 return _theme;
             }
@@ -159,7 +157,7 @@ namespace VaWPFTheming
             }
         }
 
-        internal static bool IsDark(Color c) => (c.R * 299 + c.G * 587 + c.B * 114) / 1000 < 128;
+        public static bool IsDark(Color c) => (c.R * 299 + c.G * 587 + c.B * 114) / 1000 < 128;
 
         /// <summary>The first themed window still open, the one whose resources themed code reads.</summary>
         public static Window MainWnd

@@ -80,12 +80,11 @@ namespace DradaVia.VisualAssist.Interop
     {
         public TestEventArgs(string name, bool ending, bool automated)
         {
-            Name = name; IsStarting = !ending; IsAutomated = automated;
+            Name = name; IsStarting = !ending;
         }
 
         public string Name { get; }
         public bool IsStarting { get; }
-        public bool IsAutomated { get; }
     }
 
     public class VsDisplayedChangedArgs : EventArgs

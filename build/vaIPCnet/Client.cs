@@ -26,25 +26,12 @@ namespace vaIPCnet
         public static Action<string[]> main__simulation_2;
     }
 
+    // ConnectionPool's counters (native ipccli64 kept them for its own diagnostics): nothing in managed code reads them.
     internal static class stats
     {
-        static readonly Dictionary<string, long[]> counters = new Dictionary<string, long[]>();
-
-        static long[] get(string server_instance, string connection_name)
-        {
-            long[] c;
-            string key = server_instance + "|" + connection_name;
-            if (!counters.TryGetValue(key, out c))
-                counters[key] = c = new long[4];
-            return c;
-        }
-
-        public static void add_pool_reuse(string server_instance, string connection_name) { lock (counters) get(server_instance, connection_name)[0]++; }
-        public static void add_pool_launch(string server_instance, string connection_name) { lock (counters) get(server_instance, connection_name)[1]++; }
-        public static void update_pool_count(string server_instance, string connection_name, int free, int used)
-        {
-            lock (counters) { var c = get(server_instance, connection_name); c[2] = free; c[3] = used; }
-        }
+        public static void add_pool_reuse(string server_instance, string connection_name) { }
+        public static void add_pool_launch(string server_instance, string connection_name) { }
+        public static void update_pool_count(string server_instance, string connection_name, int free, int used) { }
     }
 
     public class ConnectionHandle

@@ -41,7 +41,6 @@ namespace ICSharpCode.AvalonEdit.Document
 		public int Length { get; }
 		public int EndOffset => Offset + Length;
 		public int DelimiterLength { get; }
-		public int TotalLength => Length + DelimiterLength;
 	}
 
 	public sealed class TextDocument

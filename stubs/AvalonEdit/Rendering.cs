@@ -31,9 +31,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
 	public class VisualLineElementTextRunProperties
 	{
 		public Typeface Typeface { get; private set; }
-		public Brush ForegroundBrush { get; private set; }
 		public void SetTypeface(Typeface typeface) => Typeface = typeface;
-		public void SetForegroundBrush(Brush brush) => ForegroundBrush = brush;
+		public void SetForegroundBrush(Brush brush) { }
 	}
 
 	public class VisualLineElement

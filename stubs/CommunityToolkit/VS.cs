@@ -74,10 +74,8 @@ namespace Microsoft.VisualStudio.TextManager.Interop
         // The editor's view behind a native text view, through the editor adapters of VS's MEF composition.
         public static Microsoft.VisualStudio.Text.Editor.IWpfTextView ToIWpfTextView(this IVsTextView nativeView)
         {
-            if (nativeView == null)
-                return null;
-            var componentModel = Microsoft.VisualStudio.Shell.ServiceProvider.GlobalProvider?.GetService(typeof(Microsoft.VisualStudio.ComponentModelHost.SComponentModel)) as Microsoft.VisualStudio.ComponentModelHost.IComponentModel;
-            return componentModel?.GetService<Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService>()?.GetWpfTextView(nativeView);
+            return nativeView != null && DradaVia.VisualAssist.MEF.VaExportProvider.TryGetService<Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService>(out var adapters)
+                ? adapters.GetWpfTextView(nativeView) : null;
         }
     }
 }

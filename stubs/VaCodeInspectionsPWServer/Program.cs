@@ -1,6 +1,6 @@
 // Stands in for VaCodeInspectionsPWServer.exe, the project-wide inspections server (its engine is not in the tree).
 // It answers every message of the PW contract (022 PWServer.cs, ApiLevel 8) over vaIPCnet's server side, as the CI
-// server does. It runs no analysis: it holds what the client sends (projects, files, buffers, suppressions, settings)
+// server does. It runs no analysis: it holds what the client sends (projects, files, suppressions)
 // in <DataDir>/PWCIdbs[/<DbRootSubDir>]/<solution>_<hash>[/<TargetSubDir>]/pwci.db (JSON), so its results are none.
 using System;
 using System.Collections.Generic;
@@ -79,7 +79,6 @@ namespace TelvoVan.VaCodeInspections.PWServerStandIn
         static long generation = 1;
         static PWQueueRunState runState;
         static readonly HashSet<string> sentThisUpdate = new HashSet<string>();
-        static readonly Dictionary<string, string> buffers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         static readonly List<PWServer.GetLogs.LogEntryDto> log = new List<PWServer.GetLogs.LogEntryDto>();
         static readonly string[] levels = { "Debug", "Info", "Warning", "Error" };
         static DateTime sessionStart = DateTime.Now, totalsSince = DateTime.Now;
@@ -306,12 +305,7 @@ namespace TelvoVan.VaCodeInspections.PWServerStandIn
         public static Reply UpdateBuffers(PWServer.UpdateBuffers m)
         {
             lock (sync)
-            {
-                buffers.Clear();
-                foreach (var b in m.Buffers ?? new List<PWServer.BufferEntry>())
-                    buffers[b.FilePath] = b.Content;
-                Count("BufferUpdate");
-            }
+                Count("BufferUpdate"); // no parse reads unsaved buffers here
             return null;
         }
 
@@ -411,8 +405,10 @@ namespace TelvoVan.VaCodeInspections.PWServerStandIn
             lock (sync)
                 return new PWServer.GetResultFacets.ReturnValue { ok = true, Checkers = new List<PWServer.GetResultFacets.CheckerDto>(),
                     Projects = db.Projects.Select(p => new PWServer.GetResultFacets.ProjectDto { Name = p.Name, Guid = p.Guid }).ToList(),
-                    FilePaths = db.Projects.SelectMany(p => p.Items).Select(i => i.FilePath).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f).ToList() };
+                    FilePaths = AllFiles() };
         }
+
+        static List<string> AllFiles() => db.Projects.SelectMany(p => p.Items).Select(i => i.FilePath).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f).ToList();
 
         static string KeyOf(PWServer.SuppressionDto s) => s.Key ?? s.Scope + "|" + s.Target + "|" + s.Checker;
 
@@ -465,7 +461,7 @@ namespace TelvoVan.VaCodeInspections.PWServerStandIn
             lock (sync)
             {
                 // files are numbered by their place in the sorted list of all project files
-                List<string> files = db.Projects.SelectMany(p => p.Items).Select(i => i.FilePath).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(f => f).ToList();
+                List<string> files = AllFiles();
                 Func<string, string> fileId = f => (files.FindIndex(x => string.Equals(x, f, StringComparison.OrdinalIgnoreCase)) + 1).ToString();
                 IEnumerable<PWServer.BrowseDb.DbRow> rows;
                 switch ((m.Query ?? "").ToLowerInvariant())

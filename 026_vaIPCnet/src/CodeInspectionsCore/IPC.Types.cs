@@ -29,9 +29,9 @@ namespace TelvoVan.VaCodeInspections.IPC
 		ExcludeSystemDirectories = 4,
 		AutoDetectUTF8 = 8,
 		MacroResolver_v1 = 128,
-		NO_HEADERS = OnlyMainFile, DontReportIssuesInHeaderFiles = OnlyMainFile,
-		IS_HEADER = IsHeaderFile, FileIsHeader = IsHeaderFile, ForceParseAsCpp = IsHeaderFile,
-		NO_SYSDIRS = ExcludeSystemDirectories, DETECT_UTF8 = AutoDetectUTF8, AutodetectUtf8 = AutoDetectUTF8,
+		NO_HEADERS = OnlyMainFile,
+		IS_HEADER = IsHeaderFile, FileIsHeader = IsHeaderFile,
+		NO_SYSDIRS = ExcludeSystemDirectories, DETECT_UTF8 = AutoDetectUTF8,
 		CompileCommand = 16, AnyCompileCommand = 32, expand_macro = MacroResolver_v1
 	}
 
@@ -46,8 +46,8 @@ namespace TelvoVan.VaCodeInspections.IPC
 		failed_uninitialized = 102,
 		failed_no_output = 103,
 		failed_preprocessor_only = 104,
-		Success = success, Failure = failed, Failed = failed,
-		ProbablyANSINotUTF8_Error = failed_utf8_settings_mismatch, Warning_UnconventionalCodepage = failed_utf8_settings_mismatch,
-		PreprocessorOnly_Error = failed_preprocessor_only, Disabled_by_late_attach = failed_preprocessor_only
+		Success = success, Failure = failed,
+		ProbablyANSINotUTF8_Error = failed_utf8_settings_mismatch,
+		PreprocessorOnly_Error = failed_preprocessor_only
 	}
 }

@@ -116,8 +116,6 @@ namespace TelvoVan.VaCodeInspections
     /// <summary>The per-file "Code Inspections" page: editor settings and the checker set of the per-file parse.</summary>
     internal class PerFileConfigurationPage : VAOpsWPF.VaOpsPage
     {
-        private PerFileConfigurationControl _control;
-
         public PerFileConfigurationPage(bool forWpfDialog) : base(forWpfDialog)
         {
             CheckerSetItems = new ObservableCollection<string>(CheckerConfigurationPage.GetConfigurationSetNames());
@@ -139,7 +137,7 @@ namespace TelvoVan.VaCodeInspections
         public bool EnableWhileDebugging { get; set; }
         public bool EnableIssuesInHeaders { get; set; }
 
-        protected override UIElement CreateUIElement() => _control = new PerFileConfigurationControl(this);
+        protected override UIElement CreateUIElement() => new PerFileConfigurationControl(this);
 
         public override void OnPageApply(object sender, EventArgs args)
         {

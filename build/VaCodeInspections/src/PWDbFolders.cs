@@ -30,6 +30,7 @@ namespace TelvoVan.VaCodeInspections.PW
             {
                 bool current = SamePath(dir, currentDir);
                 string solutionFile = ReadMarker(dir, SolutionMarkerName);
+                bool inUse = IsHeldByAServer(dir);
                 rows.Add(new PWDbFolderRow(current || SamePath(dir, currentDb))
                 {
                     Dir = dir,
@@ -37,7 +38,7 @@ namespace TelvoVan.VaCodeInspections.PW
                     SizeBytes = SizeOf(dir),
                     IsSolutionMissing = solutionFile == null || !File.Exists(solutionFile),
                     LockDir = dir,
-                    IsInUse = IsHeldByAServer(dir)
+                    IsInUse = inUse
                 });
                 if (!current)
                     continue;
@@ -48,7 +49,7 @@ namespace TelvoVan.VaCodeInspections.PW
                         DisplayName = "    " + (ReadMarker(target, TargetMarkerName) ?? Path.GetFileName(target)),
                         SizeBytes = SizeOf(target),
                         LockDir = dir,
-                        IsInUse = IsHeldByAServer(dir)
+                        IsInUse = inUse
                     });
             }
             return rows;

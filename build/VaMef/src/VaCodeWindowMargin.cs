@@ -8,17 +8,14 @@ namespace DradaVia.VisualAssist.NavBar
     {
         private IWpfTextViewHost host;
 
-        internal int Align { get; }
-
-        private VaCodeWindowMargin(IWpfTextViewHost host, int align)
+        private VaCodeWindowMargin(IWpfTextViewHost host)
         {
             this.host = host;
-            this.Align = align;
         }
 
         internal static VaCodeWindowMargin Create(IWpfTextViewHost host, int align)
         {
-            return align == 0 ? null : new VaCodeWindowMargin(host, align);
+            return align == 0 ? null : new VaCodeWindowMargin(host);
         }
 
         internal void Focus()

@@ -29,10 +29,12 @@ namespace DradaVia.VisualAssist
             if (textView == null || buffer != textView.TextBuffer || editorAdapters == null || !VaManagedService.TryGet(out _))
                 return null;
 
-            var tagger = textView.Properties.GetOrCreateSingletonProperty(() =>
-                new VaErrorTagger(buffer, nativeView => nativeView != null && editorAdapters.GetWpfTextView(nativeView) == textView));
-            textView.Closed += (s, e) => tagger.Dispose();
-            return tagger as ITagger<T>;
+            return textView.Properties.GetOrCreateSingletonProperty(() =>
+            {
+                var tagger = new VaErrorTagger(buffer, nativeView => nativeView != null && editorAdapters.GetWpfTextView(nativeView) == textView);
+                textView.Closed += (s, e) => tagger.Dispose();
+                return tagger;
+            }) as ITagger<T>;
         }
     }
 
@@ -77,7 +79,7 @@ namespace DradaVia.VisualAssist
                 foreach (Marker marker in _markers)
                 {
                     SnapshotSpan span = marker.Span.GetSpan(snapshot);
-                    if (spans.IntersectsWith(new NormalizedSnapshotSpanCollection(span)))
+                    if (spans.IntersectsWith(span))
                         result.Add(new TagSpan<VaErrorTag>(span, marker.Tag));
                 }
             }
