@@ -66,6 +66,10 @@ namespace VAOpsWinNet.SourceLinks
         public event EventHandler SaveRequest;
         public event EventHandler CancelRequest;
         public event EventHandler DirectoriesClicked;
+
+        public void RaiseSaveRequest() => SaveRequest?.Invoke(this, EventArgs.Empty);
+        public void RaiseCancelRequest() => CancelRequest?.Invoke(this, EventArgs.Empty);
+        public void RaiseDirectoriesClicked() => DirectoriesClicked?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>One source link as the Source Links page edits it.</summary>
@@ -119,5 +123,6 @@ namespace VAOpsWinNet.SourceLinks
         }
 
         public event EventHandler ConfigureClicked;
+        public void RaiseConfigureClicked() => ConfigureClicked?.Invoke(this, EventArgs.Empty);
     }
 }

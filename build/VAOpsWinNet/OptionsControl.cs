@@ -111,7 +111,10 @@ namespace VAOpsWinNet
         {
             _odc.ApplyChanges();
             foreach (var ctx in PageContext.Instances)
+            {
                 (ctx.PageContent as CodeInspectionPage)?.Apply();
+                (ctx.PageContent as SourceLinksPage)?.Apply();
+            }
         }
 
         private void Cleanup()

@@ -127,8 +127,7 @@ namespace TelvoVan.VaCodeInspections.IPC
             a.AddRange(Split(o.UserIncludeDirs).Select(d => "-I" + Quote(d)));
             a.AddRange(Split(o.ForcedIncludes).Select(d => "-include " + Quote(d)));
             a.AddRange(Split(o.Defines).Select(d => "-D" + Quote(d)));
-            if (!string.IsNullOrWhiteSpace(o.Flags))
-                a.Add(o.Flags);
+            a.AddRange(Split(o.Flags).Select(Quote));
             return string.Join(" ", a);
         }
 
@@ -254,7 +253,7 @@ namespace TelvoVan.VaCodeInspections.IPC
 
         static ParseResultsSketch ParseFile(Parser parser, ParseData data)
         {
-            var res = new ParseResultsSketch { data = data };
+            var res = new ParseResultsSketch { data = data, vsbuffers = new List<string>() };
             res.info.parse_no = ++parse_no;
             res.info.parse_guid = Guid.NewGuid();
             string work = Path.Combine(tempDir, "VaCodeInspections", res.info.parse_guid.ToString("N"));
@@ -309,7 +308,7 @@ namespace TelvoVan.VaCodeInspections.IPC
                 }
                 res.info.debug_yaml = File.ReadAllText(fixes);
                 ReadFixes(res, contents);
-                res.info.success = res.Fixes.Count > 0 ? SuccessType.success : SuccessType.success_empty;
+                res.info.success = res.Fixes.Count > 0 ? SuccessType.success : rc == 0 ? SuccessType.success_empty : SuccessType.failed_no_output;
             }
             catch (Exception e)
             {
@@ -344,6 +343,7 @@ namespace TelvoVan.VaCodeInspections.IPC
             var diags = ((YamlMappingNode)yaml.Documents[0].RootNode).Children.FirstOrDefault(c => c.Key.ToString() == "Diagnostics").Value as YamlSequenceNode;
             if (diags == null)
                 return;
+            var buffer_ids = new Dictionary<string, int>(); // the client takes each fix's text from vsbuffers[TextBuffer_id]
             foreach (YamlMappingNode d in diags)
             {
                 var msg = (YamlMappingNode)d["DiagnosticMessage"];
@@ -356,7 +356,13 @@ namespace TelvoVan.VaCodeInspections.IPC
                 byte[] bytes = Encoding.UTF8.GetBytes(text);
                 Func<int, int> pos = off => Encoding.UTF8.GetCharCount(bytes, 0, Math.Min(off, bytes.Length));
 
-                var qf = new QuickFixSketch { CheckName = d["DiagnosticName"].ToString(), Tooltip = msg["Message"].ToString(), Filename = file };
+                int buffer_id;
+                if (!buffer_ids.TryGetValue(file, out buffer_id))
+                {
+                    buffer_ids[file] = buffer_id = res.vsbuffers.Count;
+                    res.vsbuffers.Add(text);
+                }
+                var qf = new QuickFixSketch { CheckName = d["DiagnosticName"].ToString(), Tooltip = msg["Message"].ToString(), Filename = file, TextBuffer_id = (uint)buffer_id };
                 int start = pos(int.Parse(msg["FileOffset"].ToString()));
                 qf.TriggerLine = text.Take(start).Count(ch => ch == '\n');
                 var action = new QuickFixActionSketch { Message = qf.Tooltip };

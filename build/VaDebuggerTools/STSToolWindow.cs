@@ -24,6 +24,7 @@ namespace DradaVia.VaDebuggerTools.SpotTheSymbol
 
         protected override void Dispose(bool disposing)
         {
+            (Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(SVsShellDebugger)) as IVsDebugger).UnadviseDebugEventCallback(sts);
             sts = null;
             if (Content is IDisposable)
                 (Content as IDisposable).Dispose();

@@ -7,6 +7,8 @@ using System.IO;
 using System.Text;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
 using DradaVia.VaDebuggerTools.SpotTheSymbol.Controls;
 
 namespace DradaVia.VaDebuggerTools.SpotTheSymbol
@@ -89,6 +91,7 @@ namespace DradaVia.VaDebuggerTools.SpotTheSymbol
 
         internal static void b(STSControl control)
         {
+            (Package.GetGlobalService(typeof(SVsShellDebugger)) as IVsDebugger).AdviseDebugEventCallback(control);
             try
             {
                 var data = ToolUtilities.DeserializeFromXml<Data>(File.ReadAllText(file, Encoding.Unicode));

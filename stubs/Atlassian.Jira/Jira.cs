@@ -40,7 +40,7 @@ namespace Atlassian.Jira
                 request.Headers[HttpRequestHeader.Authorization] = "Basic " + _auth;
             try
             {
-                using (var response = await request.GetResponseAsync())
+                using (var response = await request.GetResponseAsync().ConfigureAwait(false))
                     return Read(response) ?? new Dictionary<string, object>();
             }
             catch (WebException e) when (e.Response is HttpWebResponse r)
@@ -77,7 +77,7 @@ namespace Atlassian.Jira
 
         public async Task<Issue> GetIssueAsync(string issueKey)
         {
-            return new Issue(_jira, await _jira.GetAsync("issue/" + Uri.EscapeDataString(issueKey)));
+            return new Issue(_jira, await _jira.GetAsync("issue/" + Uri.EscapeDataString(issueKey)).ConfigureAwait(false));
         }
     }
 
@@ -115,7 +115,7 @@ namespace Atlassian.Jira
 
         public async Task<IEnumerable<Comment>> GetCommentsAsync()
         {
-            var json = await _jira.GetAsync("issue/" + Uri.EscapeDataString(Key) + "/comment");
+            var json = await _jira.GetAsync("issue/" + Uri.EscapeDataString(Key) + "/comment").ConfigureAwait(false);
             return ((json.Get("comments") as IEnumerable) ?? new object[0]).OfType<Dictionary<string, object>>()
                 .Select(c => new Comment { Body = c.Get("body") as string }).ToList();
         }

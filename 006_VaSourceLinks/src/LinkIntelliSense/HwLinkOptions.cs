@@ -1070,7 +1070,7 @@ namespace DradaVia.SourceLinks
                 Args = string.Empty,
                 Behavior = LinkBehavior.OpenInExtBrowser,
                 ValueType = DataValueType.Number,
-                PluginName = PluginName2.FromName("GitHub (DradaVia)", null),
+                PluginName = PluginName2.FromName("GitHub (Northwind Tools)", null),
                 Enabled = enabled
             };
         }
@@ -1089,7 +1089,7 @@ namespace DradaVia.SourceLinks
                 Args = string.Empty,
                 Behavior = LinkBehavior.OpenInExtBrowser,
                 ValueType = DataValueType.Number,
-                PluginName = PluginName2.FromName("Jira (DradaVia)", null),
+                PluginName = PluginName2.FromName("Jira (Sample Software)", null),
                 Enabled = enabled
             };
         }
@@ -1147,7 +1147,7 @@ namespace DradaVia.SourceLinks
                 Args = string.Empty,
                 Behavior = LinkBehavior.OpenInExtBrowser,
                 ValueType = DataValueType.Number,
-                PluginName = PluginName2.FromName("File Viewer (DradaVia)", null),
+                PluginName = PluginName2.FromName("File Viewer (TelvoVan Software)", null),
                 Enabled = enabled
 
             };
@@ -1221,7 +1221,7 @@ namespace DradaVia.SourceLinks
                     Args = string.Empty,
                     Behavior = LinkBehavior.OpenInExtBrowser,
                     ValueType = DataValueType.Number,
-                    PluginName = PluginName2.FromName("Jira (DradaVia)", null),
+                    PluginName = PluginName2.FromName("Jira (Sample Software)", null),
                     Enabled = true
 
                 },

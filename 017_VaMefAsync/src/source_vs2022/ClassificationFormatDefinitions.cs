@@ -151,7 +151,7 @@ namespace DradaVia.VisualAssist.Classification
 	[Export(typeof(ClassificationTypeDefinition))] [Name("vax_type_var_tt_11l")]
 	internal static ClassificationTypeDefinition VaxTypeVarTt11l = null;
 
-    [Export(typeof(ClassificationTypeDefinition))] [Name("vax_type_macro_enum_tt_11l")]
+    [Export(typeof(ClassificationTypeDefinition))] [Name("vax_type_macro_tt_11l")]
     internal static ClassificationTypeDefinition VaxTypeMacroEnumTt11l = null;
 
     [Export(typeof(ClassificationTypeDefinition))] [Name("vax_type_method_tt_11l")]

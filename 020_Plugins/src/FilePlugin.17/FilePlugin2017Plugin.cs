@@ -295,7 +295,7 @@ namespace FilePlugin
 			// Pieces of Characters not allowed at start of path
 			const string notFirst = ":#";
 
-			return $@"(?:(?<VALUE>(?<=\s|^)(?:[a-zA-Z]:[\\/]|(?<![\\\w]|//)(?:(?<![.])(?:[.]{{0,2}}[\\/])(?:[.][.][\\/])*))\w.+?[.](?:{Item.ORedExtensions}))\b|(?:\b(?:{filePartTypes})\s*[{suffixes}]\s*(?<VALUE>[""](?:[^""\\]|\\.)*[""]|(?:[a-zA-Z]:[\\/])?[^\s{notFirst}*?<>""|;]+(?=;|$|\s|(?<=[.]\w+)[{notFirst}][{uriPathChars}])))))(?:(?<=[.]\w+[""]?)[{notFirst}][{uriPathChars}]+)?";
+			return $@"(?:(?<VALUE>(?<=\s|^)(?:[a-zA-Z]:[\\/]|(?<![\\\w]|//)(?:(?<![.])(?:[.]{{0,2}}[\\/])(?:[.][.][\\/])*))\w.+?[.](?:{Item.ORedExtensions}))\b|(?:\b(?:{filePartTypes})\s*[{suffixes}]\s*(?<VALUE>[""](?:[^""\\]|\\.)*[""]|(?:[a-zA-Z]:[\\/])?[^\s{notFirst}*?<>""|;]+(?=;|$|\s|(?<=[.]\w+)[{notFirst}][{uriPathChars}]))))(?:(?<=[.]\w+[""]?)[{notFirst}][{uriPathChars}]+)?";
 		}
 
 		internal object GetToolTipContent()

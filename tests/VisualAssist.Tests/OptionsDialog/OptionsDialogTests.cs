@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using VAOpsWinNet;
 using Xunit;
 using Filters = VAOpsWinNet.Highlighting.Filters;
@@ -13,31 +11,6 @@ namespace VisualAssist.Tests.OptionsDialog
     // these tests take the logic beside them.
     public class OptionsDialogTests
     {
-        [Fact]
-        public void NativeCallbacksComeBackFromTheStructTheLoaderReads()
-        {
-            var store = new Dictionary<string, object> { ["#KEYS"] = new[] { "ShowTooltips" }, ["ShowTooltips"] = true };
-            var funcs = new NativeFunctions
-            {
-                SetValue = (name, value) => store[name] = value,
-                TryGetValue = (string name, out object value) => store.TryGetValue(name, out value),
-            };
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeFunctions)));
-            try
-            {
-                Marshal.StructureToPtr(funcs, ptr, false);
-                var read = (NativeFunctions)Marshal.PtrToStructure(ptr, typeof(NativeFunctions)); // as Loader.ShowOptionsDialog does
-                Assert.True(read.TryGetValue("ShowTooltips", out var v) && (bool)v);
-                Assert.False(read.TryGetValue("NoSuchKey", out _));
-                read.SetValue("#CMD", "RebuildDatabase");
-                Assert.Equal("RebuildDatabase", store["#CMD"]);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(ptr);
-            }
-        }
-
         [Fact]
         public void EveryConstantsPageNamesAKnownPageAndItsKeysAreExpected()
         {

@@ -74,7 +74,8 @@ namespace VisualAssist.Tests.ProjectItemInspector
         [Fact]
         public void MakefileProjectOptionsComeFromTheVcxprojSanitizedAndCached()
         {
-            var inspector = LoadInspector();
+            var inspector = (IProjectItemInspector2)LoadInspector();
+            inspector.TakeConfigCounters();
             string inc = Path.Combine(_dir, "inc") + ";";
             var o = inspector.GetCompilationOptions(_vcProject, _vcFile, "Debug|x64", false);
             Assert.Equal(inc, o.UserIncludeDirs);
@@ -88,25 +89,16 @@ namespace VisualAssist.Tests.ProjectItemInspector
             // The .vcxproj is read again only after the caches are cleared.
             WriteProject("MK=2");
             Assert.Equal("NM=1;MK=1", inspector.GetCompilationOptions(_vcProject, _vcFile, "Debug|x64", false).Defines);
-            ((IProjectItemInspector2)inspector).ClearProjectOptionsCache();
+            var c = inspector.TakeConfigCounters(); // 3 calls, the last 2 from the cache
+            Assert.Equal(new long[] { 3, 2, 6, 3 }, new[] { c.Calls, c.CacheHits, c.SanitizeCalls, c.SanitizeCacheHits });
+            Assert.Equal(0, inspector.TakeConfigCounters().Calls);
+            inspector.ClearProjectOptionsCache();
             Assert.Equal("NM=1;MK=2", inspector.GetCompilationOptions(_vcProject, _vcFile, "Debug|x64", false).Defines);
 
             var d = inspector.GetDefaultCompilationOptions(Path.Combine(_dir, "b.c"), _project);
             Assert.True(d.CompileAsC);
             Assert.Equal(_dir, d.ProjectDir);
             Assert.Equal("-target;x86_64-pc-windows-msvc19.1.0;", d.Flags);
-        }
-
-        [Fact]
-        public void ConfigCountersCountCallsAndCacheHitsAndReset()
-        {
-            var inspector = (IProjectItemInspector2)LoadInspector();
-            inspector.TakeConfigCounters();
-            inspector.GetCompilationOptions(_vcProject, _vcFile, "Debug|x64", false);
-            inspector.GetCompilationOptions(_vcProject, _vcFile, "Debug|x64", false);
-            var c = inspector.TakeConfigCounters();
-            Assert.Equal(new long[] { 2, 1, 4, 2 }, new[] { c.Calls, c.CacheHits, c.SanitizeCalls, c.SanitizeCacheHits });
-            Assert.Equal(0, inspector.TakeConfigCounters().Calls);
         }
     }
 }

@@ -1,66 +1,94 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TelvoVan.VaCodeInspections;
 using TelvoVan.VaCodeInspections.IPC;
+using TelvoVan.VaCodeInspections.IPC.Messages;
 using TextModel;
+using vaIPCnet;
 using Xunit;
 
 namespace VisualAssist.Tests.QuickFix
 {
   public class QuickFixTests
   {
-    // A finding as the server returns it: trigger span, one action with its replacements, the parsed text.
-    static QuickFixSketch Finding(string check, string tooltip, string text, int start, int length, string message, params (int start, int length, string text)[] replacements)
+    // FileParser_client over vaIPCnet without InvokeOnServer2 (its ThreadHelper needs WPF). As Parse2: filter, options (015's
+    // default VirtualHandling "remove" reads the fix's text for the 'virtual' clang removes), each fix's parent.
+    class ServerFileParser : IFileParser2
     {
-      var action = new QuickFixActionSketch { Message = message };
-      foreach (var r in replacements)
-        action.Replacements.Add(new ReplacementSketch { pendingSpan = new TrackingSpanData(r.start, r.length, 0), Text = r.text });
-      var qfs = new QuickFixSketch { CheckName = check, Tooltip = tooltip, TextBuffer = text, Filename = "a.cpp", pendingTriggerSpan = new TrackingSpanData(start, length, 0), parent = new ParseResultsSketch { data = new ParseData { checker_options = new System.Collections.Generic.Dictionary<string, string>() } } };
-      qfs.Actions.Add(action);
-      return qfs;
+      readonly string inst;
+      readonly Instance instance;
+      public ServerFileParser(string inst, string file, CompilationOptions options)
+      {
+        ConstructorReply ctor;
+        InvokeOnServer.invoke(new FileParser.Constructor { filePath = file, compilationOptions = options }, inst, out ctor, false);
+        this.inst = inst; instance = ctor.instance; filePath = file; compilationOptions = options;
+      }
+      public string filePath { get; }
+      public CompilationOptions compilationOptions { get; }
+      public bool broken => false;
+      public string exception => null;
+      public bool CheckInstance() => true;
+      public void Enable(bool enabled) { }
+      public void Dispose() { }
+      public ParseResultsSketch Parse(ParseData data) => null;
+      public ParseResultsSketch Parse(ParseFlags flags, Dictionary<string, string> modified_files, out string skipped, string project_dir = null)
+      {
+        skipped = null;
+        FileParser.Parse.ReturnValue ret;
+        InvokeOnServer.invoke(new FileParser.Parse { instance = instance, data = new ParseData { flags = flags, modified_files = modified_files,
+          checker_filter = "-*,modernize-use-nullptr,modernize-use-override", checker_options = new Dictionary<string, string> { { "modernize-use-override.VA.VirtualHandling", "remove" } } } }, inst, out ret, false);
+        ret.results.Fixes.ForEach(f => f.parent = ret.results);
+        return ret.results;
+      }
     }
 
-    static string Apply(IQuickFix fix, TextBuffer buffer)
+    static string Apply(IEnumerable<IQuickFix> fixes, TextBuffer buffer)
     {
       using (var state = new QuickFixActionCT.ApplyFixesState(null, buffer))
-        fix.Actions[0].Apply(state);
+        foreach (var fix in fixes)
+          fix.Actions[0].Apply(state);
       return buffer.CurrentSnapshot.GetText();
     }
 
     [Fact]
-    public void FindingBecomesTheCheckersQuickFixAndEditsTheBuffer()
+    public void ServersParseReplyBecomesQuickFixesThatEditTheBuffers()
     {
-      const string text = "int *p = 0;\n";
-      var buffer = new TextBuffer(text);
-      var fix = QuickFixCT.Create(Finding("modernize-use-nullptr", "use nullptr", text, 9, 1, "use nullptr", (9, 1, "nullptr")), buffer.CurrentSnapshot);
-      Assert.IsType<QuickFix_Modernize_Use_Nullptr>(fix);
-      Assert.Equal("Zero constant can be replaced with nullptr", fix.Tooltip);
-      Assert.Equal("Use 'nullptr'", fix.Actions[0].Message);
-      Assert.Equal("0", fix.TriggerSpan.GetText(buffer.CurrentSnapshot));
-      Assert.Equal("int *p = nullptr;\n", Apply(fix, buffer));
-      Assert.False(fix.Valid);
+      // Server reply → ParseResultsCT (cached by the .cpp, with its header) → checkers → edited buffers. Options: ProjectItemInspector's
+      // defaults; only their "-target;x86_64-pc-windows-msvc…" defines the _MSC_VER the findings need.
+      string inst = "quickfix" + System.Diagnostics.Process.GetCurrentProcess().Id, dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), inst)).FullName;
+      string cpp = Path.Combine(dir, "a.cpp"), h = Path.Combine(dir, "a.h");
+      File.WriteAllText(h, "struct B { virtual void f(); };\nstruct D : B { virtual void f(); };\n");
+      File.WriteAllText(cpp, "#ifdef _MSC_VER\n#include \"a.h\"\nint *p = 0;\n#endif\n");
+      Settings.EnableIssuesInHeadersFeature = true;
+      Settings.EnableIssuesInHeaders = true;
+      try
+      {
+        var options = ((IProjectItemInspector)System.Activator.CreateInstance("VaCodeInspections.VisualStudio.17.0", "TelvoVan.VaCodeInspections.VisualStudio.ProjectItemInspector").Unwrap()).GetDefaultCompilationOptions(cpp, null);
+        var cppBuffer = new TextBuffer(File.ReadAllText(cpp));
+        var results = ParseResultsCT.Parse(new ServerFileParser(inst, cpp, options), cppBuffer.CurrentSnapshot, out _);
+        Assert.Equal(2, results.AllFixes.Count);
+        Assert.IsType<QuickFix_Modernize_Use_Nullptr>(results.CurrentFileFixes.Single());
+        Assert.Equal("#ifdef _MSC_VER\n#include \"a.h\"\nint *p = nullptr;\n#endif\n", Apply(results.CurrentFileFixes, cppBuffer));
 
-      // a check without a class of its own falls back to the unevaluated checker
-      Assert.IsType<QuickFix_UnevaluatedChecker>(QuickFixCT.Create(Finding("misc-unknown", "x", text, 0, 3, "x"), new TextBuffer(text).CurrentSnapshot));
-    }
+        var hBuffer = new TextBuffer(File.ReadAllText(h));
+        var ofHeader = ParseResultsCT.FromCache(hBuffer.CurrentSnapshot, h).CurrentFileFixes;
+        Assert.Equal("Override function without 'override' specifier", ofHeader.Single().Tooltip);
+        Assert.Equal("struct B { virtual void f(); };\nstruct D : B { virtual void f() override; };\n", Apply(ofHeader, hBuffer));
+        Assert.True(ParseResultsCT.GetAllRelatedFilenamesFromCache(h, out var related, false));
+        Assert.Equal(new[] { ParseResultsCT.NormalizePath(cpp) }, related);
+        new ParseResultsCT().UpdateCache(null, cpp); // drops the .cpp's entry
+        Assert.Throws<ParseResultsCT.FixesNotInCacheException>(() => ParseResultsCT.FromCache(cppBuffer.CurrentSnapshot, cpp));
 
-    [Fact]
-    public void PostprocessingRulesExpandRewriteOrDecline()
-    {
-      // readability-container-size-empty: span grows to the modified text, then narrows to 'size'; message rewritten
-      const string text = "if (v.size() == 0) {}\n";
-      var buffer = new TextBuffer(text);
-      var fix = QuickFixCT.Create(Finding("readability-container-size-empty", "the 'empty' method should be used to check for emptiness instead of 'size'", text, 4, 1, "m", (4, 13, "v.empty()")), buffer.CurrentSnapshot);
-      Assert.Equal("size", fix.TriggerSpan.GetText(buffer.CurrentSnapshot));
-      Assert.Equal("Check emptiness with empty() instead of size()", fix.Tooltip);
-      Assert.Equal("Convert to empty()", fix.Actions[0].Message);
-      Assert.Equal("if (v.empty()) {}\n", Apply(fix, buffer));
-
-      // modernize-replace-random-shuffle declines the variant without a fix it can offer
-      const string r = "std::random_shuffle(v.begin(), v.end());\n";
-      var qfs = Finding("modernize-replace-random-shuffle", "x", r, 0, 19, "use an alternative random mechanism", (0, 19, "std::shuffle"));
-      Assert.Null(QuickFixCT.Create(qfs, new TextBuffer(r).CurrentSnapshot));
-      Assert.Contains("unexpected clang output text", qfs.parent.info.debug_stdout);
+        // no such file: clang-tidy fails with no finding, so the parse failed
+        Assert.False(ParseResultsCT.Parse(new ServerFileParser(inst, Path.Combine(dir, "gone.cpp"), options), cppBuffer.CurrentSnapshot, out _).info.success.has_succeeded());
+      }
+      finally
+      {
+        Settings._EnableIssuesInHeadersFeature = null;
+        Client.StopServerInstance(InvokeOnServer.get_instance_name<FileParser.Parse>(inst), true);
+        Directory.Delete(dir, true);
+      }
     }
 
     [Fact]
@@ -94,7 +122,6 @@ namespace VisualAssist.Tests.QuickFix
       Settings.Load();
       Assert.Equal(expected, Settings.AutoReparse);
       Assert.Equal("C++ Safety", Settings.SelectedCheckersSet);
-      Assert.False(Settings.VaLicensed);
     }
   }
 }

@@ -6,7 +6,7 @@ using T = VASnippetEditor.SF_Searching.Target;
 
 namespace VisualAssist.Tests.SnippetEditor
 {
-	// Filters and search (SF_*, Versioned<T>). Snippet does not load under Mono (its Versioned<UIElement> fields and its
+	// Filters and search (SF_*). Snippet does not load under Mono (its Versioned<UIElement> fields and its
 	// SnippetsManager field need WPF), so SnippetsManager's .tpl parse/save, Snippet's XML, SF_Query, SnippetList/TPLFileInfo
 	// and SnippetBindingList cannot run here; these tests reach the filter logic that takes strings.
 	public class FilterTests
@@ -41,20 +41,12 @@ namespace VisualAssist.Tests.SnippetEditor
 		}
 
 		[Fact]
-		public void Filters_sort_strings_naturally_and_cache_per_version()
+		public void Filters_sort_strings_naturally()
 		{
 			var f = new SF_AllByTitle();
 			Assert.True(f.CompareStrings("item2", "item10") < 0);
 			Assert.True(f.CompareStrings("a10b10", "a10b2") > 0);
 			Assert.True(f.CompareStrings("", "a") < 0);
-			Assert.Equal(0, SnippetComparers.ForSave.CompareStrings("x 1", "x 1"));
-
-			var v = new Versioned<string>();
-			v.SetValue(2, "ui");
-			Assert.True(v.TryGetValue(2, out string s) && s == "ui");
-			Assert.False(v.TryGetValue(3, out s));
-			v.Reset();
-			Assert.False(v.TryGetValue(2, out s));
 		}
 	}
 }

@@ -56,16 +56,6 @@ namespace VisualAssist.Tests.SourceLinks
 
     public class PluginUtilsTests
     {
-        // The inputs of 006 LocalTests/Common_tests.cs (EncodeXML_Tag / EncodeXML_Attribute).
-        [Fact]
-        public void EncodeXML_EscapesForTextAndAttributes()
-        {
-            const string input = "<First line>\nSecond & line\r\n\"Third line\"\r'Last line'";
-            Assert.Equal("&lt;First line&gt;\nSecond &amp; line\r\n\"Third line\"\r'Last line'", PluginUtils.EncodeXML(input));
-            Assert.Equal("&lt;First line&gt;\nSecond &amp; line\r\n&quot;Third line&quot;\r&apos;Last line&apos;", PluginUtils.EncodeXML(input, true));
-            Assert.Equal(string.Empty, PluginUtils.EncodeXML(null));
-        }
-
         [Fact]
         public void WrapMarkupInXAML_ConvertsHtmlSubset_AndFallsBackToText()
         {

@@ -115,6 +115,13 @@ namespace VisualAssist.Tests.SourceLinksHost
             var url = PluginName2.FromName("URL (DradaVia)", null);
             Assert.NotNull(url.Factory);
             Assert.Contains(PluginName2.GetAll(), p => p.Name == "Jira (Sample Software)");
+            // The default links reach the plugins shipped beside the host (the tree has no FogBugz plugin). Mono cannot list
+            // FilePlugin.slp's types (WPF), so the loader skips it: the File Viewer link is checked against its factory's name.
+            foreach (var link in new[] { "GitHub issue navigation", "Jira issue navigation", "URL navigation" })
+                Assert.NotNull(HwLinkOptions.FindPluginName(link).Factory);
+            var fileSlp = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceLinks", "FilePlugin.slp"));
+            using (var file = (IPluginFactory)Activator.CreateInstance(fileSlp.GetType("FilePlugin.FilePluginFactory"), true))
+                Assert.Equal(file.Name, HwLinkOptions.FindPluginName("File Viewer").Name);
 
             var id = Guid.NewGuid();
             var plugin = PluginInstance.GetPlugin(id, url);

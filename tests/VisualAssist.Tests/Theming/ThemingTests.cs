@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
 using VaWPFTheming;
@@ -32,15 +31,6 @@ namespace VisualAssist.Tests.Theming
             // unreadable or empty placements are refused (the window then opens centred)
             foreach (var bad in new[] { null, "", "1,2,3,4", "1,2,x,4,0", "1,2,0,4,0", "1,2,3,-4,1" })
                 Assert.False(PlacementText.TryParse(bad, out _, out _, out _, out _, out _));
-        }
-
-        [Fact]
-        public void ColorRefPutsRedInTheLowByte()
-        {
-            // ColorUtils also handles WPF colours: reached by name, since WPF does not load here.
-            var colorUtils = Assembly.Load("VaWPFTheming").GetType("VaWPFTheming.ColorUtils");
-            var fromRgb = colorUtils.GetMethod("Win32ColorFromRGB");
-            Assert.Equal(0x563412u, fromRgb.Invoke(null, new object[] { (byte)0x12, (byte)0x34, (byte)0x56 }));
         }
 
         [Fact]

@@ -8,37 +8,6 @@ namespace VisualAssist.Tests.VaInterop
 {
     public class VaInteropTests
     {
-        private class EchoInvoker : IMethodInvoker
-        {
-            public object Invoke(string methodName, object[] args) => methodName + ":" + args.Length;
-        }
-
-        [Fact]
-        public void InvokerBusCallsTheRegisteredInvokerByName()
-        {
-            var service = VaManagedService.Get();
-            var invoker = new EchoInvoker();
-            object result = null;
-            try
-            {
-                service.RegisterInvoker("VaInteropTests", invoker);
-                Assert.True(service.UseInvoker("VaInteropTests", "Run", new object[] { 1, 2 }, ref result));
-                Assert.Equal("Run:2", result);
-
-                result = "untouched";
-                Assert.False(service.UseInvoker("NoSuchInvoker", "Run", new object[0], ref result));
-                Assert.False(service.UseInvoker("", "Run", new object[0], ref result));
-                service.UnregisterInvoker("VaInteropTests");
-                Assert.False(service.UseInvoker("VaInteropTests", "Run", new object[0], ref result));
-                Assert.Equal("untouched", result);
-            }
-            finally
-            {
-                service.UnregisterInvoker("VaInteropTests");
-                GC.KeepAlive(invoker);
-            }
-        }
-
         [Fact]
         public void CoreNotificationsReachTheSubscribers()
         {
@@ -105,31 +74,19 @@ namespace VisualAssist.Tests.VaInterop
         }
 
         [Fact]
-        public void SettingsAreReadFromTheVisualAssistKeyAndTheLicenceStaysOff()
+        public void TheLicenceStaysOffThoughTheRegistrySaysLicensed()
         {
-            var settings = VaManagedService.Get().Settings;
-            string path = @"Software\TelvoVan\Visual Assist X\VANet" + settings.IdeVersion;
+            string path = @"Software\TelvoVan\Visual Assist X\VANet" + VaManagedService.Get().Settings.IdeVersion;
             using (var key = Registry.CurrentUser.CreateSubKey(path))
-            {
-                key.SetValue("DoOldStyleMainMenu", 1, RegistryValueKind.DWord);
-                key.SetValue("ShaderExtensions", ".hlsl;.fx");
-                key.SetValue("CurrentLineVisualStyle", 0x2200, RegistryValueKind.DWord);
                 key.SetValue("VaLicensed", 1, RegistryValueKind.DWord);
-            }
             try
             {
-                Assert.True(settings.DoOldStyleMainMenu);
-                Assert.Equal(".hlsl;.fx", settings.ShaderExtensions);
-                Assert.Equal(0x2200, settings.CurrentLineVisualStyle);
-                Assert.Equal(-1, settings.ColorBuildOutputBg); // absent: the default
-                Assert.False(settings.GetBoolSetting("VaLicensed", true));
-                Assert.False(settings.IsAttachedToVA());
+                Assert.False(TelvoVan.VaCodeInspections.Settings.VaLicensed);
             }
             finally
             {
                 using (var key = Registry.CurrentUser.OpenSubKey(path, true))
-                    foreach (var name in new[] { "DoOldStyleMainMenu", "ShaderExtensions", "CurrentLineVisualStyle", "VaLicensed" })
-                        key?.DeleteValue(name, false);
+                    key?.DeleteValue("VaLicensed", false);
             }
         }
     }

@@ -15,6 +15,7 @@ using DradaVia.VisualAssist.SolutionWorkspace;
 
 namespace DradaVia.VisualAssist
 {
+    [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [Guid("63bbd0d0-98ce-4ad4-b66d-45f1cdf72454")]
     [ComVisible(true)]
 #pragma warning disable VS0001 // set IsAsyncQueryable = true for VS 17+ for faster processing

@@ -394,6 +394,7 @@ namespace VASnippetEditor {
 		private void OK_Cancel_Click(object sender, RoutedEventArgs e) {
 			if (sender == this.btn_Cancel) {
 				ResultButton = MessageBoxResult.Cancel;
+				this.Close();
 				return;
 			}
 			ResultButton = MessageBoxResult.OK;

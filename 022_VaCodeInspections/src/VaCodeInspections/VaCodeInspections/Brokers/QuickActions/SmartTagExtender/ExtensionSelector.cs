@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using JetBrains.Annotations;
 using Microsoft.VisualStudio.Utilities;
 
 namespace TelvoVan.VaCodeInspections.QuickActions {
