@@ -233,6 +233,8 @@ namespace VaWPFTheming
 
                 menuItem.Loaded += OnLoaded;
                 menuItem.Unloaded += OnUnloaded;                
+                if (menuItem.IsLoaded)
+                    OnLoaded(menuItem, null);
             }
 
             private void OnPropertyChanged(object sender, EventArgs e)
@@ -364,6 +366,8 @@ namespace VaWPFTheming
 
                 menuItem.Loaded += OnLoaded;
                 menuItem.Unloaded += OnUnloaded;                
+                if (menuItem.IsLoaded)
+                    OnLoaded(menuItem, null);
             }
 
             private void OnPropertyChanged(object sender, EventArgs e)
@@ -454,6 +458,8 @@ namespace VaWPFTheming
 
                 button.Loaded += OnLoaded;
                 button.Unloaded += OnUnloaded;                
+                if (button.IsLoaded)
+                    OnLoaded(button, null);
             }
 
             private void OnPropertyChanged(object sender, EventArgs e)
@@ -538,12 +544,16 @@ namespace VaWPFTheming
             private readonly MonikerImage monikerImg;
             private readonly WeakReference<DependencyObject> weakBgSrc = new WeakReference<DependencyObject>(null); // background source for theming
             private readonly List<Tuple<DependencyProperty, Type>> props = new List<Tuple<DependencyProperty, Type>>(); // control's properties
+            private readonly WeakReference<Image> weakImage = new WeakReference<Image>(null);
 
             public BasicImageHandler(Image image, MonikerImage moniker)
             {
                 monikerImg = moniker;
+                weakImage.SetTarget(image);
                 image.Loaded += OnLoaded;
                 image.Unloaded += OnUnloaded;
+                if (image.IsLoaded)
+                    OnLoaded(image, null);
             }
 
             private void OnPropertyChanged(object sender, EventArgs e)
@@ -551,7 +561,8 @@ namespace VaWPFTheming
                 // Delay update, since many properties are set most times together, but are not ready when any of them changes...
                 WindowHelp.DelayInvoke(TimeSpan.Zero, null, () =>
                 {
-                    Image img = sender as Image;
+                    Image img;
+                    weakImage.TryGetTarget(out img);
                     if (img != null)
                     {
                         monikerImg.SetDpi(img);
