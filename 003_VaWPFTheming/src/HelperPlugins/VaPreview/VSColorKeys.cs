@@ -95,7 +95,7 @@ namespace VaWPFTheming
 
 		public static object ToolWindowContentEnd => GetObject(SystemColors.ControlDarkColorKey, VsColors.ToolWindowContentTabGradientEndKey);
 
-		public static object ToolWindowButtonActiveGlyphKey => GetObject(SystemColors.ControlTextColorKey, VsColors.ToolWindowContentTabGradientEndKey);
+		public static object ToolWindowButtonActiveGlyphKey => GetObject(SystemColors.ControlTextColorKey, VsColors.ToolWindowButtonActiveGlyphKey);
 
 		public static object ToolWindowButtonDownActiveGlyphKey => GetObject(SystemColors.ControlTextColorKey, VsColors.ToolWindowButtonDownActiveGlyphKey);
 
