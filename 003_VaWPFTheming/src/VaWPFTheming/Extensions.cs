@@ -176,7 +176,7 @@ namespace VaWPFTheming {
             if(!TryScrollToCenterOfView(itemsControl, item)) {
                 // Otherwise wait until everything is loaded, then scroll
                 if(itemsControl is ListBox lb) lb.ScrollIntoView(item);
-                itemsControl.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => {
+                itemsControl.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, (Action)(() => {
                     TryScrollToCenterOfView(itemsControl, item);
                 }));
             }
