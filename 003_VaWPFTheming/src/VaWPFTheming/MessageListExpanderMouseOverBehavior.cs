@@ -107,6 +107,29 @@ namespace VaWPFTheming{
                 c.PreviewMouseLeftButtonDown -= control_PreviewMouseLeftButton;
                 c.PreviewMouseLeftButtonUp -= control_PreviewMouseLeftButton;
                 c.Unloaded -= control_Unloaded;
+                c.Loaded -= control_Loaded;
+                c.Loaded += control_Loaded;
+            }
+        }
+
+        static void control_Loaded(object s, RoutedEventArgs ae) {
+            var c = s as Control;
+            if(c != null) {
+                c.Loaded -= control_Loaded;
+                bool attached = false;
+                if(c.GetValue(Type) != null) {
+                    c.MouseMove += control_MouseMove;
+                    c.MouseLeave += control_MouseLeave;
+                    attached = true;
+                }
+                if(true.Equals(c.GetValue(CancelLeftClickOnWrong))) {
+                    c.PreviewMouseLeftButtonDown += control_PreviewMouseLeftButton;
+                    c.PreviewMouseLeftButtonUp += control_PreviewMouseLeftButton;
+                    attached = true;
+                }
+                if(attached) {
+                    c.Unloaded += control_Unloaded;
+                }
             }
         }
 
