@@ -64,6 +64,22 @@ namespace VaWPFTheming {
             (sender as FrameworkElement).RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown));
             (sender as FrameworkElement).MouseLeave -= OnMouseLeave;
             (sender as FrameworkElement).Unloaded -= OnUnloaded;
+            (sender as FrameworkElement).Loaded -= OnLoaded;
+            (sender as FrameworkElement).Loaded += OnLoaded;
+        }
+        static void OnLoaded(object sender, RoutedEventArgs e) {
+            var fe = sender as FrameworkElement;
+            fe.Loaded -= OnLoaded;
+            if(GetDoNotFocusOnClick(fe)) {
+                fe.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
+                fe.MouseLeave -= OnMouseLeave;
+                fe.RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown));
+                fe.Unloaded -= OnUnloaded;
+                fe.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
+                fe.MouseLeave += OnMouseLeave;
+                fe.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown), true);
+                fe.Unloaded += OnUnloaded;
+            }
         }
 
     } // MouseClickFocusBehavior
