@@ -252,6 +252,7 @@ namespace VaWPFTheming.WindowGlow
                     {
                         WinGlowAPI.SetWindowRgn(Handle, _savedRegion, true);
                         _savedRegion = IntPtr.Zero;
+                        _initState = InitialState.Normal;
                     }
 
                     WinGlowAPI.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, flags);
@@ -261,6 +262,13 @@ namespace VaWPFTheming.WindowGlow
                     int exStyle = WinGlowAPI.GetWindowLong(Handle, WinGlowAPI.WM.EXSTYLE);
                     exStyle &= ~WinGlowAPI.WS_EX.LAYERED;
                     WinGlowAPI.SetWindowLong(Handle, WinGlowAPI.WM.EXSTYLE, exStyle);
+
+                    if (_initState == InitialState.EmptyRegion)
+                    {
+                        WinGlowAPI.SetWindowRgn(Handle, _savedRegion, true);
+                        _savedRegion = IntPtr.Zero;
+                        _initState = InitialState.Normal;
+                    }
 
                     WinGlowAPI.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, flags);
                 }
