@@ -369,7 +369,7 @@ namespace VaWPFTheming.WindowGlow
             else
             {
 
-                result.Colors = new[] { c0, c1 };
+                result.Colors = inverted ? new[] { c0, c1, c1 } : new[] { c0, c0, c1 };
             }
 
             if (power != 1f)
