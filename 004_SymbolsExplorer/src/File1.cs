@@ -244,7 +244,6 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
 				bool first = true;
 				foreach (string file in files) {
 					Config.AddRecentFile(file);
-					if (!Config.ReloadOnChange) continue;
 					
 					Module first_module = null;
 					if (File.Exists(file)) {
@@ -421,7 +420,9 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
 				bool? result = dlg.ShowDialog();
 				if (result == true) {
 					using (var stream = new StreamReader (dlg.FileName)) {
-						LoadSession(stream.ReadToEnd());
+						string text = stream.ReadToEnd();
+						if (ToolUtilities.DeserializeFromXml<SessionData>(text) == null) throw new InvalidDataException();
+						LoadSession(text);
 					}
 				}
 			} catch (Exception) {
