@@ -30,9 +30,9 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
     public static System.Drawing.Rectangle FitInto(this System.Drawing.Rectangle rect, System.Drawing.Rectangle bounds)
     {
       if (rect.Right > bounds.Right)
-        rect.Offset(rect.Right - bounds.Right, 0);
+        rect.Offset(bounds.Right - rect.Right, 0);
       if (rect.Bottom > bounds.Bottom)
-        rect.Offset(0, rect.Bottom - bounds.Bottom);
+        rect.Offset(0, bounds.Bottom - rect.Bottom);
       if (rect.Left < bounds.Left)
         rect.Offset(bounds.Left - rect.Left, 0);
       if (rect.Top < bounds.Top)
