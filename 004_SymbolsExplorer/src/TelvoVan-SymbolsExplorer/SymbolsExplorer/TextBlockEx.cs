@@ -40,9 +40,8 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
             else if (e.NewValue is String)
                 inline = new Run((String)e.NewValue);
 
-            if (inline == null)
-                tb.Inlines.Clear();
-            else
+            tb.Inlines.Clear();
+            if (inline != null)
                 tb.Inlines.Add(inline);
         }
     }
