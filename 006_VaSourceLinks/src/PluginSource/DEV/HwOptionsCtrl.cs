@@ -807,6 +807,7 @@ namespace DradaVia.SourceLinks
         private void SetInputs(ListViewItem item)
         {
             _currentDetail = item;
+            _updatedPluginUrlExeArgsOverride = null;
             var hlo = item.Tag as HwLinkOptions;
             if (hlo != null)
             {
