@@ -300,6 +300,9 @@ namespace DradaVia.SourceLinks
       {
         lock (Names)
         {
+          if (mLoadState != LoadState.NotLoaded)
+            return;
+
           mLoadState = LoadState.Loading;
 
           // Collect the names that were requested before the plugins were loaded.
