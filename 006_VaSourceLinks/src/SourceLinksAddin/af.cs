@@ -349,7 +349,7 @@ namespace DradaVia.SourceLinks
 		/// <returns></returns>
 		public static bool PathsEqual(string path1, string path2)
 		{
-			return string.Equals( GetComparablePath( path1 ), GetComparablePath( path2 ) );
+			return string.Equals( GetComparablePath( path1, false ), GetComparablePath( path2, false ) );
 		}
 		/// <exclude/>
 		/// <summary>Normalizes a string for comparison between paths or URLs, as best it can.</summary>
@@ -366,7 +366,7 @@ namespace DradaVia.SourceLinks
 				if( check_if_exists && !File.Exists( path ) )
 					return null;	// short cut this function
 
-				return Path.GetFullPath( new Uri( path ).LocalPath ).Replace( Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar ).TrimEnd(Path.DirectorySeparatorChar).Normalize( NormalizationForm.FormC ).ToUpper();
+				return Path.GetFullPath( Path.IsPathRooted( path ) ? path : new Uri( path ).LocalPath ).Replace( Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar ).TrimEnd(Path.DirectorySeparatorChar).Normalize( NormalizationForm.FormC ).ToUpper();
 			}
 			catch( Exception e )
 			{
