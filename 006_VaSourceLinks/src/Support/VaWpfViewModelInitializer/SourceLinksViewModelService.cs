@@ -256,7 +256,8 @@ namespace DradaVia.SourceLinks
                     }
                     break;
                 case "Pattern":
-                    link.Keywords = lm.Pattern;
+                    if (lm.PatternIsEnabled)
+                        link.Keywords = lm.Pattern;
                     break;
                 case "Suffixes":
                     link.KeywordSfx = lm.Suffixes;
@@ -281,8 +282,11 @@ namespace DradaVia.SourceLinks
                     lm.ExeArgsIsEnabled = lm.UrlExeIsEnabled && lm.Behavior == (int)HwLinkOptions.LinkBehavior.ShellExecute;
                     break;
                 case "Pattern":
-                    _userKeywords = null;
-                    _pluginRegex = null;
+                    if (lm.PatternIsEnabled)
+                    {
+                        _userKeywords = null;
+                        _pluginRegex = null;
+                    }
                     ToggleKeywordsLabel(lm);
                     break;
                 case "Plugin":
@@ -323,6 +327,7 @@ namespace DradaVia.SourceLinks
             }
         }
 
+        SourceLinkModel _savedLink = null;
         string _userKeywords = null;
         Tuple<string, string> _userUrlExeArgs = null;
         string _pluginRegex = null;
@@ -340,6 +345,13 @@ namespace DradaVia.SourceLinks
 
         void ApplyPlugin(SourceLinkModel lm, int behavior = -1)
         {
+            if (!ReferenceEquals(_savedLink, lm))
+            {
+                _userKeywords = null;
+                _userUrlExeArgs = null;
+                _pluginRegex = null;
+                _savedLink = lm;
+            }
             var link = m_options.FindLinkById(lm.Id, false);
             link.PluginName = m_plugins[lm.Plugin];
 
@@ -369,8 +381,9 @@ namespace DradaVia.SourceLinks
                     lm.BehaviorIsEnabled = true;
                     lm.UrlExeIsEnabled = true;
                     lm.ExeArgsIsEnabled = behavior_index == (int)HwLinkOptions.LinkBehavior.ShellExecute;
-                    if (!string.IsNullOrWhiteSpace(lm.UrlExe) ||
-                        !string.IsNullOrWhiteSpace(lm.ExeArgs))
+                    if (_userUrlExeArgs == null &&
+                        (!string.IsNullOrWhiteSpace(lm.UrlExe) ||
+                         !string.IsNullOrWhiteSpace(lm.ExeArgs)))
                     {
                         lm.UrlExe = lm.UrlExeIsEnabled ? lm.UrlExe : string.Empty;
                         lm.ExeArgs = lm.ExeArgsIsEnabled ? lm.ExeArgs : string.Empty;
