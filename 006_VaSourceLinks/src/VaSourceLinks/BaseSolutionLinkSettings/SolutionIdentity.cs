@@ -201,7 +201,7 @@ namespace DradaVia.SourceLinks
 
 		public override int GetHashCode()
 		{
-			return SolutionFile.GetHashCode();
+			return SolutionFile?.GetHashCode() ?? 0;
 		}
 
 		public override string ToString()
