@@ -513,6 +513,7 @@ namespace DradaVia.SourceLinks
             SourceLinkUtil.WriteRegistryValue ( SourceLinkUtil.SourceLinksRegistryPath (), "EnableInPlainText", EnableInPlainText, false );
             SourceLinkUtil.WriteRegistryValue ( SourceLinkUtil.SourceLinksRegistryPath (), "MouseAction", MouseAction, false );
             SourceLinkUtil.WriteRegistryValue ( SourceLinkUtil.SourceLinksRegistryPath (), "ShowAction", ShowAction, false );
+            SourceLinkUtil.WriteRegistryValue ( SourceLinkUtil.SourceLinksRegistryPath (), "RegexTimeout", RegexTimeout, false );
 
 
             if ( !SourceLinkUtil.ValueExists ( SourceLinkUtil.SourceLinksRegistryPath (), "PluginPaths" ) || ( NewPluginPaths != null && !string.Equals ( NewPluginPaths, SourceLinkUtil.PluginPaths () ) ) ) {
