@@ -118,6 +118,7 @@ namespace VaOptKeyBinds
 
       public void Cleanup()
       {
+        pendingOp?.Abort();
         pendingOp = null;
 
         if (this.lv != null)
