@@ -472,7 +472,7 @@ namespace VaOptKeyBinds
             new KeyData () { vk = System.Windows.Forms.Keys.Next, id = Constants.RscId.KEY_VK_Next, name = "PgDn" },
             new KeyData () { vk = System.Windows.Forms.Keys.Home, id = Constants.RscId.KEY_VK_Home, name = "Home" },
             new KeyData () { vk = System.Windows.Forms.Keys.Insert, id = Constants.RscId.KEY_VK_Insert, name = "Ins" },
-            new KeyData () { vk = System.Windows.Forms.Keys.Delete, id = Constants.RscId.KEY_VK_Delete, name = "Dename = " },
+            new KeyData () { vk = System.Windows.Forms.Keys.Delete, id = Constants.RscId.KEY_VK_Delete, name = "Del" },
             new KeyData () { vk = System.Windows.Forms.Keys.Left, id = Constants.RscId.KEY_VK_Left, name = "Left Arrow" },
             new KeyData () { vk = System.Windows.Forms.Keys.Right, id = Constants.RscId.KEY_VK_Right, name = "Right Arrow" },
             new KeyData () { vk = System.Windows.Forms.Keys.Up, id = Constants.RscId.KEY_VK_Up, name = "Up Arrow" },
