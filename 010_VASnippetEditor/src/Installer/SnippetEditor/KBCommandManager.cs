@@ -79,7 +79,7 @@ namespace VASnippetEditor
 
 		private void m_wnd_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
-			foreach (var kv in m_cmds)
+			foreach (var kv in m_cmds.ToList())
 			{
 				if (!DisabledSections.Contains(kv.Key))
 				{
