@@ -640,6 +640,20 @@ namespace VASnippetEditor
 					permSet.AddPermission(writePermission);
 
 					fi.IsWritable = permSet.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet);
+
+					if (fi.IsWritable && (File.GetAttributes(sTemplateFile) & FileAttributes.ReadOnly) != FileAttributes.ReadOnly)
+					{
+						try
+						{
+							using (File.Open(sTemplateFile, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) { }
+						}
+						catch (UnauthorizedAccessException)
+						{
+							fi.IsWritable = false;
+						}
+						catch (IOException)
+						{ }
+					}
 				}
 
 				//-----------
@@ -657,7 +671,7 @@ namespace VASnippetEditor
 					string file_text;
 					try
 					{
-						using (StreamReader tr = new StreamReader(File.OpenRead(sTemplateFile), Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
+						using (StreamReader tr = new StreamReader(File.OpenRead(sTemplateFile), new UTF8Encoding(false, true), detectEncodingFromByteOrderMarks: true))
 						{
 							file_text = tr.ReadToEnd().Replace("\r\n", "\n");
 							fi.Encoding = tr.CurrentEncoding;
