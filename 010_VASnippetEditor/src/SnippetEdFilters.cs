@@ -666,8 +666,11 @@ namespace VASnippetEditor
                     CurrentExpr = expr;
                 }
             }
-            catch( Exception )
+            catch( Exception ex )
             {
+                error_msg = ex.Message;
+                m_exp = null;
+                return false;
             }
             finally
             {
