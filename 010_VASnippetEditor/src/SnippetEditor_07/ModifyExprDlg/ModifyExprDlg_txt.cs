@@ -124,15 +124,16 @@ namespace VaWPFTheming
 			};
 			dlg.Loaded += onLoaded;
 			dlg.Unloaded += onUnloaded;
+			var modalDlg = dlg;
 
 			try
 			{
-				new System.Windows.Interop.WindowInteropHelper(dlg).Owner = new IntPtr(hParentWnd);
-				dlg.ShowDialog();
+				new System.Windows.Interop.WindowInteropHelper(modalDlg).Owner = new IntPtr(hParentWnd);
+				modalDlg.ShowDialog();
 
-				if (dlg.ResultButton == MessageBoxResult.OK)
+				if (modalDlg.ResultButton == MessageBoxResult.OK)
 				{
-					return dlg.txtAfter.Text;
+					return modalDlg.txtAfter.Text;
 				}
 				return null;
 			}
@@ -140,8 +141,8 @@ namespace VaWPFTheming
 			{
 				ah1?.Cleanup();
 				ah2?.Cleanup();
-				dlg.Owner = null;
-				dlg.Loaded -= onLoaded;
+				modalDlg.Owner = null;
+				modalDlg.Loaded -= onLoaded;
 				context.Dispose();
 			}
 		}
