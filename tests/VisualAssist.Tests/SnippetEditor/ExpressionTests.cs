@@ -44,6 +44,18 @@ namespace VisualAssist.Tests.SnippetEditor
 		}
 
 		[Fact]
+		public void Mixed_equality_like_case_two_char_operators_and_leading_minus()
+		{
+			Assert.Equal(false, Eval("x == 'abc'", new Var("x", 5)));
+			Assert.Equal(false, Eval("t like 'ell'", new Var("t", "Hello")));
+			Assert.Equal(true, Eval("t like '%b%'", new Var("t", "a\nb\nc")));
+			Assert.Null(Eval("CASE WHEN x > 9 THEN 'big' END", new Var("x", 5.0)));
+			Assert.Equal("five", Eval("CASE x WHEN 5 THEN 'five' END", new Var("x", 5.0)));
+			Assert.Equal(true, Eval("x <= 5 && x >= 5 && x <> 4", new Var("x", 5)));
+			Assert.Equal(-2.0, Eval("(-5 + 3)"));
+		}
+
+		[Fact]
 		public void Any_each_none_and_negation()
 		{
 			Assert.Equal(true, Eval("any('a', 'b') equals 'b'"));

@@ -314,6 +314,11 @@ namespace ExprParser {
             if (IsNumber(a) && IsNumber(b)) {
                 return EvalOp(op, Convert.ToDouble(a), Convert.ToDouble(b));
             }
+            double na, nb;
+            if ((op == "==" || op == "!=") && (IsNumber(a) || IsNumber(b)) && (a is string || b is string)) {
+                bool eq = GetNumber(a, out na) && GetNumber(b, out nb) && na == nb;
+                return op == "==" ? eq : !eq;
+            }
             return EvalOp(op, CastToBool(a), CastToBool(b));
         }
 
@@ -446,6 +451,25 @@ namespace ExprParser {
             return String.Compare(a, b, true) == 0;
         }
 
+        private static object EvalCase(List<object> a, bool simple) {
+            if (simple) {    // simple case
+                var val = a[0];
+                int i0 = 1;
+                for (; i0 + 1 < a.Count; i0 += 2)
+                {
+                    if (Object.Equals(val, a[i0])) { return a[i0+1]; }
+                }
+                if (i0 < a.Count) { return a[i0]; }
+            } else {
+                int i0 = 0;
+                for (; i0 + 1 < a.Count; i0 += 2) {
+                    if (CastToBool(a[i0])) { return a[i0+1]; }
+                }
+                if (i0 < a.Count) { return a[i0]; }
+            }
+            return null;
+        }
+
         private static String StringFormat(List<object> args) {
             if (args == null || args.Count == 0 || !(args[0] is string)) { throw new WrongUseOfIdentifierException("FORMAT"); }
             var fmt = CastToString(args[0]);
@@ -554,8 +578,9 @@ namespace ExprParser {
                         like_pattern = Regex.Escape(pat);
                         like_pattern = like_pattern.Replace("%", ".*?").Replace("_", ".");
                         like_pattern = like_pattern.Replace("\\[", "[").Replace("\\]", "]").Replace("\\^", "^");
+                        like_pattern = "^" + like_pattern + "$";
                     }
-                    return Regex.IsMatch(inp, like_pattern, RegexOptions.IgnoreCase);
+                    return Regex.IsMatch(inp, like_pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 });
             }},
             { "§equals(2)", a => Compare(a[0], a[1], false, cmp => cmp == 0) },
@@ -574,24 +599,8 @@ namespace ExprParser {
             { "§iends(2)", a => IsMatch(a[0], a[1], (input, part) => input.EndsWith(part, StringComparison.CurrentCultureIgnoreCase)) },
             { "§within(2)", a => Contains(a, invert: true) },
             { "§iwithin(2)", a => Contains(a, false, true) },
-            { "§case(*)", a => {
-                if (a.Count % 2 == 0) {    // simple case
-                    var val = a[0];
-                    int i0 = 1;
-                    for (; i0 + 1 < a.Count; i0 += 2)
-                    {
-                        if (Object.Equals(val, a[i0])) { return a[i0+1]; }
-                    }
-                    if (i0 < a.Count) { return a[i0]; }
-                } else {
-                    int i0 = 0;
-                    for (; i0 + 1 < a.Count; i0 += 2) {
-                        if (CastToBool(a[i0])) { return a[i0+1]; }
-                    }
-                    if (i0 < a.Count) { return a[i0]; }
-                }
-                return null;
-            }},
+            { "§case(*)", a => EvalCase(a, true) },
+            { "§casewhen(*)", a => EvalCase(a, false) },
             { "list(*)", a => new ArrayType { args = a, members = ArrayMembers.array } },
             { "each(*)", a => new ArrayType { args = a, members = ArrayMembers.each } },
             { "none(*)", a => new ArrayType { args = a, members = ArrayMembers.none } },
@@ -639,7 +648,7 @@ namespace ExprParser {
         private static string   p0 = @"(?:""""|""[^""\\]*(?:\\.[^""\\]*)*"")";
         private static string   p1 = @"(?:''|'[^'\\]*(?:\\.[^'\\]*)*')";
         private static string   p2 = @"(?:!?_\w+|!?§?[\w-[0-9_]]\w*)";
-        private static string   p3 = @"(?:\!\=|\=\=|\|\||\&\&)";
+        private static string   p3 = @"(?:\!\=|\=\=|\|\||\&\&|\<\=|\>\=|\<\>)";
         private static string   p4 = @"(?:[\|\&\-\+\*\/\%\!\(\)])";
         private static string   p5 = @"(?:\d+(?:\.\d+)?)";
         private static string   p6 = @"(?:\S)";
@@ -656,7 +665,7 @@ namespace ExprParser {
 
 		public Expression(string expr, TextWriter error_writer, params Var[] vars) {
 			expr = m_case_regex.Replace(expr, match => {
-				var str = m_case_regex_replace_case.Replace(match.Value, "§case(");
+				var str = m_case_regex_replace_case.Replace(match.Value, m => m.Groups[1].Success ? "§casewhen(" : "§case(");
 				str = m_case_regex_replace_else.Replace(str, ",");
 				str = m_case_regex_replace_end.Replace(str, ")");
 				return str;
@@ -800,11 +809,13 @@ namespace ExprParser {
         private object ResolveNestedExpr() {
             if (CurrText != "(") { OnError("'(' expected"); }
             if (!MoveNext()) { OnError("unexpected EOF"); }
-            var neg = CurrText == "-" && MoveNext();
-            var val = Expr();
+            var neg = CurrText == "-";
             if (neg) {
-                val = -Convert.ToDouble(val);
+                m_tokens.Insert(m_tokens_index, new Token("0", CurrPos));
+                m_token_curr = m_tokens[m_tokens_index];
+                m_token_next = m_tokens[m_tokens_index + 1];
             }
+            var val = Expr();
             if (CurrText != ")") { OnError("')' expected"); }
             MoveNext();
             return val;
