@@ -134,7 +134,7 @@ namespace VASnippetEditor
               if ((mod == Casing.Default))
                 m_keywords.Add("$" + trimmed + "$");
               else
-                m_keywords.Add("$" + trimmed + "_" + Enum.GetName(modifiers, mod) + "$");
+                m_keywords.Add("$" + trimmed + "_" + (mod == Casing.pascal ? "pascal" : Enum.GetName(modifiers, mod)) + "$");
             }
           }
         }
