@@ -58,8 +58,9 @@ namespace VASnippetEditor
                 m_timer.Stop();
                 if(m_action!=null)
                 {
-                    m_action();
+                    Action a=m_action;
                     m_action=null;
+                    a();
                 }
             }
         }
