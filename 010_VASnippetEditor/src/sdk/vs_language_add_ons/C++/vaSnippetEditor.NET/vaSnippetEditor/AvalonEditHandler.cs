@@ -1224,12 +1224,15 @@ namespace VASnippetEditor
 							m = m_filter.GetNextMatch(m_str, m);
 						}
 
-						if (!ShouldStop)
+						var editor = m_parent.m_editor;
+						if (!ShouldStop && editor != null)
 						{
-							m_parent.m_editor.Dispatcher.Invoke
+							editor.Dispatcher.Invoke
 							(
 								new Action(() =>
 								{
+									if (ShouldStop || m_parent.m_editor == null)
+										return;
 									m_parent.m_segments = m_segments;
 									m_parent.m_segments_hash = m_str.GetHashCode();
 									var v = m_parent.m_editor.TextArea.TextView;
