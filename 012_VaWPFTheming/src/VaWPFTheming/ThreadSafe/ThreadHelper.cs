@@ -86,6 +86,11 @@ namespace VaWPFTheming.ThreadSafe
             e.Handled = true;
         }
 
+        private static TResult ToResult<TResult>(object value)
+        {
+            return value is TResult ? (TResult)value : default(TResult);
+        }
+
         public static void InvokeOnUIThread(Action action)
         {
             if (action == null)
@@ -135,7 +140,7 @@ namespace VaWPFTheming.ThreadSafe
             if (IsUIThread)
                 return func();
 
-            return (TResult)UIThreadInvokePrivate(func);
+            return ToResult<TResult>(UIThreadInvokePrivate(func));
         }
         public static TResult InvokeOnUIThread<TResult, T>(Func<T, TResult> func, T arg)
         {
@@ -145,7 +150,7 @@ namespace VaWPFTheming.ThreadSafe
             if (IsUIThread)
                 return func(arg);
 
-            return (TResult)UIThreadInvokePrivate(func, arg);
+            return ToResult<TResult>(UIThreadInvokePrivate(func, arg));
         }
         public static TResult InvokeOnUIThread<TResult, T1, T2>(Func<T1, T2, TResult> func, T1 arg1, T2 arg2)
         {
@@ -155,7 +160,7 @@ namespace VaWPFTheming.ThreadSafe
             if (IsUIThread)
                 return func(arg1, arg2);
 
-            return (TResult)UIThreadInvokePrivate(func, arg1, arg2);
+            return ToResult<TResult>(UIThreadInvokePrivate(func, arg1, arg2));
         }
         public static TResult InvokeOnUIThread<TResult, T1, T2, T3>(Func<T1, T2, T3, TResult> func, T1 arg1, T2 arg2, T3 arg3)
         {
@@ -165,7 +170,7 @@ namespace VaWPFTheming.ThreadSafe
             if (IsUIThread)
                 return func(arg1, arg2, arg3);
 
-            return (TResult)UIThreadInvokePrivate(func, arg1, arg2, arg3);
+            return ToResult<TResult>(UIThreadInvokePrivate(func, arg1, arg2, arg3));
         }
     }
 }
