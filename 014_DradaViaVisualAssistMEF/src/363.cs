@@ -61,7 +61,7 @@ namespace DradaVia.VisualAssist.Interop
             if (!ThreadHelper.CheckAccess() &&
                 false == _instance._servicesInitialized.WaitOne(initTimeOut))
             {
-                value = _instance;
+                value = null;
             }
             else
             {
