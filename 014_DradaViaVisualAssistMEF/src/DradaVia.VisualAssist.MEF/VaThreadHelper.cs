@@ -220,7 +220,16 @@ namespace DradaVia.VisualAssist.MEF
                 {
                     return;
                 }
-                Invoke();
+                try
+                {
+                    Invoke();
+                }
+                catch
+                {
+                    _tcs.SetCanceled();
+                    throw;
+                }
+                _tcs.SetResult(true);
             }
             public ActionInvokerBase(CancellationToken cancellationToken)
             {
@@ -313,7 +322,15 @@ namespace DradaVia.VisualAssist.MEF
 
             protected void Worker()
             {
-                _tcs.SetResult(Invoke());
+                try
+                {
+                    _tcs.SetResult(Invoke());
+                }
+                catch
+                {
+                    _tcs.SetCanceled();
+                    throw;
+                }
                 GC.KeepAlive(this);
             }
 
