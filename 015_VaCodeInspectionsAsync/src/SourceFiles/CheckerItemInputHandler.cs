@@ -153,8 +153,6 @@ namespace TelvoVan.VaCodeInspections.ViewModels
         lbi.PreviewKeyDown -= HandleKeyDown;
         lbi.MouseDoubleClick -= lbi_MouseDoubleClick;
         lbi.PreviewMouseLeftButtonDown -= OnItemPreviewMouseLeftButtonDown;
-        lbi.Loaded -= HandleGotFocus;
-        lbi.Unloaded -= HandleLostFocus;
       }
     }
 
@@ -320,7 +318,11 @@ namespace TelvoVan.VaCodeInspections.ViewModels
           lbi.Unloaded += HandleLostFocus;
         }
         else
+        {
           HandleLostFocus(lbi, null);
+          lbi.Loaded -= HandleGotFocus;
+          lbi.Unloaded -= HandleLostFocus;
+        }
       }
     }
     #endregion
