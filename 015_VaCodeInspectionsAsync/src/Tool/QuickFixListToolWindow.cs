@@ -347,6 +347,7 @@ namespace TelvoVan.VaCodeInspections
                     break;
                 case PkgCmdIDList.reparseCurrentFile:
                     if (pw != null) pw.ReparseCurrentFile();
+                    else OnQuickFixReparseClick();
                     break;
                 case PkgCmdIDList.trackItemFile:
                     if (pw != null) pw.TrackFile = !pw.TrackFile;
