@@ -18,6 +18,7 @@ namespace TelvoVan.VaCodeInspections.PW
         private static readonly object _lock = new object();
         private static PWAskRequest _current;
         private static readonly Queue<PWAskRequest> _queue = new Queue<PWAskRequest>();
+        [ThreadStatic] private static PWAskRequest _backstopping;
 
         public static Action<PWAskRequest> ShowBanner;
         public static Action<PWAskRequest> ShowInfoBar;
@@ -208,7 +209,18 @@ namespace TelvoVan.VaCodeInspections.PW
                 if (!shellShown && req.Options != null && req.Options.Count > 0
                       && req.Options[0].OnChosen != null)
                 {
-                    req.Options[0].OnChosen();
+                    if (ReferenceEquals(_backstopping, req))
+                    {
+                        // The backstop already ran for this question and did not go through:
+                        // leave it waiting on the banner instead.
+                        try { SetAttention?.Invoke(true); } catch { }
+                        try { ShowBanner?.Invoke(req); } catch { }
+                        return;
+                    }
+                    var prev = _backstopping;
+                    _backstopping = req;
+                    try { req.Options[0].OnChosen(); }
+                    finally { _backstopping = prev; }
                 }
             }
         }
