@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -23,6 +24,8 @@ namespace TelvoVan.VaCodeInspections
                 IntPtr punkDocDataOut;
                 rdt.GetDocumentInfo(docCookie, out flags, out readLocks, out editLocks,
                                     out moniker, out pHierOut, out itemId, out punkDocDataOut);
+                if (punkDocDataOut != IntPtr.Zero)
+                    Marshal.Release(punkDocDataOut);
 
                 // A save of the project root item is a project-settings
                 // change, not a content change, so the whole project is enqueued.
