@@ -43,7 +43,7 @@ namespace TelvoVan.VaCodeInspections.Adornments
                     continue;
                 }
 
-                right = nextRight;
+                right = System.Math.Max(right, nextRight);
             }
 
             if (needToRenderEndOfLineSquiggle && right >= textLine.TextRight)
