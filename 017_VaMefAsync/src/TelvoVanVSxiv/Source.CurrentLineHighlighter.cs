@@ -132,8 +132,16 @@ namespace DradaVia.VisualAssist
             wpfTextView.LostAggregateFocus += OnLostFocus;
             wpfTextView.GotAggregateFocus += OnGotFocus;
 
-            VaManagedService.Get().Settings.OnSettingsChanged += ToolWindowSearchControl_OnSettingsChanged;
-            ToolWindowSearchControl_OnSettingsChanged(VaManagedService.Get().Settings, EventArgs.Empty);
+            var vaService = VaManagedService.Get();
+            if (vaService != null)
+            {
+                vaService.Settings.OnSettingsChanged += ToolWindowSearchControl_OnSettingsChanged;
+                ToolWindowSearchControl_OnSettingsChanged(vaService.Settings, EventArgs.Empty);
+            }
+            else
+            {
+                _highlighter.Visibility = Visibility.Collapsed;
+            }
         }
 
         private Color GetBorderColor()
