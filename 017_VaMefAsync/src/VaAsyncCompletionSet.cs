@@ -147,6 +147,7 @@ namespace DradaVia.VisualAssist.LanlaRia
 		public int GetDisplayText(int iIndex, out string ppszText, int[] piGlyph)
 		{
 			ThreadHelper.ThrowIfNotOnUIThread();
+			string displayText = "";
 			try
 			{
 				if (!_disposed)
@@ -157,6 +158,7 @@ namespace DradaVia.VisualAssist.LanlaRia
 						ppszText = item.DisplayText;
 						if (string.IsNullOrEmpty(ppszText))
 							ppszText = item.FilterText;
+						displayText = ppszText ?? "";
 
 						// Try to find the matching ImageId
 
@@ -209,9 +211,9 @@ namespace DradaVia.VisualAssist.LanlaRia
 				LogException(ex);
 			}
 
-			ppszText = "";
+			ppszText = displayText;
 			piGlyph[0] = 0;
-			return VSConstants.E_FAIL;
+			return displayText.Length > 0 ? VSConstants.S_OK : VSConstants.E_FAIL;
 		}
 
 		public int GetImageList(out IntPtr phImages)
