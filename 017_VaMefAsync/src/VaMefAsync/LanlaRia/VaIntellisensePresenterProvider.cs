@@ -166,7 +166,14 @@ namespace DradaVia.VisualAssist.LanlaRia
                 pendingOp.Tick -= tickHandler;
                 pendingOp.Stop();
                 pendingOp = null;
-                DisplayList();
+                try
+                {
+                    DisplayList();
+                }
+                catch (Exception ex)
+                {
+                    VaManagedService.Get().WriteToLog("ERROR: VaMef Exception Caught (DisplayList):\n" + ex.Message + "\n");
+                }
             });
             pendingOp.Tick += tickHandler;
 
