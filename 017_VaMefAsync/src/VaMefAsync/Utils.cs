@@ -240,7 +240,7 @@ namespace DradaVia.VisualAssist
 
 			return includeSelf && !otherNode.IsFilteredOut
 				? otherNode
-				: node.DescendantsBefore(otherNode).ConcatSequences(node.DescendantsAfter(otherNode)).Where(n => !n.IsFilteredOut).FirstOrDefault();
+				: node.DescendantsBefore(otherNode).Reverse().ConcatSequences(node.DescendantsAfter(otherNode)).Where(n => !n.IsFilteredOut).FirstOrDefault();
 		}
 
 		public static IEnumerable<T> ConcatSequences<T>(this IEnumerable<T> e1, IEnumerable<T> e2)
