@@ -147,7 +147,8 @@ namespace DradaVia.VisualAssist
                         else
                         {
                             // Didn't find any existing file.  Check if it will be created in the Solution folder
-                            string inslndir_partial_path = Path.ChangeExtension(Path.GetFileName(solPathName), findref_extension);
+                            string inslndir_partial_path = Path.Combine(Path.GetDirectoryName(solPathName),
+                                                                        Path.ChangeExtension(Path.GetFileName(solPathName), findref_extension));
                             if (File.Exists(inslndir_partial_path))
                             {
                                 ret_filename = inslndir_partial_path;
