@@ -187,7 +187,7 @@ namespace DradaVia.VisualAssist
                     {
                         while (!m_exit && !m_disposed && m_queueWork.Count == 0)
                         {
-                            if (!Monitor.Wait(m_lock, m_idleTime))
+                            if (!Monitor.Wait(m_lock, m_idleTime) && m_queueWork.Count == 0)
                             {
                                 m_worker = null;
                                 return;
