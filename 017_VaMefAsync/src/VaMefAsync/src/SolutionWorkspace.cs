@@ -317,6 +317,7 @@ namespace DradaVia.VisualAssist.SolutionWorkspace
                 }
                 return WorkspaceReadiness.Failed;
             }
+            m_folderWorkspaceService = folderWorkspaceService;
             return WorkspaceReadiness.Ready;
         }
 
