@@ -199,7 +199,8 @@ namespace DradaVia.VisualAssist
 						return;
 					}
 
-					var cancellationToken = ResetCancellation( true, true, new CancellationTokenSource() );
+					var tokenSource = new CancellationTokenSource();
+					var cancellationToken = ResetCancellation( true, true, tokenSource );
 
 					//
 					// Wait briefly off the UI thread, then trigger QuickInfo for the hovered position.
@@ -214,7 +215,8 @@ namespace DradaVia.VisualAssist
 								return;
 
 							await tryTriggeringQuickInfoOnMouseHoverAsync( e.View, cancellationToken, position.Value );
-							ResetCancellation( true, true, null );
+							if ( mTriggerQuickInfoTimerCancellationTokenSource == tokenSource )
+								ResetCancellation( true, true, null );
 						} ), "VA/TriggerQuickInfo" );
 				}
 			}
