@@ -110,6 +110,11 @@ namespace DradaVia.VisualAssist.LanlaRia
 
                         foreach (var item in m_presentation.Items)
                         {
+                            if (item.CompletionItem.Icon == null)
+                            {
+                                continue; // no icon to add
+                            }
+
                             ImageId imageId = item.CompletionItem.Icon.ImageId;
 
                             if (imageIdList.IndexOf(imageId) >= 0)
@@ -196,6 +201,12 @@ namespace DradaVia.VisualAssist.LanlaRia
                         catch (Exception)
                         {
 
+                        }
+
+                        if (!string.IsNullOrEmpty(ppszText))
+                        {
+                            piGlyph[0] = 0;
+                            return VSConstants.S_OK;
                         }
                     }
                 }
