@@ -253,6 +253,7 @@ namespace DradaVia.VisualAssist.Classification
         {
             ColorCache?.ClearCache();
             ColorCache = new ClassificationMap(args.AfterContentType, Host, 128);
+            IsTextContentType = IsSupportedContentType(args.AfterContentType);
 
             ReleaseTagAggregator();
 
