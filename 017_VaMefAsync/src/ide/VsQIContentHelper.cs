@@ -427,8 +427,9 @@ namespace DradaVia.VisualAssist {
                             if (!elem.HasLabel(macroExpandsTo) && !elem.MatchesTexts( searchTexts ) ) {
                                 if ( elem.IsString || elem.IsTextBuffer ) {
                                     result += CountLines( elem.Text );
+                                } else {
+                                    result += 1; // for new sections/objects other content 
                                 }
-                                result += 1; // for new sections/objects other content 
                             }
                         }
                     }
