@@ -334,7 +334,7 @@ namespace DradaVia.VisualAssist
 
                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
-                if (quickInfoContent.Skip(iStartingQuickInfoContentCount).OfType<ITextBuffer>().Any<ITextBuffer>()) // If Visual Assist has updated the QI
+                if (quickInfoContent.Skip(iStartingQuickInfoContentCount).Any(o => o is ITextBuffer || o is UIElement)) // If Visual Assist has updated the QI
                 {
                     (session as IPropertyOwner).Properties["VA_QI_ToolTip"] = true;
                     session.StateChanged += ClearToolTipPropertyOnStateChanged;
