@@ -253,7 +253,7 @@ namespace DradaVia.SourceLinks
         }
 
         // compares two paths for IO equality
-        public static bool PathsEqual(string path1, string path2) => String.Equals(NormalizePath(path1), NormalizePath(path2));
+        public static bool PathsEqual(string path1, string path2) => String.Equals(NormalizePath(path1, false), NormalizePath(path2, false));
 
         // returns no alternate path \ and no trailing path.  Path must exist on filesystem.
 
@@ -270,7 +270,7 @@ namespace DradaVia.SourceLinks
                     return null;  // return nothing
 
                 // normalize path
-                return Path.GetFullPath(new Uri(path).LocalPath).Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar).Normalize(NormalizationForm.FormC).ToUpper();
+                return Path.GetFullPath(Path.IsPathRooted(path) ? path : new Uri(path).LocalPath).Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar).Normalize(NormalizationForm.FormC).ToUpper();
             }
             catch (Exception e) { LogError($"GetComparablePath failed to resolve path: \"{path}\""); LogException(e); }
 
