@@ -807,6 +807,7 @@ namespace DradaVia.SourceLinks
             LinkUtilities.WriteRegistryValue(LinkUtilities.SourceLinksRegistryPath(), "EnableInPlainText", EnableInPlainText, false);
             LinkUtilities.WriteRegistryValue(LinkUtilities.SourceLinksRegistryPath(), "MouseAction", MouseAction, false);
             LinkUtilities.WriteRegistryValue(LinkUtilities.SourceLinksRegistryPath(), "ShowAction", ShowAction, false);
+            LinkUtilities.WriteRegistryValue(LinkUtilities.SourceLinksRegistryPath(), "RegexTimeout", RegexTimeout, false);
             if (!LinkUtilities.ValueExists(LinkUtilities.SourceLinksRegistryPath(), "PluginPaths") || (NewPluginPaths != null && !string.Equals(NewPluginPaths, LinkUtilities.PluginPaths())))
             {
                 LinkUtilities.WriteRegistryValue(LinkUtilities.SourceLinksRegistryPath(), "PluginPaths", NewPluginPaths ?? LinkUtilities.PluginPaths(), false);
