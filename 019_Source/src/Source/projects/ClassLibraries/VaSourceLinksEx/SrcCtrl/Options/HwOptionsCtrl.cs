@@ -938,6 +938,7 @@ namespace DradaVia.SourceLinks
         private void UpdateFields(ListViewItem item)
         {
             _selectedItem = item;
+            _preservedUrlExeAndArgs = null;
 
             var opt = item.Tag as HwLinkOptions;
             if (opt != null)
