@@ -358,6 +358,9 @@ namespace DradaVia.SourceLinks
             {
                 lock (Names)
                 {
+                    if (loadState != LoadState.Idle)
+                        return;
+
                     loadState = LoadState.Loading;
 
                     List<PluginName2> pending = new List<PluginName2>(Names.Count);
