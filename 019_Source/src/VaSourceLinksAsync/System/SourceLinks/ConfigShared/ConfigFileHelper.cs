@@ -158,6 +158,8 @@ namespace DradaVia.SourceLinks
                 FileInfo fileInfo = new FileInfo(FilePath());
                 if (fileInfo.Exists)
                 {
+                    if (!HasDocument())
+                        return;
                     if (fileInfo.IsReadOnly)
                         if (IsShared())
                         {
