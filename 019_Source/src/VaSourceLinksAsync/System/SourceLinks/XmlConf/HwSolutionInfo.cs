@@ -76,7 +76,12 @@ namespace DradaVia.SourceLinks
                 return;
             overrideDirectory = null;
             overrideFile = null;
-            SolutionKey.SetOverride(key?.SolutionFile(), key?.SolutionDirectory());
+            string newFile = key?.SolutionFile();
+            string newDirectory = key?.SolutionDirectory();
+            if (newFile == null && newDirectory == null)
+                AstHost.pt?.SolutionLinkSettings?.Reset(true);
+            else
+                SolutionKey.SetOverride(newFile, newDirectory);
         }
 
         /// <summary>
@@ -195,7 +200,7 @@ namespace DradaVia.SourceLinks
 
         public override int GetHashCode()
         {
-            return this.SolutionFile().GetHashCode();
+            return LinkUtilities.NormalizePath(this.SolutionFile(), false)?.GetHashCode() ?? 0;
         }
 
         public override string ToString()
