@@ -80,7 +80,7 @@ namespace DradaVia.SourceLinks
                                 // Determine what the screen the mouse is on.
                                 var screen = System.Windows.Forms.Screen.FromPoint(mousePosition);
 
-                                if (screen.WorkingArea.Left >= windowRectangle.Left || mousePosition.X >= windowRectangle.Left && mousePosition.X < windowRectangle.Left + (windowRectangle.Right - windowRectangle.Left))
+                                if (mousePosition.X + 5 + width <= screen.WorkingArea.Right)
                                 {
                                     windowRectangle.Left = mousePosition.X + 5;
                                     windowRectangle.Right = windowRectangle.Left + width;
