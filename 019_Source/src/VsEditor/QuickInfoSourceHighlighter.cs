@@ -34,7 +34,7 @@ namespace DradaVia.SourceLinks
             _isDisposed = false;
 
             // Keep a lookup of custom controls we've added.
-            _contentMap = new SortedDictionary<object, QuickInfoSourcePanel>();
+            _contentMap = new Dictionary<object, QuickInfoSourcePanel>();
             lock (instances)
             {
                 instances.Add(this);
