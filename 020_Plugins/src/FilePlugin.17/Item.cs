@@ -922,7 +922,7 @@ namespace FilePlugin
 
         private FrameworkElement CreateXamlVisual(ref VisualFlags flags)
         {
-            using(FileStream fs = new FileStream(FullPath, FileMode.Open))
+            using(FileStream fs = new FileStream(FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 var context = new System.Windows.Markup.ParserContext();
                 context.BaseUri = new Uri(Path.GetDirectoryName(FullPath));
