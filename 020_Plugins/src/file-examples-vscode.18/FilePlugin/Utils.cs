@@ -181,6 +181,10 @@ namespace FilePlugin
             [DllImport("shell32.dll", ExactSpelling = true)]
             public static extern void ILFree(IntPtr pidlList);
 
+            [DllImport("gdi32.dll")]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool DeleteObject(IntPtr hObject);
+
             [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
             public static extern IntPtr ILCreateFromPathW(string pszPath);
 
@@ -441,12 +445,20 @@ namespace FilePlugin
                     }
                     if (bitmap != null)
                     {
-                        BmpSource = Imaging.CreateBitmapSourceFromHBitmap(
-                            bitmap.GetHbitmap(),
-                            IntPtr.Zero,
-                            Int32Rect.Empty,
-                            BitmapSizeOptions.FromWidthAndHeight(bitmap.Width, bitmap.Height)
-                        );
+                        IntPtr hBitmap = bitmap.GetHbitmap();
+                        try
+                        {
+                            BmpSource = Imaging.CreateBitmapSourceFromHBitmap(
+                                hBitmap,
+                                IntPtr.Zero,
+                                Int32Rect.Empty,
+                                BitmapSizeOptions.FromWidthAndHeight(bitmap.Width, bitmap.Height)
+                            );
+                        }
+                        finally
+                        {
+                            NativeMethods.DeleteObject(hBitmap);
+                        }
                         if (BmpSource.CanFreeze)
                             BmpSource.Freeze();
                     }
@@ -563,8 +575,8 @@ namespace FilePlugin
                             int maxHeight = (int)(_maxSize * (gr.DpiY / 96.0));
                             if (bitmap.Height > maxHeight || bitmap.Width > maxWidth)
                             {
-                                int divisor = Math.Max(bitmap.Height / maxHeight, bitmap.Width / maxWidth);
-                                System.Drawing.Bitmap scaled = new System.Drawing.Bitmap(bitmap, bitmap.Width / divisor, bitmap.Height / divisor);
+                                double divisor = Math.Max((double)bitmap.Height / maxHeight, (double)bitmap.Width / maxWidth);
+                                System.Drawing.Bitmap scaled = new System.Drawing.Bitmap(bitmap, (int)(bitmap.Width / divisor), (int)(bitmap.Height / divisor));
                                 bitmap.Dispose();
                                 bitmap = scaled;
                             }
