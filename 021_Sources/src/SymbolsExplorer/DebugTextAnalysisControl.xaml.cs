@@ -243,8 +243,6 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
                 foreach (string file in browse.selected_files)
                 {
                     Config.AddRecentFile(file);
-                    if (!Config.ShowProgress)
-                        continue;
                     Module added = null;
                     if (File.Exists(file))
                     {
