@@ -461,7 +461,7 @@ namespace DradaVia.VaDebuggerTools.SpotTheSymbol.Controls
                   else
                   {
                      string address_text;
-                     if (lastAddress == null || !(useLastAddress ?? reevaluateMenuItem.IsChecked))
+                     if (lastAddress == null || (useLastAddress ?? reevaluateMenuItem.IsChecked))
                      {
                         address_text = addressCombo.Text.Trim();
 
