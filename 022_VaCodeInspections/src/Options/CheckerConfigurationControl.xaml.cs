@@ -607,7 +607,13 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
 					}
 				}
 
-				RebuildCollection();
+				RebuildCollection(() => {
+					foreach (var rebuilt in Checkers)
+					{
+						rebuilt.LoadDefaults();
+					}
+				});
+				return;
 			}
 
 			foreach (var c in Checkers)
