@@ -384,8 +384,11 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
                 item.PreviewKeyDown -= Item_PreviewKeyDown;
                 item.MouseDoubleClick -= Item_MouseDoubleClick;
                 item.PreviewMouseLeftButtonDown -= Item_PreviewMouseLeftButtonDown;
-                item.Loaded -= Attach;
-                item.Unloaded -= Detach;
+                if (e == null)
+                {
+                    item.Loaded -= Attach;
+                    item.Unloaded -= Detach;
+                }
             }
         }
     }
