@@ -33,5 +33,20 @@ namespace VisualAssist.Tests.CodeInspections
       Assert.Equal(2022u, byVsVer.VSVer_year);
       Assert.Equal(4u, byVsVer.VSVer_update);
     }
+
+    class FileFilter : FileParser_client
+    {
+      FileFilter() : base(null, null) { }
+      public static bool Parsed(string filename, CompilationOptions options) => ShouldFileBeParsed(filename, options, out _);
+    }
+
+    [Fact]
+    public void FileInAQuotedSystemIncludeDirectoryIsNotParsed()
+    {
+      string dir = Path.Combine(Path.GetTempPath(), "sysinc");
+      var options = new CompilationOptions { SystemIncludeDirs = "\"" + dir + "\"" };
+      Assert.False(FileFilter.Parsed(Path.Combine(dir, "a.h"), options));
+      Assert.True(FileFilter.Parsed(Path.Combine(Path.GetTempPath(), "a.cpp"), options));
+    }
   }
 }

@@ -216,7 +216,7 @@ namespace TelvoVan.VaCodeInspections.IPC {
     protected static bool ShouldFileBeParsed(string filename, CompilationOptions compilationOptions, out string reason)
     {
       string CleanupPath(string path) {
-        path = path.Trim();
+        path = path.Replace("\"", "").Trim(); // VA usually quotes all paths, this does happen
         if (string.IsNullOrEmpty(path))
           return null;
         path = System.IO.Path.GetFullPath(path);
@@ -225,7 +225,6 @@ namespace TelvoVan.VaCodeInspections.IPC {
         if (!System.IO.Path.IsPathRooted(path))
           return null; // We don't allow relative paths for the CompileCommand VSIP-like addon system
         path = path.Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
-        path = path.Replace("\"", ""); // VA usually quotes all paths, this does happen
         return path;
       }
 
