@@ -324,6 +324,8 @@ namespace TelvoVan.VaCodeInspections
                 case PkgCmdIDList.cmdidVaReparseCurrentFile:
                     if (pw != null)
                         pw.ReparseCurrentFile();
+                    else
+                        BufferListener.ReparseCommand(null, null);
                     break;
 
                 case PkgCmdIDList.cmdidVaQuickFixTrackCaret:
