@@ -21,6 +21,7 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
             Name = chkcfg.Name;
             var metaCfg = QuickFixCatalog.GetCheckerConfiguration(Name);
             Description = metaCfg.FriendlyName;
+            Unevaluated = chkcfg.Unevaluated;
             Level = metaCfg.UserLevel;
             CategoryFriendlyName = metaCfg.Category.GetConfiguration().FriendlyName;
             RawName = chkcfg.Name;
