@@ -254,7 +254,7 @@ namespace TelvoVan.VaCodeInspections.Controls
                 _statusContentByTab[item] = _parsingStatusContent;
             tabControl.SelectionChanged    += StatusBar_TabSelectionChanged;
 
-            _statusMessageTimer = new DispatcherTimer();
+            _statusMessageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
             _statusMessageTimer.Tick += delegate { SetStatusMessage(null, false); };
             UpdateStatusBarTabContent();
         }
