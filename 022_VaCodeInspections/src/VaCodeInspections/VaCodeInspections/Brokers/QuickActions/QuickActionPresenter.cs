@@ -227,6 +227,11 @@ namespace TelvoVan.VaCodeInspections.QuickActions {
 
             Hide();
 
+            if (_layer != null) {
+                _layer.RemoveAllAdornments();
+                _layer = null;
+            }
+
             // unhook mouse move handler if still hooked
             if (_mouseContainer != null) {
                 _mouseContainer.MouseLeave -= OnMouseLeaveContainer;
@@ -600,16 +605,11 @@ namespace TelvoVan.VaCodeInspections.QuickActions {
             ViewSpanRect = Rect.Empty;
 
             _captureWatcher?.Stop();
-
-            if (_layer != null) {
-                _layer.RemoveAllAdornments();
-                _layer = null;
-            }
         }
 
         internal Rect? GetViewSpanRect(ITrackingSpan viewSpan) {
             var vw = WpfTextView;
-            if (vw == null || vw.InLayout || vw.IsClosed || vw.TextViewLines == null || !vw.TextViewLines.IsValid)
+            if (viewSpan == null || vw == null || vw.InLayout || vw.IsClosed || vw.TextViewLines == null || !vw.TextViewLines.IsValid)
                 return null;
 
             SnapshotSpan span = viewSpan.GetSpan(vw.TextSnapshot);
