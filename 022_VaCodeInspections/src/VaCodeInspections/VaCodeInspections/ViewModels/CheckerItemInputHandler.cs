@@ -249,8 +249,10 @@ namespace TelvoVan.VaCodeInspections.ViewModels {
                 item.PreviewKeyDown -= OnPreviewKeyDown;
                 item.MouseDoubleClick -= OnMouseDoubleClick;
                 item.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
-                item.Loaded -= DoLoaded;
-                item.Unloaded -= DoUnloaded;
+                if (A_1 == null) { //explicit unbind, not a transient unload
+                    item.Loaded -= DoLoaded;
+                    item.Unloaded -= DoUnloaded;
+                }
             }
         }
     }
