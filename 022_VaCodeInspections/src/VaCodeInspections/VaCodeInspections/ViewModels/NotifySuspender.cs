@@ -42,15 +42,17 @@ namespace TelvoVan.VaCodeInspections.ViewModels {
             _model = model ?? throw new ArgumentNullException(nameof(model));
             IsSuspended = false;
             _ev = typeof(INotifyPropertyChanged).GetEvent(nameof(INotifyPropertyChanged.PropertyChanged));
-            _evstor = model.GetType().GetField(_ev.Name, BindingFlags.Instance | BindingFlags.NonPublic);
-            if (_evstor == null) {
-                //try to look at any PropertyChangedEventHandler fields
-                foreach (FieldInfo field in
-                    model.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                    ) {
-                    if (field.FieldType == typeof(PropertyChangedEventHandler)) {
-                        _evstor = field;
-                        break;
+            for (Type t = model.GetType(); t != null && _evstor == null; t = t.BaseType) {
+                _evstor = t.GetField(_ev.Name, BindingFlags.Instance | BindingFlags.NonPublic);
+                if (_evstor == null) {
+                    //try to look at any PropertyChangedEventHandler fields
+                    foreach (FieldInfo field in
+                        t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                        ) {
+                        if (field.FieldType == typeof(PropertyChangedEventHandler)) {
+                            _evstor = field;
+                            break;
+                        }
                     }
                 }
             }
@@ -71,7 +73,7 @@ namespace TelvoVan.VaCodeInspections.ViewModels {
         public void Unsuspend() {
             if (_evstor != null && _evval != null) {
                 if (IsSuspended) {
-                    _evstor.SetValue(Model, _evval);
+                    _evstor.SetValue(Model, Delegate.Combine(_evval, _evstor.GetValue(Model) as PropertyChangedEventHandler));
                     IsSuspended = false;
                 }
             }
