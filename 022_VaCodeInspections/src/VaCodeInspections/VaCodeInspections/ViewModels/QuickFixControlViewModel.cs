@@ -383,6 +383,8 @@ namespace TelvoVan.VaCodeInspections.ViewModels
                     {
                         lst.EndBulkOperation();
                         RefreshList(true);
+                        if (selItem != null && control != null)
+                            control.SelectedItem = selItem;
                         QuickFixListToolWindow.GetToolWindow()?.UpdateUI();
                     }
                 }
