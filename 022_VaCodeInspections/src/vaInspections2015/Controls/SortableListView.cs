@@ -124,7 +124,8 @@ namespace TelvoVan.VaCodeInspections.Controls
             set
             {
                 _groupingSort = value;
-                Sort(_lastColumnClicked, _lastDirection);
+                if (_lastColumnClicked != null)
+                    Sort(_lastColumnClicked, _lastDirection);
             }
             get
             {
