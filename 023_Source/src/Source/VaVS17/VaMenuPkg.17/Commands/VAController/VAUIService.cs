@@ -383,7 +383,9 @@ namespace DradaVia.VisualAssist
         {
             if (null != strTextToMatch)
             {
-                string strText  = uiDataSource.GetText().Trim();
+                string strText  = uiDataSource.GetText()?.Trim();
+                if (null == strText)
+                    return false;
                 string matchText = strTextToMatch.Trim();
 
                 if (stripAccelerators)
