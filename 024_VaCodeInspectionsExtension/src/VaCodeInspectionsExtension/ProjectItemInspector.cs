@@ -258,9 +258,9 @@ namespace TelvoVan.VaCodeInspections.VisualStudio
                 var nmake = vcConfig?.Rules?.Item("ConfigurationNMake") as IVCRulePropertyStorage;
                 if (nmake != null)
                 {
-                    options.UserIncludeDirs = nmake.GetEvaluatedPropertyValueOrDefault("NMakeIncludeSearchPath");
-                    options.ForcedIncludes = nmake.GetEvaluatedPropertyValueOrDefault("NMakeForcedIncludes");
-                    options.Defines = nmake.GetEvaluatedPropertyValueOrDefault("NMakePreprocessorDefinitions");
+                    options.UserIncludeDirs += ";" + nmake.GetEvaluatedPropertyValueOrDefault("NMakeIncludeSearchPath");
+                    options.ForcedIncludes += ";" + nmake.GetEvaluatedPropertyValueOrDefault("NMakeForcedIncludes");
+                    options.Defines += ";" + nmake.GetEvaluatedPropertyValueOrDefault("NMakePreprocessorDefinitions");
                 }
             }
             catch (Exception) { }
