@@ -211,7 +211,7 @@ namespace DradaVia.VisualAssist
                         TextWithMarkers = Text; // No colors, no highlights. Not SetText because we must not overwrite Text here. 
 
                     // Fill cache, if necessary.
-                    if (inlines_cache_color_generation != frtree.color_generation || inlines_cache_text != TextWithMarkers)
+                    if (inlines_cache_color_generation != frtree.color_generation || inlines_cache_text != TextWithMarkers || inlines_cache_unselected == null)
                     {
                         inlines_cache_unselected = GenerateInlines(TextWithMarkers, out var finalText, false, IsColored);
                         Text = finalText;
