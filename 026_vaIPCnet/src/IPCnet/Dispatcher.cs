@@ -114,7 +114,17 @@ namespace vaIPCnet
 			if (mi != null)
 			{
 				var invoke_msg = JSON.Deserialize<T>(msg);
-				var result = (Reply)mi.Invoke(null, new object[] { invoke_msg });
+				Reply result;
+				try
+				{
+					result = (Reply)mi.Invoke(null, new object[] { invoke_msg });
+				}
+				catch (TargetInvocationException ex)
+				{
+					if (ex.InnerException != null)
+						throw ex.InnerException;
+					throw;
+				}
 				if (result == null)
 					result = invoke_msg.MakeReply<Reply>();
 				return JSON.Serialize(result);

@@ -17,6 +17,10 @@ namespace VisualAssist.Tests.CodeInspectionsServer
         [DataContract, Server("VaCodeInspectionsServer.exe"), Service("CI"), Class("SourceManager"), QuickCall]
         public class Bogus : InvokeMessage { }
 
+        [DataContract]
+        public class Failing : InvokeMessage { }
+        public class FailingHandler { public static Reply Run(Failing msg) { throw new FileNotFoundException("no such buffer"); } }
+
         [Fact]
         public void ServerStartsAnswersVersionAndCheckersAndShutsDown()
         {
@@ -172,6 +176,14 @@ namespace VisualAssist.Tests.CodeInspectionsServer
             {
                 Client.StopServerInstance(InvokeOnServer.get_instance_name<Bogus>(inst), true);
             }
+        }
+
+        [Fact]
+        public void HandlerErrorIsRepliedWithItsOwnMessage()
+        {
+            Dispatcher.AddInvokeHandler<Failing, FailingHandler>("Tests", "Failing");
+            string reply = Dispatcher.Dispatch("tests", "CI", JSON.Serialize(new Failing { _class = "Tests", method = "Failing" }), false);
+            Assert.Equal("no such buffer", JSON.Deserialize<Reply>(reply).error_message);
         }
     }
 }
