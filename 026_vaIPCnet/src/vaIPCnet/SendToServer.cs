@@ -147,18 +147,28 @@ namespace vaIPCnet
         public static void RegisterServerRestartingCallback(String server_instance, Func<DateTime[], bool> restart_callback)
         {
             Monitor.Enter(restart_callbacks);
-
-            Tuple<Func<DateTime[], bool>, int> tuple = Tuple.Create<Func<DateTime[], bool>, int>(restart_callback, 0);
-            restart_callbacks[server_instance] = tuple;
-
-            Monitor.Exit(restart_callbacks);
+            try
+            {
+                Tuple<Func<DateTime[], bool>, int> tuple = Tuple.Create<Func<DateTime[], bool>, int>(restart_callback, 0);
+                restart_callbacks[server_instance] = tuple;
+            }
+            finally
+            {
+                Monitor.Exit(restart_callbacks);
+            }
         }
 
         public static void UnregisterServerRestartingCallback(String server_instance)
         {
             Monitor.Enter(restart_callbacks);
-            restart_callbacks.Remove(server_instance);
-            Monitor.Exit(restart_callbacks);
+            try
+            {
+                restart_callbacks.Remove(server_instance);
+            }
+            finally
+            {
+                Monitor.Exit(restart_callbacks);
+            }
         }
 
 
