@@ -469,8 +469,8 @@ namespace VAOpsWinNet
           RectBox resRectBox = null;
           foreach(var rc0 in rectMatches)
           {
-            var rc = new Rect(rc0.X + m.Left + p.Left,
-                              rc0.Y + m.Top + p.Top,
+            var rc = new Rect(rc0.X + p.Left,
+                              rc0.Y + p.Top,
                               rc0.Width,
                               rc0.Height);
 
