@@ -279,9 +279,15 @@ namespace VAOpsWPF
             finally
             {
                 if (sender is FrameworkElement fe)
+                {
                     fe.Unloaded -= OnChildUnloadedPrivate;
+                    fe.Loaded += OnChildLoadedPrivate;
+                }
                 else if (sender is FrameworkContentElement fce)
+                {
                     fce.Unloaded -= OnChildUnloadedPrivate;
+                    fce.Loaded += OnChildLoadedPrivate;
+                }
             }
         }
 
