@@ -76,5 +76,19 @@ namespace VisualAssist.Tests.OptionsDialog
             Assert.DoesNotContain(page, VaOpsPageBase.Pages);
             Assert.Same(page, page.Identity.Target);
         }
+
+        [Fact]
+        public void ListViewHelpItemsOfTheSameColumnsAreKeptOnce()
+        {
+            var page = new Page();
+            using (var lv = new System.Windows.Forms.ListView())
+            {
+                page.AddHelpItem(new VAOpsWinForms.ListViewHelpItem(lv, true, "List.html", 0, 1));
+                page.AddHelpItem(new VAOpsWinForms.ListViewHelpItem(lv, true, "List.html", 0, 1)); // same columns: kept once
+                page.AddHelpItem(new VAOpsWinForms.ListViewHelpItem(lv, true, "Other.html", 2));  // other column: its own help
+                Assert.Equal(new[] { "List.html", "Other.html" }, page.HelpItems.Select(i => i.FileName));
+                page.OnPageCleanup(null, EventArgs.Empty);
+            }
+        }
     }
 }

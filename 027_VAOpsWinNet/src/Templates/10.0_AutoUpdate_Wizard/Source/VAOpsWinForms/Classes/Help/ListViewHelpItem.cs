@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using VAOpsWinNet;
 
@@ -24,7 +25,8 @@ namespace VAOpsWinForms
         {
             var lvi = other as ListViewHelpItem;
 
-            return base.Equals(other) && _columns.Equals(lvi?._columns);
+            return base.Equals(other) && lvi != null
+                && (_columns == lvi._columns || (_columns != null && lvi._columns != null && _columns.SequenceEqual(lvi._columns)));
         }
 
         public override bool IsFocusVisible => _reportFocus && base.IsFocusVisible;
