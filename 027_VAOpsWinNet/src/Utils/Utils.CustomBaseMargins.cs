@@ -46,12 +46,30 @@ namespace VAOpsWinNet
         {
             if (d is FrameworkElement element)
             {
+                var oldIndent = (double)e.OldValue * BaseIndent;
+                IgnoredElements.Add(element);
+                try
+                {
+                    element.Margin = new Thickness(element.Margin.Left - oldIndent, element.Margin.Top, element.Margin.Right, element.Margin.Bottom);
+                }
+                finally
+                {
+                    IgnoredElements.Remove(element);
+                }
+
                 ApplyIndent(element);
 
                 // watch for the Margin property to be changed on the fly
+                MarginPropertyDescriptor.RemoveValueChanged(element, OnMarginChanged);
                 MarginPropertyDescriptor.AddValueChanged(element, OnMarginChanged);
-                element.Unloaded += (s, ee) => MarginPropertyDescriptor.RemoveValueChanged(s, OnMarginChanged);
+                element.Unloaded -= OnElementUnloaded;
+                element.Unloaded += OnElementUnloaded;
             }
+        }
+
+        private static void OnElementUnloaded(object s, RoutedEventArgs ee)
+        {
+            MarginPropertyDescriptor.RemoveValueChanged(s, OnMarginChanged);
         }
         
         private static void OnMarginChanged(object sender, EventArgs args)
@@ -64,11 +82,11 @@ namespace VAOpsWinNet
         
         private static void ApplyIndent(FrameworkElement element)
         {
+            if (IgnoredElements.Contains(element))
+                return;
+
             try
             {
-                if (IgnoredElements.Contains(element))
-                    return;
-
                 var indentValue = GetLevel(element) * BaseIndent;
 
                 IgnoredElements.Add(element); // prevent infinite recursion
