@@ -59,9 +59,16 @@ namespace VAOpsWPF
             get
             {
                 return (Keyboard.FocusedElement != null && Keyboard.FocusedElement is DependencyObject &&
-                        (m_child == Keyboard.FocusedElement || m_child.IsAncestorOf(
+                        (m_child == Keyboard.FocusedElement || IsWithinChild(
                             Keyboard.FocusedElement as DependencyObject)));
             }
+        }
+
+        private bool IsWithinChild(DependencyObject d)
+        {
+            while (d != null && !(d is System.Windows.Media.Visual) && !(d is System.Windows.Media.Media3D.Visual3D))
+                d = LogicalTreeHelper.GetParent(d);
+            return d != null && (d == m_child || m_child.IsAncestorOf(d));
         }
 
         private void OnGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
