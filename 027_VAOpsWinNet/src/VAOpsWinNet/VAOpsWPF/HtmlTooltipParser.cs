@@ -95,7 +95,7 @@ public static class HtmlTooltipParser
                 }
 
                 var hl = new Hyperlink {
-                    NavigateUri = new Uri(linkUrl),
+                    NavigateUri = new Uri(new Uri(basePath + System.IO.Path.DirectorySeparatorChar), linkUrl),
                     TextDecorations = null // Disable the hyperlink-specific underline
                 };
 
