@@ -294,7 +294,7 @@ namespace VAOpsWinNet
 
         public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
         {
-            return _properties;
+            return GetProperties();
         }
 
         public object GetPropertyOwner(PropertyDescriptor pd)
