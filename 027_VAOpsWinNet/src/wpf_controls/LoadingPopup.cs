@@ -117,6 +117,8 @@ internal class LoadingPopup : IDisposable
         // Устанавливаем стили окна как дочернего
         _popup.SourceInitialized += OnSourceInitialized;
 
+        if (!_shouldShow) return;
+
         _popup.Show();
 
         // Запускаем анимацию
@@ -224,7 +226,15 @@ internal class LoadingPopup : IDisposable
         {
             if (!_popupThread.Join(2000)) // Ждем максимум 2 секунды
             {
-                _popupThread.Abort();
+                try
+                {
+                    _popupThread.Abort();
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // Фоновый поток; завершаем его диспетчер, если он уже назначен
+                    _popupDispatcher?.BeginInvokeShutdown(DispatcherPriority.Background);
+                }
             }
         }
     }
