@@ -51,7 +51,7 @@ namespace DradaVia.VisualAssist.LanlaRia
         /// </summary>
         internal static bool IsKeyDown(Keys key)
         {
-            return ((NativeMethods.GetKeyState(key) & 4096) != 0);
+            return ((NativeMethods.GetKeyState(key) & 0x8000) != 0);
         }
 
         private int GetWindowsDpi(System.Windows.Media.Visual element)
@@ -72,7 +72,7 @@ namespace DradaVia.VisualAssist.LanlaRia
         private const string DescriptionPropertyName = "_va_description";
 
         private const uint ImageDataFormat = 2u;
-        private const uint ImageTypeBitmap = 1u;
+        private const uint ImageTypeBitmap = (uint)_UIImageType.IT_Bitmap;
         private const uint ImageAttributeFlags = 15u;
         private const uint SelectBestMatchFlag = 1u;
 
@@ -212,6 +212,8 @@ namespace DradaVia.VisualAssist.LanlaRia
                                 }
                             }
                         }
+                        piGlyph[0] = 0;
+                        return VSConstants.S_OK;
                     }
                 }
             }
@@ -691,7 +693,7 @@ namespace DradaVia.VisualAssist.LanlaRia
 
                             if (!token.IsCancellationRequested)
                             {
-                                ReplaceSessionTextIfNeeded(GetSession().TextView.TextBuffer, GetSession().ApplicableToSpan, item.DisplayText);
+                                ReplaceSessionTextIfNeeded(GetSession().ApplicableToSpan.TextBuffer, GetSession().ApplicableToSpan, item.InsertText);
                                 return VSConstants.S_OK;
                             }
                         }
