@@ -106,6 +106,7 @@ namespace DradaVia.VisualAssist
         private readonly TimeSpan filter_typing_delay = TimeSpan.FromMilliseconds(500);
         private DispatcherTimer filter_typing_delay_timer;
         private string last_filter = null;
+        private string pending_filter = null;
         private bool highlight_filter_keywords = true;
         internal List<string> filter_highlight_words = null;
         internal Func<FindReferenceTreeItem, bool> current_filter_out_func = null;
@@ -692,7 +693,8 @@ namespace DradaVia.VisualAssist
                 if (save_collapsed_state)
                 {
                     config.maintain_collapsed_state_mode = maintain_collapsed_state_mode;
-                    config.collapsed_nodes = collapsed_nodes;
+                    config.collapsed_nodes = new HashSet<string>(collapsed_nodes);
+                    last_config = config;
                 }
                 else
                 {
@@ -871,6 +873,7 @@ namespace DradaVia.VisualAssist
 
             if (delayed)
             {
+                pending_filter = filter_;
                 filter_typing_delay_timer = new DispatcherTimer(DispatcherPriority.Background);
                 filter_typing_delay_timer.Interval = filter_typing_delay;
                 filter_typing_delay_timer.Tick += (object s, EventArgs e) =>
@@ -992,7 +995,7 @@ namespace DradaVia.VisualAssist
         public void OnFilterReturnKeyPressed()
         {
             SetFocus();
-            UpdateFilterHistory(last_filter);
+            UpdateFilterHistory(filter_typing_delay_timer?.IsEnabled == true ? pending_filter : last_filter);
             if (filter_typing_delay_timer?.IsEnabled == true)
                 filter_typing_delay_timer.Interval = TimeSpan.Zero;
         }
