@@ -174,7 +174,7 @@ namespace DradaVia.VisualAssist
 
         public void PrecacheInlines(bool force = false)
         {
-            if (force) inlines_cache_unselected = null;
+            if (force) { inlines_cache_unselected = null; inlines_cache_text = null; }
             var x = Inlines;
         }
 
