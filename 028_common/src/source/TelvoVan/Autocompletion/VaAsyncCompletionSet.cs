@@ -169,6 +169,11 @@ namespace DradaVia.VisualAssist.LanlaRia {
 						ppszText = item.FilterText;
 					}
 
+					if (item.Icon == null) {
+						piGlyph[0] = 0;
+						return (int)Constants.S_OK;
+					}
+
 					var im = item.Icon.ImageId.ToImageMoniker();
 					var i = _imageMonikerList.IndexOf(im);
 					if (i >= 0) {
@@ -202,6 +207,8 @@ namespace DradaVia.VisualAssist.LanlaRia {
 							}
 						}
 					}
+					piGlyph[0] = 0;
+					return (int)Constants.S_OK;
 				}
 			}
 			catch (Exception e) {
