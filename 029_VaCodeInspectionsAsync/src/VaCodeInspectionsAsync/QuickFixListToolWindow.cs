@@ -411,6 +411,8 @@ public class QuickFixListToolWindow : ToolWindowPane, IOleCommandTarget
             {
                 if (results != null)
                     results.ReparseCurrentFile ();
+                else if (Settings.EnableCodeInspections)
+                    OnQuickFixReparseClick ();
                 break;
             }
             case QuickFixCommandsTrackFile:
