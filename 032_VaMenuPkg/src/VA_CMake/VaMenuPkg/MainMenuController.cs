@@ -189,12 +189,6 @@ namespace DradaVia.VisualAssist
                 collectionCookie = 0;
             }
 
-            VaSettings settings = VaManagedService.Get()?.Settings;
-            if (settings != null)
-            {
-                settings.OnSettingsChanged -= OnVaSettingsChanged;
-            }
-
             return pCollection.Close();
         }
 
@@ -252,12 +246,6 @@ namespace DradaVia.VisualAssist
             {
                 pCollection.UnadviseCollectionChangeEvents(collectionCookie);
                 collectionCookie = 0;
-            }
-
-            VaSettings settings = VaManagedService.Get()?.Settings;
-            if (settings != null)
-            {
-                settings.OnSettingsChanged -= OnVaSettingsChanged;
             }
 
             return VSConstants.S_OK;
