@@ -47,8 +47,7 @@ namespace DradaVia.SourceLinks
                             int uiHeight = windowRect.Bottom - windowRect.Top;
 
                             System.Windows.Forms.Screen screen = System.Windows.Forms.Screen.FromPoint(mousePos);
-                            if ((screen.WorkingArea.Left >= windowRect.Left) ||
-                                ((mousePos.X >= windowRect.Left) && (mousePos.X < (windowRect.Left + uiWidth))))
+                            if (mousePos.X + 5 + uiWidth <= screen.WorkingArea.Right)
                             {
                                 windowRect.Left = mousePos.X + 5;
                                 windowRect.Right = windowRect.Left + uiWidth;
