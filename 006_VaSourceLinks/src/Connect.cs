@@ -100,7 +100,7 @@ namespace DradaVia.SourceLinks
             var s = System.Windows.Forms.Screen.FromPoint(p);
             int needR = 5;
             // check if need to reposition
-            if (s.WorkingArea.Left >= rect.Left || p.X >= rect.Left && p.X < rect.Left + (rect.Right - rect.Left))    // line up with left side of screen or obscured
+            if (p.X + needR + w <= s.WorkingArea.Right)    // fits right of the mouse
             {
               rect.Left = p.X + needR;
               rect.Right = rect.Left + w;
