@@ -32,7 +32,7 @@ namespace DradaVia.SourceLinks
         {
             this.m_IntellisenseBroker = A_IntellisenseBroker;
             this.m_IsDisposed = false;
-            this.m_ToolTipByProvider = new SortedDictionary<object, SourceLinkTooltip>();
+            this.m_ToolTipByProvider = new Dictionary<object, SourceLinkTooltip>();
             lock (c_AllInstances)
             {
                 c_AllInstances.Add(this);
