@@ -56,7 +56,12 @@ namespace DradaVia.SourceLinks
 
 			solutionSettingsFileName = null;
 			mSettingsFileToUse = null;
-			SetOverride(aSolutionSettings?.SolutionFile, aSolutionSettings?.SolutionDirectory);
+			String newFile = aSolutionSettings?.SolutionFile;
+			String newDirectory = aSolutionSettings?.SolutionDirectory;
+			if (newFile == null && newDirectory == null)
+				SourceLinkManager.Options?.SolutionLinkSettings?.Reload(true);
+			else
+				SetOverride(newFile, newDirectory);
 		}
 
 		public String SolutionFile
@@ -201,7 +206,7 @@ namespace DradaVia.SourceLinks
 
 		public override int GetHashCode()
 		{
-			return SolutionFile?.GetHashCode() ?? 0;
+			return SourceLinkUtil.GetComparablePath(SolutionFile, false)?.GetHashCode() ?? 0;
 		}
 
 		public override string ToString()
