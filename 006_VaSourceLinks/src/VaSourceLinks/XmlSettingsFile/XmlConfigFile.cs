@@ -123,6 +123,8 @@ namespace DradaVia.SourceLinks
 				FileInfo curSettingsFileInfo = new FileInfo(FilePath);
 				if (curSettingsFileInfo.Exists)
 				{
+					if (!HasDocument)
+						return;
 					if (curSettingsFileInfo.IsReadOnly)
 					{
 						if (IsShared)
