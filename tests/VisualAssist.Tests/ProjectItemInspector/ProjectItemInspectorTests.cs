@@ -39,6 +39,7 @@ namespace VisualAssist.Tests.ProjectItemInspector
 
         readonly string _dir, _project;
         readonly object _vcProject, _vcFile;
+        readonly Dictionary<string, string> _props;
 
         void WriteProject(string define)
         {
@@ -58,9 +59,9 @@ namespace VisualAssist.Tests.ProjectItemInspector
             _project = Path.Combine(_dir, "mk.vcxproj");
             WriteProject("MK=1");
 
-            var props = new Dictionary<string, string> { { "ConfigurationType", "Makefile" }, { "PlatformToolset", "v142" },
+            _props = new Dictionary<string, string> { { "ConfigurationType", "Makefile" }, { "PlatformToolset", "v142" },
                 { "TargetMachine", "MachineX64" }, { "IncludePath", "inc;\"" + _dir + "/none\"" }, { "NMakePreprocessorDefinitions", "NM=1" } };
-            var rule = VC.Make((m, a) => props.TryGetValue((string)a[0], out var v) ? v : "");
+            var rule = VC.Make((m, a) => _props.TryGetValue((string)a[0], out var v) ? v : "");
             var rules = VC.Make((m, a) => rule);
             var config = VC.Make((m, a) => m == "get_Name" ? "Debug|x64" : m == "get_Rules" ? rules : null);
             var fileConfig = VC.Make((m, a) => m == "get_Name" ? "Debug|x64" : m == "get_ProjectConfiguration" ? config
@@ -99,6 +100,15 @@ namespace VisualAssist.Tests.ProjectItemInspector
             Assert.True(d.CompileAsC);
             Assert.Equal(_dir, d.ProjectDir);
             Assert.Equal("-target;x86_64-pc-windows-msvc19.1.0;", d.Flags);
+        }
+
+        [Fact]
+        public void OrdinaryProjectGetsTheNMakeDefinesAddedToTheCompilerOnes()
+        {
+            // Not a makefile configuration, but its NMake rule answers too: the CL rule's defines stay.
+            _props["ConfigurationType"] = "Application";
+            _props["PreprocessorDefinitions"] = "CL=1";
+            Assert.Equal("CL=1;NM=1", ((IProjectItemInspector2)LoadInspector()).GetCompilationOptions(_vcProject, _vcFile, "Debug|x64", false).Defines);
         }
     }
 }

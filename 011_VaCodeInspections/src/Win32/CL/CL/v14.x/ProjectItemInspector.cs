@@ -373,9 +373,9 @@ namespace TelvoVan.VaCodeInspections.VisualStudio
 
                 if (vcNMakeStore != null)
                 {
-                    options.UserIncludeDirs = Ext.GetEvaluatedPropertyValueOrDefault(vcNMakeStore, "NMakeIncludeSearchPath");
-                    options.ForcedIncludes = Ext.GetEvaluatedPropertyValueOrDefault(vcNMakeStore, "NMakeForcedIncludes");
-                    options.Defines = Ext.GetEvaluatedPropertyValueOrDefault(vcNMakeStore, "NMakePreprocessorDefinitions");
+                    AppendSemicolonSeparated(ref options.UserIncludeDirs, Ext.GetEvaluatedPropertyValueOrDefault(vcNMakeStore, "NMakeIncludeSearchPath"));
+                    AppendSemicolonSeparated(ref options.ForcedIncludes, Ext.GetEvaluatedPropertyValueOrDefault(vcNMakeStore, "NMakeForcedIncludes"));
+                    AppendSemicolonSeparated(ref options.Defines, Ext.GetEvaluatedPropertyValueOrDefault(vcNMakeStore, "NMakePreprocessorDefinitions"));
                 }
             }
             catch (Exception)
