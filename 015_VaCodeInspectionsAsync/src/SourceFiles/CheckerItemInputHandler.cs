@@ -359,12 +359,14 @@ namespace TelvoVan.VaCodeInspections.ViewModels
       _Event = typeof(System.ComponentModel.INotifyPropertyChanged)
           .GetEvent("PropertyChanged");
 
-      _EventField = model.GetType().GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+      for (var t = model.GetType(); t != null && _EventField == null; t = t.BaseType)
+      {
+      _EventField = t.GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
       // semi-workaround in case field name not mapping.
       if (_EventField == null)
       {
-        foreach (var f in model.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+        foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
         {
           if (f.FieldType == typeof(System.ComponentModel.PropertyChangedEventHandler))
           {
@@ -372,6 +374,7 @@ namespace TelvoVan.VaCodeInspections.ViewModels
             break;
           }
         }
+      }
       }
 
       if (_EventField != null)
@@ -398,7 +401,7 @@ namespace TelvoVan.VaCodeInspections.ViewModels
       {
         if (IsSuspended)
         {
-          _EventField.SetValue(Model, _EventHandler);
+          _EventField.SetValue(Model, System.Delegate.Combine(_EventHandler, _EventField.GetValue(Model) as System.ComponentModel.PropertyChangedEventHandler));
           IsSuspended = false;
         }
       }
