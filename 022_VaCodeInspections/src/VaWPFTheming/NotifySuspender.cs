@@ -24,16 +24,19 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
             IsSuspended = false;
 
             _eventInfo = typeof(INotifyPropertyChanged).GetEvent("PropertyChanged");
-            _fieldInfo = model.GetType().GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance);
-
-            if (_fieldInfo == null)
+            for (var type = model.GetType(); type != null && _fieldInfo == null; type = type.BaseType)
             {
-                foreach (var pi in model.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
+                _fieldInfo = type.GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                if (_fieldInfo == null)
                 {
-                    if (pi.FieldType == typeof(PropertyChangedEventHandler))
+                    foreach (var pi in type.GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
                     {
-                        _fieldInfo = pi;
-                        break;
+                        if (pi.FieldType == typeof(PropertyChangedEventHandler))
+                        {
+                            _fieldInfo = pi;
+                            break;
+                        }
                     }
                 }
             }
@@ -58,7 +61,7 @@ namespace TelvoVan.VaCodeInspections.Options.Controls
         {
             if (_fieldInfo != null && _originalDelegate != null && IsSuspended)
             {
-                _fieldInfo.SetValue(Model, _originalDelegate);
+                _fieldInfo.SetValue(Model, Delegate.Combine(_originalDelegate, _fieldInfo.GetValue(Model) as PropertyChangedEventHandler));
                 IsSuspended = false;
             }
         }
