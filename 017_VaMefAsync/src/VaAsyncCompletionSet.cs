@@ -566,7 +566,7 @@ namespace DradaVia.VisualAssist.LanlaRia
 						// none of the commit managers handled the commit so we'll commit the partial word
 						if (!cts.IsCancellationRequested)
 						{
-							ApplyText(GetSession().TextView.TextBuffer, GetSession().ApplicableToSpan, item.DisplayText);
+							ApplyText(GetSession().ApplicableToSpan.TextBuffer, GetSession().ApplicableToSpan, item.InsertText);
 							return VSConstants.S_OK;
 						}
 
