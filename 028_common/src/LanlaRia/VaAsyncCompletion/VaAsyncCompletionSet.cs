@@ -173,6 +173,12 @@ namespace DradaVia.VisualAssist.LanlaRia
                     if (string.IsNullOrEmpty(ppszText))
                         ppszText = item.FilterText;
 
+                    if (item.Icon == null)
+                    {
+                        piGlyph[0] = 0;
+                        return VSConstants.S_OK;
+                    }
+
                     Microsoft.VisualStudio.Imaging.Interop.ImageMoniker moniker = item.Icon.ImageId.ToImageMoniker();
 
                     int index = _imageListSourceTokens.IndexOf(moniker);
