@@ -605,7 +605,7 @@ namespace DradaVia.VisualAssist.LanlaRia {
 					}
 
 					if (!cts.IsCancellationRequested) {
-						InsertIntoBuffer(Session.TextView.TextBuffer, Session.ApplicableToSpan, completion.DisplayText);
+						InsertIntoBuffer(Session.ApplicableToSpan.TextBuffer, Session.ApplicableToSpan, completion.InsertText);
 						return (int)Constants.S_OK;
 					}
 				}
