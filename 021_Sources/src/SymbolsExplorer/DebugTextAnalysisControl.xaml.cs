@@ -551,7 +551,10 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
                 {
                     using (StreamReader reader = new StreamReader(dialog.FileName))
                     {
-                        LoadSession(reader.ReadToEnd());
+                        string data = reader.ReadToEnd();
+                        if (ToolUtilities.DeserializeFromXml<SessionData>(data) == null)
+                            throw new InvalidDataException();
+                        LoadSession(data);
                     }
                 }
             }
