@@ -22,7 +22,7 @@ namespace TelvoVan.VaCodeInspections.Adornments {
                     num1 = num3;
                     num2 = num4;
                 } else
-                    num2 = num4;
+                    num2 = Math.Max(num2, num4);
             }
             if (needToRenderEndOfLineSquiggle && num2 >= textLine.TextRight) {
                 num2 = textLine.TextRight + textLine.EndOfLineWidth;
