@@ -98,12 +98,6 @@ namespace DradaVia.VisualAssist
 				this.ourCookie = 0;
 			}
 
-			var vaSettings = VaManagedService.Get()?.Settings;
-			if (vaSettings != null)
-			{
-				vaSettings.OnSettingsChanged -= OnVaSettingsChanged;
-			}
-
 			return this.originalCollection.Close();
 		}
 
@@ -167,12 +161,6 @@ namespace DradaVia.VisualAssist
 			{
 				this.originalCollection.UnadviseCollectionChangeEvents(this.ourCookie);
 				this.ourCookie = 0;
-			}
-
-			var vaSettings = VaManagedService.Get()?.Settings;
-			if (vaSettings != null)
-			{
-				vaSettings.OnSettingsChanged -= OnVaSettingsChanged;
 			}
 
 			return VSConstants.S_OK;
