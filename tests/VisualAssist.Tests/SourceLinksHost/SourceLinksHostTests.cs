@@ -193,6 +193,41 @@ namespace VisualAssist.Tests.SourceLinksHost
             Assert.True(File.Exists(Path.Combine(SourceLinkManager.GetRoamingDataDir(), user.Id.ToString(), typeof(LinkPlugin).GUID + ".xml")));
             PluginUtils.DeleteSettingsStore(user.Id);
         }
+
+        [Fact]
+        public void Settings_RegexTimeoutSavedToRegistry()
+        {
+            SourceLinkUtil.DeleteSettingsKey(SourceLinkUtil.SourceLinksRegistryPath(), false);
+            var options = new HwOptions { Enabled = true, RegexTimeout = 250 };
+            options.SaveToRegistryAndXML(true);
+            Assert.Equal(250, HwOptions.SavedInRegistryAndXML.RegexTimeout);
+        }
+
+        // VA's WPF Source Links page: attaching its model applies each link's plugin in turn. A link without plugin keeps
+        // its own empty URL, not the one kept back from the URL-overriding link before it.
+        [Fact]
+        public void OptionsModel_Attach_LinkWithoutPluginKeepsItsUrl()
+        {
+            var options = new HwOptions { Enabled = true };
+            options.AddLinks(Link("URL navigation", "", "", "https://a.example/$(VALUE)", PluginName2.FromName("URL (DradaVia)", null)),
+                             Link("Bugs", "bug", "#", ""));
+            var model = new VAOpsWinNet.SourceLinks.SourceLinksViewModel();
+            var service = new WpfViewModelInitializer();
+            typeof(WpfViewModelInitializer).GetField("m_options", Private).SetValue(service, options);
+            typeof(WpfViewModelInitializer).GetField("m_model", Private).SetValue(service, model);
+            typeof(WpfViewModelInitializer).GetMethod("Attach", Private).Invoke(service, null);
+            Assert.Equal(string.Empty, model.ConfigList[1].UrlExe);
+        }
+
+        // A settings file whose root is not the expected one loads no document: saving leaves the file as it was.
+        [Fact]
+        public void XmlConfigFile_OtherRoot_SaveKeepsFile()
+        {
+            var xsld = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid() + ".xsld");
+            File.WriteAllText(xsld, "<Link><Name>Kept</Name></Link>");
+            new XmlConfigFile(xsld, "SourceLinks", true).Save2();
+            Assert.Equal("<Link><Name>Kept</Name></Link>", File.ReadAllText(xsld));
+        }
         // VA's options dialog asks HwOptionsPage.CreateControl for its content and starts the page (OnPageInitialized:
         // Init, SetHTMLHelp); the control is shown on a Form (Xvfb), a link added from the Add menu and renamed, and the
         // page applied (OnPageApply: ctrl.Apply, then ApplyOptions). Mono cannot compile ApplyOptions (its WPF underline
