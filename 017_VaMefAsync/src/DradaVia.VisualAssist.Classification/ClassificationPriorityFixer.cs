@@ -801,7 +801,7 @@ namespace DradaVia.VisualAssist.Classification
 		/// <summary>
 		/// Adornment layer to place custom visuals onto
 		/// </summary>
-		private IAdornmentLayer _view;
+		private IAdornmentLayer _layer;
 
 		/// <summary>
 		/// The current instance of <see cref="IWpfTextView"/>
@@ -823,7 +823,7 @@ namespace DradaVia.VisualAssist.Classification
 		internal BackgroundColorAdorner(IWpfTextView textView, ViewTaggerBackground theTagger, IClassificationFormatMap theCFM, IOutliningManagerService theOutliningService)
 		{
 			_theTextView = textView;
-			_view = textView.GetAdornmentLayer("vax_layer_background_color_workaround");
+			_layer = textView.GetAdornmentLayer("vax_layer_background_color_workaround");
 			this._theTagger = theTagger;
 			this._theCFM = theCFM;
 			this._theTextView.LayoutChanged += this.OnSizeChanged;
@@ -844,7 +844,7 @@ namespace DradaVia.VisualAssist.Classification
 
 				this._theTextView = null;
 			}
-			this._view = null;
+			this._layer = null;
 			if (this._theTagger != null)
 			{
 				this._theTagger.Dispose();
@@ -939,7 +939,7 @@ namespace DradaVia.VisualAssist.Classification
 										idx = 0;
 									Panel.SetZIndex(theThing, idx);
 
-									_view.AddAdornment(AdornmentPositioningBehavior.TextRelative, vspan, null, theThing, null);
+									_layer.AddAdornment(AdornmentPositioningBehavior.TextRelative, vspan, null, theThing, null);
 								}
 							}
 						}

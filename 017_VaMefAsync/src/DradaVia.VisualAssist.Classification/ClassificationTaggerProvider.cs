@@ -173,10 +173,10 @@ namespace DradaVia.VisualAssist.Classification
                 null != ClassifierAggregator && null != ClassificationFormatMap;
         }
 
-        internal static string GetMatchText(string text, bool flag)
+        internal static string GetMatchText(string text, bool directive)
         {
             Span span;
-            if (matcher.g(text, out span, flag, 0, 50))
+            if (matcher.g(text, out span, directive, 0, 50))
             {
                 return text.Substring(span.Start, span.Length);
             }

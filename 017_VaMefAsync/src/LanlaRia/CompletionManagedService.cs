@@ -113,12 +113,12 @@ namespace DradaVia.VisualAssist.LanlaRia
 
 		public bool IsAsyncCompletionSupported(IContentType contentType, ITextViewRoleSet roles)
 		{
-			IAsyncCompletionBroker obj = asyncCompletionBroker;
-			if (obj == null)
+			IAsyncCompletionBroker broker = asyncCompletionBroker;
+			if (broker == null)
 			{
 				return false;
 			}
-			return obj.IsCompletionSupported(contentType, roles);
+			return broker.IsCompletionSupported(contentType, roles);
 		}
 
 		public static bool TryGetInstance(out CompletionManagedService service)

@@ -52,17 +52,17 @@ namespace DradaVia.VisualAssist.LanlaRia
 				vaCompletionService?.ActivePresenterChanged(result, isAsync: true, isVaPresenter: false);
 				return result;
 			}
-			IList<Lazy<ICompletionPresenterProvider, IOrderableContentTypeMetadata>> arg = Orderer.Order(GetExports<ICompletionPresenterProvider, IOrderableContentTypeMetadata>());
-			IEnumerator<Lazy<ICompletionPresenterProvider, IOrderableContentTypeMetadata>> enumerator = FilterByContentType(textView, arg).GetEnumerator();
+			IList<Lazy<ICompletionPresenterProvider, IOrderableContentTypeMetadata>> orderedProviders = Orderer.Order(GetExports<ICompletionPresenterProvider, IOrderableContentTypeMetadata>());
+			IEnumerator<Lazy<ICompletionPresenterProvider, IOrderableContentTypeMetadata>> enumerator = FilterByContentType(textView, orderedProviders).GetEnumerator();
 			try
 			{
 				while (enumerator.MoveNext())
 				{
 					Lazy<ICompletionPresenterProvider, IOrderableContentTypeMetadata> lazyProvider = enumerator.Current;
-					ICompletionPresenterProvider obj = lazyProvider.Value;
-					if (obj != this && obj.GetOrCreate(textView) is ICompletionPresenter completionPresenter)
+					ICompletionPresenterProvider provider = lazyProvider.Value;
+					if (provider != this && provider.GetOrCreate(textView) is ICompletionPresenter completionPresenter)
 					{
-						textView.Properties["VaDefaultCompletionPresenterProvider"] = obj;
+						textView.Properties["VaDefaultCompletionPresenterProvider"] = provider;
 						vaCompletionService?.ActivePresenterChanged(completionPresenter, isAsync: true, isVaPresenter: false);
 						return completionPresenter;
 					}

@@ -62,7 +62,7 @@ namespace DradaVia.VisualAssist
 			return fn;
 		}
 
-		internal static string GetSolutionConfigPath(IVsSolution2 solution, bool checkForExistingFile = true)
+		internal static string GetSolutionConfigPath(IVsSolution2 solution, bool useCacheFolder = true)
 		{
 			ThreadHelper.ThrowIfNotOnUIThread("GetSolutionConfigFile");
 
@@ -74,7 +74,7 @@ namespace DradaVia.VisualAssist
 					solution.GetSolutionInfo(out _, out solutionFile, out userOptionsFile);
 
 				string configFile = "";
-				if (checkForExistingFile || solutionFile == null || solutionFile.Length == 0)
+				if (useCacheFolder || solutionFile == null || solutionFile.Length == 0)
 				{
 					string outputDir = Path.Combine(GetCacheDirectory(), "SolutionConfigs");
 					if (!Directory.Exists(outputDir))
