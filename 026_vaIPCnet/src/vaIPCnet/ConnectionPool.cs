@@ -159,8 +159,7 @@ namespace vaIPCnet
             {
                 HashSet<PooledConnection> used = new HashSet<PooledConnection>();
                 val = Tuple.Create(new LinkedList<PooledConnection>(), used);
-                Tuple<LinkedList<PooledConnection>, HashSet<PooledConnection>> tuple = val;
-                pools[key] = tuple;
+                pools[key] = val;
             }
 
             return val;

@@ -71,8 +71,8 @@ namespace vaIPCnet
 
         public static O Get<O>(Instance instance) where O : class
         {
-            var bla = Get(instance);
-            if (bla == null)
+            var value = Get(instance);
+            if (value == null)
             {
                 return null;
             }
@@ -80,7 +80,7 @@ namespace vaIPCnet
             O ret;
             try
             {
-                ret = (O)bla;
+                ret = (O)value;
             }
             catch (InvalidCastException)
             {

@@ -140,8 +140,7 @@ namespace vaIPCnet
             {
                 return false;
             }
-            bool ret = tuple.Item1.Invoke(times);
-            return ret;
+            return tuple.Item1.Invoke(times);
         }
 
         public static void RegisterServerRestartingCallback(String server_instance, Func<DateTime[], bool> restart_callback)
@@ -149,8 +148,7 @@ namespace vaIPCnet
             Monitor.Enter(restart_callbacks);
             try
             {
-                Tuple<Func<DateTime[], bool>, int> tuple = Tuple.Create<Func<DateTime[], bool>, int>(restart_callback, 0);
-                restart_callbacks[server_instance] = tuple;
+                restart_callbacks[server_instance] = Tuple.Create<Func<DateTime[], bool>, int>(restart_callback, 0);
             }
             finally
             {
@@ -181,15 +179,13 @@ namespace vaIPCnet
                 val = null;
                 if (!attr_cache.TryGetValue(typeof(M), out val))
                 {
-                    Target? tmp = GetTarget_nocache<M>();
-                    val = tmp;
-                    attr_cache[typeof(M)] = tmp;
+                    val = GetTarget_nocache<M>();
+                    attr_cache[typeof(M)] = val;
                 }
 
                 if (!val.HasValue)
                 {
-                    String msg = " doesn't contain required attributes!";
-                    throw new IPCException(typeof(M).Name + msg);
+                    throw new IPCException(typeof(M).Name + " doesn't contain required attributes!");
                 }
 
                 return val.Value;
@@ -213,35 +209,35 @@ namespace vaIPCnet
                 attrs.AddRange(tc.GetCustomAttributes(true));
             }
 
-            ServerAttribute server = (ServerAttribute)GetByType<ServerAttribute>(attrs);
+            ServerAttribute server = GetByType<ServerAttribute>(attrs);
             if (server == null)
             {
                 return null;
             }
-            ServiceAttribute service = (ServiceAttribute)GetByType<ServiceAttribute>(attrs);
+            ServiceAttribute service = GetByType<ServiceAttribute>(attrs);
             if (service == null)
             {
                 return null;
             }
-            ClassAttribute _class = (ClassAttribute)GetByType<ClassAttribute>(attrs);
+            ClassAttribute _class = GetByType<ClassAttribute>(attrs);
             if (_class == null)
             {
                 return null;
             }
 
-            MethodAttribute method = (MethodAttribute)GetByType<MethodAttribute>(attrs);
+            MethodAttribute method = GetByType<MethodAttribute>(attrs);
             if (method == null)
             {
                 method = new MethodAttribute(tm.Name);
             }
 
-            ReturnValueTypeAttribute return_value_attr = (ReturnValueTypeAttribute)GetByType<ReturnValueTypeAttribute>(attrs);
+            ReturnValueTypeAttribute return_value_attr = GetByType<ReturnValueTypeAttribute>(attrs);
             if (return_value_attr == null)
             {
                 Type[] nested_classes = tm.GetNestedTypes();
                 for (int i = 0; i < nested_classes.Length; ++i)
                 {
-                    Type t = (Type)nested_classes[i];
+                    Type t = nested_classes[i];
                     if ((t.GetCustomAttributes(typeof(ReturnValueAttribute), true).Length > 0) && ((t.IsClass || (t.IsValueType && !t.IsPrimitive))))
                     {
                         return_value_attr = new ReturnValueTypeAttribute(t);
@@ -255,7 +251,7 @@ namespace vaIPCnet
                 }
             }
 
-            TimeoutAttribute timeout = (TimeoutAttribute)GetByType<TimeoutAttribute>(attrs);
+            TimeoutAttribute timeout = GetByType<TimeoutAttribute>(attrs);
             if (timeout == null)
             {
                 //default to infinite
