@@ -2,7 +2,7 @@ using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.TextManager.Interop;
 using System;
 
-// Event-args of VaManagedService's events (constructed at the raise sites in 014 363.cs); the types were in the
+// Event-args of VaManagedService's events (constructed at the raise sites in 014 VaManagedService.Events.cs); the types were in the
 // missing C++/CLI half.
 namespace DradaVia.VisualAssist.Interop
 {
