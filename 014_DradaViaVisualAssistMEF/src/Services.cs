@@ -175,7 +175,7 @@ namespace DradaVia.VisualAssist.Interop
 
             Type svcType = typeof(TInterface);
 
-            bool flag = false;
+            bool importFailed = false;
             out_svc = null;
 
             lock (serviceCache)
@@ -199,13 +199,13 @@ namespace DradaVia.VisualAssist.Interop
                 }
                 catch (Exception exception)
                 {
-                    flag = true;
+                    importFailed = true;
                     Debug.Assert(false, exception.ToString());
                 }
 
                 string typeName = typeof(TInterface).Name;
                 string message = string.Concat("ResolveMEFService failed to import MEF component: ", typeName);
-                Debug.Assert(!flag, message);
+                Debug.Assert(!importFailed, message);
             }
 
             return false;

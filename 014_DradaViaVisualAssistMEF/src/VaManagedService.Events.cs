@@ -236,9 +236,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_OnSessionDismissed(object value0, EventArgs value1)
         {
-            EventHandler<EventArgs> temp = mOnSessionDismissed;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<EventArgs> handler = mOnSessionDismissed;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #region Client hookup helpers
@@ -285,9 +285,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_OnReclassify(object value0, ReclassifyEventArgs value1)
         {
-            EventHandler<ReclassifyEventArgs> temp = mOnReclassify;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<ReclassifyEventArgs> handler = mOnReclassify;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #region Client hookup helpers
@@ -334,9 +334,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_MarkerAdded(object value0, MarkerAddedEventArgs value1)
         {
-            EventHandler<MarkerAddedEventArgs> temp = mMarkerAdded;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<MarkerAddedEventArgs> handler = mMarkerAdded;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #endregion
@@ -369,9 +369,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_MarkerRemoved(object value0, MarkerRemovedEventArgs value1)
         {
-            EventHandler<MarkerRemovedEventArgs> temp = mMarkerRemoved;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<MarkerRemovedEventArgs> handler = mMarkerRemoved;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #region Client hookup helpers
@@ -472,9 +472,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_FindStateUpdated(object value0, FindStateUpdatedEventArgs value1)
         {
-            EventHandler<FindStateUpdatedEventArgs> temp = mFindStateUpdated;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<FindStateUpdatedEventArgs> handler = mFindStateUpdated;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #endregion
@@ -507,9 +507,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_FindStateCleared(object value0, FindStateClearedEventArgs value1)
         {
-            EventHandler<FindStateClearedEventArgs> temp = mFindStateCleared;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<FindStateClearedEventArgs> handler = mFindStateCleared;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #region Client hookup helpers
@@ -572,9 +572,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_IsAstEnabledChanged(object value0, EventArgs value1)
         {
-            EventHandler temp = mIsAstEnabledChanged;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler handler = mIsAstEnabledChanged;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #endregion
@@ -642,9 +642,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_QuickActionSuggested(object value0, QuickActionEventArgs value1)
         {
-            EventHandler<QuickActionEventArgs> temp = mQuickActionSuggested;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<QuickActionEventArgs> handler = mQuickActionSuggested;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #region Client hookup helpers
@@ -692,9 +692,9 @@ namespace DradaVia.VisualAssist.Interop
 
         protected void raise_TestStartingEnding(object value0, TestEventArgs value1)
         {
-            EventHandler<TestEventArgs> temp = mTestStartingEnding;
-            if (temp != null)
-                temp(value0, value1);
+            EventHandler<TestEventArgs> handler = mTestStartingEnding;
+            if (handler != null)
+                handler(value0, value1);
         }
         #endregion
         #region Client hookup helpers

@@ -8,9 +8,7 @@ namespace DradaVia.VisualAssist.MEF
     {
         public static TObj TryCast<TObj>(Object obj) where TObj : class
         {
-            TObj out_obj = default(TObj);
-
-            return TryCast<TObj>(obj, out_obj);
+            return TryCast<TObj>(obj, default(TObj));
         }
 
         //-------------------------------------------------------------

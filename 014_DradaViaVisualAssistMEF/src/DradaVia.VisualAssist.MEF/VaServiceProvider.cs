@@ -12,12 +12,12 @@ namespace DradaVia.VisualAssist.MEF
         {
             CanceledTask = null;
             NullTask = null;
-            var tcs1 = new TaskCompletionSource<object>();
-            tcs1.SetCanceled();
-            CanceledTask = tcs1.Task;
-            var tcs2 = new TaskCompletionSource<object>();
-            tcs2.SetResult(null);
-            NullTask = tcs2.Task;
+            var canceledSource = new TaskCompletionSource<object>();
+            canceledSource.SetCanceled();
+            CanceledTask = canceledSource.Task;
+            var nullSource = new TaskCompletionSource<object>();
+            nullSource.SetResult(null);
+            NullTask = nullSource.Task;
         }
         internal static Task<TResult> AssignToCancellationToken<TResult>(Task<TResult> task, CancellationToken token)
         {

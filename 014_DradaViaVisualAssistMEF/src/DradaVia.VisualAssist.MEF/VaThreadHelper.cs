@@ -29,14 +29,14 @@ namespace DradaVia.VisualAssist.MEF
             }
             private TValue Continuation(Task task)
             {
-                var xtask = task as Task<TValue>;
+                var typedTask = task as Task<TValue>;
                 TValue value;
                 value = default;
                 if (!task.IsCanceled &&
                     !task.IsFaulted &&
-                    xtask != null)
+                    typedTask != null)
                 {
-                    value = xtask.Result;
+                    value = typedTask.Result;
                 }
                 return value;
             }
@@ -163,8 +163,7 @@ namespace DradaVia.VisualAssist.MEF
                 }
                 else if (cancellationToken.CanBeCanceled)
                 {
-                    var stagingVariable = (CancellationTokenRegistration?)cancellationToken.Register(SetCanceled);
-                    _registration = stagingVariable;
+                    _registration = cancellationToken.Register(SetCanceled);
                 }
                 GC.KeepAlive(this);
             }
@@ -192,8 +191,8 @@ namespace DradaVia.VisualAssist.MEF
             }
             else
             {
-                var j = new VaThreadHelper.TaskWithCancellation<bool>();
-                return j.WrapTask(task, cancellationToken);
+                var wrapper = new VaThreadHelper.TaskWithCancellation<bool>();
+                return wrapper.WrapTask(task, cancellationToken);
             }
         }
 
@@ -205,8 +204,8 @@ namespace DradaVia.VisualAssist.MEF
             }
             else
             {
-                var j = new VaThreadHelper.TaskWithCancellation<TValue>();
-                return j.WrapTask(task, cancellationToken);
+                var wrapper = new VaThreadHelper.TaskWithCancellation<TValue>();
+                return wrapper.WrapTask(task, cancellationToken);
             }
         }
 
@@ -432,145 +431,124 @@ namespace DradaVia.VisualAssist.MEF
 
         public static Task<TResult> BeginInvokeAsync<TValue1, TValue2, TValue3, TResult>(Func<TValue1, TValue2, TValue3, TResult> func, TValue1 arg1, TValue2 arg2, TValue3 arg3)
         {
-            string h = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(h);
+                throw new ArgumentNullException("func");
             }
-            var e = CancellationToken.None;
-            return BeginInvokeAsync<TValue1, TValue2, TValue3, TResult>(func, arg1, arg2, arg3, e);
+            return BeginInvokeAsync<TValue1, TValue2, TValue3, TResult>(func, arg1, arg2, arg3, CancellationToken.None);
         }
         public static Task<TResult> BeginInvokeAsync<TValue1, TValue2, TResult>(Func<TValue1, TValue2, TResult> func, TValue1 arg1, TValue2 arg2)
         {
-            string h = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(h);
+                throw new ArgumentNullException("func");
             }
-            var e = CancellationToken.None;
-            return BeginInvokeAsync<TValue1, TValue2, TResult>(func, arg1, arg2, e);
+            return BeginInvokeAsync<TValue1, TValue2, TResult>(func, arg1, arg2, CancellationToken.None);
         }
         public static Task<TResult> BeginInvokeAsync<TValue, TResult>(Func<TValue, TResult> func, TValue arg)
         {
-            string h = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(h);
+                throw new ArgumentNullException("func");
             }
-            var e = CancellationToken.None;
-            return BeginInvokeAsync<TValue, TResult>(func, arg, e);
+            return BeginInvokeAsync<TValue, TResult>(func, arg, CancellationToken.None);
         }
 
         public static Task<TResult> BeginInvokeAsync<TResult>(Func<TResult> func)
         {
-            string h = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(h);
+                throw new ArgumentNullException("func");
             }
-            var e = CancellationToken.None;
-            return BeginInvokeAsync(func, e);
+            return BeginInvokeAsync(func, CancellationToken.None);
         }
 
         public static Task<TResult> BeginInvokeAsync<TValue1, TValue2, TValue3, TResult>(Func<TValue1, TValue2, TValue3, TResult> func, TValue1 arg1, TValue2 arg2, TValue3 arg3, CancellationToken cancellationToken)
         {
-            string e = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(e);
+                throw new ArgumentNullException("func");
             }
             return new VaThreadHelper.FuncInvoker3<TValue1, TValue2, TValue3, TResult>(func, arg1, arg2, arg3, cancellationToken).GetTask();
         }
 
         public static Task<TResult> BeginInvokeAsync<TValue1, TValue2, TResult>(Func<TValue1, TValue2, TResult> func, TValue1 arg1, TValue2 arg2, CancellationToken cancellationToken)
         {
-            string e = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(e);
+                throw new ArgumentNullException("func");
             }
             return new VaThreadHelper.FuncInvoker2<TValue1, TValue2, TResult>(func, arg1, arg2, cancellationToken).GetTask();
         }
 
         public static Task<TResult> BeginInvokeAsync<TValue, TResult>(Func<TValue, TResult> func, TValue arg, CancellationToken cancellationToken)
         {
-            string e = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(e);
+                throw new ArgumentNullException("func");
             }
             return new VaThreadHelper.FuncInvoker1<TValue, TResult>(func, arg, cancellationToken).GetTask();
         }
 
         public static Task<TResult> BeginInvokeAsync<TResult>(Func<TResult> func, CancellationToken cancellationToken)
         {
-            string e = "func";
             if (func == null)
             {
-                throw new ArgumentNullException(e);
+                throw new ArgumentNullException("func");
             }
             return new VaThreadHelper.FuncInvoker<TResult>(func, cancellationToken).GetTask();
         }
 
         public static Task BeginInvokeAsync<TValue1, TValue2, TValue3>(Action<TValue1, TValue2, TValue3> action, TValue1 arg1, TValue2 arg2, TValue3 arg3, CancellationToken cancellationToken)
         {
-            string e = "action";
             if (action == null)
             {
-                throw new ArgumentNullException(e);
+                throw new ArgumentNullException("action");
             }
             return new VaThreadHelper.ActionInvoker3<TValue1, TValue2, TValue3>(action, arg1, arg2, arg3, cancellationToken).GetTask();
         }
 
         public static Task BeginInvokeAsync<TValue1, TValue2>(Action<TValue1, TValue2> action, TValue1 arg1, TValue2 arg2, CancellationToken cancellationToken)
         {
-            string e = "action";
             if (action == null)
             {
-                throw new ArgumentNullException(e);
+                throw new ArgumentNullException("action");
             }
             return new VaThreadHelper.ActionInvoker2<TValue1, TValue2>(action, arg1, arg2, cancellationToken).GetTask();
         }
 
         public static Task BeginInvokeAsync<TValue>(Action<TValue> action, TValue arg, CancellationToken cancellationToken)
         {
-            string e = "action";
             if (action == null)
             {
-                throw new ArgumentNullException(e);
+                throw new ArgumentNullException("action");
             }
             return new VaThreadHelper.ActionInvoker1<TValue>(action, arg, cancellationToken).GetTask();
         }
 
         public static Task BeginInvokeAsync<TValue1, TValue2, TValue3>(Action<TValue1, TValue2, TValue3> action, TValue1 arg1, TValue2 arg2, TValue3 arg3)
         {
-            string h = "action";
             if (action == null)
             {
-                throw new ArgumentNullException(h);
+                throw new ArgumentNullException("action");
             }
-            var e = CancellationToken.None;
-            return new VaThreadHelper.ActionInvoker3<TValue1, TValue2, TValue3>(action, arg1, arg2, arg3, e).GetTask();
+            return new VaThreadHelper.ActionInvoker3<TValue1, TValue2, TValue3>(action, arg1, arg2, arg3, CancellationToken.None).GetTask();
         }
         public static Task BeginInvokeAsync<TValue1, TValue2>(Action<TValue1, TValue2> action, TValue1 arg1, TValue2 arg2)
         {
-            string h = "action";
             if (action == null)
             {
-                throw new ArgumentNullException(h);
+                throw new ArgumentNullException("action");
             }
-            var e = CancellationToken.None;
-            return new VaThreadHelper.ActionInvoker2<TValue1, TValue2>(action, arg1, arg2, e).GetTask();
+            return new VaThreadHelper.ActionInvoker2<TValue1, TValue2>(action, arg1, arg2, CancellationToken.None).GetTask();
         }
         public static Task BeginInvokeAsync<TValue>(Action<TValue> action, TValue arg)
         {
-            string h = "action";
             if (action == null)
             {
-                throw new ArgumentNullException(h);
+                throw new ArgumentNullException("action");
             }
-            var e = CancellationToken.None;
-            return new VaThreadHelper.ActionInvoker1<TValue>(action, arg, e).GetTask();
+            return new VaThreadHelper.ActionInvoker1<TValue>(action, arg, CancellationToken.None).GetTask();
         }
     }
 }

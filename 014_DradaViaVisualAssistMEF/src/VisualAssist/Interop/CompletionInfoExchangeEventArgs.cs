@@ -62,9 +62,9 @@ namespace DradaVia.VisualAssist.Interop
 			get
 			{
 				TimeSpan result;
-				long num = _createdTime;
-				long num2 = (Stopwatch.GetTimestamp() - num) * 10000000L / Stopwatch.Frequency;
-				result = new TimeSpan(num2);
+				long createdTime = _createdTime;
+				long elapsedTicks = (Stopwatch.GetTimestamp() - createdTime) * TimeSpan.TicksPerSecond / Stopwatch.Frequency;
+				result = new TimeSpan(elapsedTicks);
 				GC.KeepAlive(this);
 				return result;
 			}
@@ -100,7 +100,7 @@ namespace DradaVia.VisualAssist.Interop
 			get
 			{
 				CompletionExchange state = _exchange;
-				return state > 0 && state < CompletionExchange.Started;
+				return state > CompletionExchange.None && state < CompletionExchange.Started;
 			}
 		}
 
@@ -204,8 +204,7 @@ namespace DradaVia.VisualAssist.Interop
 					}
 					else
 					{
-						TResult result2 = default;
-						value = (TResult)result2;
+						value = default;
 					}
 					return true;
 				}
@@ -213,8 +212,7 @@ namespace DradaVia.VisualAssist.Interop
 				{
 				}
 			}
-			TResult result3 = default;
-			value = (TResult)result3;
+			value = default;
 			return false;
 		}
 	}
