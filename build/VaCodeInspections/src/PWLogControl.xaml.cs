@@ -1,4 +1,4 @@
-// PWLogControl: the Log tab of the Quick Fix window, in no file of the tree (only its row model PWLogEntry, 015 PW/PWLogView.cs).
+// PWLogControl: the Log tab of the Quick Fix window, in no file of the tree (only its row model PWLogEntry, 015 PW/PWLogEntry.cs).
 // Pages the PW server's log (GetLogs) by level and text, polled in the background like PWStatsControl.
 using System;
 using System.Linq;
