@@ -935,10 +935,10 @@ namespace TelvoVan.VaCodeInspections.Controls
 
         static private int IndexOf(object obj, System.Windows.Controls.ItemCollection coll)
         {
-            int num = coll.Count;
-            if (num == 0)
+            int count = coll.Count;
+            if (count == 0)
                 return -1;
-            for (int index = 0; index < num; ++index)
+            for (int index = 0; index < count; ++index)
             {
                 if (coll[index] == obj)
                     return index;

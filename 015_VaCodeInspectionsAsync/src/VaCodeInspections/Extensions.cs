@@ -39,18 +39,18 @@ namespace TelvoVan.VaCodeInspections {
                 throw new ArgumentNullException("match");
             }
 
-            Int32 num = 0;
+            Int32 removed = 0;
 
             _this.BeginBulkOperation();
             for (Int32 i = _this.Count - 1; i >= 0; i--) {
                 if (match(_this[i])) {
                     _this.RemoveAt(i);
-                    num++;
+                    removed++;
                 }
             }
             _this.EndBulkOperation();
 
-            return num;
+            return removed;
         }
     }
 }

@@ -12,23 +12,23 @@ namespace TelvoVan.VaCodeInspections.Adornments {
             List<TextBounds> nonNormalizedBounds) {
             List<TextBounds> textBoundsList = new List<TextBounds>(nonNormalizedBounds.Count);
             nonNormalizedBounds.Sort((tb1, tb2) => tb1.Left.CompareTo(tb2.Left));
-            double num1 = nonNormalizedBounds[0].Left - 0.2;
-            double num2 = nonNormalizedBounds[0].Right + 0.2;
+            double left = nonNormalizedBounds[0].Left - Overlap;
+            double right = nonNormalizedBounds[0].Right + Overlap;
             for (int index = 1; index < nonNormalizedBounds.Count; ++index) {
-                double num3 = nonNormalizedBounds[index].Left - 0.2;
-                double num4 = nonNormalizedBounds[index].Right + 0.2;
-                if (num3 > num2) {
-                    textBoundsList.Add(new TextBounds(num1, textLine.Top, num2 - num1, textLine.Height, textLine.TextTop, textLine.TextHeight));
-                    num1 = num3;
-                    num2 = num4;
+                double nextLeft = nonNormalizedBounds[index].Left - Overlap;
+                double nextRight = nonNormalizedBounds[index].Right + Overlap;
+                if (nextLeft > right) {
+                    textBoundsList.Add(new TextBounds(left, textLine.Top, right - left, textLine.Height, textLine.TextTop, textLine.TextHeight));
+                    left = nextLeft;
+                    right = nextRight;
                 } else
-                    num2 = Math.Max(num2, num4);
+                    right = Math.Max(right, nextRight);
             }
-            if (needToRenderEndOfLineSquiggle && num2 >= textLine.TextRight) {
-                num2 = textLine.TextRight + textLine.EndOfLineWidth;
+            if (needToRenderEndOfLineSquiggle && right >= textLine.TextRight) {
+                right = textLine.TextRight + textLine.EndOfLineWidth;
                 needToRenderEndOfLineSquiggle = false;
             }
-            textBoundsList.Add(new TextBounds(num1, textLine.Top, num2 - num1, textLine.Height, textLine.TextTop, textLine.TextHeight));
+            textBoundsList.Add(new TextBounds(left, textLine.Top, right - left, textLine.Height, textLine.TextTop, textLine.TextHeight));
             return textBoundsList;
         }
 
@@ -72,40 +72,40 @@ namespace TelvoVan.VaCodeInspections.Adornments {
             if (set1.Count == 0 || set2.Count == 0)
                 return set1;
             List<TextBounds> normalizedTextBoundsList = new List<TextBounds>();
-            int num1 = 0;
-            int num2 = 0;
-            double num3 = -1.0;
+            int index1 = 0;
+            int index2 = 0;
+            double resumeLeft = -1.0;
             do {
-                TextBounds span1 = set1[num1];
-                TextBounds span2 = set2[num2];
+                TextBounds span1 = set1[index1];
+                TextBounds span2 = set2[index2];
                 if (span2.Width == 0.0 || span1.Left >= span2.Right)
-                    ++num2;
+                    ++index2;
                 else if (span1.Right <= span2.Left) {
-                    double num4 = Math.Max(num3, span1.Left);
-                    normalizedTextBoundsList.Add(new TextBounds(num4, span1.Top, span1.Right - num4, span1.Height, span1.TextTop, span1.TextHeight));
-                    ++num1;
+                    double left = Math.Max(resumeLeft, span1.Left);
+                    normalizedTextBoundsList.Add(new TextBounds(left, span1.Top, span1.Right - left, span1.Height, span1.TextTop, span1.TextHeight));
+                    ++index1;
                 } else {
                     if (span1.Left < span2.Left) {
-                        double num4 = Math.Max(num3, span1.Left);
-                        normalizedTextBoundsList.Add(new TextBounds(num4, span1.Top, span2.Left - num4, span1.Height, span1.TextTop, span1.TextHeight));
+                        double left = Math.Max(resumeLeft, span1.Left);
+                        normalizedTextBoundsList.Add(new TextBounds(left, span1.Top, span2.Left - left, span1.Height, span1.TextTop, span1.TextHeight));
                     }
                     if (span1.Right < span2.Right) {
-                        ++num1;
+                        ++index1;
                         continue;
                     }
                     if (span1.Right == span2.Right) {
-                        ++num1;
-                        ++num2;
+                        ++index1;
+                        ++index2;
                         continue;
                     }
-                    num3 = span2.Right;
-                    ++num2;
+                    resumeLeft = span2.Right;
+                    ++index2;
                 }
-            } while (num1 < set1.Count && num2 < set2.Count);
-            for (; num1 < set1.Count; ++num1) {
-                TextBounds span = set1[num1];
-                double num4 = Math.Max(num3, span.Left);
-                normalizedTextBoundsList.Add(new TextBounds(num4, span.Top, span.Right - num4, span.Height, span.TextTop, span.TextHeight));
+            } while (index1 < set1.Count && index2 < set2.Count);
+            for (; index1 < set1.Count; ++index1) {
+                TextBounds span = set1[index1];
+                double left = Math.Max(resumeLeft, span.Left);
+                normalizedTextBoundsList.Add(new TextBounds(left, span.Top, span.Right - left, span.Height, span.TextTop, span.TextHeight));
             }
             return normalizedTextBoundsList;
         }
