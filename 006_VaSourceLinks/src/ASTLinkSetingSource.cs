@@ -67,33 +67,33 @@ namespace DradaVia.SourceLinks
 
         private class SettingReader : ISettingsReader<LinkSettings>, IDisposable
         {
-            private SubkeySettingsStore m_RLS;
-            public SettingReader(SubkeySettingsStore rLS)
+            private SubkeySettingsStore m_store;
+            public SettingReader(SubkeySettingsStore store)
             {
-                m_RLS = rLS;
+                m_store = store;
             }
             public void Dispose()
             {
             }
             public T Read<T>(LinkSettings setting, T defaultValue = default(T))
             {
-                return m_RLS.ReadSetting(setting, defaultValue);
+                return m_store.ReadSetting(setting, defaultValue);
             }
         }
 
         private class SettingWriter : ISettingsWriter<LinkSettings>, IDisposable
         {
-            private SubkeySettingsStore m_RLS;
-            public SettingWriter(SubkeySettingsStore rLS)
+            private SubkeySettingsStore m_store;
+            public SettingWriter(SubkeySettingsStore store)
             {
-                m_RLS = rLS;
+                m_store = store;
             }
             public void Dispose()
             {
             }
             public bool Write<T>(LinkSettings setting, T value)
             {
-                return m_RLS.WriteSetting(setting, value);
+                return m_store.WriteSetting(setting, value);
             }
         }
 

@@ -707,19 +707,19 @@ namespace DradaVia.SourceLinks
             public override void Run()
             {
                 List<String> mainPaths = new List<String>();
-                String[] files1 = Directory.GetFiles(SourceLinkUtil.SourceLinksFolder, "*.slp");
-                List<String> files2 = new List<String>();
+                String[] slpFiles = Directory.GetFiles(SourceLinkUtil.SourceLinksFolder, "*.slp");
+                List<String> loadedPaths = new List<String>();
 
-                mainPaths.AddRange(files1);
-                mainPaths.AddRange(files1);
+                mainPaths.AddRange(slpFiles);
+                mainPaths.AddRange(slpFiles);
 
                 bool passes = true;
 
                 foreach (var assembly in PluginValidator.LoadValidAssemblies(mainPaths.ToArray())) {
                     String sanitazedPath = SourceLinkUtil.GetComparablePath(assembly.AssemblyPath, true);
 
-                    if (files2.Contains(sanitazedPath) == false) {
-                        files2.Add(sanitazedPath);
+                    if (loadedPaths.Contains(sanitazedPath) == false) {
+                        loadedPaths.Add(sanitazedPath);
                     } else {
                         LogLine("Path \"" + assembly.AssemblyPath + "\" already in the list.", true);
                         passes = false;

@@ -27,21 +27,21 @@ namespace DradaVia.SourceLinks
 		private IEditorFormatMap _editorFormatMap;
 		private IOutliningManager _outliningManager;
 
-		private ViewLinkCache _ghostTextAdornmentManager;
-		private HashSet<object> _ghostsAdded = new HashSet<object>();
+		private ViewLinkCache _linkCache;
+		private HashSet<object> _addedTags = new HashSet<object>();
 		private DispatcherOperation _applyChangesOperation;
 		private Tuple<bool, bool> _applyChangesParams;
 		private Stopwatch _watch;
 		private Brush _linkUnderlineBrush;
-		private Brush _ghostTextBrush;
+		private Brush _backgroundBrush;
 		private DispatcherPriority? _drawingPriority;
 
-		internal SourceLinkAdornments(IWpfTextView view, ViewLinkCache ghostTextAdornmentManager,
+		internal SourceLinkAdornments(IWpfTextView view, ViewLinkCache linkCache,
 			IEditorFormatMap editorFormatMap, IOutliningManager outliningManager)
 		{
 			_view = view;
 			_editorFormatMap = editorFormatMap;
-			_ghostTextAdornmentManager = ghostTextAdornmentManager;
+			_linkCache = linkCache;
 
 			_editorFormatDefinition = new SourceLinkMarkerFormat();
 			_watch = new Stopwatch();
@@ -106,12 +106,12 @@ namespace DradaVia.SourceLinks
 
 		internal Brush GetBackground()
 		{
-			return _ghostTextBrush;
+			return _backgroundBrush;
 		}
 
 		private void SetBackground(Brush value)
 		{
-			_ghostTextBrush = value;
+			_backgroundBrush = value;
 		}
 
 		private void UpdateBrushsFromFormatMap(object sender, FormatItemsEventArgs e)
@@ -184,18 +184,18 @@ namespace DradaVia.SourceLinks
 			}
 		}
 
-		internal Canvas CreateContainer(DocumentContext ghostTextBrush)
+		internal Canvas CreateContainer(DocumentContext context)
 		{
-			if (ghostTextBrush == null || ghostTextBrush.CurrentLine == null || _adornmentLayer == null)
+			if (context == null || context.CurrentLine == null || _adornmentLayer == null)
 				return null;
 
-			ITextViewLine viewLine = ghostTextBrush.CurrentLine;
+			ITextViewLine viewLine = context.CurrentLine;
 
 			var containingTextViewLineBounds = viewLine.GetNormalizedTextBounds(viewLine.Extent);
 			if (containingTextViewLineBounds != null && containingTextViewLineBounds.Count == 1)
 			{
 				var bounds = containingTextViewLineBounds[0];
-				var ghostCanvas = new Canvas()
+				var linkCanvas = new Canvas()
 				{
 					HorizontalAlignment = HorizontalAlignment.Left,
 					VerticalAlignment = VerticalAlignment.Top,
@@ -205,17 +205,17 @@ namespace DradaVia.SourceLinks
 					SnapsToDevicePixels = true
 				};
 
-				Canvas.SetLeft(ghostCanvas, bounds.Left);
-				Canvas.SetTop(ghostCanvas, bounds.Top);
+				Canvas.SetLeft(linkCanvas, bounds.Left);
+				Canvas.SetTop(linkCanvas, bounds.Top);
 
-				return ghostCanvas;
+				return linkCanvas;
 			}
 			return null;
 		}
 
-		internal bool TryPlaceMarker(Canvas ghostCanvas, DocumentContext ghostTextBrush, LinkMarker style)
+		internal bool TryPlaceMarker(Canvas linkCanvas, DocumentContext context, LinkMarker style)
 		{
-			if (ghostCanvas == null || ghostTextBrush == null || ghostTextBrush.CurrentLine == null || style == null)
+			if (linkCanvas == null || context == null || context.CurrentLine == null || style == null)
 				return false;
 
 			SourceLinkMarker tagColapseStyle = style.GetRenderer();
@@ -228,7 +228,7 @@ namespace DradaVia.SourceLinks
 			{
 				return false;
 			}
-			var viewLine = ghostTextBrush.CurrentLine;
+			var viewLine = context.CurrentLine;
 
 			System.Nullable<SnapshotSpan> ss = style.GetMarkerSpan(viewLine.Snapshot);
 			if (!ss.HasValue)
@@ -238,14 +238,14 @@ namespace DradaVia.SourceLinks
 			if (containingTextViewLineBounds != null && containingTextViewLineBounds.Count == 1)
 			{
 				var bounds = containingTextViewLineBounds[0];
-				var ghostDrawingElement =
+				var markerElement =
 					style.CreateAdornment(bounds.Width + 1, viewLine.TextHeight - 1);
 
-				if (ghostDrawingElement != null)
+				if (markerElement != null)
 				{
-					Canvas.SetLeft(ghostDrawingElement, bounds.Left - Canvas.GetLeft(ghostCanvas) - 1);
-					Canvas.SetTop(ghostDrawingElement, viewLine.TextTop - Canvas.GetTop(ghostCanvas));
-					ghostCanvas.Children.Add(ghostDrawingElement);
+					Canvas.SetLeft(markerElement, bounds.Left - Canvas.GetLeft(linkCanvas) - 1);
+					Canvas.SetTop(markerElement, viewLine.TextTop - Canvas.GetTop(linkCanvas));
+					linkCanvas.Children.Add(markerElement);
 					return true;
 				}
 			}
@@ -370,10 +370,10 @@ namespace DradaVia.SourceLinks
 					collapsedRegions.Add(((ICollapsible)outlineRegion).Extent.GetSpan(_view.TextSnapshot));
 				}
 
-				lock (_ghostsAdded)
+				lock (_addedTags)
 				{
-					HashSet<object> beforeAdded = new HashSet<object>(_ghostsAdded);
-					_ghostsAdded.Clear();
+					HashSet<object> beforeAdded = new HashSet<object>(_addedTags);
+					_addedTags.Clear();
 					bool overlapsWithCollapsedRegion = false;
 					foreach (ITextViewLine viewLine in viewLinesCollection)
 					{
@@ -390,7 +390,7 @@ namespace DradaVia.SourceLinks
 						if (!overlapsWithCollapsedRegion)
 						{
 							DocumentContext textBrush;
-							if (!_ghostTextAdornmentManager.TryGetEntry(
+							if (!_linkCache.TryGetEntry(
 							viewLine, forceDrawing, out textBrush))
 								continue;
 
@@ -404,10 +404,10 @@ namespace DradaVia.SourceLinks
 
 						}
 					}
-					beforeAdded.ExceptWith(_ghostsAdded);
+					beforeAdded.ExceptWith(_addedTags);
 					foreach (object tag in beforeAdded)
 						RemoveAdornmentsForTag(tag);
-					_ghostTextAdornmentManager.TrimCache(50);
+					_linkCache.TrimCache(50);
 				}
 			}
 			catch (Exception e)
@@ -443,9 +443,9 @@ namespace DradaVia.SourceLinks
 			{
 				_adornmentLayer.RemoveAllAdornments();
 			}
-			lock (_ghostsAdded)
+			lock (_addedTags)
 			{
-				_ghostsAdded.Clear();
+				_addedTags.Clear();
 			}
 		}
 
@@ -464,65 +464,64 @@ namespace DradaVia.SourceLinks
 				_view != null && brush.CurrentLine.Snapshot == _view.TextSnapshot;
 		}
 
-		private void DrawBrushOnView(DocumentContext ghostTextBrush, bool forceDrawing)
+		private void DrawBrushOnView(DocumentContext context, bool forceDrawing)
 		{
 			#region initial checks
-			var currentBrush = new { Brush = ghostTextBrush };
 			if (_view == null || _adornmentLayer == null)
 				return;
 			
-			if (currentBrush.Brush == null ||
-				currentBrush.Brush.Links == null ||
-				currentBrush.Brush.CurrentLine == null)
+			if (context == null ||
+				context.Links == null ||
+				context.CurrentLine == null)
 				return;
 			#endregion
 
 			if (forceDrawing)
-				RemoveAdornmentsForTag(currentBrush.Brush.Tag);
+				RemoveAdornmentsForTag(context.Tag);
 			else
 			{
-				lock (_ghostsAdded)
+				lock (_addedTags)
 				{
-					if (currentBrush.Brush.IsStale)
+					if (context.IsStale)
 					{
-						_ghostsAdded.Add(currentBrush.Brush.Tag);
+						_addedTags.Add(context.Tag);
 						return;
 					}
 				}
 			}
-			Canvas ghostCanvas = CreateContainer(currentBrush.Brush);
-			if (ghostCanvas == null)
+			Canvas linkCanvas = CreateContainer(context);
+			if (linkCanvas == null)
 				return;
 
-			foreach (LinkMarker ghostTags in currentBrush.Brush.Links)
+			foreach (LinkMarker marker in context.Links)
 			{
-				TryPlaceMarker(ghostCanvas, currentBrush.Brush, ghostTags);
+				TryPlaceMarker(linkCanvas, context, marker);
 			}
-			if (ghostCanvas.Children.Count <= 0)
+			if (linkCanvas.Children.Count <= 0)
 				return;
 
-			lock (_ghostsAdded)
+			lock (_addedTags)
 			{
-				currentBrush.Brush.IsStale = true;
-				_ghostsAdded.Add(currentBrush.Brush.Tag);
+				context.IsStale = true;
+				_addedTags.Add(context.Tag);
 			}
 			// add to the view
-			AdornmentRemovedCallback ghostAdornmentCallBack =
+			AdornmentRemovedCallback removedCallback =
 				 delegate(object tag, UIElement element)
 				 {
-					 if (Object.Equals(tag, currentBrush.Brush.Tag) && Object.Equals(element, ghostCanvas))
+					 if (Object.Equals(tag, context.Tag) && Object.Equals(element, linkCanvas))
 					 {
-						 lock (_ghostsAdded)
+						 lock (_addedTags)
 						 {
-							 currentBrush.Brush.IsStale = false;
-							 _ghostsAdded.Remove(currentBrush.Brush.Tag);
+							 context.IsStale = false;
+							 _addedTags.Remove(context.Tag);
 						 }
 					 }
 				 };
 
 
 			_adornmentLayer.AddAdornment(
-				AdornmentPositioningBehavior.TextRelative, currentBrush.Brush.CurrentLine.Extent, currentBrush.Brush.Tag, ghostCanvas, ghostAdornmentCallBack);
+				AdornmentPositioningBehavior.TextRelative, context.CurrentLine.Extent, context.Tag, linkCanvas, removedCallback);
 		}
 
 		private void OnViewClosed(object sender, EventArgs e)

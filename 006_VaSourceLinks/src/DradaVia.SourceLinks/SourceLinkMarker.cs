@@ -10,12 +10,12 @@ namespace DradaVia.SourceLinks
 	/// </summary>
 	internal class SourceLinkMarker
 	{
-		private Brush _highlightBrush;
-		private Brush _outLineBrush;
-		private MarkerStyle _collapseStyle;
-		private Brush _collapeStylePen;
-		private Size _collapseStyleRadius;
-		private double _collapseStyleWeight;
+		private Brush _fill;
+		private Brush _stroke;
+		private MarkerStyle _style;
+		private Brush _patternBrush;
+		private Size _cornerRadius;
+		private double _strokeThickness;
 
 		public SourceLinkMarker()
 		{
@@ -28,62 +28,62 @@ namespace DradaVia.SourceLinks
 
 		public MarkerStyle GetStyle()
 		{
-			return _collapseStyle;
+			return _style;
 		}
 
 		public void SetStyle(MarkerStyle value)
 		{
-			_collapseStyle = value;
+			_style = value;
 		}
 
 		public Brush GetFill()
 		{
-			return _highlightBrush;
+			return _fill;
 		}
 
 		public void SetFill(Brush value)
 		{
-			_highlightBrush = value;
+			_fill = value;
 		}
 
 		public Brush GetStroke()
 		{
-			return _outLineBrush;
+			return _stroke;
 		}
 
 		public void SetStroke(Brush value)
 		{
-			if (_outLineBrush != value)
+			if (_stroke != value)
 			{
-				_outLineBrush = value;
-				_collapeStylePen = null;
+				_stroke = value;
+				_patternBrush = null;
 			}
 		}
 
 		public Size GetCornerRadius()
 		{
-			return _collapseStyleRadius;
+			return _cornerRadius;
 		}
 
 		public void SetCornerRadius(Size value)
 		{
-			_collapseStyleRadius = value;
+			_cornerRadius = value;
 		}
 
 		public double GetStrokeThickness()
 		{
-			return _collapseStyleWeight;
+			return _strokeThickness;
 		}
 
 		public void SetStrokeThickness(double value)
 		{
-			_collapseStyleWeight = value;
+			_strokeThickness = value;
 		}
 
 
 		public Brush GetPatternBrush()
 		{
-			if (null != _collapeStylePen) return _collapeStylePen;
+			if (null != _patternBrush) return _patternBrush;
 
 			Pen p = new Pen
 			{
@@ -107,8 +107,8 @@ namespace DradaVia.SourceLinks
 			p.Freeze();
 			geo.Freeze();
 			drawingBrush.Freeze();
-			_collapeStylePen = drawingBrush;
-			return _collapeStylePen;
+			_patternBrush = drawingBrush;
+			return _patternBrush;
 		}
 
 		public UIElement CreateVisual(Size textSize)

@@ -110,9 +110,9 @@ namespace DradaVia.SourceLinks
                 {
                     if (i == LinkSettings.Id)
                     {
-                        var i2 = SourceLinkUtil.ParseGuid(readerClosure.Read<string>(LinkSettings.Id, null));
-                        if (i2 != null)
-                            Id = i2.Value;
+                        var parsedId = SourceLinkUtil.ParseGuid(readerClosure.Read<string>(LinkSettings.Id, null));
+                        if (parsedId != null)
+                            Id = parsedId.Value;
                         
                         continue;
                     }
@@ -172,17 +172,17 @@ namespace DradaVia.SourceLinks
             ClearDirty();
         }
 
-        private void OnPluginLoaded(IPlugin obj, ISettingsProvider<LinkSettings> reader)
+        private void OnPluginLoaded(IPlugin plugin, ISettingsProvider<LinkSettings> reader)
         {
             
             try
             {
                 // for dynamic plugins, check regex
 
-                if (obj != null && obj.Flags.HasFlag(PluginFlags.OverrideRegex))
+                if (plugin != null && plugin.Flags.HasFlag(PluginFlags.OverrideRegex))
                 {
                     PluginRegex = GetPluginRegex();
-                    var now = AssemblyStamp.FromObject(obj).ToString();
+                    var now = AssemblyStamp.FromObject(plugin).ToString();
                     using (var writerClosure = reader.CreateWriter())
                     {
                         writerClosure.Write<string>(LinkSettings.PluginRegex, PluginRegex);
@@ -244,10 +244,10 @@ namespace DradaVia.SourceLinks
                     var pn = PluginName;
                     if (pn == null)
                         return null;
-                    var pn2 = pn.Guid;
-                    if (!pn2.HasValue)
+                    var guid = pn.Guid;
+                    if (!guid.HasValue)
                         return null;
-                    return pn2.Value.ToString("D");
+                    return guid.Value.ToString("D");
 
                 case LinkSettings.Id:
                     return Id;

@@ -82,12 +82,12 @@ namespace DradaVia.SourceLinks
 			LogLine(s, true);
 		}
 
-		private void HandleFirstChanceException(object A_0, FirstChanceExceptionEventArgs A_1)
+		private void HandleFirstChanceException(object sender, FirstChanceExceptionEventArgs args)
 		{
-			if (A_1.Exception is PluginException || A_1.Exception is PluginLoadException)
+			if (args.Exception is PluginException || args.Exception is PluginLoadException)
 			{
 				string s = "# ";
-				for (Exception e = A_1.Exception; e != null; e = e.InnerException)
+				for (Exception e = args.Exception; e != null; e = e.InnerException)
 				{
 					LogLine(s + e.Message, true);
 					s += "> ";

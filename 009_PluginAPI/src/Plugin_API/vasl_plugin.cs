@@ -731,15 +731,15 @@ namespace DradaVia.SourceLinks
 					new_path_user = (_identity as string)!;
 				}
 
-				FileInfo? fileInfo1 = new_path_shared == null ? null: new FileInfo(new_path_shared), fileInfo;
-				FileInfo fileInfo2 = new FileInfo(new_path_user);
-				if ((fileInfo1?.Exists == true) == true)
+				FileInfo? sharedFileInfo = new_path_shared == null ? null: new FileInfo(new_path_shared), fileInfo;
+				FileInfo userFileInfo = new FileInfo(new_path_user);
+				if ((sharedFileInfo?.Exists == true) == true)
 				{
-					fileInfo = fileInfo1;
+					fileInfo = sharedFileInfo;
 				}
 				else
 				{
-					fileInfo = fileInfo2;
+					fileInfo = userFileInfo;
 				}
 				if (fileInfo == null)
 				{
@@ -748,7 +748,7 @@ namespace DradaVia.SourceLinks
 
 				if (!fileInfo.Exists)
 				{
-					if ((this.Count == 0) && (fileInfo == fileInfo2))
+					if ((this.Count == 0) && (fileInfo == userFileInfo))
 					{
 						_dirty = false;
 						PluginUtils.DeleteDirectory(fileInfo.DirectoryName, true);
@@ -759,7 +759,7 @@ namespace DradaVia.SourceLinks
 					{
 						if (PluginUtils.IsSolutionLink(ids__[ID_LINK]))
 						{
-							PluginUtils.GetSolutionPluginSettingsDir(true, fileInfo == fileInfo1);
+							PluginUtils.GetSolutionPluginSettingsDir(true, fileInfo == sharedFileInfo);
 						}
 					}
 					string? dirPath = Path.GetDirectoryName(fileInfo.FullName);
@@ -770,14 +770,14 @@ namespace DradaVia.SourceLinks
 				}
 				else if (fileInfo.IsReadOnly)
 				{
-					if (fileInfo == fileInfo2)
+					if (fileInfo == userFileInfo)
 					{
 						return;
 					}
 					fileInfo.IsReadOnly = false;
 				}
 
-				if ((this.Count == 0) && (fileInfo == fileInfo2))
+				if ((this.Count == 0) && (fileInfo == userFileInfo))
 				{
 					PluginUtils.DeleteFile(fileInfo.FullName);
 					PluginUtils.DeleteDirectory(fileInfo.DirectoryName, true);

@@ -13,14 +13,14 @@ namespace DradaVia.SourceLinks
 {
 	class SolutionIdentity : IEquatable<SolutionIdentity>
 	{
-		private static string solutionSettingsFileName;
+		private static string mOverrideSolutionDirectory;
 		private static string dirNameOfActiveOrOpeningSln;
 		private static string dbgSolutionFullFilePath;
 
-		private static string mSettingsFileToUse;
+		private static string mOverrideSolutionFile;
 
-		private string mSettingsFileToUse2;
-		private string mHashValueForSolutionSettings2;
+		private string mSolutionFile;
+		private string mSolutionDirectory;
 
 		///////////////////////////////////////////////
 		//
@@ -29,33 +29,33 @@ namespace DradaVia.SourceLinks
 
 		static internal bool HasOverride
 		{
-			get { return solutionSettingsFileName != null || mSettingsFileToUse != null; }
+			get { return mOverrideSolutionDirectory != null || mOverrideSolutionFile != null; }
 		}
 
 		// Call this setter when Loading a solution
-		static internal void SetOverride(String aStrSolutionDirPath, String aStrSolutionFullFilePath)
+		static internal void SetOverride(String solutionFile, String solutionDirectory)
 		{
-			if (aStrSolutionDirPath == null && aStrSolutionFullFilePath == null && !HasOverride)
+			if (solutionFile == null && solutionDirectory == null && !HasOverride)
 			{
 				return;
 			}
 
-			mSettingsFileToUse = aStrSolutionDirPath;
-			solutionSettingsFileName = aStrSolutionFullFilePath;
+			mOverrideSolutionFile = solutionFile;
+			mOverrideSolutionDirectory = solutionDirectory;
 
 			SourceLinkManager.Options?.SolutionLinkSettings?.Reload(true);
 		}
 
 		static internal void ClearOverride(SolutionIdentity aSolutionSettings)
 		{
-			// If mSettingsFileToUse == null, then we weren't using the solution settings at all
-			if (mSettingsFileToUse == null && !HasOverride)
+			// If mOverrideSolutionFile == null, then we weren't using the solution settings at all
+			if (mOverrideSolutionFile == null && !HasOverride)
 			{
 				return;
 			}
 
-			solutionSettingsFileName = null;
-			mSettingsFileToUse = null;
+			mOverrideSolutionDirectory = null;
+			mOverrideSolutionFile = null;
 			String newFile = aSolutionSettings?.SolutionFile;
 			String newDirectory = aSolutionSettings?.SolutionDirectory;
 			if (newFile == null && newDirectory == null)
@@ -70,12 +70,12 @@ namespace DradaVia.SourceLinks
 			{
 				if (!SourceLinkManager.IsAstEnabled())
 				{
-					return mSettingsFileToUse2;
+					return mSolutionFile;
 				}
 
-				return mSettingsFileToUse ?? mSettingsFileToUse2;
+				return mOverrideSolutionFile ?? mSolutionFile;
 			}
-			private set { mSettingsFileToUse2 = value; }
+			private set { mSolutionFile = value; }
 		}
 
 		public string SolutionDirectory
@@ -84,17 +84,17 @@ namespace DradaVia.SourceLinks
 			{
 				if (!SourceLinkManager.IsAstEnabled())
 				{
-					return this.mHashValueForSolutionSettings2;
+					return this.mSolutionDirectory;
 				}
 
-				return solutionSettingsFileName ?? mHashValueForSolutionSettings2;
+				return mOverrideSolutionDirectory ?? mSolutionDirectory;
 			}
-			private set { mHashValueForSolutionSettings2 = value; }
+			private set { mSolutionDirectory = value; }
 		}
 
 		public string GetOwnSolutionDirectory
 		{
-			get { return this.mHashValueForSolutionSettings2; }
+			get { return this.mSolutionDirectory; }
 		}
 
 		// Public

@@ -65,9 +65,9 @@ namespace DradaVia.SourceLinks
 
 			elemName = elemName ?? linkSetting.ToString();
 
-			XElement xElement2 = xElement.Element(elemName);
-			if (xElement2 != null)
-				return xElement2.Value;
+			XElement child = xElement.Element(elemName);
+			if (child != null)
+				return child.Value;
 
 			XAttribute xAttrib = xElement.Attribute(elemName);
 

@@ -32,9 +32,9 @@ namespace DradaVia.SourceLinks
             string str = SolutionIdentity.Current.SolutionFile;
             if (string.IsNullOrEmpty(this.SolutionFile()) || string.IsNullOrEmpty(str))
                 return false;
-            string strA1 = SourceLinkUtil.GetComparablePath(this.SolutionFile(), false);
-            string strA2 = SourceLinkUtil.GetComparablePath(str, false);
-            return string.Equals(strA1, strA2);
+            string ownPath = SourceLinkUtil.GetComparablePath(this.SolutionFile(), false);
+            string currentPath = SourceLinkUtil.GetComparablePath(str, false);
+            return string.Equals(ownPath, currentPath);
         }
 
         /// <summary>
@@ -220,32 +220,32 @@ namespace DradaVia.SourceLinks
                 string path = this.SolutionDirectory();
                 if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
                     return;
-                string str1 = this.UserXsldPath();
-                if (!File.Exists(str1))
+                string xsldPath = this.UserXsldPath();
+                if (!File.Exists(xsldPath))
                 {
-                    string path2 = Path.Combine(path, "user", "SourceLinks.xsld");
-                    if (File.Exists(path2))
-                        str1 = path2;
+                    string legacyPath = Path.Combine(path, "user", "SourceLinks.xsld");
+                    if (File.Exists(legacyPath))
+                        xsldPath = legacyPath;
                 }
-                string path1 = Path.Combine(path, ".va\\shared\\SourceLinks");
-                if (!Directory.Exists(path1))
+                string sharedDir = Path.Combine(path, ".va\\shared\\SourceLinks");
+                if (!Directory.Exists(sharedDir))
                     return;
                 HashSet<Guid> guidSet = new HashSet<Guid>();
-                if (File.Exists(str1))
+                if (File.Exists(xsldPath))
                 {
-                    XmlConfigFile xmlConfigFile = new XmlConfigFile(str1, "SourceLinks", true);
+                    XmlConfigFile xmlConfigFile = new XmlConfigFile(xsldPath, "SourceLinks", true);
                     foreach (XElement linkElement in LinkXmlHelper.EnumerateLinks(xmlConfigFile.RootElement))
                     {
-                        Guid? nullable = SourceLinkUtil.ParseGuid(LinkXmlHelper.GetLinkSetting(linkElement, LinkSettings.Id));
-                        if (nullable.HasValue)
+                        Guid? parsedId = SourceLinkUtil.ParseGuid(LinkXmlHelper.GetLinkSetting(linkElement, LinkSettings.Id));
+                        if (parsedId.HasValue)
                         {
-                            XmlConfigFile xmlConfigFile2 = new XmlConfigFile(this.GetLinkFilePath(nullable.Value), "Link", false);
-                            if (xmlConfigFile2.HasDocument)
+                            XmlConfigFile linkFile = new XmlConfigFile(this.GetLinkFilePath(parsedId.Value), "Link", false);
+                            if (linkFile.HasDocument)
                             {
-                                XElement element = xmlConfigFile2.RootElement;
+                                XElement element = linkFile.RootElement;
                                 if (element != null)
                                 {
-                                    if (new FileInfo(xmlConfigFile2.FilePath).Exists)
+                                    if (new FileInfo(linkFile.FilePath).Exists)
                                     {
                                         SolutionFileSource link = this.CreateLinkFromPair(linkElement, element);
                                         guidSet.Add(link.GetId());
@@ -255,29 +255,29 @@ namespace DradaVia.SourceLinks
                         }
                     }
                 }
-                foreach (string file in Directory.EnumerateFiles(path1, "*.xsld"))
+                foreach (string file in Directory.EnumerateFiles(sharedDir, "*.xsld"))
                 {
-                    Guid? nullable = SourceLinkUtil.ParseGuid(Path.GetFileNameWithoutExtension(file));
-                    if (nullable.HasValue)
+                    Guid? parsedId = SourceLinkUtil.ParseGuid(Path.GetFileNameWithoutExtension(file));
+                    if (parsedId.HasValue)
                     {
-                        Guid nullableValue = nullable.Value;
-                        if (!guidSet.Contains(nullableValue))
+                        Guid id = parsedId.Value;
+                        if (!guidSet.Contains(id))
                         {
-                            XmlConfigFile xmlConfigFile = new XmlConfigFile(this.GetLinkFilePath(nullableValue), "Link", false);
+                            XmlConfigFile xmlConfigFile = new XmlConfigFile(this.GetLinkFilePath(id), "Link", false);
                             if (xmlConfigFile.HasDocument)
                             {
                                 XElement element = xmlConfigFile.RootElement;
                                 if (element != null)
                                 {
-                                    this.CreateLinkFromStoredElement(nullableValue, true, element);
-                                    guidSet.Add(nullableValue);
+                                    this.CreateLinkFromStoredElement(id, true, element);
+                                    guidSet.Add(id);
                                 }
                             }
                         }
                     }
                 }
-                foreach (Guid strid in guidSet)
-                    HwLinkOptions.RegisterId(strid);
+                foreach (Guid id in guidSet)
+                    HwLinkOptions.RegisterId(id);
             }
             catch (Exception ex)
             {
@@ -319,27 +319,27 @@ namespace DradaVia.SourceLinks
         /// </summary>
         public void Save()
         {
-            XmlConfigFile xmlConfigFile1 = new XmlConfigFile(this.UserXsldPath(), "SourceLinks", true);
-            bool flag = false;
-            foreach (Guid strid in this.removedIds)
+            XmlConfigFile xsldFile = new XmlConfigFile(this.UserXsldPath(), "SourceLinks", true);
+            bool xsldChanged = false;
+            foreach (Guid id in this.removedIds)
             {
-                LinkXmlHelper.GetOrUpdateLink(xmlConfigFile1.RootElement, strid, false)?.Remove();
-                flag = true;
-                string path = this.GetLinkFilePath(strid);
+                LinkXmlHelper.GetOrUpdateLink(xsldFile.RootElement, id, false)?.Remove();
+                xsldChanged = true;
+                string path = this.GetLinkFilePath(id);
                 if (File.Exists(path))
                     File.Delete(path);
             }
             this.removedIds.Clear();
             foreach (SolutionFileSource hwLink in this.links)
             {
-                XElement xelement1 = LinkXmlHelper.GetOrUpdateLink(xmlConfigFile1.RootElement, hwLink.GetId(), false);
-                if (xelement1 == null || hwLink.IsDirty())
+                XElement linkElement = LinkXmlHelper.GetOrUpdateLink(xsldFile.RootElement, hwLink.GetId(), false);
+                if (linkElement == null || hwLink.IsDirty())
                 {
-                    if (xelement1 == null)
-                        xelement1 = LinkXmlHelper.GetOrUpdateLink(xmlConfigFile1.RootElement, hwLink.GetId(), true);
-                    flag |= LinkXmlHelper.SetLinkSetting(xelement1, LinkSettings.Enabled, hwLink.GetText(LinkSettings.Enabled));
-                    XmlConfigFile xmlConfigFile2 = new XmlConfigFile(hwLink.GetFilePath(), "Link", this.IsUserPath(hwLink.GetFilePath()));
-                    XElement element = xmlConfigFile2.RootElement;
+                    if (linkElement == null)
+                        linkElement = LinkXmlHelper.GetOrUpdateLink(xsldFile.RootElement, hwLink.GetId(), true);
+                    xsldChanged |= LinkXmlHelper.SetLinkSetting(linkElement, LinkSettings.Enabled, hwLink.GetText(LinkSettings.Enabled));
+                    XmlConfigFile linkFile = new XmlConfigFile(hwLink.GetFilePath(), "Link", this.IsUserPath(hwLink.GetFilePath()));
+                    XElement element = linkFile.RootElement;
                     if (element != null)
                     {
                         element.RemoveAll();
@@ -348,15 +348,15 @@ namespace DradaVia.SourceLinks
                             if (keyValuePair.Key != LinkSettings.Enabled && keyValuePair.Key != LinkSettings.Id)
                                 LinkXmlHelper.SetLinkSetting(element, keyValuePair.Key, keyValuePair.Value);
                         }
-                        xmlConfigFile2.Save2();
+                        linkFile.Save2();
                         hwLink.ClearDirty();
                     }
                 }
             }
-            if (!flag)
+            if (!xsldChanged)
                 return;
-            xmlConfigFile1.Save2();
-            if (!File.Exists(xmlConfigFile1.FilePath))
+            xsldFile.Save2();
+            if (!File.Exists(xsldFile.FilePath))
                 return;
             string legacyPath = Path.Combine(this.SolutionDirectory(), "user", "SourceLinks.xsld");
             if (File.Exists(legacyPath))
@@ -473,17 +473,17 @@ namespace DradaVia.SourceLinks
         {
             if (options == null)
                 return -1;
-            int num = 0;
+            int added = 0;
             foreach (SolutionFileSource hwLink in this.GetLinks())
             {
                 if (options.FindLinkById(hwLink.GetId(), false) == null)
                 {
                     HwLinkOptions[] newLinks = new[] { new HwLinkOptions(hwLink, HwLinkOptions.LinkScope.SolutionShared) };
                     options.AddLinks(newLinks);
-                    ++num;
+                    ++added;
                 }
             }
-            return num;
+            return added;
         }
 
         /// <summary>
@@ -495,16 +495,16 @@ namespace DradaVia.SourceLinks
         {
             if (options == null)
                 return -1;
-            int num = 0;
+            int removed = 0;
             foreach (HwLinkOptions hwLinkOptions in options.ValidLinksCopy)
             {
                 if (ContainsLink(hwLinkOptions.Id))
                 {
                     options.RemoveLink(hwLinkOptions);
-                    ++num;
+                    ++removed;
                 }
             }
-            return num;
+            return removed;
         }
 
         // --- the members 006 (HwOptions, HwLinkOptions, SourceLinkManager) calls this class by ---
