@@ -94,12 +94,12 @@ namespace DradaVia.VaDebuggerTools.SpotTheSymbol
 		/// <returns>CompareTo int value</returns>
 		public int CompareTo(ComparablePair<T0> other)
 		{
-			var num = First.CompareTo(other.First);
-			if (num == 0)
+			var result = First.CompareTo(other.First);
+			if (result == 0)
 			{
-				num = Second.CompareTo(other.Second);
+				result = Second.CompareTo(other.Second);
 			}
-			return num;
+			return result;
 		}
 	}
 }

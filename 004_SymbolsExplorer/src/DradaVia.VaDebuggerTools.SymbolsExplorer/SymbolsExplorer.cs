@@ -18,16 +18,16 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
         {
         }
 
-        static SymbolsExplorer up = null;
+        static SymbolsExplorer singleton = null;
         public static SymbolsExplorer instance
         {
             get
             {
-                if (up == null)
+                if (singleton == null)
                 {
-                    up = new SymbolsExplorer();
+                    singleton = new SymbolsExplorer();
                 }
-                return up;
+                return singleton;
             }
         }
 
@@ -89,7 +89,7 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
                     return true;
             }
 
-            for (int r = 0; r < 10; ++r)
+            for (int r = 0; r < SymbolsServerConstants.connect_retries; ++r)
             {
                 try
                 {
@@ -112,7 +112,7 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
                 }
                 catch (EndpointNotFoundException)
                 {
-                    Thread.Sleep(500);
+                    Thread.Sleep(SymbolsServerConstants.connect_retry_pause_ms);
                     continue;
                 }
                 catch (Exception)

@@ -104,7 +104,7 @@ RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled |
                 }
                 if (h[i] == decr) {
                     if ((current -= 1) == 0) {
-                        return (int?)i;
+                        return i;
                     }
                     continue;
                 }

@@ -214,38 +214,38 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer {
         // Config.IConfig
         //
         public void LoadConfig(Dictionary<string, object> configdb) {
-            object obj = null; int num = 0;
-            obj = null;
-            configdb.TryGetValue("expander_filter", out obj); if (obj == null) { obj = true; } unitsExpander.IsExpanded = (bool)obj;
-            obj = null;
-            configdb.TryGetValue("explore_filename", out obj); if (obj == null) { obj = ""; } fileNameBox.Text = (string)obj;
-            obj = null;
-            configdb.TryGetValue("explore_symbol_sort_column", out obj); if (obj == null) { obj = 0; }
-            num = (int)obj;
+            object value = null; int sortColumnIndex = 0;
+            value = null;
+            configdb.TryGetValue("expander_filter", out value); if (value == null) { value = true; } unitsExpander.IsExpanded = (bool)value;
+            value = null;
+            configdb.TryGetValue("explore_filename", out value); if (value == null) { value = ""; } fileNameBox.Text = (string)value;
+            value = null;
+            configdb.TryGetValue("explore_symbol_sort_column", out value); if (value == null) { value = 0; }
+            sortColumnIndex = (int)value;
             try {
-                sortColumn = (symbols_sort_column)num;
+                sortColumn = (symbols_sort_column)sortColumnIndex;
             } catch(Exception) {
                 sortColumn = symbols_sort_column.Address;
             }
             //
-            obj = null;
-            configdb.TryGetValue("explore_symbol_sort_ascending", out obj); if (obj == null) { obj = true; } sortAscending = (bool)obj;
-            obj = null;
-            configdb.TryGetValue("explore_strip", out obj); if (obj == null) { obj = false; } stripCheckBox.IsChecked = (bool)obj;
-            obj = null;
-            configdb.TryGetValue("explore_baseaddress", out obj); if (obj == null) { obj = ""; } baseAddressBox.Text = (string)obj;
-            obj = null;
-            configdb.TryGetValue("explore_usepdb", out obj); if (obj == null) { obj = false; } usePdbCheckBox.IsChecked = (bool)obj;
+            value = null;
+            configdb.TryGetValue("explore_symbol_sort_ascending", out value); if (value == null) { value = true; } sortAscending = (bool)value;
+            value = null;
+            configdb.TryGetValue("explore_strip", out value); if (value == null) { value = false; } stripCheckBox.IsChecked = (bool)value;
+            value = null;
+            configdb.TryGetValue("explore_baseaddress", out value); if (value == null) { value = ""; } baseAddressBox.Text = (string)value;
+            value = null;
+            configdb.TryGetValue("explore_usepdb", out value); if (value == null) { value = false; } usePdbCheckBox.IsChecked = (bool)value;
             //
-            obj = null;
-            configdb.TryGetValue("explore_splitter_p1", out obj);
-            if (obj != null) splitter_p1 = (double)obj;
-            obj = null;
-            configdb.TryGetValue("explore_splitter_p2", out obj);
-            if (obj != null) splitter_p2 = (double)obj;
-            obj = "";
-            configdb.TryGetValue("explore_symbol_column_widths", out obj);
-            var cwDict = ToolUtilities.DeserializeFromXml<Dictionary<string, double>>((string)obj);
+            value = null;
+            configdb.TryGetValue("explore_splitter_p1", out value);
+            if (value != null) splitter_p1 = (double)value;
+            value = null;
+            configdb.TryGetValue("explore_splitter_p2", out value);
+            if (value != null) splitter_p2 = (double)value;
+            value = "";
+            configdb.TryGetValue("explore_symbol_column_widths", out value);
+            var cwDict = ToolUtilities.DeserializeFromXml<Dictionary<string, double>>((string)value);
             if (cwDict != null) {
                 column_widths.Clear();
                 foreach (var kvp in cwDict) {

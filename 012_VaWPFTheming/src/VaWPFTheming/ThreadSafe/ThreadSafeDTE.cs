@@ -55,9 +55,9 @@ namespace VaWPFTheming.ThreadSafe
 
                 var vers_lst = String.IsNullOrEmpty(vers) ? null : vers.Split('.');
 
-                if (vers_lst != null && int.TryParse(vers_lst[0], out int num))
+                if (vers_lst != null && int.TryParse(vers_lst[0], out int majorVersion))
                 {
-                    Interlocked.Exchange(ref m_build_version, num);
+                    Interlocked.Exchange(ref m_build_version, majorVersion);
                     return m_build_version;
                 }
             }

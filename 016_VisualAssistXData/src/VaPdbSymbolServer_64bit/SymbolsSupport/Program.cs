@@ -44,23 +44,23 @@ namespace DradaVia.PdbSymbolServer
         {
             try
             {
-                uint? nullable = null;
+                uint? parentProcessId = null;
                 string scope = @"root\CIMV2";
-                string str2 = "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = ";
+                string query = "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = ";
                 int id = Process.GetCurrentProcess().Id;
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, string.Format(str2 + id.ToString(), new object[0]));
-                foreach (ManagementObject obj2 in searcher.Get())
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, string.Format(query + id.ToString(), new object[0]));
+                foreach (ManagementObject wmiProcess in searcher.Get())
                 {
-                    nullable = (uint)obj2["ParentProcessId"];
+                    parentProcessId = (uint)wmiProcess["ParentProcessId"];
                     break;
                 }
-                if (nullable.HasValue)
+                if (parentProcessId.HasValue)
                 {
-                    m_visual_assist_process = Process.GetProcessById((int)nullable.Value);
+                    m_visual_assist_process = Process.GetProcessById((int)parentProcessId.Value);
                     if (m_visual_assist_process != null)
                     {
-                        string str3 = m_visual_assist_process.MainModule.ModuleName.ToLower();
-                        if ((str3 != "explorer.exe") && (str3 != "powershell.exe") && (str3 != "cmd.exe"))
+                        string parentModuleName = m_visual_assist_process.MainModule.ModuleName.ToLower();
+                        if ((parentModuleName != "explorer.exe") && (parentModuleName != "powershell.exe") && (parentModuleName != "cmd.exe"))
                         {
                             m_visual_assist_process.EnableRaisingEvents = true;
                             m_visual_assist_process.Exited += delegate (object sender, EventArgs e)

@@ -660,15 +660,15 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
                 files_complete.Clear();
             }, null);
 
-            var l2 = new List<FileTreeEntry>(100);
+            var pending = new List<FileTreeEntry>(100);
             var invoke_add_files = new Action(() =>
             {
-                var l1 = new List<FileTreeEntry>(l2);
-                l2.Clear();
+                var batch = new List<FileTreeEntry>(pending);
+                pending.Clear();
                 ToolUtilities.InvokeOnDispatcher(form, () =>
                 {
-                    files_complete.AddRange(l1);
-                    foreach (var f in l1)
+                    files_complete.AddRange(batch);
+                    foreach (var f in batch)
                     {
                         if (cancel_pending)
                             return;
@@ -688,18 +688,17 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
             {
                 if (cancel_pending)
                     return;
-                var p1 = p;
                 var extensions = new[] { ".pdb", ".dll", ".exe" };
-                foreach (string f in Utils.EnumerateFiles(p1, extensions, (bool)@params["recursive"] ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+                foreach (string f in Utils.EnumerateFiles(p, extensions, (bool)@params["recursive"] ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
                 {
                     if (cancel_pending)
                         return;
-                    l2.Add(new FileTreeEntry(f));
-                    if (l2.Count >= 100)
+                    pending.Add(new FileTreeEntry(f));
+                    if (pending.Count >= 100)
                         invoke_add_files();
                 }
             }
-            if (l2.Count > 0)
+            if (pending.Count > 0)
                 invoke_add_files();
         }
 
@@ -730,10 +729,10 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
                     var search_parm = pflag[0][0];
                     foreach (var ite in items)
                     {
-                        var text1 = get_string(ite);
-                        if (text1 != null)
+                        var itemText = get_string(ite);
+                        if (itemText != null)
                         {
-                            if (text1.IndexOf(search_parm, StringComparison.CurrentCultureIgnoreCase) != -1)
+                            if (itemText.IndexOf(search_parm, StringComparison.CurrentCultureIgnoreCase) != -1)
                                 r.Add(ite);
                         }
                     }
@@ -742,15 +741,15 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
                 {
                     foreach (var ite in items)
                     {
-                        var text1 = get_string(ite);
-                        if (text1 != null)
+                        var itemText = get_string(ite);
+                        if (itemText != null)
                         {
                             foreach (var p in pflag)
                             {
                                 var j = 0;
                                 foreach (var pp in p)
                                 {
-                                    if (text1.IndexOf(pp, StringComparison.CurrentCultureIgnoreCase) == -1)
+                                    if (itemText.IndexOf(pp, StringComparison.CurrentCultureIgnoreCase) == -1)
                                         break;
                                     j++;
                                 }
@@ -1072,36 +1071,36 @@ namespace DradaVia.VaDebuggerTools.SymbolsExplorer
         {
             public override Features features { get { return Features.has_refresh | Features.has_recursive | Features.has_group_by_filename | Features.scrollbar_always_visible | base.features; } }
 
-            public static bool TryCollectEnvDirs(Browse form, Dictionary<string, object> @params, string envvar2)
+            public static bool TryCollectEnvDirs(Browse form, Dictionary<string, object> @params, string pathList)
             {
-                var x2 = new HashSet<string>();
+                var dirs = new HashSet<string>();
                 try
                 {
-                    var x1 = envvar2.Split(new char[] { ';', '*' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (var x in x1)
+                    var entries = pathList.Split(new char[] { ';', '*' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (var entry in entries)
                     {
-                        var x3 = x.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+                        var dir = entry.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
-                        x3 = x3.ToLower();
+                        dir = dir.ToLower();
 
                         // skip URLs
-                        if (x3.IndexOf("http") == 0)
+                        if (dir.IndexOf("http") == 0)
                             continue;
 
-                        x3 = x3.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                        dir = dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                         try
                         {
-                            if (!x2.Contains(x3) && Directory.Exists(x3))
-                                x2.Add(x3);
+                            if (!dirs.Contains(dir) && Directory.Exists(dir))
+                                dirs.Add(dir);
                         }
                         catch (Exception) { /* skip dirs that are not accessible */ }
                     };
-                    if (x2.Count == 0)
+                    if (dirs.Count == 0)
                         return false;
                 }
                 catch (Exception) { }
-                @params["dirs"] = x2.ToList();
+                @params["dirs"] = dirs.ToList();
                 @params["recursive"] = (form.recursiveCheckBox.IsChecked == true);
                 return true;
             }
