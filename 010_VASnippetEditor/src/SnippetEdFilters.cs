@@ -17,8 +17,7 @@ namespace VASnippetEditor
         {
             string left_str = SnippetFilter.Prepare(left.GetTitleString(true));
             string right_str = SnippetFilter.Prepare(right.GetTitleString(true));
-            int rv = CompareStrings(left_str, right_str);
-            return rv;
+            return CompareStrings(left_str, right_str);
         }
         internal override string GetPrimaryString(Snippet snippet)
         {
@@ -53,8 +52,7 @@ namespace VASnippetEditor
         {
             string left_str = SnippetFilter.Prepare(left.GetTitleString(true));
             string right_str = SnippetFilter.Prepare(right.GetTitleString(true));
-            int rv = CompareStrings(left_str, right_str);
-            return rv;
+            return CompareStrings(left_str, right_str);
         }
         internal override string GetPrimaryString(Snippet snippet)
         {
@@ -85,8 +83,7 @@ namespace VASnippetEditor
         {
             string left_str = SnippetFilter.Prepare(left.Title);
             string right_str = SnippetFilter.Prepare(right.Title);
-            int rv = CompareStrings(left_str, right_str);
-            return rv;
+            return CompareStrings(left_str, right_str);
         }
         internal override string GetPrimaryString(Snippet snippet)
         {
@@ -128,8 +125,7 @@ namespace VASnippetEditor
         {
             string left_str = SnippetFilter.Prepare(left.GetTitleString(true));
             string right_str = SnippetFilter.Prepare(right.GetTitleString(true));
-            int rv = CompareStrings(left_str, right_str);
-            return rv;
+            return CompareStrings(left_str, right_str);
         }
         internal override string GetPrimaryString(Snippet snippet)
         {
@@ -167,8 +163,7 @@ namespace VASnippetEditor
         {
             string left_str = SnippetFilter.Prepare(left.GetTitleString(true));
             string right_str = SnippetFilter.Prepare(right.GetTitleString(true));
-            int rv = CompareStrings(left_str, right_str);
-            return rv;
+            return CompareStrings(left_str, right_str);
         }
 
         internal override string GetPrimaryString(Snippet snippet)
@@ -206,8 +201,7 @@ namespace VASnippetEditor
         {
             string left_str = SnippetFilter.Prepare(left.GetTitleString(true));
             string right_str = SnippetFilter.Prepare(right.GetTitleString(true));
-            int rv = CompareStrings(left_str, right_str);
-            return rv;
+            return CompareStrings(left_str, right_str);
         }
 
         internal override string GetPrimaryString(Snippet snippet)

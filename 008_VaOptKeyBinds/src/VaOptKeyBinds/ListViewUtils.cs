@@ -75,7 +75,7 @@ namespace VaOptKeyBinds
             string name = zz as string; // Name of column
             foreach (var column_obj in clms)
             {
-              string hs = (string)(column_obj.Header?.ToString());
+              string hs = column_obj.Header?.ToString();
               if ((hs != null) && name.Equals(hs))
               {
                 if (!fc.Contains(column_obj))

@@ -365,7 +365,7 @@ namespace VAOpsWinNet
                     _tooltips = null;
                     _pom = null;
                     _odc = null;
-                    if (_pctx?.PageContent == (PageControl)this)
+                    if (_pctx?.PageContent == this)
                     {
                         _pctx.PageContent = null;
                     }
