@@ -64,10 +64,14 @@ namespace VaWPFTheming{
 
             if(sender is Control c)
 			{
-                    c.MouseMove += control_MouseMove;
-                    c.MouseLeave += control_MouseLeave;
-                    c.Unloaded += control_Unloaded;
+                    AttachMouseOver(c);
             }
+        }
+
+        static void AttachMouseOver(Control c) {
+            c.MouseMove += control_MouseMove;
+            c.MouseLeave += control_MouseLeave;
+            c.Unloaded += control_Unloaded;
         }
         // CancelLeftClickOnWrong attached property
         public static DependencyProperty CancelLeftClickOnWrong
@@ -88,15 +92,19 @@ namespace VaWPFTheming{
         static void CancelLeftClickOnWrongChanged(Object sender, DependencyPropertyChangedEventArgs e) {
             if(sender is Control c) {
                 if(true.Equals(e.NewValue)) {
-                    c.PreviewMouseLeftButtonDown += control_PreviewMouseLeftButton;
-                    c.PreviewMouseLeftButtonUp += control_PreviewMouseLeftButton;
-                    c.Unloaded += control_Unloaded;
+                    AttachCancelClick(c);
                 } else {
                     c.PreviewMouseLeftButtonDown -= control_PreviewMouseLeftButton;
                     c.PreviewMouseLeftButtonUp -= control_PreviewMouseLeftButton;
                 }
 
             }
+        }
+
+        static void AttachCancelClick(Control c) {
+            c.PreviewMouseLeftButtonDown += control_PreviewMouseLeftButton;
+            c.PreviewMouseLeftButtonUp += control_PreviewMouseLeftButton;
+            c.Unloaded += control_Unloaded;
         }
 
         static void control_Unloaded(object s,RoutedEventArgs ae) {
@@ -116,20 +124,8 @@ namespace VaWPFTheming{
             var c = s as Control;
             if(c != null) {
                 c.Loaded -= control_Loaded;
-                bool attached = false;
-                if(c.GetValue(Type) != null) {
-                    c.MouseMove += control_MouseMove;
-                    c.MouseLeave += control_MouseLeave;
-                    attached = true;
-                }
-                if(true.Equals(c.GetValue(CancelLeftClickOnWrong))) {
-                    c.PreviewMouseLeftButtonDown += control_PreviewMouseLeftButton;
-                    c.PreviewMouseLeftButtonUp += control_PreviewMouseLeftButton;
-                    attached = true;
-                }
-                if(attached) {
-                    c.Unloaded += control_Unloaded;
-                }
+                if(c.GetValue(Type) != null) AttachMouseOver(c);
+                if(true.Equals(c.GetValue(CancelLeftClickOnWrong))) AttachCancelClick(c);
             }
         }
 

@@ -31,18 +31,24 @@ namespace VaWPFTheming {
             if(fe != null) {
                 if(true.Equals(args.NewValue)) {
                     if(fe.Focusable) {
-                        fe.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
-                        fe.MouseLeave += OnMouseLeave;
-                        fe.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown), true);
-                        fe.Unloaded += OnUnloaded;
+                        AddHandlers(fe);
                     }
                 } else {
-                    fe.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
-                    fe.MouseLeave -= OnMouseLeave;
-                    fe.RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown));
-                    fe.Unloaded -= OnUnloaded;
+                    RemoveHandlers(fe);
                 }
             }
+        }
+        static void AddHandlers(FrameworkElement fe) {
+            fe.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
+            fe.MouseLeave += OnMouseLeave;
+            fe.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown), true);
+            fe.Unloaded += OnUnloaded;
+        }
+        static void RemoveHandlers(FrameworkElement fe) {
+            fe.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
+            fe.MouseLeave -= OnMouseLeave;
+            fe.RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown));
+            fe.Unloaded -= OnUnloaded;
         }
         static void OnMouseLeave(object sender, MouseEventArgs e) {
             var fe = sender as FrameworkElement;
@@ -71,14 +77,8 @@ namespace VaWPFTheming {
             var fe = sender as FrameworkElement;
             fe.Loaded -= OnLoaded;
             if(GetDoNotFocusOnClick(fe)) {
-                fe.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
-                fe.MouseLeave -= OnMouseLeave;
-                fe.RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown));
-                fe.Unloaded -= OnUnloaded;
-                fe.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
-                fe.MouseLeave += OnMouseLeave;
-                fe.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnHandledMouseLeftButtonDown), true);
-                fe.Unloaded += OnUnloaded;
+                RemoveHandlers(fe);
+                AddHandlers(fe);
             }
         }
 

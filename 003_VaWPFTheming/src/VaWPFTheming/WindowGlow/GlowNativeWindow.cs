@@ -250,9 +250,7 @@ namespace VaWPFTheming.WindowGlow
 
                     if (_opacity != 0.0f && _initState == InitialState.EmptyRegion)
                     {
-                        WinGlowAPI.SetWindowRgn(Handle, _savedRegion, true);
-                        _savedRegion = IntPtr.Zero;
-                        _initState = InitialState.Normal;
+                        RestoreSavedRegion();
                     }
 
                     WinGlowAPI.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, flags);
@@ -265,9 +263,7 @@ namespace VaWPFTheming.WindowGlow
 
                     if (_initState == InitialState.EmptyRegion)
                     {
-                        WinGlowAPI.SetWindowRgn(Handle, _savedRegion, true);
-                        _savedRegion = IntPtr.Zero;
-                        _initState = InitialState.Normal;
+                        RestoreSavedRegion();
                     }
 
                     WinGlowAPI.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, flags);
@@ -275,6 +271,13 @@ namespace VaWPFTheming.WindowGlow
 
                 UpdateGlowWindows(false);
             }
+        }
+
+        private void RestoreSavedRegion()
+        {
+            WinGlowAPI.SetWindowRgn(Handle, _savedRegion, true);
+            _savedRegion = IntPtr.Zero;
+            _initState = InitialState.Normal;
         }
 
         void UpdateGlowWindows(bool size_changed)
