@@ -54,14 +54,7 @@ namespace DradaVia.SourceLinks
 				return;
 			}
 
-			mOverrideSolutionDirectory = null;
-			mOverrideSolutionFile = null;
-			String newFile = aSolutionSettings?.SolutionFile;
-			String newDirectory = aSolutionSettings?.SolutionDirectory;
-			if (newFile == null && newDirectory == null)
-				SourceLinkManager.Options?.SolutionLinkSettings?.Reload(true);
-			else
-				SetOverride(newFile, newDirectory);
+			SetOverride(aSolutionSettings?.SolutionFile, aSolutionSettings?.SolutionDirectory);
 		}
 
 		public String SolutionFile

@@ -74,14 +74,7 @@ namespace DradaVia.SourceLinks
         {
             if (overrideFile == null && !SolutionKey.HasOverride())
                 return;
-            overrideDirectory = null;
-            overrideFile = null;
-            string newFile = key?.SolutionFile();
-            string newDirectory = key?.SolutionDirectory();
-            if (newFile == null && newDirectory == null)
-                AstHost.pt?.SolutionLinkSettings?.Reset(true);
-            else
-                SolutionKey.SetOverride(newFile, newDirectory);
+            SolutionKey.SetOverride(key?.SolutionFile(), key?.SolutionDirectory());
         }
 
         /// <summary>
