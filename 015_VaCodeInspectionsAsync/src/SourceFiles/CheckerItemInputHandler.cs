@@ -361,20 +361,20 @@ namespace TelvoVan.VaCodeInspections.ViewModels
 
       for (var t = model.GetType(); t != null && _EventField == null; t = t.BaseType)
       {
-      _EventField = t.GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        _EventField = t.GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
-      // semi-workaround in case field name not mapping.
-      if (_EventField == null)
-      {
-        foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+        // semi-workaround in case field name not mapping.
+        if (_EventField == null)
         {
-          if (f.FieldType == typeof(System.ComponentModel.PropertyChangedEventHandler))
+          foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
           {
-            _EventField = f;
-            break;
+            if (f.FieldType == typeof(System.ComponentModel.PropertyChangedEventHandler))
+            {
+              _EventField = f;
+              break;
+            }
           }
         }
-      }
       }
 
       if (_EventField != null)
