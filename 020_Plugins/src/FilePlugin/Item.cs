@@ -924,6 +924,7 @@ namespace FilePlugin
         {
             using(FileStream fs = new FileStream(FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
+                CheckXamlObjects(fs);
                 var context = new System.Windows.Markup.ParserContext();
                 context.BaseUri = new Uri(Path.GetDirectoryName(FullPath));
                 object obj = System.Windows.Markup.XamlReader.Load(fs, context);
@@ -938,6 +939,32 @@ namespace FilePlugin
 
                 return new Utils.ZoomableViewer(elm, flags.HasFlag(VisualFlags.IsTooltip), _themed);
             }
+        }
+
+        // A previewed file may come from any repository: each object it makes must be one of WPF's own elements,
+        // values, styles or markup extensions. Data providers (which call methods or load data), factory methods,
+        // resource dictionaries and the elements that load further XAML by their Source are refused.
+        private static void CheckXamlObjects(Stream stream)
+        {
+            var wpfAssemblies = new[] { typeof(UIElement).Assembly, typeof(FrameworkElement).Assembly, typeof(DependencyObject).Assembly, typeof(System.Windows.Markup.StaticExtension).Assembly };
+            var loaders = new[] { typeof(System.Windows.Controls.Frame), typeof(System.Windows.Navigation.NavigationWindow), typeof(PageContent), typeof(DocumentReference) };
+            var xmlSettings = new System.Xml.XmlReaderSettings { CloseInput = false };
+            using(var reader = new System.Xaml.XamlXmlReader(System.Xml.XmlReader.Create(stream, xmlSettings), System.Windows.Markup.XamlReader.GetWpfSchemaContext()))
+            {
+                while(reader.Read())
+                {
+                    if(reader.NodeType == System.Xaml.XamlNodeType.StartMember && reader.Member == System.Xaml.XamlLanguage.FactoryMethod)
+                        throw new NotSupportedException("A previewed XAML file may not call factory methods.");
+                    Type type = reader.NodeType == System.Xaml.XamlNodeType.StartObject ? reader.Type.UnderlyingType : null;
+                    if(type == null || type == typeof(string) || type.IsPrimitive)
+                        continue;
+                    bool wpfType = Array.IndexOf(wpfAssemblies, type.Assembly) >= 0 && Array.IndexOf(loaders, type) < 0;
+                    if(!wpfType || !(type.IsValueType || typeof(System.Windows.Threading.DispatcherObject).IsAssignableFrom(type)
+                                     || typeof(System.Windows.Markup.MarkupExtension).IsAssignableFrom(type) || typeof(SetterBase).IsAssignableFrom(type)))
+                        throw new NotSupportedException("A previewed XAML file may not make a " + type.FullName + ".");
+                }
+            }
+            stream.Position = 0;
         }
 
         private FrameworkElement CreateHtmlVisual(ref VisualFlags flags, Utils.HtmlToImageConverter.PathType type = Utils.HtmlToImageConverter.PathType.HtmlPage)
