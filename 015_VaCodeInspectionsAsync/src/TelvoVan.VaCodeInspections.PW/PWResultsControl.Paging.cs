@@ -386,7 +386,7 @@ namespace TelvoVan.VaCodeInspections.PW
             }
 
             PatchStored("Facet.Projects.Checked");
-            for (int i = 1; i <= StatusNoteSeconds; i++)
+            for (int i = 1; i <= PWFilterSetPicker.SetCount; i++)
                 if (_solutionConfig.GetInt(FilterSetKey(i, "Configured"), 0) != 0)
                     PatchStored(FilterSetKey(i, "Facet.Projects.Checked"));
         }

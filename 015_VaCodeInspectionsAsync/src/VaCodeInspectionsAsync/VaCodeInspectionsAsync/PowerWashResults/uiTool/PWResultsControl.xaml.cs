@@ -76,8 +76,8 @@ namespace TelvoVan.VaCodeInspections.PW {
     private void RestoreFilterSets() {
       if (_filterSetsRestored || _shutdown || !_solutionConfig.IsAvailable) return;
       _filterSetsRestored = true;
-      string[] names = new string[StatusNoteSeconds];
-      for (int i = 1; i <= StatusNoteSeconds; ++i)
+      string[] names = new string[PWFilterSetPicker.SetCount];
+      for (int i = 1; i <= PWFilterSetPicker.SetCount; ++i)
         names[i - 1] = _solutionConfig.GetString(FilterSetKey(i, "Name"), "");
       _setPicker.SetState(_solutionConfig.GetInt("CurrentSet", 1), names);
       if (_solutionConfig.GetInt(FilterSetKey(_setPicker.CurrentSet, "Configured"), 0) != 0)
