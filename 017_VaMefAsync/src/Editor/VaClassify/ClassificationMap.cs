@@ -413,8 +413,8 @@ namespace DradaVia.VisualAssist.Classification
                 {
                     if (node.GetHash() == hash && Matches(classificationType, node.GetText()))
                     {
-                        node.RegisterHit();
                         kind = node.GetKind();
+                        node.RegisterHit();
                         return true;
                     }
 
