@@ -559,7 +559,7 @@ namespace VAOpsWinNet
       try
       {
         if(ctrl.Visibility == Visibility.Collapsed)
-          ctrl.Visibility = Visibility.Hidden;
+          ctrl.Visibility = Visibility.Visible;
         // Нужно перебрать уже существующие HighlightAdorner,
         // поскольку в них запоминаются размещения текстов,
         // а размещения меняются при скрытии/раскрытии и перестройке.
