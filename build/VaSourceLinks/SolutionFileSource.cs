@@ -23,7 +23,8 @@ namespace DradaVia.SourceLinks
 		public string GetText(LinkSettings setting) => written.TryGetValue(setting, out var value) ? value : source(setting);
 		public string GetFilePath() => owner.GetLinkFilePath(GetId());
 		public bool IsDirty() => dirty;
-		public void MarkDirty() => dirty = true;
+		// HwOptions marks the links it removed: what was written into one before (a plugin's stamp refresh) no longer keeps it.
+		public void MarkDirty() { dirty = true; written.Clear(); }
 		public void ClearDirty() => dirty = false;
 		internal bool HasWrites() => written.Count > 0;
 

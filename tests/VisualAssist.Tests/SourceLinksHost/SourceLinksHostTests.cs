@@ -184,6 +184,11 @@ namespace VisualAssist.Tests.SourceLinksHost
             var link = LinkXmlHelper.GetOrUpdateLink(new XmlConfigFile(xsld, "SourceLinks", true).RootElement, shared.Id, false);
             Assert.Equal("False", LinkXmlHelper.GetLinkSetting(link, LinkSettings.Enabled));
 
+            // A removed shared link loses its file on save (below), also when its plugin's stamp refresh wrote into its settings on load.
+            using (var writer = options.SolutionLinkSettings.GetLink(shared.Id).CreateWriter())
+                writer.Write(LinkSettings.PluginDateTime, "stale");
+            options.RemoveLink(shared);
+
             // Plugin settings of a link: PluginUtils asks the host (InstallProxy → HandlePluginRequest) for the folders.
             Apply(options);
             using (var store = PluginUtils.GetSettingsStore<LinkPlugin>(user.Id))
@@ -192,6 +197,10 @@ namespace VisualAssist.Tests.SourceLinksHost
                 Assert.Equal("https://jira.example", store["server"]);
             Assert.True(File.Exists(Path.Combine(SourceLinkManager.GetRoamingDataDir(), user.Id.ToString(), typeof(LinkPlugin).GUID + ".xml")));
             PluginUtils.DeleteSettingsStore(user.Id);
+
+            File.Delete(options.SolutionLinkSettings.UserXsldPath());   // its "\\" name would be read as a URI on Linux
+            options.SaveToRegistryAndXML(false);
+            Assert.False(File.Exists(file));
         }
 
         [Fact]
