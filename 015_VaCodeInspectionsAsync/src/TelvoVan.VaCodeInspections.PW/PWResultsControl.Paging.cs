@@ -160,7 +160,7 @@ namespace TelvoVan.VaCodeInspections.PW
         {
             bool Doomed(QuickFixViewModel vm)
                 => vm.Fix is PWFixRow p
-                   && !MatchesServerFilter(_appliedFilters, p.CheckName, p.ProjectName, p.Filename);
+                   && !MatchesServerFilter(_appliedFilters, p.CheckName, vm.PwProjectName, p.Filename);
 
             List<QuickFixViewModel> doomed = new List<QuickFixViewModel>();
             foreach (QuickFixViewModel vm in _items)
