@@ -376,7 +376,7 @@ namespace FilePlugin
                             catch { }
 
                             bool rooted = Path.IsPathRooted(file);
-                            if (rooted)
+                            if (rooted && file[0] != Path.DirectorySeparatorChar && file[0] != Path.AltDirectorySeparatorChar)
                             {
                                 file = GetFullPath(ctx, file);
                             }
